@@ -1,0 +1,59 @@
+using System.Windows.Forms;
+using System.Collections.Concurrent;
+using MySql.Data.MySqlClient;
+using S7.Net;           // PLC
+using Config;
+using QRCoder;
+using System.Media;
+using BelreVex.Classes_Modelo_labels;
+using OpenCvSharp;
+using OpenCvSharp.Extensions;
+using OpenCvSharp.Flann;
+using System.Security.Cryptography;
+using S7.Net.Types;
+using System.Reflection.Emit;
+using System.Security.Policy;
+using ZXing;
+
+namespace BelreVex
+{
+    public partial class MenuOperadorPintura : BaseScaledForm
+    {
+        /// <summary>
+        /// One paint-line record per serial number; date and time are kept as separate strings, not
+        /// as a single DateTime.
+        /// </summary>
+        public class Registro
+        {
+            public int Id { get; set; }
+            public string NumSerie { get; set; }
+            public string Fecha { get; set; }
+            public string Hora { get; set; }
+            public string Defecto { get; set; }
+            public string LineaPintura { get; set; }
+        }
+
+        /// <summary>
+        /// Preventive summary per part number and operator over a time window.
+        /// </summary>
+        public class PreventiveInfo
+        {
+            public string NumeroParte { get; set; }
+            public string Operador { get; set; }
+            public string Fecha { get; set; }
+            public string Hora { get; set; }
+            public int NG { get; set; }
+            public int OK { get; set; }
+            /// <summary>
+            /// Total is stored separately, so nothing here forces it to equal NG plus OK.
+            /// </summary>
+            public int Total { get; set; }
+            /// <summary>
+            /// DPR is a stored value, not computed from NG and Total here.
+            /// </summary>
+            public double DPR { get; set; }
+            public string Linea { get; set; }
+            public string Estacion { get; set; }
+        }
+    }
+}
