@@ -1,3 +1,4 @@
+using System.Configuration;
 using MySql.Data.MySqlClient;
 
 namespace BelreVex {
@@ -8,7 +9,7 @@ namespace BelreVex {
         /// </summary>
         public static MySqlConnection ObtenerConexion()
         {
-            string conexion = "Server=10.120.231.31;Port=3306;Database=trazabilidad;Uid=<DB_USER>;Pwd=<DB_PASSWORD>;Pooling=true;Min Pool Size=0;Max Pool Size=5;Connection Lifetime=60;Connect Timeout=30;Default Command Timeout=60;SslMode=Preferred;";
+            string conexion = ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
             MySqlConnection Conectar = new MySqlConnection(conexion);
 
             return Conectar;

@@ -11,20 +11,13 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using HslCommunication.Profinet.Omron;
 using MySql.Data.MySqlClient;
 using NModbus;
-using NModbus.Serial;
 using S7.Net;
-using SistemaVision;
-using BelreVex.Application.UseCases;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Infrastructure.Printer.Bixolon;
-using BelreVex.Infrastructure.FinaIntegration;
 using ZXing;
 using ZXing.Common;
 using System.Windows.Forms.DataVisualization.Charting;
-using static BelreVex.Classes_Modelo_labels.DBHelper;
 
 namespace BelreVex
 {

@@ -8,7 +8,6 @@ using ZXing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using ZXing.QrCode;
-using SL;
 using System.Data.Odbc;
 using System.Data.SqlClient;
 using BelreVex.Classes_Modelo_labels;

@@ -19,8 +19,6 @@ using AForge.Video.DirectShow;
 using OpenCvSharp.Extensions;
 using OpenCvSharp;
 using Newtonsoft.Json.Linq;
-using BelreVex.Printing;
-using static BelreVex.RunFileCatalog;
  
 namespace BelreVex
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
-using Google.Protobuf.WellKnownTypes;
 using System.Drawing.Printing;
 using System.Data;
 using BelreVex.Classes_Modelo_labels;

@@ -15,8 +15,6 @@ using MySql.Data.MySqlClient;
 using Sharp7;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.Consulta_Altas.SAP;
-using BelreVex.logic;
-using BelreVex.Models;
 using BelreVex.Services;
 using ZXing;
 using ZXing.QrCode;

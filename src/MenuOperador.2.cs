@@ -18,13 +18,9 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using HslCommunication.ModBus;
 using NModbus;
 using QRCoder;
 using Sharp7;
-using BelreVex.Classes_Modelo;
-using BelreVex.Classes_Modelo.labels;
-using BelreVex.Ventanas_Disyuntivas.Print_Queue;
 using Timer = System.Windows.Forms.Timer;
 using BelreVex.UI;
 namespace BelreVex

@@ -12,35 +12,23 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Windows.Forms;
-using BelreVex.Classes_Modelo_labels.Qualaza;
 using Cursor = System.Windows.Forms.Cursor;
 using DataRow = System.Data.DataRow;
 using Font = System.Drawing.Font;
 using Label = System.Windows.Forms.Label;
-using Packaging.Cameras;
 using MySql.Data.MySqlClient;
 
-using static BelreVex.Database_Operador;
 using System.Collections.Concurrent;
-using LiveCharts;
 using System.Windows.Forms.DataVisualization.Charting;
 
 using System.Management;
 using NModbus;
 using System.IO.Ports;
-using HslCommunication.ModBus;
 
 
 using BelreVex.Operador;
-using BelreVex.VisionInferenceLocal;
-using PdfiumViewer;
-using BelreVex.Inyeccion;
 using BelreVex.UI;
 using File = System.IO.File;
-using File_Management;
-using BelreVex.Resources;
-using static BelreVex.Resources.MultiRunProfileStore;
-using File_Property = BelreVex.Resources.DLS_New_PBS.File_Property;
 using S7.Net;
 using S7.Net.Types;
 

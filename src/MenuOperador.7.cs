@@ -13,18 +13,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.Consulta_Altas.SAP;
-using BelreVex.Control_Modelo;
-using BelreVex.Core;
-using BelreVex.Core.Impresion;
-using BelreVex.Core.Messaging;
-using BelreVex.Core.Modelo;
-using BelreVex.DAO.Modelo;
-using BelreVex.Etiqueta;
-using BelreVex.Etiqueta.Ensamble;
-using BelreVex.Etiqueta.Hago;
-using BelreVex.Etiqueta.Operador_Molding;
-using BelreVex.Etiqueta.Operador_Process;
-using BelreVex.Etiqueta.Paros;
 
 using System.Data.SQLite;
 using ZXing;
@@ -34,7 +22,6 @@ using System.Drawing.Imaging;
 
 using Newtonsoft.Json;
 using Microsoft.Win32;
-using BelreVex.Etiqueta.SAP_Altas;
 using System.Security.AccessControl;
 
 namespace BelreVex

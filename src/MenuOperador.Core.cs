@@ -1,20 +1,15 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using BRITELOREtiquetado; 
 using System.Collections.Generic;
 using QRCoder;
 using System.Management; 
 using System.Linq;
-using TextboxAlIrA; 
 using System.IO.Ports;
 using System.Text;
 using System.Threading.Tasks; 
-using ModeloTextbox = BelreVex.Classes_Modelo_labels.ModeloTextbox;
-using ModeloComboLabels = BelreVex.Classes_Modelo_labels.ModeloComboLabels;
 using BelreVex.Services;
 using BelreVex.UI;
-using BelreVex.Core;
 using MySql.Data.MySqlClient;
 
 

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Media;
 using System.Timers;
 using BelreVex.Classes_Modelo_labels;
-using PdfiumViewer;
 using System.Drawing.Drawing2D;
 using Label = System.Windows.Forms.Label;
 using System.Text;

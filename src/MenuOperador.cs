@@ -1,9 +1,5 @@
 using MySql.Data.MySqlClient;
-using BelreVex.Classes_Procesos.AlvitorMaterial;
-using BelreVex.Classes_Modelo;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Config;
-using BelreVex.Models;
 using BelreVex.Operador;
 using BelreVex.Services;
 using S7.Net;
@@ -28,10 +24,6 @@ using ZXing;
 using System.Data.SqlClient;
 using System.Linq;
 using BelreVex.Ventanas_Disyuntivas;
-using LiveCharts.WinForms;
-using LiveCharts;
-using LiveCharts.Wpf;
-using BelreVex.Admin_DB;
 using BelreVex.Classes_Modelo_labels.ModeloTableAdapters;
 
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BelreVex.Consulta_Altas.Clases;
 using BelreVex.Consulta_Altas.SAP;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.Ventanas_Disyuntivas.Dialogs;

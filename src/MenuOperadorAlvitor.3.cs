@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.DataBaseAlvitor;
 using BelreVex.Operador;
 using ZXing;
 using System.Threading.Tasks;
@@ -18,8 +17,6 @@ using System.Xml.Linq;
 using System.Collections.Concurrent;
 using MySql.Data.MySqlClient;
 using QRCoder;
-using BelreVex.DataBase;
-using BelreVex.DataBaseSharp;
 namespace BelreVex
 {
     public partial class MenuOperadorAlvitor : BaseScaledForm

@@ -8,18 +8,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Classes_Sqlite;
 using ZXing;
 using System.Drawing.Imaging;
 using System.Data.SqlClient;
 using System.Drawing.Printing;
 using System.Management;
 using System.Net.Sockets;
-using BelreVex.Clases;
 using System.Net.NetworkInformation;
 using MySql.Data.MySqlClient;
 using static BelreVex.MenuOperadorAlvitor;
-using BelreVex.Classes_Modelo_labels.My_Project.MenuOperador1;
 
 namespace BelreVex
 {

@@ -1,4 +1,3 @@
-using EtiquetasII.Forms;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -12,12 +11,8 @@ using System.Net.Mail;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BelreVex.Business;
-using BelreVex.Classes_;
-using BelreVex.Classes_ALTAS_TODO;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.Consulta_Altas.SAP;
-using BelreVex.dgvs;
 using BelreVex.Ventanas_Disyuntivas.Dialogs;
 using static BelreVex.Consulta_Altas.SAP.WorkS;
 

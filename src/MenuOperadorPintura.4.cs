@@ -9,32 +9,15 @@ using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using LiveCharts;
-using LiveCharts.Defaults;
-using LiveCharts.Wpf;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using QRCoder;
-using BelreVex.Classes_Repositorios_Postgres;
-using BelreVex.ClassesC;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Classes_Repositorios;
-using BelreVex.Classes_Utils;
-using BelreVex.ControlesPersonalizados;
-using BelreVex.Helpers;
 using BelreVex.Operador;
-using BelreVex.Operador.SUPPLIER;
-using BelreVex.Pdfs;
-using BelreVex.Splash;
 using BelreVex.Ventanas_Disyuntivas;
 using ZXing;
 using OpenCvSharp.Extensions;
-using BelreVex.Classes_Vision;
-using BelreVex.ControlesPersonalizados2;
-using BelreVex.Trazabilidad___Desoldadura;
 using BelreVex.UI.Controls;
-using LiveCharts;
 
 namespace BelreVex
 {

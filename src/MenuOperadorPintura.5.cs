@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using System.Collections.Concurrent;
 using MySql.Data.MySqlClient;
 using S7.Net;           // PLC
-using Config;
 using QRCoder;
 using System.Media;
 using BelreVex.Classes_Modelo_labels;

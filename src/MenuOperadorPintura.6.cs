@@ -9,25 +9,15 @@ using System.Linq;
 using MySql.Data.MySqlClient;
 using ZXing;
 using System.Drawing.Text;
-using BelreVex.Clases;
 using OpenCvSharp.Extensions;
-using BelreVex.Classes;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.DataAccess;
-using BelreVex.Data_Access_Classes;
-using BelreVex.BelreVexDataSet3TableAdapters;
-using static BelreVex.Operador.ProductionDAO;
 using static BelreVex.Stylos;
 using BelreVex.UI.Controls;
 using BelreVex.Properties;
-using BelreVex.Helpers;
 using System.Drawing;
-using static BelreVex.Classes.JphConLScreenMarca;
 using System.ServiceProcess;
 using System.Net.Mail;
 using BelreVex.UI;
-using BelreVex.Modelo;
-using PdfiumViewer;
 namespace BelreVex
 {
     public partial class MenuOperadorPintura : BaseScaledForm

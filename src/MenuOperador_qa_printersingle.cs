@@ -26,7 +26,6 @@ using Font = System.Drawing.Font;
 using Point = System.Drawing.Point;
 using System.Collections.Concurrent;
 using BelreVex.Services;
-using BelreVex.Workflow;
 using Timer = System.Windows.Forms.Timer;
 
 using MySql.Data.MySqlClient;

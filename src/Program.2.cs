@@ -28,7 +28,6 @@ using Timer = System.Timers.Timer;
 using Newtonsoft.Json;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.Vision;
-using BelreVex.Vision.Camera;
 using BelreVex.Services;
 using BelreVex.UI;
 using BelreVex.ZebraMonitor;
@@ -37,9 +36,7 @@ using Newtonsoft.Json.Converters;
 using System.Deployment.Application;
 using System.Diagnostics;
 using System.Xml.Linq;
-using BelreVex.Proyecto_6L_Defectos_print;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
-using BelreVex.NuevoScanDirect;
 
 namespace BelreVex
 {

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Db;
 using BelreVex.Forms;
-using BelreVex.LanguageManagerNet_labels;
 using BelreVex.Services;
 
 namespace BelreVex

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Threading;
 using System.Linq;
-using BelreVex.Formas;
 using BelreVex.Vision;
 using BelreVex.Classes_Modelo_labels;
 using BelreVex.UI;

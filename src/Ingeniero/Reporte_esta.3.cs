@@ -8,7 +8,6 @@ using System.Diagnostics;
 using MySql.Data.MySqlClient;
 using BelreVex.Classes_Modelo_labels;
 using System.Net.Mail;
-using BelreVex.Classes_Modelo_splitContainer_master_detail;
 using BelreVex.Services;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;

@@ -9,7 +9,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DataTable = System.Data.DataTable;
-using BelreVex.WinForms;
 
 
 

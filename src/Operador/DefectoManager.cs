@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Windows.Forms;
-using static BelreVex.Operador.MenuOperadorPintura;
 
 namespace BelreVex.Operador
 {

@@ -11,9 +11,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 using System.Drawing.Drawing2D;
 using System.Reflection;
 using BelreVex.Classes_Modelo_labels;
-using BelreVex.Consulta_Altas.Produccion;
 using BelreVex.Consulta_Altas.SAP;
-using BelreVex.Session;
 using BelreVex.Ventanas_Disyuntivas.Dialogs;
 using ToastNotifier = BelreVex.Ventanas_Disyuntivas.Dialogs.ToastNotifier;
 

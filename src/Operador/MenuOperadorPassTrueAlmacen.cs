@@ -9,17 +9,12 @@ using System.Reflection;
 using System.Security.Policy;
 using System.Text;
 using System.Windows.Forms;
-using PdfiumViewer;
 using System.Data;
 using MySql.Data.MySqlClient;
 using System.Diagnostics;
 using BelreVex.Consulta_Altas;
 using BelreVex.Operador;
-using BelreVex.Configu_y_Disenos;
-using BelreVex.adminform;
-using BelreVex.Procesos;
 using BelreVex.Ventanas_Disyuntivas.Dialogs;
-using BelreVex.Ventanas_Disyuntivas.TrazaSubForms;
 using ZXing;
 using ZXing.Common;
 using ZXing.OneD;
@@ -33,7 +28,6 @@ using OpenCvSharp.Extensions;
 using BelreVex.Classes_Modelo_labels;
 using System.ServiceProcess;
 using BelreVex.UI.Controls;
-using BelreVex.Consulta_Altas.Consul;
 
 
 namespace BelreVex.Operador

@@ -1,5 +1,4 @@
 using HslCommunication;
-using HslCommunication.Core;
 using HslCommunication.Profinet.Melsec;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
-using BelreVex.Clases;
 
 namespace BelreVex.Ventanas_Disyuntivas
 {

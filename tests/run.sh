@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds the program and the tests, then runs the tests under Mono (needs the services of
+# stubs/services.sh running).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/BelreVex.Tests/BelreVex.Tests.csproj -c Debug -nologo -v q
+out=tests/BelreVex.Tests/bin/Debug/net48
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -1)
+cp bin/Debug/net48/*.so bin/Debug/net48/SQLite.Interop.dll "$out"/ 2>/dev/null || true
+set +e
+(cd "$out" && mono "$runner" BelreVex.Tests.dll -parallel none -noshadow) | tee /tmp/belrevex-tests.log
+rc=${PIPESTATUS[0]}
+set -e
+total=$(grep -oE 'Total: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
+failed=$(( $(grep -oE 'Failed: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) + $(grep -oE 'Errors: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) ))
+echo "$((total - failed)) passed, $failed failed"
+exit $rc
