@@ -249,6 +249,71 @@ namespace BelreVex
             return lista;
         }
         /// <summary>
+        /// The station's part numbers from the local cache: each model and, when set, its customer
+        /// model, without blanks or repeats (case-insensitive). On error it logs and returns what
+        /// was read.
+        /// </summary>
+        public static List<string> ObtenerModelosYModelosClienteDesdeSQLite()
+        {
+            var partes = new List<string>();
+            try
+            {
+                using (SQLiteConnection conn = new SQLiteConnection($"Data Source={Program.dbPath};Version=3;"))
+                {
+                    conn.Open();
+                    using (SQLiteCommand cmd = new SQLiteCommand("SELECT modelo, modeloCliente FROM ModeloEstacion", conn))
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            foreach (string parte in new[] { reader["modelo"]?.ToString(), reader["modeloCliente"]?.ToString() })
+                            {
+                                if (!string.IsNullOrWhiteSpace(parte) && !partes.Contains(parte.Trim(), StringComparer.OrdinalIgnoreCase))
+                                    partes.Add(parte.Trim());
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error leyendo modelos y modelos cliente de SQLite: " + ex.Message);
+            }
+            return partes;
+        }
+
+        /// <summary>
+        /// Autocomplete entries for the work-order search: the station's models and customer models
+        /// followed by the work orders already worked here (local Procesada rows), without blanks
+        /// or repeats.
+        /// </summary>
+        public static List<string> ObtenerSugerenciasBusquedaWoDesdeSQLite()
+        {
+            var sugerencias = ObtenerModelosYModelosClienteDesdeSQLite();
+            try
+            {
+                using (SQLiteConnection conn = new SQLiteConnection($"Data Source={Program.dbPath};Version=3;"))
+                {
+                    conn.Open();
+                    using (SQLiteCommand cmd = new SQLiteCommand("SELECT WorkOrder FROM Procesada WHERE WorkOrder IS NOT NULL GROUP BY WorkOrder ORDER BY MAX(Id) DESC", conn))
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            string wo = reader["WorkOrder"]?.ToString();
+                            if (!string.IsNullOrWhiteSpace(wo) && !sugerencias.Contains(wo.Trim(), StringComparer.OrdinalIgnoreCase))
+                                sugerencias.Add(wo.Trim());
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Error leyendo work orders de SQLite: " + ex.Message);
+            }
+            return sugerencias;
+        }
+        /// <summary>
         /// Loads one model from the local cache into Program's shared fields: area, descripcion,
         /// snp, ancho, alto, clientem and led. It outputs the image when one is stored. Returns
         /// false with Program.area set to null when the model is missing. In that case the other
@@ -1040,7 +1105,7 @@ LIMIT 1;
                             }
                         }
 
-                        await transaction.CommitAsync();
+                        transaction.Commit();
                     }
                 }
             }

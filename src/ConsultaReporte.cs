@@ -634,7 +634,7 @@ UPDATE Procesada
         /// Every row written here has SapOk = 1 and ReleaseOk = 0. FechaHora is local time as
         /// "yyyy-MM-dd HH:mm:ss" text, which sorts correctly as a string.
         /// </summary>
-        public static void GuardarOlsReleasePendiente(string workOrder, string numParte, int snp, string loteSap, string operationSerial, string ultimoError)
+        public static void GuardarOlsReleasePendiente(string workOrder, string numParte, int snp, string loteSap, string operationSerial, string ultimoError = null)
         {
             if (string.IsNullOrWhiteSpace(workOrder)) return;
             string connString = "Data Source=" + Program.dbPath + ";Version=3;";
@@ -981,11 +981,11 @@ UPDATE Procesada
         /// <summary>
         /// The query has no ORDER BY, so the order of the returned rows is not guaranteed.
         /// </summary>
-        public static Task<List<MenuOperador.RegistroDefecto>> ObtenerDefectosProcesadosAsync()
+        public static Task<List<RegistroDefecto>> ObtenerDefectosProcesadosAsync()
         {
             return Task.Run(() =>
             {
-                var lista = new List<MenuOperador.RegistroDefecto>();
+                var lista = new List<RegistroDefecto>();
                 string connString = "Data Source=" + Program.dbPath + ";Version=3;";
 
                 using (var conn = new SQLiteConnection(connString))
@@ -999,7 +999,7 @@ UPDATE Procesada
                     {
                         while (rd.Read())
                         {
-                            lista.Add(new MenuOperador.RegistroDefecto
+                            lista.Add(new RegistroDefecto
                             {
                                 Id = Convert.ToInt32(rd["Id"]),
                                 NumSerie = rd["NumSerie"].ToString(),

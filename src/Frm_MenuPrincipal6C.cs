@@ -52,15 +52,6 @@ namespace BelreVex
             public override Color SeparatorDark => Color.FromArgb(124, 199, 227);
             public override Color SeparatorLight => Color.FromArgb(124, 199, 227);
         }
-        public class RegistroDefecto
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string LineaPintura { get; set; }
-        }
         private sealed class FinaPendingPiece
         {
             public int CellIndex { get; set; }

@@ -439,7 +439,7 @@ namespace BelreVex {
                         if (DebePedirLoginCalidad()) {
                             // If the quality prompt is cancelled, the operator stays found. Only
                             // the buttons are unlocked again so the login can be retried.
-                            if (!SolicitarNominaCalidad(out string nominaCalidad, out string nombreCalidad)) {
+                            if (!SolicitarNominaCalidad(this, out string nominaCalidad, out string nombreCalidad)) {
                                 _openingMainForm = false;
                                 btnIngresar.Enabled = true;
                                 tbNomina.Enabled = true;
@@ -545,12 +545,12 @@ namespace BelreVex {
         /// same-as-operator numbers each show a warning and ask again. The operator comparison
         /// ignores case, so "a12" and "A12" count as the same person.
         /// </summary>
-        private bool SolicitarNominaCalidad(out string nominaCalidad, out string nombreCalidad) {
+        internal static bool SolicitarNominaCalidad(IWin32Window owner, out string nominaCalidad, out string nombreCalidad) {
             nominaCalidad = "";
             nombreCalidad = "";
 
             while (true) {
-                string n = MostrarInputNominaCalidad();
+                string n = MostrarInputNominaCalidad(owner);
                 // A null result means the prompt was cancelled. Empty input is handled separately
                 // below and asks again.
                 if (n == null) return false;
@@ -577,7 +577,7 @@ namespace BelreVex {
             }
         }
 
-        private string MostrarInputNominaCalidad() {
+        private static string MostrarInputNominaCalidad(IWin32Window owner) {
             using (Form prompt = new Form()) {
             using (Label textLabel = new Label())
             using (TextBox textBox = new TextBox())
@@ -616,7 +616,7 @@ namespace BelreVex {
 
                 // Returns null only on cancel, so the caller can tell cancel apart from an empty
                 // scan.
-                return prompt.ShowDialog(this) == DialogResult.OK ? textBox.Text : null;
+                return prompt.ShowDialog(owner) == DialogResult.OK ? textBox.Text : null;
             }
             }
         }

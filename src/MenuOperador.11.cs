@@ -56,7 +56,7 @@ namespace BelreVex
                 // The counter is fetched before Print() because PrintLabel runs inside Print() and
                 // builds the batch serial and QR from contador. Moving this after printing would
                 // put an empty counter on the label.
-                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo, null);
+                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo);
             }
             
             if (Program.area == "OPAL")
@@ -67,7 +67,7 @@ namespace BelreVex
                 {
                     datosEtiqueta.Rows.Clear();
                 }
-                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo, null);
+                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo);
             }
 
             if (Program.area == "OPALV2")
@@ -78,7 +78,7 @@ namespace BelreVex
                 {
                     datosEtiqueta.Rows.Clear();
                 }
-                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo, null);
+                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo);
             }
             
             // The mode checks come after the area checks, so a matching mode overrides the size
@@ -105,7 +105,7 @@ namespace BelreVex
                 {
                     datosEtiqueta.Rows.Clear();
                 }
-                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo, null);
+                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo);
             }
             
             // Área CPK: etiqueta 20x22 mm.
@@ -117,7 +117,7 @@ namespace BelreVex
                 {
                     datosEtiqueta.Rows.Clear();
                 }
-                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo, null);
+                contador = await ConsultaModelo.ObtenerContadorAsync(Program.modelo);
             }
 
             // PaperSize takes hundredths of an inch and the cast truncates. For example, 40 mm

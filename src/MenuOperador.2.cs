@@ -179,7 +179,7 @@ public partial class MenuOperador : BelreVex.Classes_Modelo_labels.BaseScaledFor
                 defectoManager = new BelreVex.Operador.DefectoManager();
             }
 
-            individual = new individual_label();
+            individual = new Classes_Modelo_labels.individual_label();
 
             this.Deactivate += MenuOperador_Deactivate;
             InitializeComponent();

@@ -54,7 +54,7 @@ namespace BelreVex
 			// This is the description shown on screen; the list's own description only decides
 			// ordering and the LED label.
 			Dictionary<string, string> descPorParte = ConsultaModelo.ObtenerModelosYDescripcion()
-				.GroupBy(item => item.NumeroParte ?? string.Empty, StringComparer.OrdinalIgnoreCase)
+				.GroupBy(item => item.Modelo ?? string.Empty, StringComparer.OrdinalIgnoreCase)
 				.ToDictionary(
 					group => group.Key,
 					group => group.First().Descripcion ?? string.Empty,
@@ -536,7 +536,7 @@ namespace BelreVex
 
 				// The chart is redrawn from the whole in-memory list, including defects whose save
 				// failed.
-				defectoManager.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), null, null, selectedDefectoLabel: label3);
+				defectoManager.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), null, null, labelNG: label3);
 				UpdateOperatorModelInfoPanel();
 
 				// limpiar caja
@@ -671,7 +671,7 @@ namespace BelreVex
 			this.scaleX = ((float)currentWidth / (float)referenceWidth);
 			this.scaleY = ((float)currentHeight / (float)referenceHeight);
 			if (Program.windowsize == "SI") {
-				BelreVex.UI.ZenlanixFormScaler.ScaleToScreenFraction(this, currentWidth, currentHeight, 0.5f, allowGrow: true);
+				BelreVex.UI.ZenlanixFormScaler.ScaleToScreenFraction(this, currentWidth, currentHeight, 0.5f, true);
 				ExpandWindowSizeHeight(currentHeight);
 				AlignSingleInputLayoutAfterScale();
 				CompactWindowSizeOperatorInputs();
@@ -691,7 +691,7 @@ namespace BelreVex
 			int nextTop = int.MaxValue;
 			foreach (Control control in Controls)
 			{
-				if (control == null || ReferenceEquals(control, panelProgreso) || ReferenceEquals(control, lblSNP) || ReferenceEquals(control, tlstrpFooter)) continue;
+				if (control == null || ReferenceEquals(control, panelProgreso) || ReferenceEquals(control, labelSNP) || ReferenceEquals(control, tlstrpFooter)) continue;
 				bool belowProgress = control.Top >= panelProgreso.Top + 20;
 				bool aboveFooter = tlstrpFooter == null || control.Top < tlstrpFooter.Top - 10;
 				if (belowProgress && aboveFooter) nextTop = Math.Min(nextTop, control.Top);
@@ -705,7 +705,7 @@ namespace BelreVex
 			if (extra <= 0) return;
 			foreach (Control control in Controls)
 			{
-				if (control == null || ReferenceEquals(control, panelProgreso) || ReferenceEquals(control, lblSNP) || ReferenceEquals(control, tlstrpFooter)) continue;
+				if (control == null || ReferenceEquals(control, panelProgreso) || ReferenceEquals(control, labelSNP) || ReferenceEquals(control, tlstrpFooter)) continue;
 				bool inTopBand = control.Top >= nextTop && (tlstrpFooter == null || control.Top < tlstrpFooter.Top - 10);
 				if (inTopBand) control.Top += extra;
 			}

@@ -30,7 +30,6 @@ using BelreVex.Operador;
 using BelreVex.UI;
 using File = System.IO.File;
 using S7.Net;
-using S7.Net.Types;
 
 namespace BelreVex
 {

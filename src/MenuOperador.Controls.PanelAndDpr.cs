@@ -243,7 +243,7 @@ namespace BelreVex
 
                     // The insert is not awaited, so Next() and the focus change run at once,
                     // before the insert finishes.
-                    _ = BelreVex.Classes_Modelo_labels.ConsultaReporte.InsertarProcesadaDefectosAsync(modelo, fecha, hora, wo);
+                    _ = ConsultaReporte.InsertarProcesadaDefectosAsync(modelo, fecha, hora, wo);
                     Next();
 
                     txtDefectos.Focus();
@@ -583,7 +583,7 @@ namespace BelreVex
             // Validar modelo cargado
             if (string.IsNullOrWhiteSpace(Program.modelo))
             {
-                BelreVex.Consulta_Altas.SAP.Disyun.MostrarMensajeTemporal("⚠ Primero seleccione un modelo de producción", 3);
+                MostrarMensajeTemporal("⚠ Primero seleccione un modelo de producción", 3);
                 return;
             }
             try
@@ -654,7 +654,7 @@ namespace BelreVex
                     // none of the resets below run here.
                     if (IsFinaIntegrationActive())
                     {
-                        _ = CompleteFinaBoxAfterClosingQrAsync();
+                        CompleteFinaBoxAfterClosingQrAsync();
                         return;
                     }
 
@@ -718,7 +718,7 @@ namespace BelreVex
                     }
                     else
                     {
-                        BelreVex.UI.ZenlanixFillBar.Clear(panelProgreso, stopTimerIfRunning: true);
+                        BelreVex.UI.ZenlanixFillBar.Clear(panelProgreso, true);
                         estaEncendida = false;
                         Program.imagenModelo = null;
                         ReiniciarConsecutivo();
@@ -786,7 +786,7 @@ namespace BelreVex
 
                         if (comboBoxModelos.SelectedIndex != -1)
                         {
-                            var selected = comboBoxModelos.SelectedItem as BelreVex.Classes_Modelo_labels.ConsultaModelo.ModeloComboItem;
+                            var selected = comboBoxModelos.SelectedItem as ConsultaModelo.ModeloComboItem;
                             // Read before Program.modelo is cleared below, so txtCodigo is left
                             // holding the combo's model for the next load.
                             txtCodigo.Text = selected != null ? selected.Modelo : comboBoxModelos.SelectedItem.ToString();

@@ -58,7 +58,7 @@ namespace BelreVex
         public DataTable datosEtiqueta;
         private DateTime lastRegisterTime = DateTime.MinValue;
         private DefectoManager defectoManager;
-        private Classes_Modelo.labels.individual_label individual;
+        private individual_label individual;
         private int _newBackflushEnProceso;
         private Button _btnFooterMenu;
         private ContextMenuStrip _footerMenu;

@@ -50,7 +50,7 @@ namespace BelreVex
 
 
 
-        private BelreVex.Classes_Modelo.labels.individual_label individual;
+        private BelreVex.Classes_Modelo_labels.individual_label individual;
 
         #endregion
 
@@ -95,6 +95,30 @@ namespace BelreVex
         private static extern uint GetRawInputDeviceInfo(
             IntPtr hDevice, uint uiCommand,
             System.Text.StringBuilder pData, ref uint pcbSize);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RAWINPUTDEVICE
+        {
+            public ushort usUsagePage;
+            public ushort usUsage;
+            public uint dwFlags;
+            public IntPtr hwndTarget;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RAWINPUTHEADER
+        {
+            public uint dwType;
+            public uint dwSize;
+            public IntPtr hDevice;
+            public IntPtr wParam;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RAWINPUT
+        {
+            public RAWINPUTHEADER header;
+        }
         private void RegisterKeyboardDevices()
         {
             // Usage page 0x01 with usage 0x06 selects generic desktop keyboards. Barcode scanners
@@ -391,7 +415,7 @@ namespace BelreVex
                 defectoManager = new Operador.DefectoManager();
             }
 
-            individual = new BelreVex.Classes_Modelo.labels.individual_label();
+            individual = new BelreVex.Classes_Modelo_labels.individual_label();
             this.Deactivate += MenuOperador_Deactivate;
             // Inicializar componentes básicos
             InitializeComponent();

@@ -117,36 +117,6 @@ namespace BelreVex
         public Dictionary<int, string> mapaDefectos = new Dictionary<int, string>();
         private Panel panelDefectos;
         private System.Windows.Forms.DataVisualization.Charting.Chart chart1;
-        /// <summary>
-        /// One scanned piece. NoLugarEnCaja is its 1-based position in the box, and Parametro is
-        /// the label counter that is kept only for P-prefixed labels.
-        /// </summary>
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string WorkOrder { get; set; }
-            public int NoLugarEnCaja { get; set; }
-            public string Area { get; set; }
-
-            public string Parametro { get; set; }
-        }
-        /// <summary>
-        /// One inspection result. Defecto is either "OK" or a defect name, and NumSerie holds
-        /// Program.descripcion rather than a scanned code.
-        /// </summary>
-        public class RegistroDefecto
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-
-            public string LineaPintura { get; set; }
-        }
         private List<Registro> registrosTemporales = new List<Registro>();
         private List<RegistroDefecto> registrosDefectos = new List<RegistroDefecto>();
         private Form loadingForm = null;

@@ -50,7 +50,7 @@ namespace BelreVex
         private static List<int> idsNoSubidos = new List<int>();
         public Dictionary<int, string> mapaDefectos = new Dictionary<int, string>();
         private DefectoManager defectoManager;
-        private Classes_Modelo.labels.individual_label individual;
+        private Classes_Modelo_labels.individual_label individual;
         private Timer timerlayout;
         public DataTable dtWorkOrder { get; private set; }  // Propiedad para almacenar los datos de la Work Order
         public DataTable dtMaterials { get; private set; }  // Propiedad para almacenar los materiales
@@ -95,7 +95,7 @@ namespace BelreVex
                 defectoManager = new DefectoManager();
             }
 
-            individual = new Classes_Modelo.labels.individual_label();
+            individual = new Classes_Modelo_labels.individual_label();
             this.Deactivate += new EventHandler(MenuOperador_Deactivate);
             InitializeComponent();
 
@@ -3344,35 +3344,6 @@ namespace BelreVex
                 Imprimir();
                 Program.cambio = "";
             }
-        }
-
-        /// <summary>
-        /// One scanned part: NoLugarEnCaja is its 1 based place in the box, and Parametro is the
-        /// label count from "P" labels.
-        /// </summary>
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string WorkOrder { get; set; }
-            public int NoLugarEnCaja { get; set; }
-            public string Area { get; set; }
-            public string Parametro { get; set; }
-        }
-
-        /// <summary>
-        /// One inspection result; Defecto is "OK" for a good part.
-        /// </summary>
-        public class RegistroDefecto
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string LineaPintura { get; set; }
         }
     }
 }

@@ -293,17 +293,17 @@ namespace BelreVex
 
                     // Llama a ConsultaReportePintura con los valores correctos
                     bool exito = ConsultaReportePintura.Alta(
-                        sSerialValue: primerRegistro.NumSerie,
-                        sfecha: fechaFormateada,
-                        shora: horaActual,
-                        iNGs: Program.ngtotal,                // Cantidad real de NG
-                        iACEPTADOs: oktotal2,                
-                        sLinea: primerRegistro.LineaPintura,
-                        iTotal: totalRegistros,
-                        Nodefectos: conteoDefectos,
+                        codPieza: primerRegistro.NumSerie,
+                        fecha: fechaFormateada,
+                        hora: horaActual,
+                        ng: Program.ngtotal,                // Cantidad real de NG
+                        ok: oktotal2,                
+                        lineaPintura: primerRegistro.LineaPintura,
+                        total: totalRegistros,
+                        defectos: conteoDefectos,
                         nomina: Program.nomina,
-                        fechasele: fechaSeleccionada,
-                        opselect: operador 
+                        fechar: fechaSeleccionada,
+                        PINTOR: operador 
                     );
                     Console.WriteLine(fechaFormateada);
                     // The whole reset below runs only on a successful write. On failure the

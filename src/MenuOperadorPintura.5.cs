@@ -9,7 +9,6 @@ using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using OpenCvSharp.Flann;
 using System.Security.Cryptography;
-using S7.Net.Types;
 using System.Reflection.Emit;
 using System.Security.Policy;
 using ZXing;
@@ -18,20 +17,6 @@ namespace BelreVex
 {
     public partial class MenuOperadorPintura : BaseScaledForm
     {
-        /// <summary>
-        /// One paint-line record per serial number; date and time are kept as separate strings, not
-        /// as a single DateTime.
-        /// </summary>
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string LineaPintura { get; set; }
-        }
-
         /// <summary>
         /// Preventive summary per part number and operator over a time window.
         /// </summary>

@@ -314,13 +314,6 @@ namespace BelreVex
                 e.Graphics.DrawString(text, lbl.Font, brFill, rect, sf);
             }
         }
-        public class Registro
-        {
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Modelo { get; set; }
-            public string Defecto { get; set; }
-        }
         public MenuOperadorPintura()
         {
 

@@ -52,16 +52,6 @@ namespace BelreVex
         private bool isMouseOverBtnSi = false;
         private bool isMouseOverBtnNo = false;
         private bool isMouseOver = false;
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string Descripcion { get; set; }
-            public string LineaPintura { get; set; }
-        }
         private List<Registro> registrosTemporales = new List<Registro>();
 
         DataTable modelos;

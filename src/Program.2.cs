@@ -989,90 +989,7 @@ CREATE TABLE IF NOT EXISTS LinePaintPendienteSync (
                             }
                         }
 
-                        // Only one row of modo is read. Without ORDER BY, SQLite returns whichever
-                        // row it finds first.
-                        string querys = "SELECT * FROM modo LIMIT 1;";
-                        using (SQLiteCommand cmd = new SQLiteCommand(querys, conn))
-                        using (SQLiteDataReader reader = cmd.ExecuteReader())
-                        {
-                            // With no row, every setting keeps its initializer: printer slots keep
-                            // their default names, PartesSimultaneas is 1, and modo stays null.
-                            if (reader.Read())
-                            {
-                                // Asignar modos
-                                modo = reader["valor"].ToString();
-                                workOrderSiNo = reader["WorkOrderSiNo"].ToString();
-                                // sap compares the raw text exactly. " si" or "si" gives 0, unlike
-                                // the fields passed through NormalizeSiNo.
-                                sap = (workOrderSiNo == "SI") ? 1 : 0;
-                                inspeccion = reader["Inspeccion"].ToString();
-                                ensam_inspeccion = reader["ensamble_inspeccion"].ToString();
-                                labelsingle = NormalizeSiNo(reader["labelsingle"]);
-                                multirun = NormalizeSiNo(reader["multirun"]);
-                                COM = reader["com"].ToString();
-                                estacion = reader["numestacion"].ToString();
-                                trazabilidad = reader["trazabilidad"].ToString();
-                                carga = reader["carga"].ToString();
-                                espacio = reader["espacio"].ToString();
-                                string s = reader["shiping"].ToString();
-                                tcp = reader["plc_tcp"].ToString();
-                                tcpM = reader["plc_tcpM"].ToString();
-                                // shiping is also compared exactly to "SI". olsdosGeneral starts
-                                // equal to olsdos.
-                                olsdos = (s == "SI") ? 1 : 0 ;
-                                olsdosGeneral = olsdos;
-                                unoporunosinqr = reader["unoporunoqr"].ToString();
-                                iptcp = reader["iptcp"].ToString();
-                                ipcamaraqr = reader["ipcamaraqr"].ToString();
-                                QAIN = reader["QAIN"].ToString();
-                                plc_tcps7net = reader["plc_tcps7net"].ToString();
-                                plcS7Alarmado = NormalizeSiNo(reader["plc_s7_alarmado"]);
-                                proyectoarea = reader["areaproyecto"].ToString();
-                                windowsize = reader["windowsize"].ToString();
-                                // The column is NOT NULL with CHECK <> 0, so a stored value can
-                                // never be 0 or NULL.
-                                modo_activocontador = Convert.ToInt32(reader["modo_activocontador"]);
-                                snpDifferent = NormalizeSiNo(reader["snp_diferent"]);
-                                sistemavision = reader["sistemavision"].ToString();
-                                sinBackflush = NormalizeSiNo(reader["sin_backflush"]);
-                                newBackflush = NormalizeSiNo(reader["new_backflush"]);
-                                // Unknown or blank plant text becomes empty here, and that empty
-                                // value triggers IP-based detection below.
-                                Planta = NormalizePlanta(reader["planta"] == DBNull.Value ? "" : reader["planta"].ToString());
-                                testing = NormalizeSiNo(reader["testing"]) == "SI" ? 1 : 0;
-                                plc_tcpModbuschida = reader["plc_tcpModbuschida"].ToString();
-                                plc_modbusdouble = reader["plc_modbusdouble"].ToString();
-                                plc_fx3g_serial = NormalizeSiNo(reader["plc_fx3g_serial"]);
-                                readqrm28 = NormalizeSiNo(reader["readqrm28"]);
-                                finaIntegration = NormalizeSiNo(reader["fina_integration"]);
-                                PartesSimultaneas = NormalizePartesSimultaneas(reader["partes_simultaneas"]);
-                                MultiPartSideMode = NormalizeSiNo(reader["multipart_side_mode"]);
-                                MultiPartSignalMode = NormalizeMultiPartSignalMode(reader["multipart_signal_mode"]);
-                                PrinterSlot1 = NormalizePrinterSlot(reader["printer_slot_1"], "PRINTERWO");
-                                PrinterSlot2 = NormalizePrinterSlot(reader["printer_slot_2"], "PRINTERWO1");
-                                PrinterSlot3 = NormalizePrinterSlot(reader["printer_slot_3"], "PRINTERWO2");
-                                PrinterSlot4 = NormalizePrinterSlot(reader["printer_slot_4"], "PRINTERWO3");
-                                PrinterSingleSlot1 = NormalizePrinterSlot(reader["printer_single_slot_1"], "PRINTERSINGLE");
-                                PrinterSingleSlot2 = NormalizePrinterSlot(reader["printer_single_slot_2"], "PRINTERSINGLE1");
-                                PrinterSingleSlot3 = NormalizePrinterSlot(reader["printer_single_slot_3"], "PRINTERSINGLE2");
-                                PrinterSingleSlot4 = NormalizePrinterSlot(reader["printer_single_slot_4"], "PRINTERSINGLE3");
-                                PrinterSingleScanDelaySeconds = NormalizePrinterSingleScanDelay(reader["printer_single_scan_delay_seconds"]);
-                                PrinterSingleBuffer2SinQa = NormalizeSiNo(reader["printer_single_buffer_2_sin_qa"]);
-                                ZebraMonitorEnabled = NormalizeSiNo(reader["zebra_monitor_enabled"]);
-                                ZebraMonitorIp = reader["zebra_monitor_ip"] == DBNull.Value ? "" : reader["zebra_monitor_ip"].ToString().Trim();
-                                OperatorScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId(reader["operator_scanner_device_id"] == DBNull.Value ? "" : reader["operator_scanner_device_id"].ToString());
-                                QaScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId(reader["qa_scanner_device_id"] == DBNull.Value ? "" : reader["qa_scanner_device_id"].ToString());
-                                EtiquetaJaldavan = NormalizeSiNo(reader["etiqueta_jaldavan"]);
-                                visionSourceType = NormalizeVisionSourceType(reader["vision_source_type"]);
-                                visionUsbMoniker = reader["vision_usb_moniker"] == DBNull.Value ? "" : reader["vision_usb_moniker"].ToString();
-                                visionUsbName = reader["vision_usb_name"] == DBNull.Value ? "" : reader["vision_usb_name"].ToString();
-                                visionStreamUrl = VisionSourceSettings.NormalizeRtspStreamInput(reader["vision_stream_url"] == DBNull.Value ? "" : reader["vision_stream_url"].ToString());
-                            }
-                            else
-                            {
-                                Console.WriteLine("No hay datos en la tabla 'modo'.");
-                            }
-                        }
+                        LeerModo(conn);
                         // This has to follow the modo read, because the assignments are filtered
                         // by the estacion value just loaded.
                         LoadMultiPartInputAssignments(conn);
@@ -1175,6 +1092,98 @@ CREATE TABLE IF NOT EXISTS LinePaintPendienteSync (
                 TryResetFx3gPermit("Excepción final de aplicación");
                 SystemEventLogService.Fatal("SISTEMA", "Program", "MAIN_CATCH", ex);
                 EscribirLogErrorAsync(ex).GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
+        /// Reads the station settings of the `modo` row into these fields. Main calls it at start-up
+        /// and Img after writing the row.
+        /// </summary>
+        public static void LeerModo(SQLiteConnection conn)
+        {
+            // Only one row of modo is read. Without ORDER BY, SQLite returns whichever
+            // row it finds first.
+            string querys = "SELECT * FROM modo LIMIT 1;";
+            using (SQLiteCommand cmd = new SQLiteCommand(querys, conn))
+            using (SQLiteDataReader reader = cmd.ExecuteReader())
+            {
+                // With no row, every setting keeps its initializer: printer slots keep
+                // their default names, PartesSimultaneas is 1, and modo stays null.
+                if (reader.Read())
+                {
+                    // Asignar modos
+                    modo = reader["valor"].ToString();
+                    workOrderSiNo = reader["WorkOrderSiNo"].ToString();
+                    // sap compares the raw text exactly. " si" or "si" gives 0, unlike
+                    // the fields passed through NormalizeSiNo.
+                    sap = (workOrderSiNo == "SI") ? 1 : 0;
+                    inspeccion = reader["Inspeccion"].ToString();
+                    ensam_inspeccion = reader["ensamble_inspeccion"].ToString();
+                    labelsingle = NormalizeSiNo(reader["labelsingle"]);
+                    multirun = NormalizeSiNo(reader["multirun"]);
+                    COM = reader["com"].ToString();
+                    estacion = reader["numestacion"].ToString();
+                    trazabilidad = reader["trazabilidad"].ToString();
+                    carga = reader["carga"].ToString();
+                    espacio = reader["espacio"].ToString();
+                    string s = reader["shiping"].ToString();
+                    tcp = reader["plc_tcp"].ToString();
+                    tcpM = reader["plc_tcpM"].ToString();
+                    // shiping is also compared exactly to "SI". olsdosGeneral starts
+                    // equal to olsdos.
+                    olsdos = (s == "SI") ? 1 : 0 ;
+                    olsdosGeneral = olsdos;
+                    unoporunosinqr = reader["unoporunoqr"].ToString();
+                    iptcp = reader["iptcp"].ToString();
+                    ipcamaraqr = reader["ipcamaraqr"].ToString();
+                    QAIN = reader["QAIN"].ToString();
+                    plc_tcps7net = reader["plc_tcps7net"].ToString();
+                    plcS7Alarmado = NormalizeSiNo(reader["plc_s7_alarmado"]);
+                    proyectoarea = reader["areaproyecto"].ToString();
+                    windowsize = reader["windowsize"].ToString();
+                    // The column is NOT NULL with CHECK <> 0, so a stored value can
+                    // never be 0 or NULL.
+                    modo_activocontador = Convert.ToInt32(reader["modo_activocontador"]);
+                    snpDifferent = NormalizeSiNo(reader["snp_diferent"]);
+                    sistemavision = reader["sistemavision"].ToString();
+                    sinBackflush = NormalizeSiNo(reader["sin_backflush"]);
+                    newBackflush = NormalizeSiNo(reader["new_backflush"]);
+                    // Unknown or blank plant text becomes empty here, and that empty
+                    // value triggers IP-based detection below.
+                    Planta = NormalizePlanta(reader["planta"] == DBNull.Value ? "" : reader["planta"].ToString());
+                    testing = NormalizeSiNo(reader["testing"]) == "SI" ? 1 : 0;
+                    plc_tcpModbuschida = reader["plc_tcpModbuschida"].ToString();
+                    plc_modbusdouble = reader["plc_modbusdouble"].ToString();
+                    plc_fx3g_serial = NormalizeSiNo(reader["plc_fx3g_serial"]);
+                    readqrm28 = NormalizeSiNo(reader["readqrm28"]);
+                    finaIntegration = NormalizeSiNo(reader["fina_integration"]);
+                    PartesSimultaneas = NormalizePartesSimultaneas(reader["partes_simultaneas"]);
+                    MultiPartSideMode = NormalizeSiNo(reader["multipart_side_mode"]);
+                    MultiPartSignalMode = NormalizeMultiPartSignalMode(reader["multipart_signal_mode"]);
+                    PrinterSlot1 = NormalizePrinterSlot(reader["printer_slot_1"], "PRINTERWO");
+                    PrinterSlot2 = NormalizePrinterSlot(reader["printer_slot_2"], "PRINTERWO1");
+                    PrinterSlot3 = NormalizePrinterSlot(reader["printer_slot_3"], "PRINTERWO2");
+                    PrinterSlot4 = NormalizePrinterSlot(reader["printer_slot_4"], "PRINTERWO3");
+                    PrinterSingleSlot1 = NormalizePrinterSlot(reader["printer_single_slot_1"], "PRINTERSINGLE");
+                    PrinterSingleSlot2 = NormalizePrinterSlot(reader["printer_single_slot_2"], "PRINTERSINGLE1");
+                    PrinterSingleSlot3 = NormalizePrinterSlot(reader["printer_single_slot_3"], "PRINTERSINGLE2");
+                    PrinterSingleSlot4 = NormalizePrinterSlot(reader["printer_single_slot_4"], "PRINTERSINGLE3");
+                    PrinterSingleScanDelaySeconds = NormalizePrinterSingleScanDelay(reader["printer_single_scan_delay_seconds"]);
+                    PrinterSingleBuffer2SinQa = NormalizeSiNo(reader["printer_single_buffer_2_sin_qa"]);
+                    ZebraMonitorEnabled = NormalizeSiNo(reader["zebra_monitor_enabled"]);
+                    ZebraMonitorIp = reader["zebra_monitor_ip"] == DBNull.Value ? "" : reader["zebra_monitor_ip"].ToString().Trim();
+                    OperatorScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId(reader["operator_scanner_device_id"] == DBNull.Value ? "" : reader["operator_scanner_device_id"].ToString());
+                    QaScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId(reader["qa_scanner_device_id"] == DBNull.Value ? "" : reader["qa_scanner_device_id"].ToString());
+                    EtiquetaJaldavan = NormalizeSiNo(reader["etiqueta_jaldavan"]);
+                    visionSourceType = NormalizeVisionSourceType(reader["vision_source_type"]);
+                    visionUsbMoniker = reader["vision_usb_moniker"] == DBNull.Value ? "" : reader["vision_usb_moniker"].ToString();
+                    visionUsbName = reader["vision_usb_name"] == DBNull.Value ? "" : reader["vision_usb_name"].ToString();
+                    visionStreamUrl = VisionSourceSettings.NormalizeRtspStreamInput(reader["vision_stream_url"] == DBNull.Value ? "" : reader["vision_stream_url"].ToString());
+                }
+                else
+                {
+                    Console.WriteLine("No hay datos en la tabla 'modo'.");
+                }
             }
         }
 

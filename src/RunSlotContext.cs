@@ -242,7 +242,7 @@ namespace BelreVex
         public DataTable DtMaterials { get; set; }
 
         public List<Registro> RegistrosTemporales { get; private set; }
-        public List<MenuOperador.RegistroDefecto> RegistrosDefectos { get; private set; }
+        public List<RegistroDefecto> RegistrosDefectos { get; private set; }
 
         public int Conteo { get; set; }
         public int Filas { get; set; }
@@ -259,7 +259,7 @@ namespace BelreVex
         public RunSlotContext()
         {
             RegistrosTemporales = new List<Registro>();
-            RegistrosDefectos = new List<MenuOperador.RegistroDefecto>();
+            RegistrosDefectos = new List<RegistroDefecto>();
             EstadoCeldas = new List<int>();
             MapaDefectos = new Dictionary<int, string>();
         }

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the local stand-ins for the program's hosts on this machine (see README):
-# MariaDB with the `trazabilidad` and `WMS` schemas. Safe to run more than once.
+# MariaDB with the `trazabilidad` and `WMS` schemas (db/*.sql), then each stubs/*/start.sh.
+# Safe to run more than once.
 set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
 
@@ -20,3 +21,9 @@ GRANT ALL ON WMS.* TO 'belrevex'@'localhost';
 GRANT ALL ON WMS.* TO 'belrevex'@'127.0.0.1';
 SQL
 mysql -u root trazabilidad < "$here/db/trazabilidad.sql"
+for f in "$here"/db/*.sql; do
+  [ "$f" = "$here/db/trazabilidad.sql" ] || mysql -u root trazabilidad < "$f"
+done
+for s in "$here"/stubs/*/start.sh; do
+  [ -f "$s" ] && bash "$s"
+done

@@ -9,13 +9,6 @@ using Newtonsoft.Json.Linq;
 
 namespace BelreVex.ConexionIxnedor
 {
-    public class IxnedorApiException : Exception
-    {
-        public IxnedorApiException(string message) : base(message)
-        {
-        }
-    }
-
     public static class IxnedorApiClient
     {
         /// <summary>

@@ -433,7 +433,7 @@ namespace BelreVex.Ingeniero
 
             // The folder is created on the UI thread before the worker starts, so master saves on
             // the thread can assume it exists.
-            string carpeta = Path.Combine("C:\\PrileLix", SanitizarNombre(_modeloActual));
+            string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(_modeloActual));
             Directory.CreateDirectory(carpeta);
 
             // Calibration runs on a background thread. Frame copies and every control update go
@@ -1099,7 +1099,7 @@ namespace BelreVex.Ingeniero
         {
             try
             {
-                string carpeta = Path.Combine("C:\\PrileLix", SanitizarNombre(_modeloActual));
+                string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(_modeloActual));
                 Directory.CreateDirectory(carpeta);
                 string ts   = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
                 string ruta = Path.Combine(carpeta, "roi_" + ts + ".png");
@@ -2012,7 +2012,7 @@ namespace BelreVex.Ingeniero
         {
             try
             {
-                string carpeta = Path.Combine("C:\\PrileLix", SanitizarNombre(_modeloActual));
+                string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(_modeloActual));
                 Directory.CreateDirectory(carpeta);
                 string ts   = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
                 string ruta = Path.Combine(carpeta, "roi_" + ts + ".png");
@@ -2044,7 +2044,7 @@ namespace BelreVex.Ingeniero
         // ── DataGridView imágenes por modelo ─────────────────────────────
         private void ActualizarGridImagenesPorModelo(string modelo)
         {
-            string carpeta = Path.Combine("C:\\PrileLix", SanitizarNombre(modelo));
+            string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(modelo));
             lblRutaGuardado.Text = carpeta;
 
             var oldPreview = pictureBoxPreview.Image;
@@ -2093,7 +2093,7 @@ namespace BelreVex.Ingeniero
                 return;
             }
 
-            string carpeta = Path.Combine("C:\\PrileLix", SanitizarNombre(_modeloActual));
+            string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(_modeloActual));
             if (!Directory.Exists(carpeta))
             {
                 MessageBox.Show("No hay carpeta de imagenes para este modelo.",

@@ -167,7 +167,7 @@ namespace BelreVex.Ingeniero
                     break;
             }
 
-
+            ExportarCSV();
         }
 
 
@@ -255,6 +255,19 @@ namespace BelreVex.Ingeniero
 
                 comboBoxLinea.Items.Add(registro["Linea"].ToString());
 
+            }
+        }
+
+        /// <summary>
+        /// Ends the spreadsheet processes left behind by an export, as the constructor does at
+        /// start, so a half-released workbook never keeps its file locked.
+        /// </summary>
+        private void matarpr()
+        {
+            foreach (Process process in Process.GetProcessesByName("EXCEL"))
+            {
+                process.Kill();
+                process.WaitForExit();
             }
         }
 

@@ -102,7 +102,7 @@ namespace BelreVex.Operador
             Label labelDpr = null,
             Label labelOK = null,
             Label labelNG = null,
-            Action<PreventiveInfo> mostrarWarning = null,
+            Action<MenuOperadorPintura.PreventiveInfo> mostrarWarning = null,
             Action ocultarWarning = null)
         {
             // Limpia chart
@@ -182,7 +182,7 @@ namespace BelreVex.Operador
                     // target, the warning is hidden.
                     if (totalPicked >= 100 && dpr < objetivoDpr && mostrarWarning != null)
                     {
-                        mostrarWarning.Invoke(new PreventiveInfo
+                        mostrarWarning.Invoke(new MenuOperadorPintura.PreventiveInfo
                         {
                             NumeroParte = numParteActual,
                             Operador = Program.nombre ?? "",

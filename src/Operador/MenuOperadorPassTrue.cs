@@ -3180,16 +3180,6 @@ VALUES
             this.PerformLayout();
         }
 
-        public class RegistroDefecto
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string LineaPintura { get; set; }
-        }
-
         private sealed class CajaChinaScan
         {
             public string Raw { get; set; }
@@ -3231,17 +3221,6 @@ VALUES
             EsperandoNumParte,    // Estado 1: Solo acepta números de parte
             EsperandoBoxChina,    // Estado 2: Solo acepta caja China
             ProductionMode        // Estado 3: Modo producción
-        }
-
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string Descripcion { get; set; }
-            public string LineaPintura { get; set; }
         }
 
     }

@@ -1360,17 +1360,6 @@ namespace BelreVex.Operador
                 conn.Dispose();
             }
         }
-        public class Registro
-        {
-            public int Id { get; set; }
-            public string NumSerie { get; set; }
-            public string Fecha { get; set; }
-            public string Hora { get; set; }
-            public string Defecto { get; set; }
-            public string Descripcion { get; set; }
-            public string LineaPintura { get; set; }
-        }
-
         internal static int ClampByte(int val)
         {
             return val < 0 ? 0 : val > 255 ? 255 : val;

@@ -178,7 +178,7 @@ namespace BelreVex.Operador
                     result = _plc.ReadArea(S7Area.MK, 0, markerByte, 1, S7WordLength.Byte, buf);
                     if (result != 0) return false;
 
-                    S7.SetBitAt(buf, 0, bit, value);
+                    Sharp7.S7.SetBitAt(buf, 0, bit, value);
                     result = _plc.WriteArea(S7Area.MK, 0, markerByte, 1, S7WordLength.Byte, buf);
                 }
 
@@ -202,7 +202,7 @@ namespace BelreVex.Operador
         // Evento que avisa al form que se leyó M2.0
         public bool EsperandoM2 => _esperandoM2;
         public event Action? OnM2Liberado;
-        public event Action<BelreVex.Operador.QualaZa.QualaZaProduccion.ResultadoVision>? OnResultado;
+        public event Action<global::QualaZa.QualaZaProduccion.ResultadoVision>? OnResultado;
 
         // ── UI ────────────────────────────────────────────────────
         private PictureBox pbCam       = null!;
@@ -682,7 +682,7 @@ namespace BelreVex.Operador
                         return;
                     }
 
-                    var resultado = BelreVex.Operador.QualaZa.QualaZaProduccion.Analizar(
+                    var resultado = global::QualaZa.QualaZaProduccion.Analizar(
                         fotos, _numeroParte, _colorLetrasEsp, _colorPiezaEsp, _roiX, _roiY, _roiW, _roiH,
                         _subRois.Count > 0 ? _subRois : null);
 
@@ -815,7 +815,7 @@ namespace BelreVex.Operador
         }
 
         // ── Mostrar resultado ─────────────────────────────────────
-        private void MostrarResultado(BelreVex.Operador.QualaZa.QualaZaProduccion.ResultadoVision r)
+        private void MostrarResultado(global::QualaZa.QualaZaProduccion.ResultadoVision r)
         {
             if (lblEstado != null)
             {

@@ -15,6 +15,12 @@ namespace QualaZa
     public class QualaZaProduccion
     {
         /// <summary>
+        /// Folder of the per-model master photos: appSettings "PrileLixDir", C:\PrileLix when unset.
+        /// </summary>
+        public static string CarpetaPrileLix =>
+            System.Configuration.ConfigurationManager.AppSettings["PrileLixDir"] ?? @"C:\PrileLix";
+
+        /// <summary>
         /// One cache per process, holding one reference set and one tolerance map at a time;
         /// switching model reloads both. Every access goes through _lock.
         /// </summary>
@@ -288,7 +294,7 @@ namespace QualaZa
                 ? subRois.Select(sr => new OpenCvSharp.Rect(sr.X, sr.Y, sr.Width, sr.Height)).ToList()
                 : null;
 
-            string carpeta = Path.Combine(@"C:\PrileLix", SanitizarNombre(numeroParte));
+            string carpeta = Path.Combine(CarpetaPrileLix, SanitizarNombre(numeroParte));
             var archivosRef = new List<string>();
             if (Directory.Exists(carpeta))
             {
@@ -787,7 +793,7 @@ namespace QualaZa
                 try
                 {
                     var sw = Stopwatch.StartNew();
-                    string carpeta = Path.Combine(@"C:\PrileLix", SanitizarNombre(numeroParte));
+                    string carpeta = Path.Combine(CarpetaPrileLix, SanitizarNombre(numeroParte));
                     var refs = MasterCache.ObtenerRefs(carpeta, subRoisOcv);
                     if (refs.Count > 0)
                     {

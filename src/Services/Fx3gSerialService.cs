@@ -77,6 +77,11 @@ namespace BelreVex.Services
         public static IReadOnlyList<string> DetectPorts()
         {
             var ports = new List<string>();
+            // WMI exists only on Windows: where appSettings Fx3gSerialPort names the port (e.g.
+            // /dev/ttyUSB0 under Mono), that port is the one found.
+            var configured = System.Configuration.ConfigurationManager.AppSettings["Fx3gSerialPort"];
+            if (!string.IsNullOrWhiteSpace(configured))
+                return new List<string> { configured.Trim() };
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE Name IS NOT NULL"))

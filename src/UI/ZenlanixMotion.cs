@@ -194,7 +194,7 @@ namespace BelreVex.UI
         // Animación genérica por timer (por control)
         // ============================================================
 
-        private static void AnimateBackColor(Control c, Color a, Color b, int ms)
+        internal static void AnimateBackColor(Control c, Color a, Color b, int ms)
         {
             int steps = Math.Max(1, ms / TICK);
             int i = 0;
@@ -208,7 +208,7 @@ namespace BelreVex.UI
             });
         }
 
-        private static void AnimateY(Control c, int targetY, int ms)
+        internal static void AnimateY(Control c, int targetY, int ms)
         {
             int startY = c.Location.Y;
             int steps = Math.Max(1, ms / TICK);
@@ -224,7 +224,7 @@ namespace BelreVex.UI
             });
         }
 
-        private static void StartTimer(Control c, Action<Timer> tick)
+        internal static void StartTimer(Control c, Action<Timer> tick)
         {
             StopTimer(c);
 
@@ -247,7 +247,7 @@ namespace BelreVex.UI
             timer.Start();
         }
 
-        private static void StopTimer(Control c)
+        internal static void StopTimer(Control c)
         {
             if (_timers.TryGetValue(c, out var t))
             {
@@ -261,7 +261,7 @@ namespace BelreVex.UI
             }
         }
 
-        private static double EaseOutCubic(double t)
+        internal static double EaseOutCubic(double t)
         {
             if (t < 0) t = 0;
             if (t > 1) t = 1;
@@ -269,7 +269,7 @@ namespace BelreVex.UI
             return 1 - (t * t * t);
         }
 
-        private static Color Lerp(Color a, Color b, double t)
+        internal static Color Lerp(Color a, Color b, double t)
         {
             int r = (int)(a.R + (b.R - a.R) * t);
             int g = (int)(a.G + (b.G - a.G) * t);
@@ -278,7 +278,7 @@ namespace BelreVex.UI
             return Color.FromArgb(a.A, r, g, bb);
         }
 
-        private static Color Blend(Color a, Color b, float amount)
+        internal static Color Blend(Color a, Color b, float amount)
         {
             if (amount < 0) amount = 0;
             if (amount > 1) amount = 1;
@@ -289,7 +289,7 @@ namespace BelreVex.UI
             return Color.FromArgb(a.A, r, g, bb);
         }
 
-        private static bool IsMotionExcluded(Control c)
+        internal static bool IsMotionExcluded(Control c)
         {
             // Walks up the parent chain, so a marker or name on any ancestor excludes the whole
             // subtree.

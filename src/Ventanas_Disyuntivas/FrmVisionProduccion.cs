@@ -21,7 +21,7 @@ namespace BelreVex.Ventanas_Disyuntivas
     /// judges letter and part colours and writes the verdict to the PLC. In counting mode it counts
     /// parts inside the model's ROI.
     /// </summary>
-    public class FrmVisionProduccion : BaseScaledForm
+    public partial class FrmVisionProduccion : BaseScaledForm
     {
         // ── Controles ──
         private ComboBox  cmbCamaras, cmbModelos;
@@ -854,9 +854,9 @@ namespace BelreVex.Ventanas_Disyuntivas
                 return;
             }
 
-            // Rack 0, slot 1. Sharp7 returns 0 on success; any other value is shown as the error
-            // code.
-            int result = _plcClient.ConnectTo("192.168.10.10", 0, 1);
+            // Rack 0, slot 1, at the station's PLC address (modo iptcp, as VFControl). Sharp7
+            // returns 0 on success; any other value is shown as the error code.
+            int result = _plcClient.ConnectTo(Program.iptcp, 0, 1);
             if (result == 0)
             {
                 btnConectarPLC.Text      = "🔌 OFF";
@@ -889,7 +889,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                     // Reads merker byte 20 and uses bit 0, i.e. M20.0. A failed read counts as
                     // low.
                     if (_plcClient.ReadArea(S7Area.MK, 0, 20, 1, S7WordLength.Byte, buf) == 0)
-                        m200 = S7.GetBitAt(buf, 0, 0);
+                        m200 = Sharp7.S7.GetBitAt(buf, 0, 0);
 
                     // Only a low-to-high change starts a cycle. Holding M20.0 high does not start
                     // the cycle again.
@@ -912,7 +912,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                         // Merker byte 2, bit 0 (M2.0) is the PLC's acknowledgement that ends the
                         // wait.
                         if (_plcClient.ReadArea(S7Area.MK, 0, 2, 1, S7WordLength.Byte, buf) == 0)
-                            m20 = S7.GetBitAt(buf, 0, 0);
+                            m20 = Sharp7.S7.GetBitAt(buf, 0, 0);
                         if (m20)
                         {
                             _esperandoM2 = false;
@@ -1085,7 +1085,7 @@ namespace BelreVex.Ventanas_Disyuntivas
             {
                 byte[] buf = new byte[1];
                 _plcClient.ReadArea(S7Area.MK, 0, 20, 1, S7WordLength.Byte, buf);
-                S7.SetBitAt(buf, 0, 1, valor);
+                Sharp7.S7.SetBitAt(buf, 0, 1, valor);
                 _plcClient.WriteArea(S7Area.MK, 0, 20, 1, S7WordLength.Byte, buf);
             }
             catch { }

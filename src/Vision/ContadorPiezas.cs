@@ -156,7 +156,7 @@ namespace BelreVex.Vision
         {
             int height = imageBgr.Rows;
             int width = imageBgr.Cols;
-            var mask = Mat.Zeros(height, width, MatType.CV_8UC1);
+            Mat mask = Mat.Zeros(height, width, MatType.CV_8UC1);
 
             var fImg = new Mat();
             // Float conversion keeps negative differences and squares from saturating, as they

@@ -338,8 +338,7 @@ SELECT work_order,
         {
             try
             {
-                BelreVex.ConexionIxnedor.IxnedorApiClient.ReportBackflush(
-                    docNum, quantity, Program.nombre);
+                BelreVex.ConexionIxnedor.IxnedorApiClient.ReportBackflush(docNum, quantity);
                 Console.WriteLine($"[NEWBACKFLUSH] Backflush OK para WO DocNum {docNum}");
                 return true;
             }

@@ -461,7 +461,7 @@ namespace BelreVex.Consulta_Altas.SAP
                 if (!DateTime.TryParseExact(cleanedDate, formats, culture, System.Globalization.DateTimeStyles.None, out parsedDate))
                 {
                     if (!DateTime.TryParse(cleanedDate, culture, System.Globalization.DateTimeStyles.None, out parsedDate))
-                        throw new FormatException($"No pude interpretar SHIPDATE: '{cleanedDate}'");
+                        throw new System.FormatException($"No pude interpretar SHIPDATE: '{cleanedDate}'");
                 }
 
                 string fechaCortaEscaneo = parsedDate.ToString("yyyyMMdd");

@@ -486,7 +486,7 @@ namespace BelreVex.Consulta_Altas.SAP
             {
                 // 3) Fallback: intento libre con la misma cultura
                 if (!DateTime.TryParse(txt, culture, System.Globalization.DateTimeStyles.None, out dt))
-                    throw new FormatException("No pude interpretar SHIPDATE: '" + txt + "'");
+                    throw new System.FormatException("No pude interpretar SHIPDATE: '" + txt + "'");
             }
 
             // 4) Salida que quieres
