@@ -2195,7 +2195,7 @@ namespace BelreVex
         /// </summary>
         private static async Task EscribirLogErrorAsync(Exception ex)
         {
-            string logPath = @"C:\logs\error.log";
+            string logPath = Path.Combine(@"C:\logs", "error.log");
             string directoryPath = Path.GetDirectoryName(logPath);
 
             try

@@ -2553,7 +2553,7 @@ namespace BelreVex
         /// </summary>
         private static async Task EscribirLogErrorAsync(Exception ex)
         {
-            string logPath = @"C:\logs\error.log";
+            string logPath = Path.Combine(@"C:\logs", "error.log");
             string directoryPath = System.IO.Path.GetDirectoryName(logPath);
 
             try

@@ -162,7 +162,7 @@ namespace BelreVex
 
                     // Port 587 with EnableSsl means the connection is upgraded through STARTTLS
                     // after connecting.
-                    using (SmtpClient smtp = new SmtpClient("smtp.exmail.qq.com", 587))
+                    using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.exmail.qq.com", int.TryParse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"], out int puertoSmtp) ? puertoSmtp : 587))
                     {
                         smtp.Credentials = new NetworkCredential("gp12.pintura@plant.example", "<SMTP_PASSWORD>");
                         smtp.EnableSsl = true;

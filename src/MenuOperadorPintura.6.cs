@@ -198,7 +198,7 @@ namespace BelreVex
         private Label _warningLabel;
         private Timer _warningTimer;
         private bool _warningToggle;
-        private const string rutaImagenFirma = "C:\\Imagenes\\FIRMA.jpg";
+        private static readonly string rutaImagenFirma = System.IO.Path.Combine(@"C:\Imagenes", "FIRMA.jpg");
         private const string cidFirma = "firma_id";
         private float scaleX;
         private float scaleY;

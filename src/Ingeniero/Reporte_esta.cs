@@ -1059,7 +1059,7 @@ namespace BelreVex.Ingeniero
                             // The name is built from shift, period, line and start date, so the
                             // same choices produce the same path again. C:\Reportes must exist;
                             // otherwise SaveAs throws and the catch block reports the error.
-                            rutaArchivo = $@"C:\Reportes\Reporte_{opc}_{opc2}_{linea}_{fechaArchivo}.xlsx";
+                            rutaArchivo = System.IO.Path.Combine(@"C:\Reportes", $"Reporte_{opc}_{opc2}_{linea}_{fechaArchivo}.xlsx");
 
 
 

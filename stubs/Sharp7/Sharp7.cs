@@ -67,8 +67,8 @@ namespace Sharp7
             lock (sync)
             {
                 // A connect right after a disconnect waits out the reconnect interval.
-                int wait = reconnectWaitMs - (int)(DateTime.UtcNow - lastDisconnectUtc).TotalMilliseconds;
-                if (wait > 0) Thread.Sleep(wait);
+                double wait = reconnectWaitMs - (DateTime.UtcNow - lastDisconnectUtc).TotalMilliseconds;
+                if (wait > 0) Thread.Sleep((int)wait);
                 try
                 {
                     link.Connect(address, 102, 0x0100, (ushort)(0x0100 | ((rack * 0x20 + slot) & 0xFF)));
