@@ -465,6 +465,8 @@ namespace BelreVex
             this.chart1.Location = new Point(965, 620);
             this.chart1.Size = new Size(952, 310);
             this.chart1.Visible = false;
+            // No chart area, legend or series here: DefectoManager.GraficarDefectos builds them on
+            // each draw (area "CA"), and Mono's Chart cannot take them at construction.
             this.PanelEnsJPH.Name = "PanelEnsJPH";
             this.PanelEnsJPH.Location = new Point(965, 620);
             this.PanelEnsJPH.Size = new Size(952, 310);
@@ -545,9 +547,6 @@ namespace BelreVex
             this.labelMuestraRAN2.Location = new Point(440, 940);
             this.labelMuestraRAN2.Size = new Size(400, 0);
             this.labelMuestraRAN2.Visible = false;
-            this.chart1.ChartAreas.Add(new ChartArea("ChartArea1"));
-            this.chart1.Legends.Add(new Legend("Legend1"));
-            this.chart1.Series.Add(new Series("Series1") { ChartArea = "ChartArea1", Legend = "Legend1" });
             this.panelcamaraIA.Controls.Add(this.camera);
             this.panelcamaraIA.Controls.Add(this.label23);
             this.txtModelo.TextChanged += new System.EventHandler(this.txtModelo_TextChanged);

@@ -3,6 +3,12 @@
 # stubs/services.sh running).
 set -euo pipefail
 cd "$(dirname "$0")/.."
+# Forms under test need a display; the vision scripts need Debian's python3 (with cv2) first.
+if [ -z "${DISPLAY:-}" ]; then
+  pgrep -f "Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 >/dev/null 2>&1 &)
+  export DISPLAY=:99
+fi
+export PATH=/usr/bin:$PATH
 dotnet build tests/BelreVex.Tests/BelreVex.Tests.csproj -c Debug -nologo -v q
 out=tests/BelreVex.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -1)

@@ -8,7 +8,7 @@
 CREATE FUNCTION pg_temp.ixnedor_backflush(p_docnum INTEGER, p_qty NUMERIC) RETURNS JSON
 LANGUAGE plpgsql AS $$
 DECLARE
-  w RECORD; l RECORD; b RECORD;
+  w RECORD; ln RECORD; b RECORD;
   t_start TIMESTAMPTZ := clock_timestamp(); t_phase TIMESTAMPTZ := clock_timestamp();
   phases JSONB := '[]'::JSONB;
   serial TEXT; lote TEXT; need NUMERIC; left_qty NUMERIC; take NUMERIC; bin_abs INTEGER; stock NUMERIC;
@@ -40,28 +40,28 @@ BEGIN
                ELSE left(trim(w."ItemCode"), 4) || right(trim(w."ItemCode"), 4) END || '-' || p_docnum;
   now_utc := to_char(clock_timestamp() AT TIME ZONE 'UTC', 'YYYY-MM-DD"T"HH24:MI:SS"Z"');
 
-  FOR l IN
-    SELECT L.*, COALESCE(I."InvntItem", 'N') AS "Inv",
+  FOR ln IN
+    SELECT W1.*, COALESCE(I."InvntItem", 'N') AS "Inv",
       (SELECT MAX(BL."U_BinLocation") FROM "@IT_BOM_VERSIONS" H
          JOIN "@IT_BOM_VER_LINES" BL ON BL."U_VerCode" = H."Code"::TEXT
         WHERE H."U_NumberPart" = w."ItemCode" AND H."U_Variant" = COALESCE(w."U_BOM_VARIANT", 'A')
           AND H."U_Warehouse" = w."Warehouse" AND H."U_Status" = 'ACTIVO'
-          AND BL."U_NumberPart" = L."ItemCode") AS "Bin"
-    FROM "WOR1" L LEFT JOIN "OITM" I ON I."ItemCode" = L."ItemCode"
-    WHERE L."DocEntry" = w."DocEntry" ORDER BY L."LineNum"
+          AND BL."U_NumberPart" = W1."ItemCode") AS "Bin"
+    FROM "WOR1" W1 LEFT JOIN "OITM" I ON I."ItemCode" = W1."ItemCode"
+    WHERE W1."DocEntry" = w."DocEntry" ORDER BY W1."LineNum"
   LOOP
-    need := round(l."PlannedQty" / w."PlannedQty" * p_qty, 6);
-    IF l."Inv" = 'Y' THEN
-      IF l."Bin" IS NULL THEN
-        RAISE EXCEPTION 'El componente % no tiene bin en la version activa del BOM.', l."ItemCode";
+    need := round(ln."PlannedQty" / w."PlannedQty" * p_qty, 6);
+    IF ln."Inv" = 'Y' THEN
+      IF ln."Bin" IS NULL THEN
+        RAISE EXCEPTION 'El componente % no tiene bin en la version activa del BOM.', ln."ItemCode";
       END IF;
-      SELECT "AbsEntry" INTO bin_abs FROM "OBIN" WHERE upper(trim("BinCode")) = upper(trim(l."Bin"));
-      SELECT COALESCE(SUM("OnHandQty"), 0) INTO stock FROM "OBBQ" WHERE "ItemCode" = l."ItemCode" AND "BinAbs" = bin_abs;
+      SELECT "AbsEntry" INTO bin_abs FROM "OBIN" WHERE upper(trim("BinCode")) = upper(trim(ln."Bin"));
+      SELECT COALESCE(SUM("OnHandQty"), 0) INTO stock FROM "OBBQ" WHERE "ItemCode" = ln."ItemCode" AND "BinAbs" = bin_abs;
       IF stock < need THEN
-        RAISE EXCEPTION 'Stock insuficiente de % en bin %: disponible %, requerido %.', l."ItemCode", l."Bin", stock, need;
+        RAISE EXCEPTION 'Stock insuficiente de % en bin %: disponible %, requerido %.', ln."ItemCode", ln."Bin", stock, need;
       END IF;
       left_qty := need;
-      FOR b IN SELECT * FROM "OBBQ" WHERE "ItemCode" = l."ItemCode" AND "BinAbs" = bin_abs AND "OnHandQty" > 0
+      FOR b IN SELECT * FROM "OBBQ" WHERE "ItemCode" = ln."ItemCode" AND "BinAbs" = bin_abs AND "OnHandQty" > 0
                ORDER BY "AbsEntry" FOR UPDATE LOOP
         EXIT WHEN left_qty <= 0;
         take := LEAST(b."OnHandQty", left_qty);
@@ -71,13 +71,13 @@ BEGIN
         INSERT INTO "@SELREREL_MOVLOG" ("Code", "Name", "U_DocNum", "U_MovType", "U_OperationSerial",
           "U_SapDocEntry", "U_CreatedAt", "U_Quantity", "U_SNP", "U_Boxes", "U_BatchNumber", "U_Warehouse", "U_ItemCode")
         VALUES (serial || '-' || n, serial, p_docnum, 'issue', serial, doc_issue, now_utc, take, NULL, NULL,
-          b."DistNumber", b."WhsCode", l."ItemCode");
+          b."DistNumber", b."WhsCode", ln."ItemCode");
       END LOOP;
-      UPDATE "OIBQ" SET "OnHandQty" = "OnHandQty" - need WHERE "ItemCode" = l."ItemCode" AND "BinAbs" = bin_abs;
+      UPDATE "OIBQ" SET "OnHandQty" = "OnHandQty" - need WHERE "ItemCode" = ln."ItemCode" AND "BinAbs" = bin_abs;
       issued := issued + 1;
     END IF;
     UPDATE "WOR1" SET "IssuedQty" = COALESCE("IssuedQty", 0) + need
-     WHERE "DocEntry" = l."DocEntry" AND "LineNum" = l."LineNum";
+     WHERE "DocEntry" = ln."DocEntry" AND "LineNum" = ln."LineNum";
   END LOOP;
   phases := phases || jsonb_build_object('label', 'issueComponents',
     'ms', round(extract(epoch FROM clock_timestamp() - t_phase) * 1000, 1));

@@ -4,7 +4,7 @@
 # Idempotent: resets the state file from data.json and starts the server if it is not running.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-IXNEDOR_PORT=${IXNEDOR_PORT:-18080}
+IXNEDOR_PORT=${IXNEDOR_PORT:-18765}
 IXNEDOR_STATE=${IXNEDOR_STATE:-/var/tmp/belrevex-ixnedor/state.json}
 export SAP_PG_PORT=${SAP_PG_PORT:-54330}
 

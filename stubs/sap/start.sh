@@ -25,7 +25,7 @@ if ! as_pg "$pgbin/pg_ctl" -D "$SAP_PGDATA" status >/dev/null 2>&1; then
     -o "-p $SAP_PG_PORT -c listen_addresses=127.0.0.1 -k /tmp" start >/dev/null
 fi
 
-psql_sap() { psql -h 127.0.0.1 -p "$SAP_PG_PORT" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
+psql_sap() { PGOPTIONS="-c client_min_messages=warning" psql -X -h 127.0.0.1 -p "$SAP_PG_PORT" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
 if ! psql_sap -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$DB'" | grep -q 1; then
   psql_sap -d postgres -c "CREATE DATABASE \"$DB\""
 fi
