@@ -222,6 +222,12 @@ namespace BelreVex
             string deviceName = "USB-SERIAL CH340";  // Nombre del dispositivo USB-Serial CH340
             string deviceName1 = "Arduino Uno";     //Nombre del dispositivo Arduino Uno
 
+            // WMI exists only on Windows: where appSettings CH340SerialPort names the port (e.g.
+            // /dev/ttyUSB0 under Mono), that port is the one found.
+            string configured = System.Configuration.ConfigurationManager.AppSettings["CH340SerialPort"];
+            if (!string.IsNullOrWhiteSpace(configured))
+                return configured.Trim();
+
             // Scans every Plug and Play device and returns the first one whose name contains
             // either device name.
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity"))
@@ -513,6 +519,7 @@ namespace BelreVex
                 // The handler is attached before Open so no early line is lost.
                 puerto.DataReceived += DataReceivedHandler;
                 puerto.Open();
+                IniciarLecturaSerialMono(puerto);
                 Console.WriteLine("Conectado al puerto [" + portName + "]");
 
                 // The reconnect timer starts only after a successful open. A WinForms timer raises
@@ -651,6 +658,7 @@ namespace BelreVex
                     puerto.BaudRate = 9600;
                     puerto.DataReceived += DataReceivedHandler;
                     puerto.Open();
+                    IniciarLecturaSerialMono(puerto);
                     Console.WriteLine("Reconectado al puerto [" + portName + "]");
                 }
                 catch (Exception ex)
@@ -788,6 +796,22 @@ namespace BelreVex
 
             Console.WriteLine("Señal COM bloqueada por cooldown. Restan " + seconds + " segundos.");
             MostrarMensajeTemporal(message, 5);
+        }
+
+        // Mono's SerialPort never raises DataReceived: there a background loop calls the same
+        // handler whenever bytes are waiting, until the port closes.
+        private void IniciarLecturaSerialMono(SerialPort sp)
+        {
+            if (Type.GetType("Mono.Runtime") == null) return;
+            new Thread(() =>
+            {
+                while (sp.IsOpen)
+                {
+                    try { if (sp.BytesToRead > 0) { DataReceivedHandler(sp, null); continue; } }
+                    catch { }
+                    Thread.Sleep(20);
+                }
+            }) { IsBackground = true, Name = "CH340 lectura" }.Start();
         }
 
         // Método de manejo de datos recibidos

@@ -470,6 +470,9 @@ namespace BelreVex
             _btnFooterMenu.FlatAppearance.MouseOverBackColor = Color.FromArgb(31, 108, 149);
             _btnFooterMenu.FlatAppearance.MouseDownBackColor = Color.FromArgb(13, 43, 61);
             _btnFooterMenu.Click += (s, e) => ToggleFooterQrMenu();
+            // The full command menu (every footer item, Cambiar calidad, Reiniciar cola) opens on
+            // a right click of the button; a left click toggles the QR panel.
+            _btnFooterMenu.ContextMenuStrip = _footerMenu;
             Controls.Add(_btnFooterMenu);
 
             _btnFooterMenuText = new Label

@@ -758,7 +758,7 @@ namespace BelreVex
                            
                             lblContador.Text = "Contador: " + con.ToString();
                             Console.WriteLine($"INVALIDANDO CAJA EY ");
-                            defectoManager.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), label3);
+                            defectoManager.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), labelNG: label3);
                            
                             panelCaja.Invalidate();
                         }

@@ -302,7 +302,7 @@ namespace BelreVex
                 var reportesDefectos = registrosDefectos.Select(x => (object)x).ToList();
 
                 // Llamar al método para graficar los defectos
-                defectoManager.GraficarDefectos(chart1, reportesDefectos, label3);
+                defectoManager.GraficarDefectos(chart1, reportesDefectos, labelNG: label3);
                 txtCodigo.Clear();
 
 

@@ -721,7 +721,7 @@ namespace BelreVex
                 defectoManager.GraficarDefectos(
                     chart1,
                     registrosDefectos.Select(x => (object)x).ToList(),
-                    label3
+                    labelNG: label3
                 );
 
 

@@ -267,7 +267,7 @@ namespace BelreVex
                         return;
                     }
                     // Conectar a la base de datos
-                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=C:\\MelmeVex\\DB\\DB.db;Version=3;Journal Mode=WAL;"))
+                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + (System.Configuration.ConfigurationManager.AppSettings["MelmeVexDb"] ?? "C:\\MelmeVex\\DB\\DB.db") + ";Version=3;Journal Mode=WAL;"))
                     {
                         connection.Open();
                         string query = "SELECT RowID, PLPartNo, CreaterDT FROM Result ORDER BY RowID DESC LIMIT 1";
@@ -1937,7 +1937,7 @@ namespace BelreVex
                 defectoManager.GraficarDefectos(
                     chart1,
                     registrosDefectos.Select(x => (object)x).ToList(),
-                    label3);
+                    labelNG: label3);
                 // Limpiar el txt
                 txtCodigo.Clear();
 

@@ -553,6 +553,10 @@ CREATE TABLE IF NOT EXISTS MultiPartInputMap (
             // GetCommandLineArgs puts the executable path at index 0, so the mode flag is at index
             // 1. The printer mode needs at least 5 entries.
             string[] startupArgs = Environment.GetCommandLineArgs();
+            // Under Mono a service runs in mono-service, which lists itself and its options
+            // before this program's path.
+            if (Path.GetFileName(startupArgs[0]).Equals("mono-service.exe", StringComparison.OrdinalIgnoreCase))
+                startupArgs = startupArgs.Skip(1).SkipWhile(a => a.StartsWith("-")).ToArray();
             if (startupArgs.Length >= 5 &&
                 string.Equals(startupArgs[1], "--apply-printer-config", StringComparison.OrdinalIgnoreCase))
             {

@@ -4,7 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace BelreVex.Classes_Modelo_labels
 {
-    internal static class OlsReprintService
+    public static class OlsReprintService
     {
         /// <summary>
         /// Returns every work order, newest first by creation time; an empty table gives an empty

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
@@ -9,7 +10,8 @@ namespace BelreVex.Classes_Modelo_labels
     /// The Windows service FixSpooler (Main's --run-fixspooler-service, installed by
     /// PrinterAdminTools as LocalSystem). It keeps the Windows print spooler running and, on the
     /// custom command ComandoLimpiarCola sent by SpoolerTastks, stops the spooler, deletes the
-    /// queued jobs and starts it again.
+    /// queued jobs and starts it again. Under Mono (started by mono-service) the print spooler is
+    /// the CUPS scheduler: a stopped cupsd is started again.
     /// </summary>
     internal class SpoolerFixService : ServiceBase
     {
@@ -45,6 +47,11 @@ namespace BelreVex.Classes_Modelo_labels
         {
             try
             {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    AsegurarCupsIniciado();
+                    return;
+                }
                 using (var spooler = new ServiceController(SpoolerServiceName))
                 {
                     if (spooler.Status == ServiceControllerStatus.Stopped)
@@ -57,6 +64,25 @@ namespace BelreVex.Classes_Modelo_labels
             catch (Exception ex)
             {
                 EventLog.WriteEntry("No se pudo iniciar el spooler: " + ex.Message);
+            }
+        }
+
+        private static void AsegurarCupsIniciado()
+        {
+            if (Ejecutar("lpstat", "-r").Contains("is running"))
+                return;
+            Console.WriteLine("[FixSpooler] El programador CUPS no responde; se inicia cupsd.");
+            Ejecutar("cupsd", "");
+        }
+
+        private static string Ejecutar(string programa, string argumentos)
+        {
+            var psi = new ProcessStartInfo(programa, argumentos) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            using (Process proceso = Process.Start(psi))
+            {
+                string salida = proceso.StandardOutput.ReadToEnd();
+                proceso.WaitForExit();
+                return salida;
             }
         }
 

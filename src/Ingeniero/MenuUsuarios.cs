@@ -59,7 +59,7 @@ namespace BelreVex.Ingeniero
 
         private void gridUsuarios_SelectionChanged(object sender, EventArgs e)
         {
-            if (!(gridUsuarios.CurrentRow?.DataBoundItem is DataRowView fila)) return;
+            if (!((gridUsuarios.SelectedRows.Count > 0 ? gridUsuarios.SelectedRows[0] : null)?.DataBoundItem is DataRowView fila)) return;
             txtNomina.Text = fila["Nomina"].ToString();
             txtNombre.Text = fila["Nombre"].ToString();
             cboTipo.Text = fila["TipoUsuario"].ToString();
@@ -142,7 +142,7 @@ namespace BelreVex.Ingeniero
             gridUsuarios.ClearSelection();
         }
 
-        private string PintorSeleccionado => (gridPintores.CurrentRow?.DataBoundItem as DataRowView)?["Nombre"]?.ToString();
+        private string PintorSeleccionado => ((gridPintores.SelectedRows.Count > 0 ? gridPintores.SelectedRows[0] : null)?.DataBoundItem as DataRowView)?["Nombre"]?.ToString();
 
         private void btnAgregarPintor_Click(object sender, EventArgs e)
         {

@@ -10,8 +10,8 @@ namespace BelreVex.Ingeniero
 {
     /// <summary>
     /// Model admin over MySQL Modelo through ConsultaModelo: list, add, modify and delete a model
-    /// with its SNP, area, customer model, description, label size and image. After each change the
-    /// station's SQLite ModeloEstacion is refreshed from MySQL for the models it holds.
+    /// with its SNP, area, customer model, description, label size and image. The station's SQLite
+    /// ModeloEstacion takes the changes of the models it holds at the next Login sync.
     /// </summary>
     public class Modelo : Form
     {
@@ -62,7 +62,7 @@ namespace BelreVex.Ingeniero
 
         private void grid_SelectionChanged(object sender, EventArgs e)
         {
-            if (!(grid.CurrentRow?.DataBoundItem is DataRowView fila)) return;
+            if (!((grid.SelectedRows.Count > 0 ? grid.SelectedRows[0] : null)?.DataBoundItem is DataRowView fila)) return;
             modeloSeleccionado = fila["NombreModelo"].ToString();
             txtModelo.Text = modeloSeleccionado;
             txtSnp.Text = fila["snp"].ToString();
@@ -163,14 +163,9 @@ namespace BelreVex.Ingeniero
             try
             {
                 if (accion())
-                {
-                    ConsultaModelo.SincronizarModeloEstacionDesdeSQLServer();
                     MessageBox.Show(mensaje, "Modelos", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
                 else
-                {
                     MessageBox.Show("No se realizó ningún cambio.", "Modelos", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
                 CargarModelos();
             }
             catch (Exception ex)

@@ -126,7 +126,7 @@ namespace BelreVex.Ingeniero
 
         private void gridModelos_SelectionChanged(object sender, EventArgs e)
         {
-            if (!(gridModelos.CurrentRow?.DataBoundItem is DataRowView fila)) return;
+            if (!((gridModelos.SelectedRows.Count > 0 ? gridModelos.SelectedRows[0] : null)?.DataBoundItem is DataRowView fila)) return;
             modeloSeleccionado = fila["NombreModelo"].ToString();
             txtModelo.Text = modeloSeleccionado;
             cboLinea.Text = fila["Linea"].ToString();
@@ -194,7 +194,7 @@ namespace BelreVex.Ingeniero
 
         private void gridNumeros_SelectionChanged(object sender, EventArgs e)
         {
-            if (!(gridNumeros.CurrentRow?.DataBoundItem is DataRowView fila)) return;
+            if (!((gridNumeros.SelectedRows.Count > 0 ? gridNumeros.SelectedRows[0] : null)?.DataBoundItem is DataRowView fila)) return;
             txtNumParte.Text = fila["NumParteClave"].ToString();
             imagenNumero = Bytes(fila, "IMG");
             Mostrar(picNumero, imagenNumero);

@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-"""usage: bvs_camera.py PORT [--ctl FILE] [--every SECONDS] [--qr "12345 AB1-C2-7"] [--program N]
-Stand-in Balluff BVS code reader on 127.0.0.1:PORT (36701 on the real one). Telegrams are a
+"""usage: bvs_camera.py PORT [--host 127.0.0.1] [--ctl FILE] [--every SECONDS] [--qr "12345 AB1-C2-7"] [--program N]
+Stand-in Balluff BVS code reader on HOST:PORT (default 127.0.0.1) (36701 on the real one). Telegrams are a
 little-endian message id and user-data length followed by the user data. It answers CONNECT (0x0001)
 with 01 00 02 00 02 00 and GET INSPECTION PROGRAM (0x0030) with 30 00 02 00 and the program number;
 DISCONNECT (0x0002) closes. A result (0x0020: two status bytes, then the text) is sent to every
@@ -68,9 +68,10 @@ if __name__ == '__main__':
         usage(__doc__)
     PROGRAM = int(opts.get('program', '1'))
     watch_control(opts.get('ctl'), send_result)
-    srv = Server(('127.0.0.1', int(pos[0])), Handler)
+    host = opts.get('host', '127.0.0.1')
+    srv = Server((host, int(pos[0])), Handler)
     threading.Thread(target=srv.serve_forever, daemon=True).start()
-    log('BVS en 127.0.0.1:%s' % pos[0])
+    log('BVS en %s:%s' % (host, pos[0]))
     every = float(opts['every']) if 'every' in opts else None
     while True:
         time.sleep(every or 3600)

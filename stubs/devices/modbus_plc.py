@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-"""usage: modbus_plc.py PORT [--ctl FILE] [hrN=V | coilN=0/1] ...
-Stand-in Modbus TCP PLC on 127.0.0.1:PORT (any unit id): holding registers and coils, read with
+"""usage: modbus_plc.py PORT [--host 127.0.0.1] [--ctl FILE] [hrN=V | coilN=0/1] ...
+Stand-in Modbus TCP PLC on HOST:PORT (default 127.0.0.1; another loopback address such as 127.0.0.5 lets a test own the fixed port) (any unit id): holding registers and coils, read with
 functions 1/2 (coils), 3/4 (registers) and written with 5/6/15/16. Commands (arguments or lines of
 the --ctl file): hr10=1, coil2049=1, "pulse coil2049 300" (1 for 300 ms, then 0). Client writes are
 printed."""
@@ -94,6 +94,7 @@ if __name__ == '__main__':
     for item in pos[1:]:
         command(item)
     watch_control(opts.get('ctl'), command)
-    srv = Server(('127.0.0.1', int(pos[0])), Handler)
-    log('PLC Modbus TCP en 127.0.0.1:%s' % pos[0])
+    host = opts.get('host', '127.0.0.1')
+    srv = Server((host, int(pos[0])), Handler)
+    log('PLC Modbus TCP en %s:%s' % (host, pos[0]))
     srv.serve_forever()

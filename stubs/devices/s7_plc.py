@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
-"""usage: s7_plc.py PORT [--ctl FILE] [M2.0=1 | MB2=5 | MW4=1 | MD10=123 | DB1.DBW0=7 ...]
+"""usage: s7_plc.py PORT [--host 127.0.0.1] [--ctl FILE] [M2.0=1 | MB2=5 | MW4=1 | MD10=123 | DB1.DBW0=7 ...]
 Stand-in Siemens S7 PLC (S7-300/1200/200 SMART alike) speaking ISO-on-TCP (RFC 1006, COTP) and
-S7comm on 127.0.0.1:PORT (102 on a real PLC): setup communication, read var and write var on the
+S7comm on HOST:PORT (default 127.0.0.1; another loopback address such as 127.0.0.5 lets a test own the fixed port) (102 on a real PLC): setup communication, read var and write var on the
 marks M (area 0x83), inputs I, outputs Q and data blocks. Commands (arguments or lines of the --ctl
 file): M20.0=1, MB2=5, MD10=123, "pulse M2.0 500" (1 for 500 ms, then 0), "incr MD10" (+1).
 Client writes are printed with the new value of each byte written."""
@@ -158,6 +158,7 @@ if __name__ == '__main__':
     for item in pos[1:]:
         command(item)
     watch_control(opts.get('ctl'), command)
-    srv = Server(('127.0.0.1', int(pos[0])), Handler)
-    log('PLC S7 (ISO-on-TCP) en 127.0.0.1:%s' % pos[0])
+    host = opts.get('host', '127.0.0.1')
+    srv = Server((host, int(pos[0])), Handler)
+    log('PLC S7 (ISO-on-TCP) en %s:%s' % (host, pos[0]))
     srv.serve_forever()

@@ -3,7 +3,8 @@
 -- issues each stock component of WOR1 for :qty finished pieces (planned per piece x :qty) from
 -- the bin of the active BOM version (OBBQ batches oldest first, OIBQ), receives :qty pieces into
 -- the order (CmpltQty; status L once complete) and writes both movements to "@SELREREL_MOVLOG"
--- under one operation serial, with the receipt batch <first 4 + last 4 of the item>-<DocNum>.
+-- under one operation serial WO<DocNum>-<box of the order, 3 digits> (the box the label reads
+-- after the last '-'), with the receipt batch <first 4 + last 4 of the item>-<DocNum>.
 -- Prints one JSON line; a refused backflush raises an error whose text is the reason.
 CREATE FUNCTION pg_temp.ixnedor_backflush(p_docnum INTEGER, p_qty NUMERIC) RETURNS JSON
 LANGUAGE plpgsql AS $$
@@ -33,12 +34,13 @@ BEGIN
     'ms', round(extract(epoch FROM clock_timestamp() - t_phase) * 1000, 1));
   t_phase := clock_timestamp();
 
-  SELECT 'BF' || lpad((COUNT(DISTINCT "U_OperationSerial") + 1)::TEXT, 6, '0') INTO serial FROM "@SELREREL_MOVLOG";
+  SELECT 'WO' || p_docnum || '-' || lpad((COUNT(DISTINCT "U_OperationSerial") + 1)::TEXT, 3, '0') INTO serial
+    FROM "@SELREREL_MOVLOG" WHERE "U_DocNum" = p_docnum;
   SELECT COALESCE(MAX("U_SapDocEntry"), 1000) + 1 INTO doc_issue FROM "@SELREREL_MOVLOG";
   doc_receipt := doc_issue + 1;
   lote := CASE WHEN length(trim(w."ItemCode")) <= 8 THEN trim(w."ItemCode")
                ELSE left(trim(w."ItemCode"), 4) || right(trim(w."ItemCode"), 4) END || '-' || p_docnum;
-  now_utc := to_char(clock_timestamp() AT TIME ZONE 'UTC', 'YYYY-MM-DD"T"HH24:MI:SS"Z"');
+  now_utc := to_char(clock_timestamp() AT TIME ZONE 'UTC', 'YYYY-MM-DD"T"HH24:MI:SS.MS"Z"');
 
   FOR ln IN
     SELECT W1.*, COALESCE(I."InvntItem", 'N') AS "Inv",

@@ -1,6 +1,6 @@
 -- Seed data for the SAP stand-in (loaded after schema.sql by stubs/sap/start.sh).
 --
--- One work order for the test model BVX-TEST-01 ("MODELO DE PRUEBA BVX"), customer C0001:
+-- One work order for the test model BVX-TEST-01 ("MODELO DE PRUEBA BVX"), customer C001 (MEX, the CardCode MenuOperador passes):
 --   * native production order OWOR DocNum 5001 ("WO5001"), warehouse WIP02, status R (released),
 --     240 pieces planned, BOM version 1 / variant A (ACTIVO in @IT_BOM_VERSIONS), created
 --     yesterday; components (WOR1) per piece:
@@ -27,7 +27,7 @@ INSERT INTO "OITM" ("ItemCode", "ItemName", "FrgnName", "InvntItem", "InvntryUom
  ('REC-MANO-OBRA', 'MANO DE OBRA ENSAMBLE', NULL, 'N', 'HR', NULL, NULL, NULL, NULL, NULL, NULL, NULL);
 
 INSERT INTO "ORDR" ("DocEntry", "DocNum", "CardCode", "Series", "DocDate", "NumAtCard") VALUES
- (301, 7001, 'C0001', 9, CURRENT_DATE - 3, '4500012345');
+ (301, 7001, 'C001', 9, CURRENT_DATE - 3, '4500012345');
 INSERT INTO "RDR1" ("DocEntry", "LineNum", "ItemCode", "Quantity", "LineStatus", "ShipDate",
   "U_OPTM_RAN", "U_PO", "U_PO_Line", "U_OPTM_SHIPDATE") VALUES
  (301, 0, 'BVX-TEST-01', 240, 'O', CURRENT_DATE + 7, 'RAN-0001', '4500012345', 1, CURRENT_DATE + 7);
