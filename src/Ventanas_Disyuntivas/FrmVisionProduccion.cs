@@ -157,10 +157,12 @@ namespace BelreVex.Ventanas_Disyuntivas
             btnCompararImagen = Btn("Comparar Img", 986, y, 115, 28,
                                     ZenlanixColors.GREEN_OK, ZenlanixColors.BLUE_DARK);
             btnCompararImagen.Enabled = false;
-            btnLimpiarImagen = Btn("Clear", 1106, y, 65, 28,
+            // Clear and PLC sit on the first row, right of the mode selector: past x=1100 they
+            // fell outside the 1100-wide form and the PLC could not be connected.
+            btnLimpiarImagen = Btn("Clear", 946, 8, 65, 28,
                                    ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
             btnLimpiarImagen.Enabled = false;
-            btnConectarPLC = Btn("🔌 PLC", 1176, y, 70, 28,
+            btnConectarPLC = Btn("🔌 PLC", 1016, 8, 70, 28,
                                  ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
 
             // This button sits where Comparar and its neighbours sit. It is visible only in

@@ -181,7 +181,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
             if (!double.IsNaN(Maximum)) hi = Maximum;
             if (hi <= lo) hi = lo + 1;
             double step = Interval > 0 ? Interval * Unit : NiceStep((hi - lo) / 5);
-            if (y && double.IsNaN(Maximum)) hi = Math.Ceiling(hi / step - 1e-9) * step;
+            // An automatic top is the next whole step above the highest value, leaving room for
+            // the value labels over it.
+            if (y && double.IsNaN(Maximum)) hi = (Math.Floor(hi / step + 1e-9) + 1) * step;
             if (y && double.IsNaN(Minimum)) lo = Math.Floor(lo / step + 1e-9) * step;
             return new[] { lo, hi, step };
         }
