@@ -134,7 +134,22 @@ CREATE TABLE IF NOT EXISTS Reporte (
   numidpart VARCHAR(120) NULL,
   nomina_operador VARCHAR(50) NULL,
   nomina_calidad VARCHAR(50) NULL,
+  -- Paint statistics (Reporte_esta): line, piece, painter and OK/NG counts per row; its defects
+  -- are in Reporte_Defecto under reporte_id.
+  Linea VARCHAR(100) NULL,
+  CodPieza VARCHAR(120) NULL,
+  FechaPintado DATE NULL,
+  NombrePintor VARCHAR(150) NULL,
+  OK INT NULL,
+  NG INT NULL,
+  reporte_id INT NULL,
   KEY idx_reporte_wo (WorkOrder, numestacion)
+);
+CREATE TABLE IF NOT EXISTS Reporte_Defecto (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  reporte_id INT NOT NULL,
+  TipoDefecto VARCHAR(150) NULL,
+  CantidadDefecto INT NULL
 );
 CREATE TABLE IF NOT EXISTS Registro_Defecto (
   id INT AUTO_INCREMENT PRIMARY KEY,

@@ -30,29 +30,29 @@ namespace BelreVex
             MaximizeBox = false;
             MinimizeBox = false;
             TopMost = true;
-            ClientSize = new Size(460, 200);
+            ClientSize = new Size(560, 220);
 
             lblMensaje = new Label
             {
                 Text = mensaje,
-                Font = new Font("Microsoft Sans Serif", 13F, FontStyle.Bold),
+                Font = new Font("Microsoft Sans Serif", 12F, FontStyle.Bold),
                 TextAlign = ContentAlignment.MiddleCenter,
-                Bounds = new Rectangle(10, 10, 440, 50)
+                Bounds = new Rectangle(10, 8, 540, 72)
             };
             tbNomina = new TextBox
             {
                 Font = new Font("Microsoft Sans Serif", 18F, FontStyle.Bold),
                 PasswordChar = '*',
-                Bounds = new Rectangle(70, 66, 320, 36)
+                Bounds = new Rectangle(120, 86, 320, 36)
             };
             lblEstado = new Label
             {
                 ForeColor = Color.Firebrick,
                 TextAlign = ContentAlignment.MiddleCenter,
-                Bounds = new Rectangle(10, 110, 440, 24)
+                Bounds = new Rectangle(10, 130, 540, 24)
             };
-            btnAceptar = new Button { Text = "Aceptar", Bounds = new Rectangle(130, 145, 95, 34) };
-            btnCancelar = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(235, 145, 95, 34) };
+            btnAceptar = new Button { Text = "Aceptar", Bounds = new Rectangle(180, 165, 95, 34) };
+            btnCancelar = new Button { Text = "Cancelar", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(285, 165, 95, 34) };
 
             btnAceptar.Click += (s, e) => Validar();
             tbNomina.KeyDown += (s, e) =>

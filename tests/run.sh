@@ -9,6 +9,9 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 export PATH=/usr/bin:$PATH
+# Mono's WinForms reads the desktop colours through GTK 2 on its first window unless the session is
+# KDE; OpenCV's native library brings GTK 3, and the two in one process abort it.
+export DESKTOP_SESSION=KDE
 dotnet build tests/BelreVex.Tests/BelreVex.Tests.csproj -c Debug -nologo -v q
 out=tests/BelreVex.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -1)

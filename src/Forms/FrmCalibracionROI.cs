@@ -69,6 +69,9 @@ namespace BelreVex.Forms
 
             using (Graphics g = Graphics.FromImage(frame))
             {
+                // _roiTemp is in picture box coordinates: scaled to the frame, so that once
+                // StretchImage draws the frame the rectangle lies where it was dragged.
+                g.ScaleTransform((float)frame.Width / pictureBox1.Width, (float)frame.Height / pictureBox1.Height);
                 // The rectangle is red while dragging and lime once it is finished; a zero-width
                 // rectangle is not drawn.
                 if (_dibujando)

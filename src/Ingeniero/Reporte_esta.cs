@@ -112,7 +112,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -171,7 +171,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -226,7 +226,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -286,7 +286,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -1079,19 +1079,28 @@ namespace BelreVex.Ingeniero
                     // The return here still runs the finally block below. It also skips the
                     // full-day report at the end of the method.
                     MessageBox.Show("Error: " + xd.Message);
-                    if (wb != null)
+                    // Under Mono the workbook objects are not COM objects and ReleaseComObject throws;
+                    // the error above has been shown, so a failed release is only written to the console.
+                    try
                     {
-                        wb.Close(false);
-                        Marshal.ReleaseComObject(wb);
+                        if (wb != null)
+                        {
+                            wb.Close(false);
+                            Marshal.ReleaseComObject(wb);
+                        }
+                        if (ws != null)
+                        {
+                            Marshal.ReleaseComObject(ws);
+                        }
+                        if (excelApp != null)
+                        {
+                            excelApp.Quit();
+                            Marshal.ReleaseComObject(excelApp);
+                        }
                     }
-                    if (ws != null)
+                    catch (Exception e)
                     {
-                        Marshal.ReleaseComObject(ws);
-                    }
-                    if (excelApp != null)
-                    {
-                        excelApp.Quit();
-                        Marshal.ReleaseComObject(excelApp);
+                        Console.WriteLine("Error liberando recursos: " + e.Message);
                     }
                     matarpr();
                     return;

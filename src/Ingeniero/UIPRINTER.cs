@@ -248,6 +248,23 @@ ORDER BY id", conn))
             cmd.Parameters.Add("@angle", MySqlDbType.Float, 0, "angle");
         }
 
+        /// <summary>
+        /// Adds a row with the column defaults. Rows are added here and not through the grid's
+        /// own new row, which Mono's DataGridView cannot hand over to a bound table (it throws
+        /// on the first Tab out of that row).
+        /// </summary>
+        private void btnAgregar_Click(object sender, EventArgs e)
+        {
+            if (etiqueta == null)
+            {
+                MessageBox.Show("Selecciona un modelo.", "Etiqueta", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            grid.EndEdit();
+            etiqueta.Rows.Add(etiqueta.NewRow());
+            grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells["Texto"];
+        }
+
         private void btnEliminar_Click(object sender, EventArgs e)
         {
             foreach (DataGridViewRow row in grid.SelectedRows)
@@ -337,7 +354,7 @@ ORDER BY id", conn))
             grid = new DataGridView
             {
                 Dock = DockStyle.Fill,
-                AllowUserToAddRows = true,
+                AllowUserToAddRows = false,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
                 BackgroundColor = Color.FromArgb(50, 50, 50)
@@ -351,6 +368,7 @@ ORDER BY id", conn))
 
             var botones = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, BackColor = Color.SteelBlue, Padding = new Padding(6) };
             botones.Controls.Add(CrearBoton("Guardar", btnGuardar_Click));
+            botones.Controls.Add(CrearBoton("Agregar fila", btnAgregar_Click));
             botones.Controls.Add(CrearBoton("Eliminar fila", btnEliminar_Click));
             botones.Controls.Add(CrearBoton("Imprimir prueba", btnImprimir_Click));
             botones.Controls.Add(CrearBoton("Cerrar", (s, e) => Close()));
