@@ -140,8 +140,8 @@ CREATE TABLE IF NOT EXISTS Reporte (
   CodPieza VARCHAR(120) NULL,
   FechaPintado DATE NULL,
   NombrePintor VARCHAR(150) NULL,
-  OK INT NULL,
-  NG INT NULL,
+  OK INT NULL DEFAULT 0,
+  NG INT NULL DEFAULT 0,
   reporte_id INT NULL,
   KEY idx_reporte_wo (WorkOrder, numestacion)
 );

@@ -663,10 +663,12 @@ namespace BelreVex
             // 
             // timerFoto
             // 
+            this.timerFoto.Interval = 5000;
             this.timerFoto.Tick += new System.EventHandler(this.timerFoto_Tick);
             // 
             // timerCodigo
             // 
+            this.timerCodigo.Interval = 7200000;
             this.timerCodigo.Tick += new System.EventHandler(this.timerCodigo_Tick);
             // 
             // modeloDSBindingSource

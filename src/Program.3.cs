@@ -346,9 +346,9 @@ namespace BelreVex
 
                 CerrarLoading();
 
-                // The owner is looked up by the form name "MenuOperador" among the open forms. The
-                // call is marshalled to that form's thread when needed.
-                Form Op = System.Windows.Forms.Application.OpenForms["MenuOperador"];
+                // The owner is this form, looked up by its name among the open forms. The call is
+                // marshalled to that form's thread when needed.
+                Form Op = System.Windows.Forms.Application.OpenForms["MenuOperadorAlvitor"];
                 if (Op.InvokeRequired)
                 {
                     Op.Invoke((MethodInvoker)(() =>
@@ -697,7 +697,7 @@ namespace BelreVex
 
                 CerrarLoading();
 
-                Form Op = System.Windows.Forms.Application.OpenForms["MenuOperador"];
+                Form Op = System.Windows.Forms.Application.OpenForms["MenuOperadorAlvitor"];
                 if (Op.InvokeRequired)
                 {
                     Op.Invoke((MethodInvoker)(() =>

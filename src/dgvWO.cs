@@ -75,7 +75,8 @@ namespace BelreVex
             return new DataGridView
             {
                 Dock = DockStyle.Fill,
-                DataSource = source,
+                // A copy: MenuOperador clears its dtWorkOrder as soon as the order is blocked.
+                DataSource = source?.Copy(),
                 ReadOnly = true,
                 AllowUserToAddRows = false,
                 AllowUserToDeleteRows = false,

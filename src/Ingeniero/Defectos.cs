@@ -67,8 +67,14 @@ namespace BelreVex.Ingeniero
             Text = "Defectos";
         }
 
+        /// <summary>
+        /// Clears the selection before binding, so the row the grid selects on binding is the one
+        /// shown in the text box.
+        /// </summary>
         private void CargarDefectos()
         {
+            txtNombre.Clear();
+            _seleccionado = null;
             try
             {
                 dgvDefectos.DataSource = Consultadefectos.GetDefectos();
@@ -77,8 +83,6 @@ namespace BelreVex.Ingeniero
             {
                 MessageBox.Show("Error al cargar los defectos: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            txtNombre.Clear();
-            _seleccionado = null;
         }
 
         private void dgvDefectos_SelectionChanged(object sender, EventArgs e)

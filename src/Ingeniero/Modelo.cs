@@ -232,7 +232,7 @@ namespace BelreVex.Ingeniero
             txtAlto = new TextBox { Width = 300, Font = fuente };
             picImagen = new PictureBox { Width = 300, Height = 180, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.DimGray };
 
-            var datos = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 330, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8) };
+            var datos = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 350, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(8) };
             datos.Controls.AddRange(new Control[]
             {
                 CrearEtiqueta("Modelo"), txtModelo,

@@ -3,6 +3,7 @@ using System.Data;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
+using System.Linq;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using ZXing;
@@ -262,14 +263,18 @@ ORDER BY id", conn))
             }
             grid.EndEdit();
             etiqueta.Rows.Add(etiqueta.NewRow());
+            grid.Focus();
             grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells["Texto"];
+            grid.BeginEdit(true);
         }
 
         private void btnEliminar_Click(object sender, EventArgs e)
         {
-            foreach (DataGridViewRow row in grid.SelectedRows)
+            // The bound table rows are deleted (Guardar then deletes them in MySQL); removing only
+            // the grid rows leaves them in the table under Mono.
+            foreach (DataGridViewRow row in grid.SelectedRows.Cast<DataGridViewRow>().ToList())
             {
-                if (!row.IsNewRow) grid.Rows.Remove(row);
+                if (!row.IsNewRow) (row.DataBoundItem as DataRowView)?.Row.Delete();
             }
         }
 

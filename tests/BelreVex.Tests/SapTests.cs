@@ -143,6 +143,26 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal("completada", fila["Estado filtro"].ToString());
         }
 
+        // "WO abiertas" (WOPForm): the open work orders of the station's models, from the source
+        // MenuOperador picks for the station (plain SAP, OLS, new backflush).
+        [Theory]
+        [InlineData(0, "NO")]
+        [InlineData(1, "NO")]
+        [InlineData(1, "SI")]
+        public void WoAbiertasListaLaOrdenDelModeloDeLaEstacion(int olsdos, string newBackflush)
+        {
+            Program.olsdos = olsdos;
+            Program.newBackflush = newBackflush;
+
+            DataTable dt = Program.ModoNewBackflushActivo()
+                ? WorkS.ObtenerWOsAbiertasNewBackflush("C001")
+                : Program.olsdos == 1 ? WorkS.ObtenerWOsAbiertasPorModelos("C001") : WorkS.ObtenerWOsAbiertasSap();
+
+            DataRow fila = Assert.Single(dt.Rows.Cast<DataRow>(), r => r["Work Order"].ToString() == orden.WorkOrder);
+            Assert.Equal(orden.Item, fila["Número Parte"].ToString());
+            Assert.Equal(48m, Convert.ToDecimal(fila["FGCantPlan"]));
+        }
+
         // Job 20 (SAP, OLS): the full box is reported to SAP as a production record with the lot
         // and operation of the work order, report_realease holds the release of its pieces, and the
         // next box number and released units advance.

@@ -1,0 +1,423 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Data;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace BelreVex.Tests
+{
+    // Jobs 22 and 24: MenuOperador's automatic signals (S7, S7-200 SMART, Modbus register, Modbus
+    // double, NModbus coil, CH340 line) and its device integrations (FX3G permit, READQRM28 with the
+    // BVS reader, the S7 alarm modal, FINA), each driven through the stand-ins of stubs/devices/ over
+    // their real protocols. The PLC clients use the fixed ports 102 and 502, so each stand-in binds a
+    // loopback address of its own (127.0.0.N) and Program.iptcp points at it. The serial stand-ins
+    // are pseudo-terminals: Mono opens them only with LD_PRELOAD of bin/stubs/ptyserial.so
+    // (stubs/devices/start.sh). MenuOperador is a form, so these tests need a display.
+    public class SignalTests
+    {
+        static readonly string Root = FindRoot();
+        static int nextHost = new Random().Next(20, 120);
+
+        static string FindRoot([CallerFilePath] string self = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
+        }
+
+        // ---------------------------------------------------------------- device stand-ins
+
+        sealed class StandIn : IDisposable
+        {
+            readonly Process p;
+            readonly List<string> lines = new List<string>();
+            public readonly string Ctl = Path.GetTempFileName();
+
+            public StandIn(string script, params string[] args)
+            {
+                File.Delete(Ctl);
+                var psi = new ProcessStartInfo("python3", "-u " + Path.Combine(Root, "stubs", "devices", script) + " "
+                    + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + " --ctl " + Ctl)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                p = Process.Start(psi);
+                p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+                p.BeginOutputReadLine(); p.BeginErrorReadLine();
+                Assert.True(SpinWait.SpinUntil(() => Output.Contains(" en ") || p.HasExited, 5000) && !p.HasExited, script + ": " + Output);
+            }
+
+            public string Output { get { lock (lines) return string.Join("\n", lines); } }
+            public void Send(string command) { File.AppendAllText(Ctl, command + "\n"); }
+            public void Dispose() { try { if (!p.HasExited) p.Kill(); p.WaitForExit(2000); } catch { } }
+        }
+
+        static string NewHost() { return "127.0.0." + Interlocked.Increment(ref nextHost); }
+
+        // appSettings is read-only at run time; the tests point the serial port settings at a pty.
+        static void SetAppSetting(string key, string value)
+        {
+            NameValueCollection s = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s, false);
+            s[key] = value;
+        }
+
+        static void RequirePtyShim()
+        {
+            Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("ptyserial"),
+                "Los stand-ins serie necesitan LD_PRELOAD=" + Path.Combine(Root, "bin", "stubs", "ptyserial.so") + " (stubs/devices/start.sh).");
+        }
+
+        // ---------------------------------------------------------------- station (MenuOperador)
+
+        static object Get(object o, string name)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (f != null) return f.GetValue(o);
+            }
+            throw new MissingMemberException(name);
+        }
+
+        static void Set(object o, string name, object value)
+        {
+            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(o, value);
+        }
+
+        static object Call(object o, string name, params object[] args)
+        {
+            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
+        }
+
+        /// <summary>A station database built with the program's own schema (the CREATE script of
+        /// Program.Main) holding one model, and the Program settings of a station in FRONTIER.</summary>
+        sealed class Station : IDisposable
+        {
+            public readonly string Db = Path.Combine(Path.GetTempPath(), "sig-" + Guid.NewGuid().ToString("N") + ".db");
+            public readonly string Modelo;
+            public MenuOperador Form;
+            readonly string oldDb = Program.dbPath;
+
+            public Station(string descripcion, Action<Station> settings, string modelo = null)
+            {
+                Modelo = modelo ?? "SIGT-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+                string src = File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs"));
+                var m = Regex.Match(src, "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
+                Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
+                using (var c = new SQLiteConnection("Data Source=" + Db + ";Version=3;"))
+                {
+                    c.Open();
+                    using (var cmd = new SQLiteCommand(m.Groups["sql"].Value.Replace("\"\"", "\""), c)) cmd.ExecuteNonQuery();
+                    using (var cmd = new SQLiteCommand("INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion) VALUES (@m, 6, 'FRONTIER', @c, @d);", c))
+                    {
+                        cmd.Parameters.AddWithValue("@m", Modelo);
+                        cmd.Parameters.AddWithValue("@c", Modelo + "-C");
+                        cmd.Parameters.AddWithValue("@d", descripcion);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+                Program.dbPath = Db;
+                Program.modo = "FRONTIER"; Program.estacion = "1"; Program.nombre = "Operador Prueba"; Program.nomina = "SIGT01";
+                Program.sap = 0; Program.workOrderSiNo = "NO"; Program.olsdos = 0; Program.inspeccion = "NO"; Program.ensam_inspeccion = "NO";
+                Program.labelsingle = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
+                Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
+                Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1;
+                Program.WO = ""; Program.snp = 0;
+                settings(this);
+                BelreVex.Services.SystemEventLogService.EnsureSchemaAndRetention();
+                Form = new MenuOperador();
+                Form.Show();
+                Pump(500);
+            }
+
+            public void LoadModel()
+            {
+                var txt = (TextBox)Get(Form, "txtModelo");
+                txt.Text = Modelo;
+                Call(Form, "txtModelo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
+                Assert.True(Until(() => !txt.Enabled, 8000), "El modelo no se cargó.");
+            }
+
+            public int Count(string sql = "SELECT COUNT(*) FROM Procesada WHERE NumParte = @m")
+            {
+                using (var c = new SQLiteConnection("Data Source=" + Db + ";Version=3;"))
+                {
+                    c.Open();
+                    using (var cmd = new SQLiteCommand(sql, c)) { cmd.Parameters.AddWithValue("@m", Modelo); return Convert.ToInt32(cmd.ExecuteScalar()); }
+                }
+            }
+
+            public void Dispose()
+            {
+                try { Form.Close(); Form.Dispose(); } catch { }
+                Pump(200);
+                Program.dbPath = oldDb;
+                try
+                {
+                    using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
+                    using (var cmd = new MySqlCommand("DELETE FROM Reporte WHERE CodigoQR LIKE @m OR numidpart LIKE @m;", c))
+                    { c.Open(); cmd.Parameters.AddWithValue("@m", Modelo + "%"); cmd.ExecuteNonQuery(); }
+                }
+                catch { }
+                try { File.Delete(Db); } catch { }
+            }
+        }
+
+        static void Pump(int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        static bool Until(Func<bool> cond, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); Thread.Sleep(20); }
+            return cond();
+        }
+
+        // ---------------------------------------------------------------- job 22
+
+        // Each PLC source, once connected, counts exactly one piece per signal with the model
+        // loaded: S7 M2.0 rising edge, S7-200 SMART MD10 change, Modbus register bit falling edge,
+        // Modbus double [A] falling edge, NModbus coil 2049 rising edge.
+        [Theory]
+        [InlineData("S7", "s7_plc.py", "102", "pulse M2.0 400")]
+        [InlineData("S7SMART", "s7_plc.py", "102", "incr MD10")]
+        [InlineData("MODBUS", "modbus_plc.py", "502", "pulse hr10 400")]
+        [InlineData("MODBUSDOUBLE", "modbus_plc.py", "502", "pulse hr10 400")]
+        [InlineData("NMODBUS", "modbus_plc.py", "502", "pulse coil2049 400")]
+        public void Job22_EachPlcSignalCountsOnePiece(string fuente, string script, string port, string pulse)
+        {
+            string host = NewHost();
+            using (var plc = new StandIn(script, port, "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s =>
+            {
+                Program.iptcp = host;
+                if (fuente == "S7") Program.tcpM = "SI";
+                if (fuente == "S7SMART") Program.plc_tcps7net = "SI";
+                if (fuente == "MODBUS") Program.tcp = "SI";
+                if (fuente == "MODBUSDOUBLE") Program.plc_modbusdouble = "SI";
+                if (fuente == "NMODBUS") Program.plc_tcpModbuschida = "SI";
+            }))
+            {
+                st.LoadModel();
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000), plc.Output);
+                Pump(1200);
+                int before = st.Count();
+                plc.Send(pulse);
+                Assert.True(Until(() => st.Count() == before + 1, 6000), fuente + ": la señal no contó pieza.");
+                Pump(1500);
+                Assert.Equal(before + 1, st.Count());
+            }
+        }
+
+        // Edge rule of the S7 MB2 path: a level already high at connect is only the baseline, a
+        // level held high counts once, and only a new rising edge counts again.
+        [Fact]
+        public void Job22_S7CountsRisingEdgesOnly()
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host, "M2.0=1"))
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.iptcp = host; Program.tcpM = "SI"; }))
+            {
+                st.LoadModel();
+                Pump(2000);
+                Assert.Equal(0, st.Count());
+                plc.Send("M2.0=0"); Pump(600);
+                plc.Send("M2.0=1");
+                Assert.True(Until(() => st.Count() == 1, 5000));
+                Pump(1500);
+                Assert.Equal(1, st.Count());
+                plc.Send("M2.0=0"); Pump(600); plc.Send("M2.0=1");
+                Assert.True(Until(() => st.Count() == 2, 5000));
+            }
+        }
+
+        // Modbus double: at most 2 OK signals in 20 s; the third is refused. A [B] signal with an
+        // LH description is not counted.
+        [Fact]
+        public void Job22_ModbusDoubleHoldsTwoPerWindowAndChecksSide()
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("modbus_plc.py", "502", "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.iptcp = host; Program.plc_modbusdouble = "SI"; }))
+            {
+                st.LoadModel();
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
+                Pump(800);
+                plc.Send("hr10=2"); Pump(700); plc.Send("hr10=0"); Pump(1200); // [B]
+                Assert.Equal(0, st.Count());
+                for (int i = 0; i < 3; i++) { plc.Send("hr10=1"); Pump(700); plc.Send("hr10=0"); Pump(1200); }
+                Assert.Equal(2, st.Count());
+            }
+        }
+
+        // CH340 line (com=SI): "encendido" counts; "aceptado" within 15 s is held by the cooldown;
+        // other text is only logged.
+        [Fact]
+        public void Job22_Ch340LineCountsAndCooldownHolds()
+        {
+            RequirePtyShim();
+            string link = Path.Combine(Path.GetTempPath(), "sig-ch340-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            using (var line = new StandIn("ch340_line.py", "--link", link))
+            using (var st = new Station("PIEZA PRUEBA LH", s => { SetAppSetting("CH340SerialPort", link); Program.COM = "SI"; }))
+            {
+                st.LoadModel();
+                Assert.True(((System.IO.Ports.SerialPort)Get(st.Form, "puerto")).IsOpen);
+                line.Send("otra cosa");
+                Pump(1000);
+                Assert.Equal(0, st.Count());
+                line.Send("encendido");
+                Assert.True(Until(() => st.Count() == 1, 5000), "encendido no contó pieza.");
+                line.Send("aceptado");
+                Pump(1500);
+                Assert.Equal(1, st.Count());
+            }
+            SetAppSetting("CH340SerialPort", null);
+        }
+
+        // ---------------------------------------------------------------- job 24
+
+        // FX3G: M20 stays 0 without a valid WO and material, is written 1 (read back) with them;
+        // a tray Y6 edge then counts the [A] piece; losing the link shows the red panel.
+        [Fact]
+        public void Job24_Fx3gPermitTraysAndLostLink()
+        {
+            RequirePtyShim();
+            string link = Path.Combine(Path.GetTempPath(), "sig-fx3g-" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            var fx = new StandIn("fx3g_plc.py", "--link", link);
+            try
+            {
+                using (var st = new Station("PIEZA PRUEBA LH", s => { SetAppSetting("Fx3gSerialPort", link); Program.plc_fx3g_serial = "SI"; }))
+                {
+                    st.LoadModel();
+                    var activate = st.Form.GetType().GetMethod("ActivateFx3gPermitForCurrentRunAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+                    var t = (System.Threading.Tasks.Task<bool>)activate.Invoke(st.Form, null);
+                    Assert.True(Until(() => t.IsCompleted, 5000));
+                    Assert.False(t.Result);
+                    Assert.DoesNotContain("= ON", fx.Output);
+
+                    var wo = new DataTable(); wo.Columns.Add("WO"); wo.Rows.Add("WO-SIG");
+                    var mat = new DataTable(); mat.Columns.Add("ItemCode"); mat.Rows.Add("MAT-1");
+                    Set(st.Form, "dtWorkOrder", wo); Set(st.Form, "dtMaterials", mat);
+                    Program.sap = 1; Program.workOrderSiNo = "SI"; Program.WO = "WO-SIG";
+                    t = (System.Threading.Tasks.Task<bool>)activate.Invoke(st.Form, null);
+                    Assert.True(Until(() => t.IsCompleted, 5000));
+                    Assert.True(t.Result);
+                    Assert.Contains("= ON", fx.Output);
+
+                    fx.Send("pulse Y6 600");
+                    Assert.True(Until(() => st.Count() == 1, 5000), "Y6 no contó pieza.");
+
+                    fx.Dispose();
+                    Assert.True(Until(() =>
+                    {
+                        var panel = (Panel)Get(st.Form, "_fx3gAlertPanel");
+                        return panel != null && panel.Visible && ((Label)Get(st.Form, "_fx3gAlertLabel")).Text.Contains("PERDIDA");
+                    }, 6000), "No apareció el panel rojo de FX3G.");
+                }
+            }
+            finally
+            {
+                fx.Dispose();
+                BelreVex.Services.Fx3gSerialService.Instance.Stop(false);
+                SetAppSetting("Fx3gSerialPort", null);
+            }
+        }
+
+        // READQRM28: the BVS reader's QR on 36701 is counted and answered with an M2.0 pulse
+        // (written 1, then 0) on the S7; a plain M2.0 edge never counts in this mode.
+        [Fact]
+        public void Job24_ReadQrM28CountsBvsQrAndPulsesM20()
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
+            using (var bvs = new StandIn("bvs_camera.py", "36701", "--host", host))
+            string modelo = new Random().Next(10000, 99999) + "SG" + new Random().Next(100, 999);
+            using (var st = new Station("PIEZA L21C", s => { Program.iptcp = host; Program.ipcamaraqr = host; Program.readqrm28 = "SI"; }, modelo))
+            {
+                st.LoadModel();
+                Assert.True(Until(() => bvs.Output.Contains("cliente conectado") && plc.Output.Contains("cliente conectado"), 8000));
+                Pump(1500);
+                plc.Send("pulse M2.0 400"); Pump(1500);
+                Assert.Equal(0, st.Count());
+                string label = modelo.Substring(0, 5) + " " + modelo.Substring(5) + "-C2-7";
+                bvs.Send(label);
+                Assert.True(Until(() => plc.Output.Contains("en 2 area 83 db 0: 01"), 6000), plc.Output);
+                Assert.True(Until(() => plc.Output.Contains("en 2 area 83 db 0: 00"), 5000));
+                Assert.Equal(1, st.Count());
+            }
+        }
+
+        // S7 alarm (plc_s7_alarmado): M3.5 opens the modal and blocks counting; an engineer badge
+        // is refused while M3.5 is on, accepted after it drops; each step is in the event log.
+        [Fact]
+        public void Job24_S7AlarmBlocksUntilEngineerAuthorises()
+        {
+            string host = NewHost();
+            string ing = "SIGI" + Guid.NewGuid().ToString("N").Substring(0, 5);
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.iptcp = host; Program.tcpM = "SI"; Program.plcS7Alarmado = "SI"; }))
+            {
+                using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
+                using (var cmd = new SQLiteCommand("INSERT INTO Usuarios (Nomina, Nombre, TipoUsuario) VALUES (@n, 'Ing Prueba', 'Ingeniero');", c))
+                { c.Open(); cmd.Parameters.AddWithValue("@n", ing); cmd.ExecuteNonQuery(); }
+                st.LoadModel();
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
+                Pump(1000);
+                plc.Send("M3.5=1");
+                Alerta alerta = null;
+                Assert.True(Until(() => (alerta = Application.OpenForms.OfType<Alerta>().FirstOrDefault()) != null, 5000), "No se abrió el modal de alarma.");
+                plc.Send("pulse M2.0 400"); Pump(1500);
+                Assert.Equal(0, st.Count());
+                var tb = (TextBox)Get(alerta, "tbNomina");
+                tb.Text = ing + "$*"; Call(alerta, "tbNomina_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
+                Assert.False(alerta.IsDisposed);
+                plc.Send("M3.5=0"); Pump(1000);
+                tb.Text = ing + "$*"; Call(alerta, "tbNomina_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
+                Assert.True(Until(() => alerta.IsDisposed || !alerta.Visible, 3000));
+                Pump(500);
+                plc.Send("pulse M2.0 400");
+                Assert.True(Until(() => st.Count() == 1, 5000), "Tras autorizar, M2.0 no contó.");
+                Assert.Equal(4, st.Count("SELECT COUNT(DISTINCT Paso) FROM SystemEventLog WHERE Paso IN ('S7_ALARMA_DETECTADA','S7_ALARMA_AUTORIZACION_RECHAZADA','S7_ALARMA_LIBERADA','S7_ALARMA_DESBLOQUEADA') AND Modelo = @m"));
+            }
+        }
+
+        // FINA: each M2.0 pulse reserves the next cell (yellow, pending operator scan) instead of
+        // counting; a scan from an unidentified scanner is refused.
+        [Fact]
+        public void Job24_FinaPulsesReserveCellsAndScansNeedARole()
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.iptcp = host; Program.finaIntegration = "SI"; }))
+            {
+                st.LoadModel();
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
+                Pump(1000);
+                plc.Send("pulse M2.0 400"); Pump(1200);
+                plc.Send("pulse M2.0 400");
+                var celdas = (List<int>)Get(st.Form, "estadoCeldas");
+                Assert.True(Until(() => celdas.Count(x => x == 3) == 2, 5000));
+                Assert.Equal(new[] { 3, 3 }, celdas.Take(2).ToArray());
+                Assert.Equal(0, st.Count());
+                bool ok = false;
+                object[] args = { st.Modelo, ok };
+                Assert.True((bool)Call(st.Form, "TryHandleFinaPieceScan", args));
+                Pump(300);
+                Assert.Equal(2, celdas.Count(x => x == 3));
+                Assert.Equal(0, st.Count());
+            }
+        }
+    }
+}
