@@ -535,8 +535,8 @@ namespace BelreVex
 				txtCodigo.Text = "";
 
 				// The chart is redrawn from the whole in-memory list, including defects whose save
-				// failed.
-				defectoManager.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), null, null, labelNG: label3);
+				// failed. Outside the inspection modes there is no chart manager (QA NG close).
+				defectoManager?.GraficarDefectos(chart1, registrosDefectos.Select(x => (object)x).ToList(), null, null, labelNG: label3);
 				UpdateOperatorModelInfoPanel();
 
 				// limpiar caja

@@ -755,8 +755,15 @@ private void timerFoto_Tick(object sender, EventArgs e)
 
         if (IsHandleCreated && !IsDisposed)
         {
-            RegisterKeyboardDevices();
-            Console.WriteLine("Raw Input restaurado en MenuOperador después del modal QA.");
+            try
+            {
+                RegisterKeyboardDevices();
+                Console.WriteLine("Raw Input restaurado en MenuOperador después del modal QA.");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("No se pudo restaurar Raw Input después del modal QA: " + ex.Message);
+            }
         }
     }
 

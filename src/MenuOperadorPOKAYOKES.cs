@@ -652,10 +652,8 @@ namespace BelreVex
                 return;
             }
 
-            if (!snp_ele.Focused)
-            {
-                this.BeginInvoke((MethodInvoker)(() => { txtModelo.Focus(); }));
-            }
+            // Checked once focus has settled: under Mono, Leave runs before the combo takes focus.
+            this.BeginInvoke((MethodInvoker)(() => { if (!snp_ele.Focused) txtModelo.Focus(); }));
         }
 
         // Proceso cuando se oprime Enter o cuando el lector manda el dato
@@ -2350,8 +2348,8 @@ namespace BelreVex
         {
             string sql = @"
     INSERT INTO Reporte (CodigoQR, Fecha, Hora, WorkOrder, NoLugarEnCaja, Area)
-    OUTPUT INSERTED.Id 
-    VALUES (@NumSerie, @Fecha, @Hora, @WorkOrder, @NoLugarEnCaja, @Area);";
+    VALUES (@NumSerie, @Fecha, @Hora, @WorkOrder, @NoLugarEnCaja, @Area);
+    SELECT LAST_INSERT_ID();";
 
             try
             {

@@ -908,9 +908,14 @@ namespace BelreVex.Ingeniero
                     document.PrintController = new System.Drawing.Printing.StandardPrintController();
                     document.PrintPage += (s, args) =>
                     {
+                        // ELVIRO is drawn on a bitmap first (as Guardar preview does): Mono's
+                        // printer Graphics sizes point fonts wrongly, which blanks the values.
                         // In a Zenlanix format with no image yet, the page is sent with nothing
                         // drawn on it.
-                        if (elviro) preview.RenderTo(args.Graphics, args.PageBounds);
+                        if (elviro)
+                        {
+                            using (Bitmap image = CreatePreviewBitmap()) args.Graphics.DrawImage(image, args.PageBounds);
+                        }
                         else if (zenlanixPreview.Image != null) args.Graphics.DrawImage(zenlanixPreview.Image, args.PageBounds);
                     };
                     document.Print();

@@ -11,7 +11,8 @@ namespace BelreVex.Ingeniero
     /// <summary>
     /// Model admin over MySQL Modelo through ConsultaModelo: list, add, modify and delete a model
     /// with its SNP, area, customer model, description, label size and image. The station's SQLite
-    /// ModeloEstacion takes the changes of the models it holds at the next Login sync.
+    /// ModeloEstacion lists each model added here and takes the changes of the models it holds at
+    /// the next Login sync.
     /// </summary>
     public class Modelo : Form
     {
@@ -131,7 +132,8 @@ namespace BelreVex.Ingeniero
                 return;
             }
             Guardar(() => ConsultaModelo.Alta(nombre, imagen, txtSnp.Text.Trim(), cboArea.Text.Trim(),
-                NullSiVacio(txtModeloCliente.Text), NullSiVacio(txtDescripcion.Text), LeerMedida(txtAncho.Text), LeerMedida(txtAlto.Text)),
+                NullSiVacio(txtModeloCliente.Text), NullSiVacio(txtDescripcion.Text), LeerMedida(txtAncho.Text), LeerMedida(txtAlto.Text))
+                && AgregarAModeloEstacion(nombre),
                 "Modelo agregado.");
         }
 
@@ -172,6 +174,23 @@ namespace BelreVex.Ingeniero
             {
                 MessageBox.Show("Error al guardar el modelo: " + ex.Message, "Modelos", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        /// <summary>
+        /// Lists a new model in this station's ModeloEstacion, which the Login sync only updates;
+        /// that sync fills in the rest of the row from MySQL.
+        /// </summary>
+        private static bool AgregarAModeloEstacion(string modelo)
+        {
+            using (var conn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Program.dbPath + ";Version=3;"))
+            using (var cmd = new System.Data.SQLite.SQLiteCommand(
+                "INSERT INTO ModeloEstacion (modelo) SELECT @modelo WHERE NOT EXISTS (SELECT 1 FROM ModeloEstacion WHERE modelo = @modelo);", conn))
+            {
+                conn.Open();
+                cmd.Parameters.AddWithValue("@modelo", modelo);
+                cmd.ExecuteNonQuery();
+            }
+            return true;
         }
 
         private static string NullSiVacio(string texto) => string.IsNullOrWhiteSpace(texto) ? null : texto.Trim();

@@ -1079,8 +1079,9 @@ namespace BelreVex.Ingeniero
                     // The return here still runs the finally block below. It also skips the
                     // full-day report at the end of the method.
                     MessageBox.Show("Error: " + xd.Message);
-                    // Under Mono the workbook objects are not COM objects and ReleaseComObject throws;
-                    // the error above has been shown, so a failed release is only written to the console.
+                    // With the Excel stand-in (stubs/Excel) these are not COM objects and
+                    // ReleaseComObject throws; the error has been shown, so a failed release is only
+                    // written to the console, as in the finally block.
                     try
                     {
                         if (wb != null)

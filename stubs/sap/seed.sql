@@ -1,6 +1,7 @@
 -- Seed data for the SAP stand-in (loaded after schema.sql by stubs/sap/start.sh).
 --
--- One work order for the test model BVX-TEST-01 ("MODELO DE PRUEBA BVX"), customer C001 (MEX, the CardCode MenuOperador passes):
+-- One work order for the test model BVX-TEST-01 ("MODELO DE PRUEBA BVX"), customer C001 (the
+-- CardCode MenuOperador passes for MEX):
 --   * native production order OWOR DocNum 5001 ("WO5001"), warehouse WIP02, status R (released),
 --     240 pieces planned, BOM version 1 / variant A (ACTIVO in @IT_BOM_VERSIONS), created
 --     yesterday; components (WOR1) per piece:

@@ -120,11 +120,41 @@ namespace BelreVex.Tests
         }
 
         [Fact]
-        public void PrinterConfigGoesToAnInstalledQueueOnly()
+        public void ApplyPrinterConfigModeSendsTheConfigToTheNamedQueue()
         {
-            Assert.True(PrinterAdminTools.EnviarConfiguracionZpl("PRINTERWO3", 1218, 1600, out string error), error);
-            Assert.False(PrinterAdminTools.EnviarConfiguracionZpl("NO-EXISTE-LJ", 1218, 1600, out error));
+            string exe = typeof(Program).Assembly.Location;
+            string cola = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("PRINTERWO3"));
+            string[] antes = Pdfs("PRINTERWO3");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --apply-printer-config " + cola + " 1218 1600") { UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+            {
+                Assert.True(p.WaitForExit(60000));
+                Assert.Equal(0, p.ExitCode);
+            }
+            Assert.NotNull(WaitNewPdf("PRINTERWO3", antes));
+
+            Assert.False(PrinterAdminTools.EnviarConfiguracionZpl("NO-EXISTE-LJ", 1218, 1600, out string error));
             Assert.Contains("no esta instalada", error);
+        }
+
+        [Fact]
+        public void FixSpoolerServiceModeStartsAndStopsUnderMonoService()
+        {
+            string exe = typeof(Program).Assembly.Location;
+            string lockFile = Path.Combine(Path.GetTempPath(), "fixspooler-" + Guid.NewGuid().ToString("N") + ".lock");
+            var psi = new ProcessStartInfo("mono-service", "-l:" + lockFile + " \"" + exe + "\" --run-fixspooler-service")
+            { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
+            using (Process.Start(psi)) { }
+            for (int i = 0; i < 100 && !File.Exists(lockFile); i++) Thread.Sleep(200);
+            Assert.True(File.Exists(lockFile));
+            string pid = File.ReadAllText(lockFile).Trim();
+            Thread.Sleep(1000);
+            Assert.True(Directory.Exists("/proc/" + pid));
+            // mono-service stops the service on SIGTERM and removes its lock file.
+            Run("kill", pid);
+            for (int i = 0; i < 100 && Directory.Exists("/proc/" + pid); i++) Thread.Sleep(200);
+            Assert.False(Directory.Exists("/proc/" + pid));
+            Assert.False(File.Exists(lockFile));
         }
 
         // ---- Job 9: UIPRINTER ----

@@ -32,7 +32,7 @@ namespace BelreVex.Tests
                 c.Open();
                 using (var cmd = c.CreateCommand())
                 {
-                    // The two tables of respaldo.db these paths read (schema as Program.Main makes it).
+                    // The two tables of respaldo.db these paths read (the columns they use, as Program.Main makes them).
                     cmd.CommandText = @"CREATE TABLE ModeloEstacion (id INTEGER PRIMARY KEY AUTOINCREMENT, modelo TEXT NOT NULL,
   img BLOB, snp INTEGER NOT NULL DEFAULT 0, area TEXT, modeloCliente TEXT NULL, descripcion TEXT NULL, led TEXT);
 CREATE TABLE OlsReleasePendiente (Id INTEGER PRIMARY KEY AUTOINCREMENT, WorkOrder TEXT NOT NULL, NumParte TEXT NOT NULL,
@@ -143,6 +143,24 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal("completada", fila["Estado filtro"].ToString());
         }
 
+        // Job 18 with new_backflush=SI only takes parts SAP marks as OLS stations
+        // (U_STATION_SFES = Y); for any other the diagnostic shows the KIOSKO block instead.
+        [Theory]
+        [InlineData("Y", true)]
+        [InlineData("N", false)]
+        public void NewBackflushSoloTomaPartesOls(string stationSfes, bool ols)
+        {
+            Program.newBackflush = "SI";
+            orden.Sql("UPDATE \"OITM\" SET \"U_STATION_SFES\" = '" + stationSfes + "' WHERE \"ItemCode\" = '{item}'");
+
+            DataTable wo = WorkS.ObtenerDatosIxnedorNewBackflushPorNumeroParte(orden.Item, "C001", 0, false, "", "");
+            string bloqueo = WorkS.ObtenerMensajeEstacionNoOlsNewBackflush(orden.Item, "");
+
+            Assert.Equal(ols ? 1 : 0, wo.Rows.Count);
+            Assert.Equal(ols, bloqueo == string.Empty);
+            if (!ols) Assert.Contains(orden.Item, bloqueo);
+        }
+
         // "WO abiertas" (WOPForm): the open work orders of the station's models, from the source
         // MenuOperador picks for the station (plain SAP, OLS, new backflush).
         [Theory]
@@ -196,6 +214,39 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             }
             Assert.False(WorkS.PuedeRegistrar(orden.WorkOrder, 24));
             Assert.True(WorkS.PuedeRegistrar(orden.WorkOrder, 48));
+        }
+
+        // Job 20 in a multi-part slot (own SNP and printer, no OLS): the box goes to SAP on the
+        // slot's own connection and its label carries the box number SAP now counts.
+        [Fact]
+        public void CajaLlenaDeSlotReportaASapConSuSnpYCaja()
+        {
+            Program.olsdos = 0;
+            DataTable wo = WorkS.ObtenerDatosFiltradosPorNumeroParte(orden.Item, "C001", 0, false);
+
+            Assert.True(WorkS.SendData(wo, Caja(orden.WorkOrder, 12), 0, 12, "PRINTERWO1", out int caja));
+
+            Assert.Equal(1, caja);
+            DataRow sfes = Assert.Single(orden.Query("SELECT * FROM \"OPTM_SFES_MO\" WHERE \"OPTM_WO\" = '" + orden.WorkOrder + "'").Rows.Cast<DataRow>());
+            Assert.Equal(12m, Convert.ToDecimal(sfes["OPTM_PASSEDQTY"]));
+            Assert.Equal("PRUEBA SAP", sfes["OPTM_TASKREMARK"].ToString());
+        }
+
+        // Job 20 retry: when SAP already took the box but its release was not saved (the pending
+        // marker in respaldo.db), the rescan of the last piece saves the release and prints
+        // without reporting the box to SAP a second time.
+        [Fact]
+        public void ReleasePendienteSeGuardaSinRepetirSap()
+        {
+            DataTable wo = WorkS.ObtenerDatosFiltradosPorNumeroParte(orden.Item, "C001", 0, false);
+            ConsultaReporte.GuardarOlsReleasePendiente(orden.WorkOrder, orden.Item, 24, "L-" + orden.WorkOrder, orden.WorkOrder);
+
+            Assert.True(WorkS.SendData(wo, Caja(orden.WorkOrder, 24), 0));
+
+            Assert.Empty(orden.Query("SELECT 1 FROM \"OPTM_SFES_MO\" WHERE \"OPTM_WO\" = '" + orden.WorkOrder + "'").Rows);
+            Assert.False(WorkS.PuedeRegistrar(orden.WorkOrder, 24));
+            Assert.Null(ConsultaReporte.ObtenerOlsReleasePendiente(orden.WorkOrder, orden.Item));
+            Assert.Equal("L-" + orden.WorkOrder, Program.lote);
         }
 
         // Job 20 with new_backflush=SI: the work order comes from the native order, the box goes

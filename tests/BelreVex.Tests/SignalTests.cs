@@ -106,6 +106,14 @@ namespace BelreVex.Tests
             public readonly string Modelo;
             public MenuOperador Form;
             readonly string oldDb = Program.dbPath;
+            readonly long reporteId = MaxReporteId();
+
+            static long MaxReporteId()
+            {
+                using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
+                using (var cmd = new MySqlCommand("SELECT COALESCE(MAX(Id), 0) FROM Reporte;", c))
+                { c.Open(); return Convert.ToInt64(cmd.ExecuteScalar()); }
+            }
 
             public Station(string descripcion, Action<Station> settings, string modelo = null)
             {
@@ -131,8 +139,9 @@ namespace BelreVex.Tests
                 Program.labelsingle = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
                 Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
                 Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1;
-                Program.WO = ""; Program.snp = 0;
+                Program.WO = ""; Program.snp = 0; Program.modelo = ""; Program.descripcion = ""; Program.clientem = "";
                 settings(this);
+                MultiRunProfileStore.RefreshGeneralDefaults(); // the station's settings, as a start-up after Img
                 BelreVex.Services.SystemEventLogService.EnsureSchemaAndRetention();
                 Form = new MenuOperador();
                 Form.Show();
@@ -141,10 +150,15 @@ namespace BelreVex.Tests
 
             public void LoadModel()
             {
+                Assert.True(TryLoadModel(8000), "El modelo no se cargó.");
+            }
+
+            public bool TryLoadModel(int ms)
+            {
                 var txt = (TextBox)Get(Form, "txtModelo");
                 txt.Text = Modelo;
                 Call(Form, "txtModelo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
-                Assert.True(Until(() => !txt.Enabled, 8000), "El modelo no se cargó.");
+                return Until(() => !txt.Enabled, ms);
             }
 
             public int Count(string sql = "SELECT COUNT(*) FROM Procesada WHERE NumParte = @m")
@@ -158,14 +172,15 @@ namespace BelreVex.Tests
 
             public void Dispose()
             {
-                try { Form.Close(); Form.Dispose(); } catch { }
+                // The supervisor's close prompt is not part of these jobs.
+                try { Set(Form, "_allowClose", true); Form.Close(); Form.Dispose(); } catch { }
                 Pump(200);
-                Program.dbPath = oldDb;
+                Program.dbPath = oldDb; Program.modelo = "";
                 try
                 {
                     using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
-                    using (var cmd = new MySqlCommand("DELETE FROM Reporte WHERE CodigoQR LIKE @m OR numidpart LIKE @m;", c))
-                    { c.Open(); cmd.Parameters.AddWithValue("@m", Modelo + "%"); cmd.ExecuteNonQuery(); }
+                    using (var cmd = new MySqlCommand("DELETE FROM Reporte WHERE Id > @id AND (CodigoQR LIKE @m OR numidpart LIKE @m);", c))
+                    { c.Open(); cmd.Parameters.AddWithValue("@m", Modelo + "%"); cmd.Parameters.AddWithValue("@id", reporteId); cmd.ExecuteNonQuery(); }
                 }
                 catch { }
                 try { File.Delete(Db); } catch { }
@@ -288,8 +303,9 @@ namespace BelreVex.Tests
 
         // ---------------------------------------------------------------- job 24
 
-        // FX3G: M20 stays 0 without a valid WO and material, is written 1 (read back) with them;
-        // a tray Y6 edge then counts the [A] piece; losing the link shows the red panel.
+        // FX3G: without a valid WO and material the run does not start and M20 stays 0 (red
+        // panel); with the SAP stand-in's WO the permit M20=1 is written and read back, a tray Y6
+        // edge counts the [A] piece, and losing the link shows the red panel.
         [Fact]
         public void Job24_Fx3gPermitTraysAndLostLink()
         {
@@ -298,39 +314,37 @@ namespace BelreVex.Tests
             var fx = new StandIn("fx3g_plc.py", "--link", link);
             try
             {
-                using (var st = new Station("PIEZA PRUEBA LH", s => { SetAppSetting("Fx3gSerialPort", link); Program.plc_fx3g_serial = "SI"; }))
+                // BVX-TEST-01 has the open work order WO5001 and its materials in stubs/sap.
+                using (var st = new Station("TAPA PRUEBA LH", s => { SetAppSetting("Fx3gSerialPort", link); Program.plc_fx3g_serial = "SI"; }, "BVX-TEST-01"))
                 {
-                    st.LoadModel();
-                    var activate = st.Form.GetType().GetMethod("ActivateFx3gPermitForCurrentRunAsync", BindingFlags.Instance | BindingFlags.NonPublic);
-                    var t = (System.Threading.Tasks.Task<bool>)activate.Invoke(st.Form, null);
-                    Assert.True(Until(() => t.IsCompleted, 5000));
-                    Assert.False(t.Result);
+                    Func<string> alerta = () =>
+                    {
+                        var panel = (Panel)Get(st.Form, "_fx3gAlertPanel");
+                        return panel != null && panel.Visible ? ((Label)Get(st.Form, "_fx3gAlertLabel")).Text : "";
+                    };
+                    Assert.False(st.TryLoadModel(4000));
+                    Assert.Contains("BLOQUEADO", alerta());
                     Assert.DoesNotContain("= ON", fx.Output);
 
-                    var wo = new DataTable(); wo.Columns.Add("WO"); wo.Rows.Add("WO-SIG");
-                    var mat = new DataTable(); mat.Columns.Add("ItemCode"); mat.Rows.Add("MAT-1");
-                    Set(st.Form, "dtWorkOrder", wo); Set(st.Form, "dtMaterials", mat);
-                    Program.sap = 1; Program.workOrderSiNo = "SI"; Program.WO = "WO-SIG";
-                    t = (System.Threading.Tasks.Task<bool>)activate.Invoke(st.Form, null);
-                    Assert.True(Until(() => t.IsCompleted, 5000));
-                    Assert.True(t.Result);
-                    Assert.Contains("= ON", fx.Output);
+                    Program.sap = 1; Program.workOrderSiNo = "SI";
+                    MultiRunProfileStore.RefreshGeneralDefaults();
+                    st.LoadModel();
+                    Assert.True(Until(() => fx.Output.Contains("= ON"), 5000), fx.Output);
+                    Assert.Equal("", alerta());
 
                     fx.Send("pulse Y6 600");
                     Assert.True(Until(() => st.Count() == 1, 5000), "Y6 no contó pieza.");
 
                     fx.Dispose();
-                    Assert.True(Until(() =>
-                    {
-                        var panel = (Panel)Get(st.Form, "_fx3gAlertPanel");
-                        return panel != null && panel.Visible && ((Label)Get(st.Form, "_fx3gAlertLabel")).Text.Contains("PERDIDA");
-                    }, 6000), "No apareció el panel rojo de FX3G.");
+                    Assert.True(Until(() => alerta().Contains("PERDIDA"), 6000), "No apareció el panel rojo de FX3G.");
                 }
             }
             finally
             {
                 fx.Dispose();
-                BelreVex.Services.Fx3gSerialService.Instance.Stop(false);
+                var service = typeof(MenuOperador).Assembly.GetType("BelreVex.Services.Fx3gSerialService");
+                var instance = service.GetProperty("Instance").GetValue(null);
+                service.GetMethod("Stop").Invoke(instance, new object[] { false });
                 SetAppSetting("Fx3gSerialPort", null);
             }
         }
@@ -341,9 +355,9 @@ namespace BelreVex.Tests
         public void Job24_ReadQrM28CountsBvsQrAndPulsesM20()
         {
             string host = NewHost();
+            string modelo = new Random().Next(10000, 99999) + "SG" + new Random().Next(100, 999);
             using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
             using (var bvs = new StandIn("bvs_camera.py", "36701", "--host", host))
-            string modelo = new Random().Next(10000, 99999) + "SG" + new Random().Next(100, 999);
             using (var st = new Station("PIEZA L21C", s => { Program.iptcp = host; Program.ipcamaraqr = host; Program.readqrm28 = "SI"; }, modelo))
             {
                 st.LoadModel();
@@ -389,7 +403,7 @@ namespace BelreVex.Tests
                 Pump(500);
                 plc.Send("pulse M2.0 400");
                 Assert.True(Until(() => st.Count() == 1, 5000), "Tras autorizar, M2.0 no contó.");
-                Assert.Equal(4, st.Count("SELECT COUNT(DISTINCT Paso) FROM SystemEventLog WHERE Paso IN ('S7_ALARMA_DETECTADA','S7_ALARMA_AUTORIZACION_RECHAZADA','S7_ALARMA_LIBERADA','S7_ALARMA_DESBLOQUEADA') AND Modelo = @m"));
+                Assert.Equal(4, st.Count("SELECT COUNT(DISTINCT Paso) FROM SystemEventLog WHERE Paso IN ('S7_ALARMA_DETECTADA','S7_ALARMA_AUTORIZACION_RECHAZADA','S7_ALARMA_LIBERADA','S7_ALARMA_DESBLOQUEADA') AND NumeroParte = @m"));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using BelreVex.Vision;
 using OpenCvSharp;
 using QualaZa;
@@ -13,6 +14,10 @@ namespace BelreVex.Tests
     // frames against the model's master ROI pictures (ConfigVision) and its Lab colour profile.
     public class VisionTests
     {
+        // WinForms (GTK 2 under Mono) must be up before OpenCV's native library (GTK 3) is loaded,
+        // as in the program, where Login exists first; the other order aborts the process.
+        static VisionTests() { new System.Windows.Forms.Control().Dispose(); }
+
         // Frame 640x480, part ROI (160,120,320,240), one sub-ROI over the lettering (ROI-relative).
         private static readonly Rectangle Roi = new Rectangle(160, 120, 320, 240);
         private static readonly List<Rectangle> SubRois = new List<Rectangle> { new Rectangle(30, 80, 260, 80) };
@@ -87,6 +92,116 @@ namespace BelreVex.Tests
                 Assert.Equal("COLOR NO VALIDO. Verifique que la pieza corresponda al modelo.", ng.MotivoFallo);
             }
             finally { Directory.Delete(Path.Combine(QualaZaProduccion.CarpetaPrileLix, modelo), true); }
+        }
+
+        /// <summary>Same part with a dark smear on the body outside the lettering.</summary>
+        private static byte[] PiezaManchada()
+        {
+            using (var img = Cv2.ImDecode(Pieza(Naranja), ImreadModes.Color))
+            {
+                Cv2.Circle(img, new OpenCvSharp.Point(Roi.X + 60, Roi.Y + 50), 18, new Scalar(10, 10, 10), -1);
+                return img.ToBytes(".png");
+            }
+        }
+
+        [Fact]
+        public void ManchaSobreLaPiezaEsDefectoVisualAunqueElColorSeaCorrecto()
+        {
+            string modelo = "T-VIS-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var perfil = Calibrar(modelo, Pieza(Naranja));
+            try
+            {
+                byte[] f = PiezaManchada();
+                var r = QualaZaProduccion.Analizar(new List<byte[]> { f, f, f, f }, modelo,
+                    "ORANGE", "BLACK_MATE", Roi.X, Roi.Y, Roi.Width, Roi.Height, SubRois, perfil);
+                Assert.True(r.ColorCorrecto);
+                Assert.False(r.SinDefectos);
+                Assert.False(r.OK);
+                Assert.Equal("DEFECTO VISUAL DETECTADO. Revise la pieza.", r.MotivoFallo);
+            }
+            finally { Directory.Delete(Path.Combine(QualaZaProduccion.CarpetaPrileLix, modelo), true); }
+        }
+
+        // No photo, or a ROI that lies outside the frame, is never a verdict on the part.
+        [Theory]
+        [InlineData(0, 160, "NO SE PUDO ANALIZAR LA PIEZA. Intente nuevamente.")]
+        [InlineData(4, 700, "CAPTURA NO VALIDA. Reposicione la pieza e intente nuevamente.")]
+        public void SinCapturaUtilNoHayVeredictoOk(int fotos, int roiX, string motivo)
+        {
+            var lista = new List<byte[]>();
+            for (int i = 0; i < fotos; i++) lista.Add(Pieza(Naranja));
+            var r = QualaZaProduccion.Analizar(lista, "T-VIS-SIN-MASTER", "ORANGE", "BLACK_MATE",
+                roiX, Roi.Y, Roi.Width, Roi.Height, SubRois, null);
+            Assert.False(r.OK);
+            Assert.Equal(motivo, r.MotivoFallo);
+        }
+
+        // A model with no master pictures is judged on colour only; without a calibrated profile the
+        // chroma names of letters and part must equal the expected ones.
+        [Theory]
+        [InlineData("ORANGE", true)]
+        [InlineData("SILVER", false)]
+        public void SinMastersNiPerfilDecideElNombreDelColor(string letrasEsperadas, bool ok)
+        {
+            byte[] f = Pieza(Naranja);
+            var r = QualaZaProduccion.Analizar(new List<byte[]> { f, f }, "T-VIS-SIN-MASTER", letrasEsperadas, "BLACK_MATE",
+                Roi.X, Roi.Y, Roi.Width, Roi.Height, SubRois, null);
+            Assert.True(r.SinDefectos);
+            Assert.Equal("ORANGE", r.ColorLetrasDetectado);
+            Assert.Equal(ok, r.OK);
+        }
+
+        // Job 17 (FrmCalibracionROI): the station camera (here the stand-in camera serving a picture)
+        // is shown live, and the rectangle dragged over it is cut from the real frame.
+        [Fact]
+        public void CalibracionMuestraLaCamaraYRecortaElRoiDelFrame()
+        {
+            string png = Path.Combine(Path.GetTempPath(), "cal-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(png, Pieza(Naranja));
+            Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", "Pieza=" + png);
+            Program.visionSourceType = "USB";
+            Program.visionUsbMoniker = png;
+            var form = new BelreVex.Forms.FrmCalibracionROI();
+            try
+            {
+                form.Show();
+                var pb = (System.Windows.Forms.PictureBox)form.Controls["pictureBox1"];
+                var limite = DateTime.Now.AddSeconds(10);
+                while (pb.Image == null && DateTime.Now < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+                Assert.NotNull(pb.Image);
+                Assert.Equal(new System.Drawing.Size(640, 480), pb.Image.Size);
+
+                // Drag over the part's ROI in picture box coordinates, then "Guardar ROI".
+                float sx = pb.Width / 640f, sy = pb.Height / 480f;
+                Mouse(pb, "OnMouseDown", (int)(Roi.X * sx) + 1, (int)(Roi.Y * sy) + 1);
+                Mouse(pb, "OnMouseMove", (int)(Roi.Right * sx), (int)(Roi.Bottom * sy));
+                Mouse(pb, "OnMouseUp", (int)(Roi.Right * sx), (int)(Roi.Bottom * sy));
+                ((System.Windows.Forms.Button)form.Controls["btnGuardar"]).PerformClick();
+
+                System.Windows.Forms.Form preview = null;
+                foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
+                    if (f.Text == "ROI REAL") preview = f;
+                Assert.NotNull(preview);
+                var recorte = (Bitmap)((System.Windows.Forms.PictureBox)preview.Controls[0]).Image;
+                Assert.InRange(recorte.Width, 316, 324);
+                Assert.InRange(recorte.Height, 236, 244);
+                // The crop is the part: its body colour at the corner, not the background.
+                Assert.Equal(Color.FromArgb(80, 75, 75), recorte.GetPixel(8, 8));
+                preview.Close();
+            }
+            finally
+            {
+                form.Close();
+                form.Dispose();
+                Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", null);
+                Program.visionUsbMoniker = "";
+            }
+        }
+
+        private static void Mouse(System.Windows.Forms.Control c, string evento, int x, int y)
+        {
+            typeof(System.Windows.Forms.Control).GetMethod(evento, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(c, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, x, y, 0) });
         }
     }
 }

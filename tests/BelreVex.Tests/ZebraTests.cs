@@ -26,6 +26,9 @@ namespace BelreVex.Tests
             proc = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" 9100 --ctl \"{Ctl}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             for (int i = 0; i < 50 && !Escucha(); i++) Thread.Sleep(100);
+            Thread.Sleep(200);
+            if (proc.HasExited)
+                throw new InvalidOperationException("La Zebra de prueba no arranco (127.0.0.1:9100 ocupado?): " + proc.StandardError.ReadToEnd());
         }
 
         private static string Ruta([CallerFilePath] string here = "") =>
