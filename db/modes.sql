@@ -12,3 +12,11 @@ CREATE TABLE IF NOT EXISTS LinePaintLote (
   linea VARCHAR(100) NULL,
   actualizado_en DATETIME NOT NULL
 );
+
+-- GP12 (MenuOperadorPintura): the model row gives the process (MANUAL shows the painter list),
+-- the pack size SNP that draws the box grid and the preventive-mail switch `correo` (1 = send);
+-- painters are filtered by Tipo (PINTADO / PULIDO). Only that form reads these columns.
+ALTER TABLE ModeloPaint ADD COLUMN IF NOT EXISTS Proceso VARCHAR(40) NULL;
+ALTER TABLE ModeloPaint ADD COLUMN IF NOT EXISTS SNP INT NULL;
+ALTER TABLE ModeloPaint ADD COLUMN IF NOT EXISTS correo INT NULL;
+ALTER TABLE Pintores ADD COLUMN IF NOT EXISTS Tipo VARCHAR(40) NULL;

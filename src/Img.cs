@@ -146,7 +146,11 @@ namespace BelreVex
             modoSeleccionado = modo;
             lblModo.Text = string.IsNullOrEmpty(modo) ? "Seleccione el modo de la estación" : "MODO: " + modo;
             foreach (Button btn in pnlModos.Controls.OfType<Button>())
+            {
+                // The others go back to the themed colour, which keeps their white text readable.
                 btn.BackColor = btn.Text == modo ? Color.LightGreen : SystemColors.Control;
+                if (btn.Text != modo) UI.ZenlanixTheme.Apply(btn);
+            }
         }
 
         private void Guardar()

@@ -87,7 +87,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator5.Name = "toolStripSeparator5";
             this.toolStripSeparator5.AutoSize = false;
-            this.toolStripSeparator5.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator5.Size = new System.Drawing.Size(6, 85);
             // 
             // btnIniciar
             // 
@@ -95,7 +95,7 @@ namespace BelreVex
             this.btnIniciar.AutoSize = false;
             this.btnIniciar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnIniciar.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnIniciar.Size = new System.Drawing.Size(90, 85);
+            this.btnIniciar.Size = new System.Drawing.Size(88, 85);
             this.btnIniciar.Text = "Iniciar";
             this.btnIniciar.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnIniciar.Click += new System.EventHandler(this.btnIniciar_Click);
@@ -104,19 +104,19 @@ namespace BelreVex
             // 
             this.toolStripSeparator1.Name = "toolStripSeparator1";
             this.toolStripSeparator1.AutoSize = false;
-            this.toolStripSeparator1.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator1.Size = new System.Drawing.Size(6, 85);
             // 
             // toolStripSeparator14
             // 
             this.toolStripSeparator14.Name = "toolStripSeparator14";
             this.toolStripSeparator14.AutoSize = false;
-            this.toolStripSeparator14.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator14.Size = new System.Drawing.Size(6, 85);
             // 
             // toolStripSeparator15
             // 
             this.toolStripSeparator15.Name = "toolStripSeparator15";
             this.toolStripSeparator15.AutoSize = false;
-            this.toolStripSeparator15.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator15.Size = new System.Drawing.Size(6, 85);
             // 
             // btnAgregar
             // 
@@ -124,7 +124,7 @@ namespace BelreVex
             this.btnAgregar.AutoSize = false;
             this.btnAgregar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnAgregar.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnAgregar.Size = new System.Drawing.Size(90, 85);
+            this.btnAgregar.Size = new System.Drawing.Size(88, 85);
             this.btnAgregar.Text = "Agregar";
             this.btnAgregar.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnAgregar.Click += new System.EventHandler(this.btnAgregar_Click);
@@ -133,7 +133,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator11.Name = "toolStripSeparator11";
             this.toolStripSeparator11.AutoSize = false;
-            this.toolStripSeparator11.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator11.Size = new System.Drawing.Size(6, 85);
             // 
             // btnRep
             // 
@@ -141,7 +141,7 @@ namespace BelreVex
             this.btnRep.AutoSize = false;
             this.btnRep.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnRep.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnRep.Size = new System.Drawing.Size(90, 85);
+            this.btnRep.Size = new System.Drawing.Size(88, 85);
             this.btnRep.Text = "Resumen";
             this.btnRep.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnRep.Click += new System.EventHandler(this.btnRep_Click);
@@ -150,7 +150,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator2.Name = "toolStripSeparator2";
             this.toolStripSeparator2.AutoSize = false;
-            this.toolStripSeparator2.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator2.Size = new System.Drawing.Size(6, 85);
             // 
             // btngraficar
             // 
@@ -158,7 +158,7 @@ namespace BelreVex
             this.btngraficar.AutoSize = false;
             this.btngraficar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btngraficar.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btngraficar.Size = new System.Drawing.Size(90, 85);
+            this.btngraficar.Size = new System.Drawing.Size(88, 85);
             this.btngraficar.Text = "Graficar";
             this.btngraficar.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btngraficar.Click += new System.EventHandler(this.btngraficar_Click);
@@ -167,7 +167,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator3.Name = "toolStripSeparator3";
             this.toolStripSeparator3.AutoSize = false;
-            this.toolStripSeparator3.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator3.Size = new System.Drawing.Size(6, 85);
             // 
             // btnEditar
             // 
@@ -175,7 +175,7 @@ namespace BelreVex
             this.btnEditar.AutoSize = false;
             this.btnEditar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnEditar.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnEditar.Size = new System.Drawing.Size(90, 85);
+            this.btnEditar.Size = new System.Drawing.Size(88, 85);
             this.btnEditar.Text = "Editar";
             this.btnEditar.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnEditar.Click += new System.EventHandler(this.btnEditar_Click);
@@ -184,7 +184,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator6.Name = "toolStripSeparator6";
             this.toolStripSeparator6.AutoSize = false;
-            this.toolStripSeparator6.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator6.Size = new System.Drawing.Size(6, 85);
             // 
             // btnEliminarr
             // 
@@ -192,7 +192,7 @@ namespace BelreVex
             this.btnEliminarr.AutoSize = false;
             this.btnEliminarr.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnEliminarr.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnEliminarr.Size = new System.Drawing.Size(90, 85);
+            this.btnEliminarr.Size = new System.Drawing.Size(88, 85);
             this.btnEliminarr.Text = "Eliminar";
             this.btnEliminarr.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnEliminarr.Click += new System.EventHandler(this.btnEliminar_Click);
@@ -201,7 +201,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator13.Name = "toolStripSeparator13";
             this.toolStripSeparator13.AutoSize = false;
-            this.toolStripSeparator13.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator13.Size = new System.Drawing.Size(6, 85);
             // 
             // impresionbtn
             // 
@@ -209,7 +209,7 @@ namespace BelreVex
             this.impresionbtn.AutoSize = false;
             this.impresionbtn.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.impresionbtn.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.impresionbtn.Size = new System.Drawing.Size(90, 85);
+            this.impresionbtn.Size = new System.Drawing.Size(88, 85);
             this.impresionbtn.Text = "Imprimir WO";
             this.impresionbtn.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.impresionbtn.Click += new System.EventHandler(this.toolStripButton1_Click);
@@ -218,7 +218,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator8.Name = "toolStripSeparator8";
             this.toolStripSeparator8.AutoSize = false;
-            this.toolStripSeparator8.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator8.Size = new System.Drawing.Size(6, 85);
             // 
             // refreshbtn
             // 
@@ -226,7 +226,7 @@ namespace BelreVex
             this.refreshbtn.AutoSize = false;
             this.refreshbtn.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.refreshbtn.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.refreshbtn.Size = new System.Drawing.Size(90, 85);
+            this.refreshbtn.Size = new System.Drawing.Size(88, 85);
             this.refreshbtn.Text = "Actualizar";
             this.refreshbtn.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.refreshbtn.Click += new System.EventHandler(this.actual_Click);
@@ -235,7 +235,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator12.Name = "toolStripSeparator12";
             this.toolStripSeparator12.AutoSize = false;
-            this.toolStripSeparator12.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator12.Size = new System.Drawing.Size(6, 85);
             // 
             // wo
             // 
@@ -243,7 +243,7 @@ namespace BelreVex
             this.wo.AutoSize = false;
             this.wo.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.wo.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.wo.Size = new System.Drawing.Size(90, 85);
+            this.wo.Size = new System.Drawing.Size(88, 85);
             this.wo.Text = "WO";
             this.wo.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.wo.Click += new System.EventHandler(this.wo_Click);
@@ -252,7 +252,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator9.Name = "toolStripSeparator9";
             this.toolStripSeparator9.AutoSize = false;
-            this.toolStripSeparator9.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator9.Size = new System.Drawing.Size(6, 85);
             // 
             // btnIngeniero
             // 
@@ -260,7 +260,7 @@ namespace BelreVex
             this.btnIngeniero.AutoSize = false;
             this.btnIngeniero.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnIngeniero.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnIngeniero.Size = new System.Drawing.Size(90, 85);
+            this.btnIngeniero.Size = new System.Drawing.Size(88, 85);
             this.btnIngeniero.Text = "Ingeniero";
             this.btnIngeniero.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnIngeniero.Click += new System.EventHandler(this.btnIngeniero_Click);
@@ -269,7 +269,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator16.Name = "toolStripSeparator16";
             this.toolStripSeparator16.AutoSize = false;
-            this.toolStripSeparator16.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator16.Size = new System.Drawing.Size(6, 85);
             // 
             // btnCancelar
             // 
@@ -277,7 +277,7 @@ namespace BelreVex
             this.btnCancelar.AutoSize = false;
             this.btnCancelar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnCancelar.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnCancelar.Size = new System.Drawing.Size(90, 85);
+            this.btnCancelar.Size = new System.Drawing.Size(88, 85);
             this.btnCancelar.Text = "Cerrar";
             this.btnCancelar.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnCancelar.Click += new System.EventHandler(this.btnCancelar_Click);
@@ -286,7 +286,7 @@ namespace BelreVex
             // 
             this.toolStripSeparator10.Name = "toolStripSeparator10";
             this.toolStripSeparator10.AutoSize = false;
-            this.toolStripSeparator10.Size = new System.Drawing.Size(20, 85);
+            this.toolStripSeparator10.Size = new System.Drawing.Size(6, 85);
             // 
             // btnTurnosGP12
             // 
@@ -294,7 +294,7 @@ namespace BelreVex
             this.btnTurnosGP12.AutoSize = false;
             this.btnTurnosGP12.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular);
             this.btnTurnosGP12.ForeColor = System.Drawing.SystemColors.ButtonHighlight;
-            this.btnTurnosGP12.Size = new System.Drawing.Size(90, 85);
+            this.btnTurnosGP12.Size = new System.Drawing.Size(88, 85);
             this.btnTurnosGP12.Text = "Turnos";
             this.btnTurnosGP12.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
             this.btnTurnosGP12.Click += new System.EventHandler(this.btnTurnosGP12_Click);
@@ -466,45 +466,45 @@ namespace BelreVex
             // pictureBoxModelo
             // 
             this.pictureBoxModelo.Name = "pictureBoxModelo";
-            this.pictureBoxModelo.Location = new System.Drawing.Point(12, 220);
-            this.pictureBoxModelo.Size = new System.Drawing.Size(600, 330);
+            this.pictureBoxModelo.Location = new System.Drawing.Point(12, 205);
+            this.pictureBoxModelo.Size = new System.Drawing.Size(600, 220);
             this.pictureBoxModelo.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
             this.pictureBoxModelo.Visible = false;
             // 
             // picModelo
             // 
             this.picModelo.Name = "picModelo";
-            this.picModelo.Location = new System.Drawing.Point(12, 220);
-            this.picModelo.Size = new System.Drawing.Size(600, 330);
+            this.picModelo.Location = new System.Drawing.Point(12, 205);
+            this.picModelo.Size = new System.Drawing.Size(600, 220);
             this.picModelo.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
             this.picModelo.Visible = false;
             // 
             // a
             // 
             this.a.Name = "a";
-            this.a.Location = new System.Drawing.Point(12, 560);
+            this.a.Location = new System.Drawing.Point(12, 430);
             this.a.Size = new System.Drawing.Size(10, 10);
             this.a.Visible = false;
             // 
             // pictureBox1
             // 
             this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.Location = new System.Drawing.Point(25, 560);
+            this.pictureBox1.Location = new System.Drawing.Point(25, 430);
             this.pictureBox1.Size = new System.Drawing.Size(10, 10);
             this.pictureBox1.Visible = false;
             // 
             // panelCaja
             // 
             this.panelCaja.Name = "panelCaja";
-            this.panelCaja.Location = new System.Drawing.Point(620, 220);
-            this.panelCaja.Size = new System.Drawing.Size(330, 330);
+            this.panelCaja.Location = new System.Drawing.Point(620, 205);
+            this.panelCaja.Size = new System.Drawing.Size(330, 220);
             this.panelCaja.BackColor = System.Drawing.Color.FromArgb(45, 45, 45);
             // 
             // panelDefectos
             // 
             this.panelDefectos.Name = "panelDefectos";
-            this.panelDefectos.Location = new System.Drawing.Point(12, 560);
-            this.panelDefectos.Size = new System.Drawing.Size(938, 235);
+            this.panelDefectos.Location = new System.Drawing.Point(12, 432);
+            this.panelDefectos.Size = new System.Drawing.Size(938, 238);
             this.panelDefectos.Visible = false;
             this.panelDefectos.AutoScroll = true;
             // 
@@ -512,19 +512,19 @@ namespace BelreVex
             // 
             this.PanelJPH.Name = "PanelJPH";
             this.PanelJPH.Location = new System.Drawing.Point(960, 95);
-            this.PanelJPH.Size = new System.Drawing.Size(310, 120);
+            this.PanelJPH.Size = new System.Drawing.Size(310, 105);
             this.PanelJPH.Visible = false;
             // 
             // chart1
             // 
             this.chart1.Name = "chart1";
-            this.chart1.Location = new System.Drawing.Point(960, 220);
-            this.chart1.Size = new System.Drawing.Size(310, 330);
+            this.chart1.Location = new System.Drawing.Point(960, 205);
+            this.chart1.Size = new System.Drawing.Size(310, 220);
             // 
             // label6
             // 
             this.label6.Name = "label6";
-            this.label6.Location = new System.Drawing.Point(960, 555);
+            this.label6.Location = new System.Drawing.Point(960, 428);
             this.label6.Size = new System.Drawing.Size(150, 25);
             this.label6.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Bold);
             this.label6.ForeColor = System.Drawing.Color.White;
@@ -534,7 +534,7 @@ namespace BelreVex
             // label7
             // 
             this.label7.Name = "label7";
-            this.label7.Location = new System.Drawing.Point(1115, 555);
+            this.label7.Location = new System.Drawing.Point(1115, 428);
             this.label7.Size = new System.Drawing.Size(155, 25);
             this.label7.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Bold);
             this.label7.ForeColor = System.Drawing.Color.White;
@@ -544,7 +544,7 @@ namespace BelreVex
             // label14
             // 
             this.label14.Name = "label14";
-            this.label14.Location = new System.Drawing.Point(960, 580);
+            this.label14.Location = new System.Drawing.Point(960, 452);
             this.label14.Size = new System.Drawing.Size(150, 50);
             this.label14.Font = new System.Drawing.Font("Microsoft Sans Serif", 20F, System.Drawing.FontStyle.Bold);
             this.label14.ForeColor = System.Drawing.Color.White;
@@ -553,7 +553,7 @@ namespace BelreVex
             // label20
             // 
             this.label20.Name = "label20";
-            this.label20.Location = new System.Drawing.Point(1115, 580);
+            this.label20.Location = new System.Drawing.Point(1115, 452);
             this.label20.Size = new System.Drawing.Size(155, 50);
             this.label20.Font = new System.Drawing.Font("Microsoft Sans Serif", 20F, System.Drawing.FontStyle.Bold);
             this.label20.ForeColor = System.Drawing.Color.White;
@@ -562,7 +562,7 @@ namespace BelreVex
             // label10
             // 
             this.label10.Name = "label10";
-            this.label10.Location = new System.Drawing.Point(960, 635);
+            this.label10.Location = new System.Drawing.Point(960, 503);
             this.label10.Size = new System.Drawing.Size(310, 25);
             this.label10.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular);
             this.label10.ForeColor = System.Drawing.Color.White;
@@ -571,7 +571,7 @@ namespace BelreVex
             // label8
             // 
             this.label8.Name = "label8";
-            this.label8.Location = new System.Drawing.Point(960, 660);
+            this.label8.Location = new System.Drawing.Point(960, 528);
             this.label8.Size = new System.Drawing.Size(60, 25);
             this.label8.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular);
             this.label8.ForeColor = System.Drawing.Color.White;
@@ -581,7 +581,7 @@ namespace BelreVex
             // label11
             // 
             this.label11.Name = "label11";
-            this.label11.Location = new System.Drawing.Point(1020, 655);
+            this.label11.Location = new System.Drawing.Point(1020, 523);
             this.label11.Size = new System.Drawing.Size(90, 40);
             this.label11.Font = new System.Drawing.Font("Microsoft Sans Serif", 20F, System.Drawing.FontStyle.Bold);
             this.label11.ForeColor = System.Drawing.Color.White;
@@ -590,7 +590,7 @@ namespace BelreVex
             // label9
             // 
             this.label9.Name = "label9";
-            this.label9.Location = new System.Drawing.Point(1115, 660);
+            this.label9.Location = new System.Drawing.Point(1115, 528);
             this.label9.Size = new System.Drawing.Size(60, 25);
             this.label9.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular);
             this.label9.ForeColor = System.Drawing.Color.White;
@@ -600,7 +600,7 @@ namespace BelreVex
             // label12
             // 
             this.label12.Name = "label12";
-            this.label12.Location = new System.Drawing.Point(1175, 655);
+            this.label12.Location = new System.Drawing.Point(1175, 523);
             this.label12.Size = new System.Drawing.Size(95, 40);
             this.label12.Font = new System.Drawing.Font("Microsoft Sans Serif", 20F, System.Drawing.FontStyle.Bold);
             this.label12.ForeColor = System.Drawing.Color.White;
@@ -609,7 +609,7 @@ namespace BelreVex
             // label15
             // 
             this.label15.Name = "label15";
-            this.label15.Location = new System.Drawing.Point(960, 700);
+            this.label15.Location = new System.Drawing.Point(960, 565);
             this.label15.Size = new System.Drawing.Size(310, 20);
             this.label15.Font = new System.Drawing.Font("Microsoft Sans Serif", 10F, System.Drawing.FontStyle.Regular);
             this.label15.ForeColor = System.Drawing.Color.White;
@@ -619,7 +619,7 @@ namespace BelreVex
             // label17
             // 
             this.label17.Name = "label17";
-            this.label17.Location = new System.Drawing.Point(960, 780);
+            this.label17.Location = new System.Drawing.Point(960, 655);
             this.label17.Size = new System.Drawing.Size(100, 15);
             this.label17.Font = new System.Drawing.Font("Microsoft Sans Serif", 8F, System.Drawing.FontStyle.Regular);
             this.label17.ForeColor = System.Drawing.Color.White;
@@ -628,7 +628,7 @@ namespace BelreVex
             // label18
             // 
             this.label18.Name = "label18";
-            this.label18.Location = new System.Drawing.Point(1060, 780);
+            this.label18.Location = new System.Drawing.Point(1060, 655);
             this.label18.Size = new System.Drawing.Size(100, 15);
             this.label18.Font = new System.Drawing.Font("Microsoft Sans Serif", 8F, System.Drawing.FontStyle.Regular);
             this.label18.ForeColor = System.Drawing.Color.White;
@@ -637,7 +637,7 @@ namespace BelreVex
             // label19
             // 
             this.label19.Name = "label19";
-            this.label19.Location = new System.Drawing.Point(1160, 780);
+            this.label19.Location = new System.Drawing.Point(1160, 655);
             this.label19.Size = new System.Drawing.Size(100, 15);
             this.label19.Font = new System.Drawing.Font("Microsoft Sans Serif", 8F, System.Drawing.FontStyle.Regular);
             this.label19.ForeColor = System.Drawing.Color.White;
@@ -646,8 +646,8 @@ namespace BelreVex
             // listHistorial
             // 
             this.listHistorial.Name = "listHistorial";
-            this.listHistorial.Location = new System.Drawing.Point(960, 720);
-            this.listHistorial.Size = new System.Drawing.Size(310, 60);
+            this.listHistorial.Location = new System.Drawing.Point(960, 587);
+            this.listHistorial.Size = new System.Drawing.Size(310, 80);
             this.listHistorial.DrawMode = System.Windows.Forms.DrawMode.OwnerDrawFixed;
             this.listHistorial.ItemHeight = 20;
             this.listHistorial.SelectedIndexChanged += new System.EventHandler(this.listHistorial_SelectedIndexChanged);
@@ -683,7 +683,7 @@ namespace BelreVex
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.FromArgb(60, 60, 60);
-            this.ClientSize = new System.Drawing.Size(1280, 900);
+            this.ClientSize = new System.Drawing.Size(1280, 768);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Name = "MenuOperadorPintura";

@@ -44,8 +44,8 @@ namespace BelreVex
     {
         /// <summary>
         /// The mutex is created asking for initial ownership. The first process gets it, and the
-        /// zero-timeout WaitOne in Main then succeeds recursively on the same thread. Any later
-        /// process does not get ownership, so its WaitOne fails at once.
+        /// zero-timeout WaitOne in Main then succeeds recursively on the same thread. On Windows any
+        /// later process does not get ownership, so its WaitOne fails at once.
         /// </summary>
         public static System.Threading.Mutex mutex = new System.Threading.Mutex(true, "MyUniqueAppMutexx");
         public static double ancho, alto;
@@ -547,6 +547,30 @@ CREATE TABLE IF NOT EXISTS MultiPartInputMap (
             }
         }
 
+        private static FileStream instanciaUnica;
+
+        /// <summary>
+        /// Outside Windows (Mono) a named mutex is local to its process and never sees another
+        /// instance, so there an exclusive lock on a file beside respaldo.db, held until the
+        /// process ends, does. On Windows the mutex alone decides.
+        /// </summary>
+        private static bool BloquearInstanciaUnica()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) return true;
+            try
+            {
+                instanciaUnica = new FileStream(Path.Combine(Path.GetDirectoryName(dbPath), "respaldo.db.instancia"),
+                    FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                instanciaUnica.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                instanciaUnica?.Dispose();
+                return false;
+            }
+        }
+
         [STAThread]
         static void Main()
         {
@@ -581,7 +605,7 @@ CREATE TABLE IF NOT EXISTS MultiPartInputMap (
             }
 
             // With a zero timeout, WaitOne returns at once instead of blocking.
-            if (!mutex.WaitOne(TimeSpan.Zero, true))
+            if (!mutex.WaitOne(TimeSpan.Zero, true) || !BloquearInstanciaUnica())
             {
                 MessageBox.Show("El programa ya está en ejecución.", "Advertencia",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -23,4 +23,6 @@ set -e
 total=$(grep -oE 'Total: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
 failed=$(( $(grep -oE 'Failed: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) + $(grep -oE 'Errors: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) ))
 echo "$((total - failed)) passed, $failed failed"
+# A runner that stops before its summary ran no complete suite.
+[ "$total" -gt 0 ] || exit 1
 exit $rc

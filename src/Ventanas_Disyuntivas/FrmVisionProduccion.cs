@@ -311,10 +311,14 @@ namespace BelreVex.Ventanas_Disyuntivas
                 da.Fill(dt);
                 cmbModelos.DisplayMember = "modelo";
                 cmbModelos.ValueMember   = "modelo";
+                // Binding selects the first row and raises SelectedIndexChanged; the handler is
+                // detached meanwhile, so that row's model is not loaded behind an empty combo.
+                cmbModelos.SelectedIndexChanged -= CmbModelos_Changed;
                 cmbModelos.DataSource    = dt;
                 // The list starts with no selection. CmbModelos_Changed ignores index -1, so
                 // nothing loads until the operator picks a model.
                 cmbModelos.SelectedIndex = -1;
+                cmbModelos.SelectedIndexChanged += CmbModelos_Changed;
             }
             catch (Exception ex) { MessageBox.Show("Error cargando modelos:\n" + ex.Message); }
         }

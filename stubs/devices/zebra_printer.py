@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
-"""usage: zebra_printer.py PORT [--ctl FILE] [ribbon_out=1 paper_out=1 paused=1 head_open=1 ...]
-Stand-in Zebra label printer on 127.0.0.1:PORT (9100 on a real one). Answers ~HS (three STX..ETX
+"""usage: zebra_printer.py PORT [--host 127.0.0.1] [--ctl FILE] [ribbon_out=1 paper_out=1 paused=1 head_open=1 ...]
+Stand-in Zebra label printer on HOST:PORT (default 127.0.0.1; another loopback address lets a test own
+the fixed port) (9100 on a real one). Answers ~HS (three STX..ETX
 status strings; paper out and pause in the first, head up and ribbon out in the second), ~HQES
 (error/warning flags) and SGD `! U1 getvar "name"` (device.status, ezpl.print_method, ribbon.status,
 media.status, head.latch, other names from the state). ZPL formats (^XA...^XZ) are counted and
@@ -87,6 +88,7 @@ if __name__ == '__main__':
     for item in pos[1:]:
         command(item)
     watch_control(opts.get('ctl'), command)
-    srv = Server(('127.0.0.1', int(pos[0])), Handler)
-    log('Zebra en 127.0.0.1:%s' % pos[0])
+    host = opts.get('host', '127.0.0.1')
+    srv = Server((host, int(pos[0])), Handler)
+    log('Zebra en %s:%s' % (host, pos[0]))
     srv.serve_forever()

@@ -196,7 +196,7 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
         }
 
         /// <summary>Opens Estadisticas with the given choices and presses "Generar reporte".</summary>
-        private List<string> GenerarReporte(string linea, DateTime dia, string turno)
+        private List<string> GenerarReporte(string linea, DateTime dia, string turno, string correo = "ingenieria@planta.mx")
         {
             using (var form = new Reporte_esta())
             using (var dialogos = new Dialogos())
@@ -205,7 +205,7 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
                 Campo<ComboBox>(form, "comboBoxPeriodo").SelectedItem = "1 Día";
                 Campo<ComboBox>(form, "comboBoxTurno").SelectedItem = turno;
                 Campo<ComboBox>(form, "comboBoxLinea").SelectedItem = linea;
-                Campo<TextBox>(form, "txtCorreo").Text = "ingenieria@planta.mx";
+                Campo<TextBox>(form, "txtCorreo").Text = correo;
                 Llamar(form, "btnGenerarGrafico_Click", form, EventArgs.Empty);
                 return dialogos.Vistos;
             }
@@ -277,8 +277,10 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             finally { BorrarPiezas(linea); }
         }
 
-        [Fact]
-        public void FailedExportReportsItsErrorAndWritesNothing()
+        [Theory]
+        [InlineData("ingenieria@planta.mx", false, "Error: ")]                  // no C:\Reportes folder
+        [InlineData("ingenieria.planta.mx", true, "ingrese un correo válido")]  // address without '@'
+        public void ExportThatFailsOrIsRefusedReportsItAndWritesNothing(string correo, bool conCarpeta, string mensaje)
         {
             string linea = "T-LIN-" + clave;
             DateTime dia = new DateTime(2020, 3, 12);
@@ -286,11 +288,12 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             PiezaPintada(linea, "PZA-A", dia.AddHours(9), 1, 0);
             try
             {
-                string dir = Carpeta();   // without the C:\Reportes folder
-                var vistos = GenerarReporte(linea, dia, "TODOS LOS TURNOS");
+                string dir = Carpeta();
+                if (conCarpeta) Directory.CreateDirectory(Path.Combine(dir, @"C:\Reportes"));
+                var vistos = GenerarReporte(linea, dia, "TODOS LOS TURNOS", correo);
 
-                Assert.Contains(vistos, v => v.Contains("Error: "));
-                Assert.DoesNotContain(vistos, v => v.Contains("Exportación a Excel completada"));
+                // One message, the error or the refusal, and no file.
+                Assert.Contains(mensaje, Assert.Single(vistos));
                 Assert.Empty(Directory.GetFiles(dir, "*", SearchOption.AllDirectories));
             }
             finally { BorrarPiezas(linea); }

@@ -174,8 +174,8 @@ VALUES (@m, @m, 2, 2, 0, 0, 'TEXTO', 'Arial', 10, 0), (@m, 'QR-UIP', 30, 4, 15, 
                     CallPrivate(typeof(UIPRINTER), form, "btnImprimir_Click", null, EventArgs.Empty);
                     string pdf = WaitNewPdf("PRINTERSINGLE", antes);
                     Assert.NotNull(pdf);
-                    // 50 x 25 mm, the form's default size, is 142 x 71 points.
-                    Assert.Contains("141", Run("pdfinfo", "\"" + pdf + "\""));
+                    // 50 x 25 mm, the form's default size, is a 141 x 70 point page.
+                    Assert.Contains("MediaBox [0 0 141 70]", File.ReadAllText(pdf));
                 }
             }
             finally

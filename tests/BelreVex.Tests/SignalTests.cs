@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Data;
 using System.Data.SQLite;
@@ -62,12 +61,15 @@ namespace BelreVex.Tests
 
         static string NewHost() { return "127.0.0." + Interlocked.Increment(ref nextHost); }
 
-        // appSettings is read-only at run time; the tests point the serial port settings at a pty.
+        // appSettings is read-only at run time; the tests point the serial port settings at a pty
+        // through Mono's cached configuration (what ConfigurationManager.AppSettings reads).
         static void SetAppSetting(string key, string value)
         {
-            NameValueCollection s = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s, false);
-            s[key] = value;
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(system);
+            config.AppSettings.Settings.Remove(key);
+            if (value != null) config.AppSettings.Settings.Add(key, value);
+            Assert.Equal(value, ConfigurationManager.AppSettings[key]);
         }
 
         static void RequirePtyShim()
@@ -173,7 +175,15 @@ namespace BelreVex.Tests
             public void Dispose()
             {
                 // The supervisor's close prompt is not part of these jobs.
-                try { Set(Form, "_allowClose", true); Form.Close(); Form.Dispose(); } catch { }
+                try
+                {
+                    Call(Form, "DetenerPlcr");
+                    Call(Form, "DetenerTemporizador");
+                    var puerto = (System.IO.Ports.SerialPort)Get(Form, "puerto");
+                    if (puerto != null && puerto.IsOpen) puerto.Close();
+                    Set(Form, "_allowClose", true); Form.Close(); Form.Dispose();
+                }
+                catch { }
                 Pump(200);
                 Program.dbPath = oldDb; Program.modelo = "";
                 try

@@ -14,10 +14,6 @@ namespace BelreVex.Tests
     // frames against the model's master ROI pictures (ConfigVision) and its Lab colour profile.
     public class VisionTests
     {
-        // WinForms (GTK 2 under Mono) must be up before OpenCV's native library (GTK 3) is loaded,
-        // as in the program, where Login exists first; the other order aborts the process.
-        static VisionTests() { new System.Windows.Forms.Control().Dispose(); }
-
         // Frame 640x480, part ROI (160,120,320,240), one sub-ROI over the lettering (ROI-relative).
         private static readonly Rectangle Roi = new Rectangle(160, 120, 320, 240);
         private static readonly List<Rectangle> SubRois = new List<Rectangle> { new Rectangle(30, 80, 260, 80) };

@@ -13,9 +13,13 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    /// <summary>The stand-in Zebra (stubs/devices/zebra_printer.py) on 127.0.0.1:9100, driven by its control file.</summary>
+    /// <summary>
+    /// The stand-in Zebra (stubs/devices/zebra_printer.py) on its own loopback address, port 9100,
+    /// driven by its control file; zebra_monitor_ip points at it.
+    /// </summary>
     public sealed class ZebraStandIn : IDisposable
     {
+        public const string Ip = "127.0.38.1";
         private readonly Process proc;
         public readonly string Ctl = Path.Combine(Path.GetTempPath(), "zebra-test-" + Guid.NewGuid().ToString("N") + ".ctl");
 
@@ -23,12 +27,14 @@ namespace BelreVex.Tests
 
         private ZebraStandIn(string script)
         {
-            proc = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" 9100 --ctl \"{Ctl}\"")
+            proc = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" 9100 --host {Ip} --ctl \"{Ctl}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            proc.OutputDataReceived += (s, e) => { };   // its log is drained, so it never blocks on a full pipe
+            proc.BeginOutputReadLine();
             for (int i = 0; i < 50 && !Escucha(); i++) Thread.Sleep(100);
             Thread.Sleep(200);
             if (proc.HasExited)
-                throw new InvalidOperationException("La Zebra de prueba no arranco (127.0.0.1:9100 ocupado?): " + proc.StandardError.ReadToEnd());
+                throw new InvalidOperationException("La Zebra de prueba no arranco en " + Ip + ":9100: " + proc.StandardError.ReadToEnd());
         }
 
         private static string Ruta([CallerFilePath] string here = "") =>
@@ -36,7 +42,7 @@ namespace BelreVex.Tests
 
         private static bool Escucha()
         {
-            try { using (var c = new TcpClient("127.0.0.1", 9100)) return true; } catch { return false; }
+            try { using (var c = new TcpClient(Ip, 9100)) return true; } catch { return false; }
         }
 
         /// <summary>Applies "ribbon_out=1"-style commands and waits until the stand-in has taken them.</summary>
@@ -70,10 +76,10 @@ namespace BelreVex.Tests
         public void MonitorLeeElEstadoDeLaZebraConfigurada(string estado, bool ribbon, bool papel, bool pausa, string mensaje)
         {
             zebra.Estado(estado);
-            Program.ZebraMonitorIp = "127.0.0.1";
+            Program.ZebraMonitorIp = ZebraStandIn.Ip;
             var s = new ZebraStatusProvider("PRINTERSINGLE").ReadRibbonStatus();
             Assert.True(s.IsOnline, s.Message);
-            Assert.Equal("127.0.0.1:9100", s.Endpoint);
+            Assert.Equal(ZebraStandIn.Ip + ":9100", s.Endpoint);
             Assert.Equal(ribbon, s.IsRibbonOut);
             Assert.Equal(papel, s.IsPaperOut);
             Assert.Equal(pausa, s.IsPaused);
@@ -83,15 +89,15 @@ namespace BelreVex.Tests
         [Fact]
         public void ImpresoraInalcanzableEnIpConfiguradaEsFueraDeLinea()
         {
-            // Nothing listens on 127.0.0.2:9100; a configured IP is the only endpoint tried.
-            Program.ZebraMonitorIp = "127.0.0.2";
+            // Nothing listens on 127.0.38.2:9100; a configured IP is the only endpoint tried.
+            Program.ZebraMonitorIp = "127.0.38.2";
             try
             {
                 var s = new ZebraStatusProvider("PRINTERSINGLE").ReadRibbonStatus();
                 Assert.False(s.IsOnline);
-                Assert.Equal("127.0.0.2:9100", s.Endpoint);
+                Assert.Equal("127.0.38.2:9100", s.Endpoint);
             }
-            finally { Program.ZebraMonitorIp = "127.0.0.1"; }
+            finally { Program.ZebraMonitorIp = ZebraStandIn.Ip; }
         }
 
         [Fact]
@@ -132,6 +138,37 @@ namespace BelreVex.Tests
                 Program.dbPath = viejaDb;
                 SQLiteConnection.ClearAllPools();
                 File.Delete(db);
+            }
+        }
+
+        // The ribbon-out dialog takes only a resin ribbon (JXB…) and only once the printer no longer
+        // reports ribbon out; then the change is in MySQL and the dialog is resolved.
+        [Theory]
+        [InlineData("ABC-123", 0, false, "Ribbon incorrecto. Debe ser ribbon de resina e iniciar con JXB.")]
+        [InlineData("JXB-", 1, false, "La impresora aun manda RIBBON OUT. Cambie el ribbon y escanee de nuevo.")]
+        [InlineData("jxb-", 0, true, "")]
+        public void DialogoDeRibbonAceptaSoloRibbonDeResinaConLaImpresoraRecuperada(string prefijo, int ribbonOut, bool resuelto, string mensaje)
+        {
+            string codigo = prefijo + Guid.NewGuid().ToString("N").Substring(0, 8);
+            zebra.Estado("ribbon_out=" + ribbonOut);
+            Program.ZebraMonitorIp = ZebraStandIn.Ip;
+            var estado = new ZebraStatusProvider("PRINTERSINGLE").ReadRibbonStatus();
+            using (var dlg = new ZebraRibbonValidationForm("PRINTERSINGLE", estado))
+            {
+                var t = typeof(ZebraRibbonValidationForm);
+                var f = BindingFlags.Instance | BindingFlags.NonPublic;
+                ((System.Windows.Forms.TextBox)t.GetField("txtRibbon", f).GetValue(dlg)).Text = codigo;
+                t.GetMethod("SaveRibbon", f).Invoke(dlg, null);
+                Assert.Equal(resuelto, dlg.WasResolved);
+                if (!resuelto)
+                    Assert.Equal(mensaje, ((System.Windows.Forms.Label)t.GetField("lblStatus", f).GetValue(dlg)).Text);
+            }
+            using (var c = Conexion.ObtenerConexion())
+            {
+                c.Open();
+                var cmd = new MySqlCommand("DELETE FROM ZebraRibbonCambios WHERE ribbon_codigo=@c", c);
+                cmd.Parameters.AddWithValue("@c", codigo);
+                Assert.Equal(resuelto ? 1 : 0, cmd.ExecuteNonQuery());
             }
         }
 
