@@ -174,12 +174,13 @@ namespace BelreVex
         {
             if (_warningPanel == null)
             {
-                _warningPanel = new Panel { Height = 70, Dock = DockStyle.Top, BackColor = Color.Red, Visible = false };
+                // Over the top of the model picture, so the model, line and defect inputs stay usable.
+                _warningPanel = new Panel { Bounds = new Rectangle(pictureBoxModelo.Left, pictureBoxModelo.Top, panelCaja.Right - pictureBoxModelo.Left, 70), BackColor = Color.Red, Visible = false };
                 _warningLabel = new Label
                 {
                     Dock = DockStyle.Fill,
                     ForeColor = Color.White,
-                    Font = new Font("Segoe UI", 16, FontStyle.Bold),
+                    Font = new Font("Segoe UI", 13, FontStyle.Bold),
                     TextAlign = ContentAlignment.MiddleCenter
                 };
                 _warningPanel.Controls.Add(_warningLabel);

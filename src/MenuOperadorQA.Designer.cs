@@ -666,7 +666,9 @@ namespace BelreVex
             // MenuOperadorQA
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            // None: Mono's default font measures larger than the 6x13 it was laid out with and
+            // would rescale (and push the footer off the 1920x1080 screen).
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(60)))), ((int)(((byte)(60)))), ((int)(((byte)(60)))));
             this.ClientSize = new System.Drawing.Size(1920, 1032);
             this.Controls.Add(this.label16);

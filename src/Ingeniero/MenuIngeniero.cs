@@ -191,7 +191,8 @@ namespace BelreVex.Ingeniero
         }
 
         /// <summary>
-        /// Placed at x 730, just right of the Sistema tile, which ends at 587 + 132 = 719.
+        /// Placed just right of the Sistema tile (x 730 beside its end at 587 + 132 = 719), taken
+        /// from the tile itself because the designer controls are already scaled by then.
         /// BringToFront moves it to the top of the z-order, above the designer controls.
         /// </summary>
         private void AgregarAccesoLogsSistema()
@@ -206,7 +207,7 @@ namespace BelreVex.Ingeniero
                 BackColor = Color.FromArgb(70, 130, 180),
                 BorderStyle = BorderStyle.FixedSingle,
                 Cursor = Cursors.Hand,
-                Location = new Point(730, 445),
+                Location = new Point(label2.Right + 11, label2.Top - 2),
                 Size = new Size(110, 165)
             };
 

@@ -134,13 +134,6 @@ namespace BelreVex.Tests
             return cond();
         }
 
-        static void SetAppSetting(string key, string value)
-        {
-            NameValueCollection s = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s, false);
-            s[key] = value;
-        }
-
         void Sqlite(string sql, params object[] args)
         {
             using (var c = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
@@ -366,6 +359,9 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
                 Assert.Equal(1, rh.Recibos);
                 Assert.Equal("0", ((Label)Get(f, "txtContadorAmbos")).Text);
                 Assert.True(Until(() => Pdfs("PRINTERWO1") > wo1 && Pdfs("PRINTERWO2") > wo2, 20000), "Sin etiqueta en PRINTERWO1/PRINTERWO2.");
+                // After the box both sides' orders are checked again and the PLC reading goes on.
+                Assert.True(Until(() => !(bool)Get(f, "_procesandoOrden"), 30000));
+                Assert.True(((System.Windows.Forms.Timer)Get(f, "timerplcr")).Enabled);
             }
         }
 
@@ -420,30 +416,33 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
 
         // ---------------------------------------------------------------- job 32: POKAYOKE
 
-        string Maquina()
+        // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
+        // (stubs/pokayoke, created by stubs/services.sh); the test's rows are removed afterwards.
+        string Maquina(string parte)
         {
-            string path = Path.Combine(Path.GetTempPath(), "modesa-maquina-" + Guid.NewGuid().ToString("N") + ".db");
-            using (var c = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
+            string path = ConfigurationManager.AppSettings["MelmeVexDb"];
+            Assert.True(File.Exists(path), "Falta la base de la máquina POKAYOKE (stubs/pokayoke/start.sh): " + path);
+            limpiar.Add(new Accion(() =>
             {
-                c.Open();
-                using (var cmd = new SQLiteCommand("CREATE TABLE Result (RowID INTEGER PRIMARY KEY AUTOINCREMENT, PLCID TEXT, BatchID TEXT, Name TEXT, CreaterDT TEXT NOT NULL, PLPartNo TEXT);", c))
-                    cmd.ExecuteNonQuery();
-            }
-            SetAppSetting("MelmeVexDb", path);
-            limpiar.Add(new Accion(() => { SQLiteConnection.ClearAllPools(); File.Delete(path); }));
+                using (var c = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
+                {
+                    c.Open();
+                    using (var cmd = new SQLiteCommand("DELETE FROM Result WHERE PLPartNo = @p;", c)) { cmd.Parameters.AddWithValue("@p", parte); cmd.ExecuteNonQuery(); }
+                }
+            }));
             return path;
         }
 
-        static void Resultado(string maquina, string parte)
+        static long Resultado(string maquina, string parte)
         {
             using (var c = new SQLiteConnection("Data Source=" + maquina + ";Version=3;"))
             {
                 c.Open();
-                using (var cmd = new SQLiteCommand("INSERT INTO Result (PLCID, CreaterDT, PLPartNo) VALUES ('1', @d, @p);", c))
+                using (var cmd = new SQLiteCommand("INSERT INTO Result (PLCID, CreaterDT, PLPartNo) VALUES ('1', @d, @p); SELECT last_insert_rowid();", c))
                 {
                     cmd.Parameters.AddWithValue("@d", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.Parameters.AddWithValue("@p", parte);
-                    cmd.ExecuteNonQuery();
+                    return Convert.ToInt64(cmd.ExecuteScalar());
                 }
             }
         }
@@ -453,10 +452,9 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         {
             var item = Sap(2, 1, 48, 48);
             Modelo(item.Item, 2, "PIEZA POKAYOKE");
-            string maquina = Maquina();
+            string maquina = Maquina(item.Item);
             Program.modo = "POKAYOKE";
             var f = Abrir(new MenuOperadorPOKAYOKES());
-            SetAppSetting("MelmeVexDb", maquina); // the form's start re-reads appSettings
             var caja = (ComboBox)Get(f, "snp_ele");
             caja.SelectedIndex = 1;
             Set(f, "_tipoCaja", "carton");
@@ -473,11 +471,12 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
                 Call(input, "txtInput_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
             };
             respuesta.Start();
+            long ultima;
             try
             {
                 Resultado(maquina, item.Item);
                 Assert.True(Until(() => !txtModelo.Enabled, 20000), "El resultado de la máquina no inició el modelo.");
-                Resultado(maquina, item.Item);
+                ultima = Resultado(maquina, item.Item);
                 Assert.True(Until(() => txtCodigoWO.Visible && txtCodigoWO.Enabled, 30000), "La caja no llegó al SNP.");
                 Assert.Equal(1, item.Recibos);
                 txtCodigoWO.Text = item.Item;
@@ -485,7 +484,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             }
             finally { respuesta.Stop(); }
             Assert.True(txtModelo.Enabled);
-            Assert.Equal(1, SqliteCount("SELECT COUNT(*) FROM ResultLog WHERE RodID = '2' AND PLPartNo = @p0", item.Item));
+            Assert.Equal(1, SqliteCount("SELECT COUNT(*) FROM ResultLog WHERE RodID = @p0 AND PLPartNo = @p1", ultima.ToString(), item.Item));
             Assert.True(Until(() => MySqlRows("SELECT WorkOrder FROM Reporte WHERE CodigoQR = @p", item.Item).Rows.Cast<DataRow>()
                 .Count(r => r[0].ToString() == "WO0" + item.Key) == 2, 10000));
             // The newest machine row closed the box: polling it again must not start a new box.

@@ -53,7 +53,7 @@ namespace BelreVex.Tests
             Program.QAIN = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
             Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
             Program.finaIntegration = "NO"; Program.trazabilidad = "NO"; Program.espacio = "NO"; Program.sistemavision = "NO";
-            Program.PartesSimultaneas = 1; Program.testing = 0; Program.Planta = "P2"; Program.chequeo = 0;
+            Program.PartesSimultaneas = 1; Program.testing = 0; Program.OperatorScannerDeviceId = ""; Program.QaScannerDeviceId = ""; Program.Planta = "P2"; Program.chequeo = 0;
             Program.WO = ""; Program.snp = 0; Program.modelo = ""; Program.clientem = ""; Program.run = 0; Program.nominaCalidad = "";
             MultiRunProfileStore.RefreshGeneralDefaults();
             BelreVex.Services.SystemEventLogService.EnsureSchemaAndRetention();
@@ -69,7 +69,8 @@ namespace BelreVex.Tests
             MySql("DELETE FROM Reporte WHERE numestacion = @e; DELETE FROM CajaLog WHERE Estacion = @e; DELETE FROM LogImpresionEtiquetasSingle WHERE estacion = @e;");
             Sap("DELETE FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > " + sfesAntes);
             Program.dbPath = oldDb; Program.modelo = ""; Program.sap = 0; Program.workOrderSiNo = "NO"; Program.testing = 0; Program.QAIN = "NO";
-            Program.labelsingle = "NO"; Program.area = "";
+            Program.labelsingle = "NO"; Program.area = ""; Program.nominaCalidad = "";
+            MultiRunProfileStore.RefreshGeneralDefaults();
             SQLiteConnection.ClearAllPools();
             try { File.Delete(db); } catch { }
         }
@@ -163,10 +164,10 @@ namespace BelreVex.Tests
 
         static List<int> Celdas(MenuOperador f) => (List<int>)Get(f, "estadoCeldas");
 
-        MenuOperador AbrirConModelo()
+        MenuOperador AbrirConModelo(string scan = Modelo)
         {
             var f = Abrir();
-            Iniciar(f);
+            Iniciar(f, scan);
             Assert.True(Until(() => ((TextBox)Get(f, "txtCodigo")).Enabled && Program.WO == "WO5001" && Celdas(f).Count == 24, 20000),
                 "El modelo no arrancó con WO5001 y su caja de 24.");
             return f;
@@ -180,7 +181,7 @@ namespace BelreVex.Tests
         public void Job18_ModelScanFindsTheWorkOrderChecksMaterialsAndDrawsTheBox()
         {
             var f = AbrirConModelo();
-            var materiales = (DataTable)Get(f, "dtMaterials");
+            var materiales = f.dtMaterials;
             Assert.Equal(new[] { "MAT-CARCASA-01", "MAT-TORNILLO-M4", "MAT-ETIQUETA-01" },
                 materiales.Rows.Cast<DataRow>().Select(r => r["Componente"].ToString()).Where(c => c.StartsWith("MAT-")).ToArray());
             Assert.Equal(24, Program.snp);
@@ -196,8 +197,12 @@ namespace BelreVex.Tests
         {
             Local("INSERT INTO ModeloEstacion (modelo, snp, area) VALUES ('BVX-SINWO-" + estacion + "', 24, 'FRONTIER');");
             var f = Abrir();
-            Iniciar(f, "BVX-SINWO-" + estacion);
-            Assert.True(Until(() => Application.OpenForms.OfType<WOPForm>().Any(), 20000), "No se mostró el diagnóstico de WO.");
+            bool diagnostico = false;
+            using (Answer<WOPForm>(w => { diagnostico = true; w.Close(); }))
+            {
+                Iniciar(f, "BVX-SINWO-" + estacion);
+                Assert.True(Until(() => diagnostico, 40000), "No se mostró el diagnóstico de WO.");
+            }
             Assert.Equal("", Program.WO);
             Assert.True(((TextBox)Get(f, "txtCodigo")).Enabled);
             Assert.Empty(Celdas(f));
@@ -234,6 +239,9 @@ namespace BelreVex.Tests
             Assert.True(alerta, "La etiqueta equivocada no levantó Alerta.");
             Assert.Equal(3, (int)Get(f, "con"));
 
+            // A restart: the station closes and a new run of the program opens it again.
+            Set(f, "_allowClose", true); f.Close();
+            Program.modelo = ""; Program.WO = ""; Program.run = 0; Program.snp = 0;
             var g = AbrirConModelo();
             Assert.True(Until(() => Celdas(g).Count(c => c != 0) == 3, 5000), "La caja no se restauró tras reiniciar.");
         }
@@ -247,6 +255,7 @@ namespace BelreVex.Tests
         public void Job20_FullBoxReportsToSapAndClosesOnTheRightQaScan()
         {
             Program.testing = 1; // station setting: the first piece leaves the box one short
+            MultiRunProfileStore.RefreshGeneralDefaults();
             var f = AbrirConModelo();
             string s = estacion.Substring(4);
             bool refused = false;
@@ -278,7 +287,8 @@ namespace BelreVex.Tests
         public void Job21_ImprimirWithAnEngineerPrintsTheSingleLabelAndAdvancesTheCounter()
         {
             Program.labelsingle = "SI";
-            var f = AbrirConModelo();
+            MultiRunProfileStore.RefreshGeneralDefaults();
+            var f = AbrirConModelo(Modelo + "$"); // with single labels the visual-aid QR starts the model
             Program.area = "HighlandOpal"; // an area whose labels carry the station counter
             string dir = Path.Combine(Environment.GetEnvironmentVariable("LABELS_PDF_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF"), "PRINTERSINGLE");
             int pdfs = Directory.Exists(dir) ? Directory.GetFiles(dir).Length : 0;
@@ -304,6 +314,7 @@ namespace BelreVex.Tests
         public void Job23_QaOkCountsThePieceAndQaNgRecordsTheScannedDefect()
         {
             Program.labelsingle = "SI"; Program.QAIN = "SI"; Program.nominaCalidad = estacion + "Q";
+            MultiRunProfileStore.RefreshGeneralDefaults();
             MySql("INSERT INTO Defecto (NombreDefecto, Area) SELECT 'PJT GOLPE', 'FRONTIER' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM Defecto WHERE NombreDefecto = 'PJT GOLPE')");
             var f = Abrir();
             Iniciar(f, Modelo + "$");
@@ -311,6 +322,8 @@ namespace BelreVex.Tests
             string etiqueta = "BVX-T EST-01+" + DateTime.Now.ToString("MM/dd/yyyy");
 
             Escanear(f, Modelo + "$");
+            Assert.True(Until(() => Call(f, "GetOldestPrinterSinglePrintedLabel") != null, 10000), "MODEL$ no imprimió etiqueta viva.");
+            Pump(800); // the printed label is scannable after the station's delay
             Escanear(f, etiqueta);
             Assert.NotNull(Get(f, "qaTemp"));
             Escanear(f, "QAPROCESSOK");
@@ -318,6 +331,8 @@ namespace BelreVex.Tests
             Assert.Equal(1, (int)Get(f, "con"));
 
             Escanear(f, Modelo + "$");
+            Assert.True(Until(() => Call(f, "GetOldestPrinterSinglePrintedLabel") != null, 10000), "MODEL$ no imprimió etiqueta viva.");
+            Pump(800); // the printed label is scannable after the station's delay
             Escanear(f, etiqueta);
             string defecto = null;
             using (Answer<QaDefectScanForm>(q => Call(q, "TrySelect", "DEF:PJT GOLPE")))

@@ -140,7 +140,7 @@ namespace BelreVex.Tests
                 Program.sap = 0; Program.workOrderSiNo = "NO"; Program.olsdos = 0; Program.inspeccion = "NO"; Program.ensam_inspeccion = "NO";
                 Program.labelsingle = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
                 Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
-                Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1;
+                Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1; Program.MultiPartSignalMode = "NINGUNA";
                 Program.WO = ""; Program.snp = 0; Program.modelo = ""; Program.descripcion = ""; Program.clientem = "";
                 settings(this);
                 MultiRunProfileStore.RefreshGeneralDefaults(); // the station's settings, as a start-up after Img
@@ -170,6 +170,14 @@ namespace BelreVex.Tests
                     c.Open();
                     using (var cmd = new SQLiteCommand(sql, c)) { cmd.Parameters.AddWithValue("@m", Modelo); return Convert.ToInt32(cmd.ExecuteScalar()); }
                 }
+            }
+
+            /// <summary>Reporte rows (MySQL) written for a part number since the station was built.</summary>
+            public int Reportes(string numParte)
+            {
+                using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
+                using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM Reporte WHERE Id > @id AND CodigoQR = @m;", c))
+                { c.Open(); cmd.Parameters.AddWithValue("@id", reporteId); cmd.Parameters.AddWithValue("@m", numParte); return Convert.ToInt32(cmd.ExecuteScalar()); }
             }
 
             public void Dispose()
@@ -309,6 +317,7 @@ namespace BelreVex.Tests
                 Assert.Equal(1, st.Count());
             }
             SetAppSetting("CH340SerialPort", null);
+            File.Delete(link);
         }
 
         // ---------------------------------------------------------------- job 24
@@ -356,6 +365,7 @@ namespace BelreVex.Tests
                 var instance = service.GetProperty("Instance").GetValue(null);
                 service.GetMethod("Stop").Invoke(instance, new object[] { false });
                 SetAppSetting("Fx3gSerialPort", null);
+                File.Delete(link);
             }
         }
 
@@ -399,22 +409,136 @@ namespace BelreVex.Tests
                 st.LoadModel();
                 Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
                 Pump(1000);
-                plc.Send("M3.5=1");
+                // The modal runs its own message loop, so the steps taken while it is open run
+                // from a timer of that loop.
                 Alerta alerta = null;
-                Assert.True(Until(() => (alerta = Application.OpenForms.OfType<Alerta>().FirstOrDefault()) != null, 5000), "No se abrió el modal de alarma.");
-                plc.Send("pulse M2.0 400"); Pump(1500);
-                Assert.Equal(0, st.Count());
-                var tb = (TextBox)Get(alerta, "tbNomina");
-                tb.Text = ing + "$*"; Call(alerta, "tbNomina_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
-                Assert.False(alerta.IsDisposed);
-                plc.Send("M3.5=0"); Pump(1000);
-                tb.Text = ing + "$*"; Call(alerta, "tbNomina_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
-                Assert.True(Until(() => alerta.IsDisposed || !alerta.Visible, 3000));
+                int contadoBloqueado = -1;
+                var pasos = new Queue<Func<bool>>(new Func<bool>[]
+                {
+                    () => { plc.Send("M3.5=1"); return true; },
+                    () => (alerta = Application.OpenForms.OfType<Alerta>().FirstOrDefault()) != null,
+                    () => { plc.Send("pulse M2.0 400"); return true; },
+                    Esperar(1500),
+                    () => { contadoBloqueado = st.Count(); Escanear(alerta, ing + "$*"); return true; },
+                    () => { plc.Send("M3.5=0"); return true; },
+                    Esperar(1000),
+                    () => { Escanear(alerta, ing + "$*"); return true; },
+                });
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) => { if (pasos.Count > 0 && pasos.Peek()()) pasos.Dequeue(); };
+                timer.Start();
+                Assert.True(Until(() => pasos.Count == 0 && alerta != null && (alerta.IsDisposed || !alerta.Visible), 15000), "El modal de alarma no se abrió o no se liberó.");
+                timer.Stop();
+                Assert.Equal(0, contadoBloqueado);
                 Pump(500);
                 plc.Send("pulse M2.0 400");
                 Assert.True(Until(() => st.Count() == 1, 5000), "Tras autorizar, M2.0 no contó.");
                 Assert.Equal(4, st.Count("SELECT COUNT(DISTINCT Paso) FROM SystemEventLog WHERE Paso IN ('S7_ALARMA_DETECTADA','S7_ALARMA_AUTORIZACION_RECHAZADA','S7_ALARMA_LIBERADA','S7_ALARMA_DESBLOQUEADA') AND NumeroParte = @m"));
             }
+        }
+
+        // ---------------------------------------------------------------- job 25
+
+        // Multi-part with 2 slots (ALVITOR signal): Iniciar gives each slot its own model from
+        // ModeloEstacion (multi_slot 1 and 2); each completed M2.0 + M2.1 pair counts one piece in
+        // each slot, and an edge without its partner waits for it.
+        [Fact]
+        public void Job25_TwoSlotsCountOnePiecePerM20M21Pair()
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s =>
+            {
+                Program.iptcp = host; Program.tcpM = "SI"; Program.PartesSimultaneas = 2; Program.MultiPartSignalMode = "ALVITOR";
+            }))
+            {
+                using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
+                using (var cmd = new SQLiteCommand("UPDATE ModeloEstacion SET multi_slot = 1 WHERE modelo = @m; " +
+                    "INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion, multi_slot) VALUES (@m || 'R', 6, 'FRONTIER', @m || 'R-C', 'PIEZA PRUEBA RH', 2);", c))
+                { c.Open(); cmd.Parameters.AddWithValue("@m", st.Modelo); cmd.ExecuteNonQuery(); }
+                string modeloRh = st.Modelo + "R";
+                Func<int> lh = () => st.Reportes(st.Modelo), rh = () => st.Reportes(modeloRh);
+
+                Call(st.Form, "btnIniciar_Click", null, EventArgs.Empty);
+                Assert.True(Until(() => (bool)Get(st.Form, "_multiPartStarted"), 8000), "La corrida multiparte no inició.");
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
+                Pump(1000);
+                plc.Send("pulse M2.0 300"); Pump(800);
+                plc.Send("pulse M2.0 300"); Pump(1200);
+                Assert.Equal(0, lh() + rh());
+                plc.Send("pulse M2.1 300");
+                Assert.True(Until(() => lh() == 1 && rh() == 1, 6000), "La pareja M2.0 + M2.1 no contó en ambos slots.");
+                Pump(1200);
+                Assert.Equal(1, lh());
+                plc.Send("pulse M2.1 300");
+                Assert.True(Until(() => lh() == 2 && rh() == 2, 6000), "El M2.0 pendiente no formó pareja.");
+            }
+        }
+
+        // ---------------------------------------------------------------- job 28
+
+        // Footer menu: "FS:MENU" opens the MENU button's QR panel and "FS:MENU:CLOSE" hides it;
+        // an unknown or disabled command (Resumen without inspection) opens nothing; Detalles WO
+        // opens dgvWO both from its FS:MENU:DETALLESWO scan and from its row of the panel.
+        [Fact]
+        public void Job28_FooterMenuCommandsFromScanAndPanel()
+        {
+            using (var st = new Station("TAPA PRUEBA LH", s => { Program.sap = 1; Program.workOrderSiNo = "SI"; }, "BVX-TEST-01"))
+            {
+                st.LoadModel();
+                var txt = (TextBox)Get(st.Form, "txtCodigo");
+                Action<string> escanear = codigo =>
+                {
+                    txt.Text = codigo;
+                    Call(st.Form, "txtCodigo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
+                    Pump(300);
+                };
+                // dgvWO is modal: a timer of its loop records and closes it.
+                int abiertos = 0;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var f in Application.OpenForms.OfType<dgvWO>().ToList()) { abiertos++; f.Close(); }
+                };
+                timer.Start();
+                try
+                {
+                    escanear("FS:MENU");
+                    var panel = (Panel)Get(st.Form, "_footerQrMenuPanel");
+                    Assert.True(panel.Visible);
+                    escanear("FS:MENU:CLOSE");
+                    Assert.False(panel.Visible);
+
+                    escanear("FS:MENU:NOEXISTE");
+                    escanear("FS:MENU:RESUMEN");
+                    Assert.Equal(0, abiertos);
+                    Assert.Empty(Application.OpenForms.OfType<OperadorRes>());
+
+                    escanear("FS:MENU:DETALLESWO");
+                    Assert.Equal(1, abiertos);
+
+                    escanear("FS:MENU");
+                    var fila = panel.Controls.OfType<Panel>().Single(r => r.Controls.OfType<Label>().Any(l => l.Text == "Detalles WO"));
+                    typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(fila, new object[] { EventArgs.Empty });
+                    Pump(300);
+                    Assert.Equal(2, abiertos);
+                    Assert.False(panel.Visible);
+                }
+                finally { timer.Stop(); }
+            }
+        }
+
+        static Func<bool> Esperar(int ms)
+        {
+            Stopwatch sw = null;
+            return () => (sw ?? (sw = Stopwatch.StartNew())).ElapsedMilliseconds >= ms;
+        }
+
+        static void Escanear(Alerta alerta, string texto)
+        {
+            var tb = (TextBox)Get(alerta, "tbNomina");
+            tb.Text = texto;
+            Call(alerta, "tbNomina_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
         }
 
         // FINA: each M2.0 pulse reserves the next cell (yellow, pending operator scan) instead of

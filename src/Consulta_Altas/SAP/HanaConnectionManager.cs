@@ -8,12 +8,15 @@ namespace BelreVex
     /// <summary>
     /// ODBC connection to SAP Business One on HANA. The connection string is the appSetting
     /// HanaConnectionString and the company database name the appSetting HanaDataBase.
-    /// OpenConnection hands out one shared connection (closed by CloseConnection); OpenNewConnection
-    /// a connection of the caller's own. Both return null when HANA cannot be reached.
+    /// OpenConnection hands out one shared connection per thread (closed by CloseConnection on that
+    /// thread), so work running at once on several threads (BOOKERON's two sides at SNP) does not
+    /// share one ODBC connection; OpenNewConnection a connection of the caller's own. Both return
+    /// null when HANA cannot be reached.
     /// </summary>
     public static class HanaConnectionManager
     {
         private static readonly object _lock = new object();
+        [ThreadStatic]
         private static OdbcConnection _connection;
 
         public static string dataBaseString
