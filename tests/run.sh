@@ -16,13 +16,25 @@ dotnet build tests/BelreVex.Tests/BelreVex.Tests.csproj -c Debug -nologo -v q
 out=tests/BelreVex.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -1)
 cp bin/Debug/net48/*.so bin/Debug/net48/SQLite.Interop.dll "$out"/ 2>/dev/null || true
-set +e
-(cd "$out" && mono "$runner" BelreVex.Tests.dll -parallel none -noshadow) | tee /tmp/belrevex-tests.log
-rc=${PIPESTATUS[0]}
-set -e
-total=$(grep -oE 'Total: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0)
-failed=$(( $(grep -oE 'Failed: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) + $(grep -oE 'Errors: [0-9]+' /tmp/belrevex-tests.log | tail -1 | grep -oE '[0-9]+' || echo 0) ))
+# One Mono process per test class: the program keeps its station settings in static fields, and a
+# class that hangs on a modal window fails on its own time limit instead of stopping the run.
+classes=$(grep -hoE "public (sealed )?class [A-Za-z]*Tests\b" tests/BelreVex.Tests/*.cs | awk '{print $NF}' | sort)
+: > /tmp/belrevex-tests.log
+total=0; failed=0; rc=0
+for c in $classes; do
+  set +e
+  (cd "$out" && timeout 900 mono "$runner" BelreVex.Tests.dll -class "BelreVex.Tests.$c" -parallel none -noshadow) > /tmp/belrevex-class.log 2>&1
+  r=$?
+  set -e
+  cat /tmp/belrevex-class.log >> /tmp/belrevex-tests.log
+  n=$(grep -oE 'Total: [0-9]+' /tmp/belrevex-class.log | tail -1 | grep -oE '[0-9]+' || echo 0)
+  f=$(( $(grep -oE 'Failed: [0-9]+' /tmp/belrevex-class.log | tail -1 | grep -oE '[0-9]+' || echo 0) + $(grep -oE 'Errors: [0-9]+' /tmp/belrevex-class.log | tail -1 | grep -oE '[0-9]+' || echo 0) ))
+  # A class whose runner stopped before its summary (a crash or the time limit) counts as failed.
+  if [ "$n" -eq 0 ] || [ "$r" -ne 0 ]; then rc=1; fi
+  [ "$n" -gt 0 ] || { n=1; f=1; }
+  grep -E "\[FAIL\]" /tmp/belrevex-class.log || true
+  echo "$c: $((n - f)) passed, $f failed"
+  total=$((total + n)); failed=$((failed + f))
+done
 echo "$((total - failed)) passed, $failed failed"
-# A runner that stops before its summary ran no complete suite.
-[ "$total" -gt 0 ] || exit 1
 exit $rc

@@ -66,9 +66,9 @@ namespace BelreVex.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 if (f is WOPForm || f is dgvWO) try { f.Close(); } catch { }
             Pump(200);
-            MySql("DELETE FROM Reporte WHERE numestacion = @e; DELETE FROM CajaLog WHERE Estacion = @e; DELETE FROM LogImpresionEtiquetasSingle WHERE estacion = @e;");
+            MySql("DELETE FROM Reporte WHERE numestacion = @e; DELETE FROM CajaLog WHERE Estacion = @e; DELETE FROM LogImpresionEtiquetasSingle WHERE estacion = @e; DELETE FROM Defecto WHERE NombreDefecto = 'PJT GOLPE';");
             Sap("DELETE FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > " + sfesAntes);
-            Program.dbPath = oldDb; Program.modelo = ""; Program.sap = 0; Program.workOrderSiNo = "NO"; Program.testing = 0; Program.QAIN = "NO";
+            Program.dbPath = oldDb; Program.modelo = ""; Program.sap = 0; Program.modo = "FRONTIER"; Program.workOrderSiNo = "NO"; Program.testing = 0; Program.QAIN = "NO";
             Program.labelsingle = "NO"; Program.area = ""; Program.nominaCalidad = "";
             MultiRunProfileStore.RefreshGeneralDefaults();
             SQLiteConnection.ClearAllPools();
@@ -364,6 +364,32 @@ namespace BelreVex.Tests
             Assert.Equal(ok, (bool)Call(f, "TryParsePartWithSerialScan", args));
             Assert.Equal(modelo, args[1]);
             Assert.Equal(serial, args[2]);
+        }
+
+        // The part label as each mode reads it in the scan handler: FRONTIER keeps what is before
+        // '+' and drops the space after the fifth character; a "P" label carries its serial;
+        // INYECCION takes the serial from the third dash field; HIGH from the part after the space.
+        [Theory]
+        [InlineData("FRONTIER", "BVX-TEST-01", "BVX-T EST-01+12/13/2026", "")]
+        [InlineData("FRONTIER", "BVX-TEST-01", "PBVX-TEST-01-S77", "S77")]
+        [InlineData("INYECCION", "BVXINY01", "BVXINY01-L1-S77", "S77")]
+        [InlineData("HIGH", "BVX-TEST-01", "BVX-TEST-01 000345", "000345")]
+        public void PartLabelOfEachModeRegistersTheModelWithItsSerial(string modo, string modelo, string etiqueta, string serial)
+        {
+            Program.modo = modo; Program.sap = 0; Program.workOrderSiNo = "NO";
+            MultiRunProfileStore.RefreshGeneralDefaults();
+            Local("INSERT INTO ModeloEstacion (modelo, snp, area) SELECT '" + modelo + "', 24, '" + modo + "' WHERE NOT EXISTS (SELECT 1 FROM ModeloEstacion WHERE modelo = '" + modelo + "');");
+            var f = Abrir();
+            Iniciar(f, modelo);
+            Assert.True(Until(() => ((TextBox)Get(f, "txtCodigo")).Enabled && Celdas(f).Count == 24, 10000), "El modelo no arrancó.");
+            Escanear(f, etiqueta);
+            Assert.True(Until(() => LocalCount("Procesada WHERE Estacion = '" + estacion + "' AND NumParte = '" + modelo + "' AND COALESCE(Parametro, '') = '" + serial + "'") == 1, 5000),
+                "La etiqueta no se registró con su serial.");
+            if (serial != "")
+            {
+                Escanear(f, etiqueta);
+                Assert.Equal(1, (int)Get(f, "con"));
+            }
         }
 
         // A SAP box QR is five "-*" fields whose fifth is WO-box with the dash inside.

@@ -155,10 +155,10 @@ namespace BelreVex.Tests
                 Assert.True(TryLoadModel(8000), "El modelo no se cargó.");
             }
 
-            public bool TryLoadModel(int ms)
+            public bool TryLoadModel(int ms, string scan = null)
             {
                 var txt = (TextBox)Get(Form, "txtModelo");
-                txt.Text = Modelo;
+                txt.Text = scan ?? Modelo;
                 Call(Form, "txtModelo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
                 return Until(() => !txt.Enabled, ms);
             }
@@ -170,6 +170,14 @@ namespace BelreVex.Tests
                     c.Open();
                     using (var cmd = new SQLiteCommand(sql, c)) { cmd.Parameters.AddWithValue("@m", Modelo); return Convert.ToInt32(cmd.ExecuteScalar()); }
                 }
+            }
+
+            public void Scan(string codigo)
+            {
+                var txt = (TextBox)Get(Form, "txtCodigo");
+                txt.Text = codigo;
+                Call(Form, "txtCodigo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
+                Pump(800);
             }
 
             /// <summary>Reporte rows (MySQL) written for a part number since the station was built.</summary>
@@ -472,6 +480,55 @@ namespace BelreVex.Tests
                 Assert.Equal(1, lh());
                 plc.Send("pulse M2.1 300");
                 Assert.True(Until(() => lh() == 2 && rh() == 2, 6000), "El M2.0 pendiente no formó pareja.");
+            }
+        }
+
+        // ---------------------------------------------------------------- job 26
+
+        // Traceability (FINES, trazabilidad=SI): the internal label PN+WO+lote+serial of
+        // ProduccionZenlanix comes first and is accepted only once it passed PIN (UPDATEENS is then
+        // stamped); the customer label before it is refused, after it the piece counts.
+        [Fact]
+        public void Job26_InternalLabelFirstThenCustomerLabel()
+        {
+            string cs = ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
+            Action<string, string> sql = (texto, iny) =>
+            {
+                using (var c = new MySqlConnection(cs))
+                using (var cmd = new MySqlCommand(texto, c)) { c.Open(); cmd.Parameters.AddWithValue("@iny", iny); cmd.ExecuteNonQuery(); }
+            };
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.modo = "FINES"; Program.trazabilidad = "SI"; }))
+            {
+                string iny = st.Modelo + "-INY";
+                try
+                {
+                    sql("INSERT INTO ModeloPaint (NombreModelo, numpartens, numpartiny) VALUES (@iny, REPLACE(@iny, '-INY', ''), @iny); " +
+                        "INSERT INTO ProduccionZenlanix (NUMBERPART, SERIALPART, BOX, WORKORDERINY, LOTEINY, created, UPDATEPIN) VALUES " +
+                        "(@iny, '1', '1', 'WOT', 'LT', NOW(), NOW()), (@iny, '2', '1', 'WOT', 'LT', NOW(), NULL);", iny);
+                    Assert.True(st.TryLoadModel(8000, st.Modelo + "$"), "El modelo no se cargó con su ayuda visual.");
+                    Func<int, bool> ensamblada = serie =>
+                    {
+                        using (var c = new MySqlConnection(cs))
+                        using (var cmd = new MySqlCommand("SELECT UPDATEENS IS NOT NULL FROM ProduccionZenlanix WHERE NUMBERPART = @iny AND SERIALPART = @s;", c))
+                        { c.Open(); cmd.Parameters.AddWithValue("@iny", iny); cmd.Parameters.AddWithValue("@s", serie.ToString()); return Convert.ToInt32(cmd.ExecuteScalar()) == 1; }
+                    };
+
+                    st.Scan(st.Modelo);                       // customer label first: refused
+                    st.Scan(iny + "+WOT+LT+2");               // internal label not through PIN: refused
+                    Assert.Equal(0, st.Count());
+                    Assert.False(ensamblada(2));
+                    st.Scan(iny + "+WOT+LT+1");               // internal label: accepted
+                    Assert.True(Until(() => ensamblada(1), 3000));
+                    Assert.Equal(0, st.Count());
+                    st.Scan(st.Modelo);                       // customer label: counts
+                    Assert.True(Until(() => st.Count() == 1, 3000));
+                    st.Scan(st.Modelo);                       // again without an internal label: refused
+                    Assert.Equal(1, st.Count());
+                }
+                finally
+                {
+                    sql("DELETE FROM ProduccionZenlanix WHERE NUMBERPART = @iny; DELETE FROM ModeloPaint WHERE NombreModelo = @iny;", iny);
+                }
             }
         }
 

@@ -391,8 +391,10 @@ namespace BelreVex.Tests
                 Assert.Equal("Buscar actualización", Campo<ToolTip>(login, "_updateToolTip").GetToolTip(refresco));
 
                 Entrar(login, op);
-                Esperar(() => Program.nomina == op);
                 Assert.Equal("Operador Update", Campo<Label>(login, "lblNombre").Text);
+                // The login goes its way (in KIOSKOPRINTER Login stays on screen).
+                Esperar(() => Program.nomina == op && Usuarios.Nomina == "");
+                Assert.True(login.Visible);
             }
         }
 
