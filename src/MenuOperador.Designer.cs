@@ -69,7 +69,6 @@ namespace BelreVex
             this.btnIngeniero.Size = new Size(97, 85);
             this.btnIngeniero.TextAlign = ContentAlignment.BottomCenter;
             this.btnIngeniero.TextImageRelation = TextImageRelation.Overlay;
-            this.btnIngeniero.Enabled = false;
             this.btnIngeniero.Click += new System.EventHandler(this.btnIngeniero_Click);
             this.toolStripSeparator3.AutoSize = false;
             this.toolStripSeparator3.Size = new Size(20, 85);
@@ -186,7 +185,6 @@ namespace BelreVex
             this.btnEnsamble.Size = new Size(97, 85);
             this.btnEnsamble.TextAlign = ContentAlignment.BottomCenter;
             this.btnEnsamble.TextImageRelation = TextImageRelation.Overlay;
-            this.btnEnsamble.Enabled = false;
             this.btnEnsamble.Click += new System.EventHandler(this.btnEnsamble_Click);
             this.toolStripSeparator12.AutoSize = false;
             this.toolStripSeparator12.Size = new Size(20, 85);
@@ -198,7 +196,6 @@ namespace BelreVex
             this.SlidingStart.Size = new Size(97, 85);
             this.SlidingStart.TextAlign = ContentAlignment.BottomCenter;
             this.SlidingStart.TextImageRelation = TextImageRelation.Overlay;
-            this.SlidingStart.Enabled = false;
             this.btnCapturar.AutoSize = false;
             this.btnCapturar.Name = "btnCapturar";
             this.btnCapturar.Text = "Capturar";
@@ -207,7 +204,6 @@ namespace BelreVex
             this.btnCapturar.Size = new Size(97, 85);
             this.btnCapturar.TextAlign = ContentAlignment.BottomCenter;
             this.btnCapturar.TextImageRelation = TextImageRelation.Overlay;
-            this.btnCapturar.Enabled = false;
             this.btnCapturar.Click += new System.EventHandler(this.btnCapturar_Click);
             this.tlstrpFooter.Items.AddRange(new ToolStripItem[] { this.toolStripSeparator5, this.btnIniciar, this.toolStripSeparator1, this.btnIngeniero, this.toolStripSeparator3, this.btnCancelar, this.toolStripSeparator2, this.wo, this.toolStripSeparator4, this.operador, this.imp, this.toolStripSeparator6, this.impresionbtn, this.toolStripSeparator7, this.refreshbtn, this.toolStripSeparator8, this.btnEliminar, this.toolStripSeparator9, this.btnWOP, this.toolStripSeparator10, this.btnW, this.toolStripSeparator11, this.btnEnsamble, this.toolStripSeparator12, this.SlidingStart, this.btnCapturar });
             this.a = new PictureBox();

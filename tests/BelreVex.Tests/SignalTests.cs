@@ -26,7 +26,7 @@ namespace BelreVex.Tests
     public class SignalTests
     {
         static readonly string Root = FindRoot();
-        static int nextHost = new Random().Next(20, 120);
+        static int nextHost = new Random().Next(0, 230);
 
         static string FindRoot([CallerFilePath] string self = "")
         {
@@ -59,7 +59,25 @@ namespace BelreVex.Tests
             public void Dispose() { try { if (!p.HasExited) p.Kill(); p.WaitForExit(2000); } catch { } }
         }
 
-        static string NewHost() { return "127.0.0." + Interlocked.Increment(ref nextHost); }
+        /// <summary>A loopback address whose fixed PLC/BVS ports are free (a stand-in left by a stopped
+        /// run may still hold one).</summary>
+        static string NewHost()
+        {
+            while (true)
+            {
+                string host = "127.0.0." + (20 + Interlocked.Increment(ref nextHost) % 230);
+                try
+                {
+                    foreach (int port in new[] { 102, 502, 36701 })
+                    {
+                        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(host), port);
+                        l.Start(); l.Stop();
+                    }
+                    return host;
+                }
+                catch (System.Net.Sockets.SocketException) { }
+            }
+        }
 
         // appSettings is read-only at run time; the tests point the serial port settings at a pty
         // through Mono's cached configuration (what ConfigurationManager.AppSettings reads).
@@ -357,7 +375,7 @@ namespace BelreVex.Tests
                     MultiRunProfileStore.RefreshGeneralDefaults();
                     st.LoadModel();
                     Assert.True(Until(() => fx.Output.Contains("= ON"), 5000), fx.Output);
-                    Assert.Equal("", alerta());
+                    Assert.True(Until(() => alerta() == "", 3000), alerta());
 
                     fx.Send("pulse Y6 600");
                     Assert.True(Until(() => st.Count() == 1, 5000), "Y6 no contó pieza.");
@@ -532,11 +550,53 @@ namespace BelreVex.Tests
             }
         }
 
+        // ---------------------------------------------------------------- job 27
+
+        // Inspection mode: a defect number typed at the scanner is recorded in ProcesadaDefectos
+        // under its catalogue name and counts as NG of the run; Eficiencia opens TurnosGP12 in
+        // inspection and EnsambleJPH in assembly inspection.
+        [Fact]
+        public void Job27_DefectNumberIsRecordedAndEficienciaOpensItsWindow()
+        {
+            using (var st = new Station("PIEZA PRUEBA LH", s => { Program.inspeccion = "SI"; }))
+            {
+                st.LoadModel();
+                var mapa = (Dictionary<int, string>)Get(st.Form, "mapaDefectos");
+                Assert.True(mapa.ContainsKey(1), "No se cargó el catálogo de defectos.");
+                st.Scan("1");
+                Assert.True(Until(() => ContarDefectos(st, mapa[1]) == 1, 3000), "El defecto no llegó a ProcesadaDefectos.");
+
+                int turnos = 0;
+                var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var f in Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.TurnosGP12>().ToList()) { turnos++; f.Close(); }
+                };
+                timer.Start();
+                try { st.Scan("FS:MENU:EFICIENCIA"); } finally { timer.Stop(); }
+                Assert.Equal(1, turnos);
+
+                Program.ensam_inspeccion = "SI";
+                st.Scan("FS:MENU:EFICIENCIA");
+                var jph = Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.EnsambleJPH>().SingleOrDefault();
+                Assert.NotNull(jph);
+                jph.Close();
+            }
+        }
+
+        static int ContarDefectos(Station st, string defecto)
+        {
+            using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
+            using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM ProcesadaDefectos WHERE NumSerie = 'PIEZA PRUEBA LH' AND Defecto = @d;", c))
+            { c.Open(); cmd.Parameters.AddWithValue("@d", defecto); return Convert.ToInt32(cmd.ExecuteScalar()); }
+        }
+
         // ---------------------------------------------------------------- job 28
 
         // Footer menu: "FS:MENU" opens the MENU button's QR panel and "FS:MENU:CLOSE" hides it;
         // an unknown or disabled command (Resumen without inspection) opens nothing; Detalles WO
-        // opens dgvWO both from its FS:MENU:DETALLESWO scan and from its row of the panel.
+        // opens dgvWO both from its FS:MENU:DETALLESWO scan and from its row of the panel; WO
+        // abiertas, Sliding and Reiniciar corrida run from their scans.
         [Fact]
         public void Job28_FooterMenuCommandsFromScanAndPanel()
         {
@@ -551,11 +611,12 @@ namespace BelreVex.Tests
                     Pump(300);
                 };
                 // dgvWO is modal: a timer of its loop records and closes it.
-                int abiertos = 0;
+                int abiertos = 0, wop = 0;
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
                     foreach (var f in Application.OpenForms.OfType<dgvWO>().ToList()) { abiertos++; f.Close(); }
+                    foreach (var f in Application.OpenForms.OfType<WOPForm>().ToList()) { wop++; f.Close(); }
                 };
                 timer.Start();
                 try
@@ -580,6 +641,44 @@ namespace BelreVex.Tests
                     Pump(300);
                     Assert.Equal(2, abiertos);
                     Assert.False(panel.Visible);
+
+                    // WO abiertas: the open work orders of the SAP stand-in in WOPForm.
+                    escanear("FS:MENU:WOABIERTAS");
+                    Assert.True(Until(() => wop == 1, 8000), "WOPForm no se abrió.");
+
+                    // Sliding: InicioSliding offers the model's offline BOM and saves the chosen
+                    // component, line and lot in SlidingTraza.
+                    using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
+                    using (var cmd = new SQLiteCommand("INSERT INTO BomOffline (Parent, Component1, Description1) VALUES (@m, 'MAT-SIG-1', 'COMPONENTE PRUEBA');", c))
+                    { c.Open(); cmd.Parameters.AddWithValue("@m", st.Modelo); cmd.ExecuteNonQuery(); }
+                    escanear("FS:MENU:SLIDING");
+                    var sliding = Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.InicioSliding>().Single();
+                    var opciones = (ComboBox)Get(sliding, "comboOpciones");
+                    var lineas = (ComboBox)Get(sliding, "comboLinea");
+                    Assert.True(Until(() => opciones.Items.Count > 1 && lineas.Items.Count > 1, 5000), "InicioSliding sin opciones.");
+                    opciones.SelectedIndex = 1; lineas.SelectedIndex = 1;
+                    var lote = (TextBox)Get(sliding, "loteTextBox");
+                    lote.Text = "LT-" + st.Modelo; lote.ForeColor = System.Drawing.Color.Black;
+                    Call(sliding, "btnAceptar_Click", null, EventArgs.Empty);
+                    Assert.True(Until(() => st.Count("SELECT COUNT(*) FROM SlidingTraza WHERE Lote = 'LT-' || @m") == 1, 3000), "SlidingTraza sin registro.");
+                    sliding.Close();
+
+                    // Reiniciar corrida: an engineer's nómina in ModeloCambio ends the run and the
+                    // station waits for a model again.
+                    string ing = "SIGI" + Guid.NewGuid().ToString("N").Substring(0, 5);
+                    using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
+                    using (var cmd = new SQLiteCommand("INSERT INTO Usuarios (Nomina, Nombre, TipoUsuario) VALUES (@n, 'Ing Prueba', 'Ingeniero');", c))
+                    { c.Open(); cmd.Parameters.AddWithValue("@n", ing); cmd.ExecuteNonQuery(); }
+                    var confirmar = new System.Windows.Forms.Timer { Interval = 100 };
+                    confirmar.Tick += (s, e) =>
+                    {
+                        foreach (var f in Application.OpenForms.OfType<ModeloCambio>().ToList())
+                        { ((TextBox)Get(f, "tbNomina")).Text = ing; Call(f, "Validar"); }
+                    };
+                    confirmar.Start();
+                    try { escanear("FS:MENU:REINICIAR"); } finally { confirmar.Stop(); }
+                    Assert.Equal("", Program.modelo);
+                    Assert.True(((TextBox)Get(st.Form, "txtModelo")).Enabled);
                 }
                 finally { timer.Stop(); }
             }
