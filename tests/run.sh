@@ -12,6 +12,9 @@ export PATH=/usr/bin:$PATH
 # Mono's WinForms reads the desktop colours through GTK 2 on its first window unless the session is
 # KDE; OpenCV's native library brings GTK 3, and the two in one process abort it.
 export DESKTOP_SESSION=KDE
+# Lets Mono open the serial stand-ins' pseudo-terminals as serial ports (stubs/devices/start.sh).
+preload=""
+[ -f bin/stubs/ptyserial.so ] && preload=$PWD/bin/stubs/ptyserial.so
 dotnet build tests/BelreVex.Tests/BelreVex.Tests.csproj -c Debug -nologo -v q
 out=tests/BelreVex.Tests/bin/Debug/net48
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48*/xunit.console.exe | head -1)
@@ -23,7 +26,7 @@ classes=$(grep -hoE "public (sealed )?class [A-Za-z]*Tests\b" tests/BelreVex.Tes
 total=0; failed=0; rc=0
 for c in $classes; do
   set +e
-  (cd "$out" && timeout 900 mono "$runner" BelreVex.Tests.dll -class "BelreVex.Tests.$c" -parallel none -noshadow) > /tmp/belrevex-class.log 2>&1
+  (cd "$out" && LD_PRELOAD=$preload timeout 900 mono "$runner" BelreVex.Tests.dll -class "BelreVex.Tests.$c" -parallel none -noshadow) > /tmp/belrevex-class.log 2>&1
   r=$?
   set -e
   cat /tmp/belrevex-class.log >> /tmp/belrevex-tests.log

@@ -209,8 +209,10 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
                 frm.GetType().GetField("imagen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(frm, png);
                 Assert.Equal(new[] { "Modelo agregado." }, Ejecutar(frm, "btnAgregar_Click"));
 
-                // The station runs this model: its ModeloEstacion row is filled at the next sync.
-                Local($"INSERT INTO ModeloEstacion (modelo, labelsingle) VALUES ('{modelo}', 'SI')");
+                // Adding lists the model at this station; its row is filled at the next sync,
+                // which keeps the station-only columns.
+                Assert.Equal(1L, LocalEscalar($"SELECT COUNT(*) FROM ModeloEstacion WHERE modelo='{modelo}'"));
+                Local($"UPDATE ModeloEstacion SET labelsingle='SI' WHERE modelo='{modelo}'");
                 Seleccionar(Campo<DataGridView>(frm, "grid"), "NombreModelo", modelo);
                 Campo<TextBox>(frm, "txtSnp").Text = "24";
                 Assert.Equal(new[] { "Modelo modificado." }, Ejecutar(frm, "btnModificar_Click"));
