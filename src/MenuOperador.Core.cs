@@ -456,7 +456,7 @@ private void timerFoto_Tick(object sender, EventArgs e)
             fecha = "";
             hora = "";
             timerCodigo.Start();
-            updateTimer.Start();
+            updateTimer?.Start();
             txtCodigo.Focus();
             txtCodigo.Select();
         }

@@ -149,7 +149,6 @@ namespace BelreVex
             this.btnEliminar.Size = new Size(97, 85);
             this.btnEliminar.TextAlign = ContentAlignment.BottomCenter;
             this.btnEliminar.TextImageRelation = TextImageRelation.Overlay;
-            this.btnEliminar.Enabled = false;
             this.btnEliminar.Click += new System.EventHandler(this.tooleliminar_Click);
             this.toolStripSeparator9.AutoSize = false;
             this.toolStripSeparator9.Size = new Size(20, 85);
@@ -173,7 +172,6 @@ namespace BelreVex
             this.btnW.Size = new Size(97, 85);
             this.btnW.TextAlign = ContentAlignment.BottomCenter;
             this.btnW.TextImageRelation = TextImageRelation.Overlay;
-            this.btnW.Enabled = false;
             this.btnW.Click += new System.EventHandler(this.btnWOPLO_Click);
             this.toolStripSeparator11.AutoSize = false;
             this.toolStripSeparator11.Size = new Size(20, 85);
