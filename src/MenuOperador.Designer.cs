@@ -536,8 +536,6 @@ namespace BelreVex
             this.labelMuestraRAN2.Location = new Point(440, 940);
             this.labelMuestraRAN2.Size = new Size(400, 0);
             this.labelMuestraRAN2.Visible = false;
-            this.panelcamaraIA.Controls.Add(this.camera);
-            this.panelcamaraIA.Controls.Add(this.label23);
             this.txtModelo.TextChanged += new System.EventHandler(this.txtModelo_TextChanged);
             this.txtModelo.KeyPress += new KeyPressEventHandler(this.txtModelo_KeyPress);
             this.txtModelo.Leave += new System.EventHandler(this.txtModelo_Leave);

@@ -88,7 +88,7 @@ namespace BelreVex.Tests
                 Program.sap = 0; Program.workOrderSiNo = "NO"; Program.olsdos = 0; Program.inspeccion = "NO"; Program.ensam_inspeccion = "NO";
                 Program.labelsingle = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
                 Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
-                Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1; Program.MultiPartSignalMode = "NINGUNA";
+                Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.QAIN = "NO"; Program.multirun = "NO"; Program.sistemavision = "NO"; Program.PartesSimultaneas = 1; Program.MultiPartSignalMode = "NINGUNA";
                 Program.WO = ""; Program.lote = ""; Program.snp = 0; Program.modelo = ""; Program.descripcion = ""; Program.clientem = "";
                 settings();
                 MultiRunProfileStore.RefreshGeneralDefaults();
@@ -112,10 +112,10 @@ namespace BelreVex.Tests
                 { c.Open(); cmd.Parameters.AddWithValue("@m", Modelo); return Convert.ToInt32(cmd.ExecuteScalar()); }
             }
 
-            public void LoadModel()
+            public void LoadModel(string scan = null)
             {
                 var txt = (TextBox)Get(Form, "txtModelo");
-                txt.Text = Modelo;
+                txt.Text = scan ?? Modelo;
                 Call(Form, "txtModelo_KeyPress", txt, new KeyPressEventArgs((char)Keys.Return));
                 Assert.True(Until(() => !txt.Enabled, 8000), "El modelo no se cargó.");
             }
@@ -153,6 +153,120 @@ namespace BelreVex.Tests
             t.Tick += (s, e) => { foreach (var f in Application.OpenForms.OfType<T>().ToList()) accion(f); };
             t.Start();
             return t;
+        }
+
+        // ---------------------------------------------------------------- job 25
+
+        // A second SAP item and open work order (WO5002) beside BVX-TEST-01 / WO5001 in the SAP
+        // stand-in, so that each slot has its own.
+        const string SapItem2 = @"
+INSERT INTO ""OITM"" (""ItemCode"", ""ItemName"", ""FrgnName"", ""InvntItem"", ""InvntryUom"", ""U_MINIPACK"", ""U_SNP_ALTERNATIVE"", ""U_OPTM_PCSBYPALLET"", ""U_Etiqueta_individual"", ""U_One_Level_System"", ""U_Label_Simple_Description"", ""U_STATION_SFES"") VALUES ('MJINY01', 'MODELO MENU PRUEBA', 'CUST-MJINY01', 'Y', 'PZA', 24, 12, 480, 'NO', 'SI', 'MODELO MENU', 'Y') ON CONFLICT DO NOTHING;
+INSERT INTO ""OWOR"" (""DocEntry"", ""DocNum"", ""ItemCode"", ""ProdName"", ""Warehouse"", ""Status"", ""PlannedQty"", ""CmpltQty"", ""RjctQty"", ""OriginAbs"", ""DueDate"", ""PostDate"", ""CreateDate"", ""U_BOM_VERCODE"", ""U_BOM_VARIANT"", ""U_PO"", ""U_PO_LINE"") VALUES (502, 5002, 'MJINY01', 'MODELO MENU PRUEBA', 'WIP02', 'R', 240, 0, 0, 301, CURRENT_DATE + 7, CURRENT_DATE - 1, CURRENT_DATE - 1, 2, 'A', '4500012346', 1) ON CONFLICT DO NOTHING;
+INSERT INTO ""WOR1"" (""DocEntry"", ""LineNum"", ""ItemCode"", ""ItemName"", ""PlannedQty"", ""IssuedQty"", ""wareHouse"") VALUES (502, 0, 'MAT-CARCASA-01', 'CARCASA PLASTICA', 240, 0, 'WIP02') ON CONFLICT DO NOTHING;
+INSERT INTO ""@IT_BOM_VERSIONS"" (""Code"", ""U_NumberPart"", ""U_Variant"", ""U_Warehouse"", ""U_Status"") VALUES (2, 'MJINY01', 'A', 'WIP02', 'ACTIVO') ON CONFLICT DO NOTHING;
+INSERT INTO ""@IT_BOM_VER_LINES"" (""Code"", ""U_VerCode"", ""U_NumberPart"", ""U_BinLocation"") VALUES ('2-1', '2', 'MAT-CARCASA-01', 'WIP02-A01') ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTM_PRODORDR"" (""DocEntry"", ""U_O_ORDRNO"", ""U_O_PRODID"", ""U_O_PRODDESC"", ""U_O_FGWHSEID"", ""U_O_ORDRQTY"", ""U_O_PASSEDQTY"", ""U_O_REJQTY"", ""U_O_SODOCNUM"", ""U_O_SOLNNO"", ""U_OPTM_SCHEDULED"", ""U_O_STATUS"", ""CreateDate"", ""CreateTime"") VALUES (802, 'WO5002', 'MJINY01', 'MODELO MENU PRUEBA', 'WIP02', 240, 0, 0, '7001', 0, '1', '2', CURRENT_DATE - 1, 730) ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTM_PRODOPER"" (""DocEntry"", ""LineId"", ""U_O_OPERNO"") VALUES (802, 1, 10) ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTM_PRODMAT"" (""DocEntry"", ""LineId"", ""U_O_COMPID"", ""U_O_ITEMDESC"", ""U_O_PLNISSQTY"", ""U_O_ACTISSQTY"", ""U_O_BALQTY"", ""U_O_ISSWH"", ""U_O_ISSBIN"", ""U_O_UOM"", ""U_O_BOMLNQTY"") VALUES (802, 1, 'MAT-CARCASA-01', 'CARCASA PLASTICA', 240, 0, 240, 'WIP02', 'WIP02-A01', 'PZA', 1) ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTMPRD_ROUT_HDR"" (""Code"", ""U_O_PRODUCT_NO"", ""U_O_REVI_EFF_DATE"", ""U_OPTM_DISCONTINUED"") VALUES ('RT-MJINY01', 'MJINY01', CURRENT_DATE - 30, 'N') ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTMPRD_ROUT_LINE"" (""Code"", ""U_O_LINE_NO"") VALUES ('RT-MJINY01', 10) ON CONFLICT DO NOTHING;
+INSERT INTO ""@OPTMPRD_ROU_LN_RES"" (""Code"", ""U_O_LINE_NO"", ""U_O_RINVERSE"") VALUES ('RT-MJINY01', 10, 120) ON CONFLICT DO NOTHING;
+DELETE FROM ""OPTM_WO_BTCHSER"" WHERE ""OPTM_WONO"" = 'WO5002';
+INSERT INTO ""OPTM_WO_BTCHSER"" (""OPTM_WONO"", ""OPTM_BTCHSERNO"") VALUES ('WO5002', 'L-WO5002-01');";
+
+        const string SapItem2Fuera = @"
+DELETE FROM ""OPTM_WO_BTCHSER"" WHERE ""OPTM_WONO"" = 'WO5002'; DELETE FROM ""@OPTM_PRODMAT"" WHERE ""DocEntry"" = 802;
+DELETE FROM ""@OPTM_PRODOPER"" WHERE ""DocEntry"" = 802; DELETE FROM ""@OPTM_PRODORDR"" WHERE ""DocEntry"" = 802;
+DELETE FROM ""@IT_BOM_VER_LINES"" WHERE ""U_VerCode"" = '2'; DELETE FROM ""@IT_BOM_VERSIONS"" WHERE ""Code"" = 2;
+DELETE FROM ""WOR1"" WHERE ""DocEntry"" = 502; DELETE FROM ""OWOR"" WHERE ""DocEntry"" = 502;
+DELETE FROM ""@OPTMPRD_ROU_LN_RES"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""@OPTMPRD_ROUT_LINE"" WHERE ""Code"" = 'RT-MJINY01';
+DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""OITM"" WHERE ""ItemCode"" = 'MJINY01';";
+
+        static void Sap(string sql)
+        {
+            using (var c = new OdbcConnection(ConfigurationManager.AppSettings["HanaConnectionString"]))
+            {
+                c.Open();
+                foreach (string s in sql.Split(';').Where(x => x.Trim().Length > 0))
+                    using (var cmd = new OdbcCommand(s, c)) cmd.ExecuteNonQuery();
+            }
+        }
+
+        // Multi-part, ALVITOR signal, 2 slots: Iniciar builds one RunSlotControl per slot, each with
+        // its own model, its own open work order from SAP and the box/single-label queues of the
+        // station's printer_slot_N / printer_single_slot_N; a full pair of boxes closes each slot
+        // on its own WO and queue.
+        [Fact]
+        public void Job25_EachSlotHasItsOwnWorkOrderAndPrinters()
+        {
+            Sap(SapItem2);
+            string pdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
+            int sfes;
+            long reporte;
+            using (var c = new OdbcConnection(ConfigurationManager.AppSettings["HanaConnectionString"]))
+            using (var cmd = new OdbcCommand("SELECT COALESCE(MAX(\"DocEntry\"), 0) FROM \"OPTM_SFES_MO\"", c))
+            { c.Open(); sfes = Convert.ToInt32(cmd.ExecuteScalar()); }
+            using (var c = new MySqlConnection(MySql))
+            using (var cmd = new MySqlCommand("SELECT COALESCE(MAX(Id), 0) FROM Reporte;", c))
+            { c.Open(); reporte = Convert.ToInt64(cmd.ExecuteScalar()); }
+            using (var st = new Station(() =>
+            {
+                Program.sap = 1; Program.workOrderSiNo = "SI"; Program.PartesSimultaneas = 2; Program.MultiPartSignalMode = "ALVITOR";
+                Program.iptcp = "127.0.0.1"; Program.PrinterSlot1 = "PRINTERWO2"; Program.PrinterSlot2 = "PRINTERWO3";
+                Program.PrinterSingleSlot1 = "PRINTERSINGLE2"; Program.PrinterSingleSlot2 = "PRINTERSINGLE3";
+            }, "BVX-TEST-01", 24))
+            {
+                try
+                {
+                    st.Exec("UPDATE ModeloEstacion SET multi_slot = 1 WHERE modelo = @m; " +
+                            "INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion, multi_slot) VALUES ('MJINY01', 24, 'FRONTIER', 'CUST-MJINY01', 'MODELO MENU PRUEBA', 2);");
+                    Call(st.Form, "btnIniciar_Click", null, EventArgs.Empty);
+                    Assert.True(Until(() => (bool)Get(st.Form, "_multiPartStarted"), 10000), "La corrida multiparte no inició.");
+                    var slots = ((System.Collections.Generic.List<RunSlotContext>)Get(st.Form, "_multiSlots")).OrderBy(s => s.SlotIndex)
+                        .Select(s => s.Modelo + "/" + s.WO + "/" + s.PrinterName + "/" + s.SinglePrinterName);
+                    Assert.Equal(new[] { "BVX-TEST-01/WO5001/PRINTERWO2/PRINTERSINGLE2", "MJINY01/WO5002/PRINTERWO3/PRINTERSINGLE3" }, slots);
+                    Assert.Equal(2, ((System.Collections.IDictionary)Get(st.Form, "_multiSlotControls")).Count);
+
+                    // 24 M2.0 + M2.1 pairs fill both boxes: each slot reports its box to its own
+                    // WO and prints its box label on its own queue.
+                    Func<string, int> pdfs = q => Directory.Exists(Path.Combine(pdfDir, q)) ? Directory.GetFiles(Path.Combine(pdfDir, q)).Length : 0;
+                    int wo2 = pdfs("PRINTERWO2"), wo3 = pdfs("PRINTERWO3");
+                    Call(st.Form, "QueueAlvitorPairs", 24);
+                    Assert.True(Until(() => pdfs("PRINTERWO2") > wo2 && pdfs("PRINTERWO3") > wo3, 30000), "Las etiquetas de caja no llegaron a la cola de cada slot.");
+                    using (var c = new OdbcConnection(ConfigurationManager.AppSettings["HanaConnectionString"]))
+                    using (var cmd = new OdbcCommand("SELECT COUNT(DISTINCT \"OPTM_WO\") FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > ? AND \"OPTM_WO\" IN ('WO5001', 'WO5002')", c))
+                    { cmd.Parameters.AddWithValue("@d", sfes); c.Open(); Assert.Equal(2, Convert.ToInt32(cmd.ExecuteScalar())); }
+                }
+                finally
+                {
+                    Sap("DELETE FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > " + sfes + ";" + SapItem2Fuera);
+                    MySqlRun("DELETE FROM Reporte WHERE CodigoQR = 'MJINY01' AND Id > @id;", "@id", reporte);
+                    Call(st.Form, "DetenerPlcr");
+                    Program.PrinterSlot1 = "PRINTERWO"; Program.PrinterSlot2 = "PRINTERWO1"; Program.PrinterSingleSlot1 = "PRINTERSINGLE"; Program.PrinterSingleSlot2 = "PRINTERSINGLE1";
+                }
+            }
+        }
+
+        // MultiRun: a profile saved for a model (as FrmMultiRunProfiles saves it) is applied when
+        // that model starts; another model keeps the station's general settings.
+        [Fact]
+        public void Job25_MultiRunProfileAppliedWhenItsModelStarts()
+        {
+            using (var st = new Station(() => { Program.multirun = "SI"; }))
+            {
+                try
+                {
+                    var perfil = MultiRunProfileStore.FromCurrent(st.Modelo);
+                    perfil.LabelSingle = "SI"; perfil.Inspeccion = "SI";
+                    MultiRunProfileStore.Save(perfil);
+                    MultiRunProfile otro;
+                    Assert.False(MultiRunProfileStore.TryLoad(st.Modelo + "X", out otro));
+                    st.LoadModel(st.Modelo + "$");                              // single labels start from the visual aid
+                    Assert.Equal("SI", Program.labelsingle);
+                    Assert.Equal("SI", Program.inspeccion);
+                }
+                finally { Program.multirun = "NO"; MultiRunProfileStore.RestoreGeneralDefaults(); }
+            }
         }
 
         // ---------------------------------------------------------------- job 26
@@ -282,19 +396,74 @@ namespace BelreVex.Tests
 
         // ---------------------------------------------------------------- job 28
 
-        // Limpiar cola cancels the pending jobs and enables every CUPS queue again; "Eliminar
-        // ultimo" is reachable from its scan and asks for a supervisor (ModeloCambio).
+        // Camera vision (sistemavision, FRONTIER): the model start puts VFControl in front of the
+        // camera panel, connected to the S7 at Program.iptcp and fed by the stand-in camera; an
+        // M20.0 rising edge runs a cycle and its verdict is written to M20.1 (NG here: the model
+        // has no ROI for the camera's resolution).
         [Fact]
-        public void Job28_LimpiarColaAndEliminarUltimo()
+        public void Job28_CameraVisionCycleOnM20EdgeWritesVerdict()
+        {
+            string host = null;
+            for (int i = 0; host == null; i++)
+            {
+                string h = "127.0.0." + new Random().Next(20, 250);
+                try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(h), 102); l.Start(); l.Stop(); host = h; }
+                catch (System.Net.Sockets.SocketException) { Assert.True(i < 50); }
+            }
+            string tmp = Path.Combine(Path.GetTempPath(), "menu-s7-" + Guid.NewGuid().ToString("N"));
+            string ctl = tmp + ".ctl", log = tmp + ".log", img = tmp + ".png";
+            File.WriteAllText(log, "");
+            using (var bmp = new System.Drawing.Bitmap(320, 240)) bmp.Save(img, System.Drawing.Imaging.ImageFormat.Png);
+            Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", "Camara Menu=" + img);
+            var plc = Process.Start(new ProcessStartInfo("sh", "-c \"exec python3 -u " + Path.Combine(Root, "stubs", "devices", "s7_plc.py") + " 102 --host " + host + " --ctl " + ctl + " > " + log + " 2>&1\"") { UseShellExecute = false });
+            Func<string> salida = () => { using (var f = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) return new StreamReader(f).ReadToEnd(); };
+            try
+            {
+                Assert.True(Until(() => salida().Contains(" en "), 5000), salida());
+                using (var st = new Station(() => { Program.sistemavision = "SI"; Program.iptcp = host; }))
+                {
+                    st.LoadModel();
+                    var panel = (Panel)Get(st.Form, "panelcamaraIA");
+                    Assert.True(panel.Visible);
+                    Assert.IsType<BelreVex.Operador.VFControl>(panel.Controls[0]);
+                    Assert.True(Until(() => salida().Contains("cliente conectado"), 8000), "VFControl no se conectó al PLC.");
+                    Pump(1500);
+                    File.AppendAllText(ctl, "pulse M20.0 400\n");
+                    Assert.True(Until(() => salida().Contains("M20.0 = 1"), 5000), "El stand-in no aplicó el pulso: " + salida());
+                    Assert.True(Until(() => salida().Contains("escribe 1 bytes en 20"), 8000), "El ciclo no escribió M20.1: " + salida());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", null);
+                try { plc.Kill(); } catch { }
+                foreach (var f in new[] { ctl, log, img }) try { File.Delete(f); } catch { }
+            }
+        }
+
+        // Limpiar cola cancels the pending jobs and enables every CUPS queue again; "Eliminar
+        // ultimo" is reachable from its scan and asks for a supervisor (ModeloCambio); in the QA
+        // flow "Cambiar calidad" replaces the quality inspector with a known, different nómina.
+        [Fact]
+        public void Job28_CambiarCalidadLimpiarColaEliminarUltimo()
         {
             Func<string, string> lp = a =>
             {
                 var p = Process.Start(new ProcessStartInfo("sh", "-c \"" + a + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
                 string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
             };
-            using (var st = new Station(() => { }))
+            using (var st = new Station(() => { Program.QAIN = "SI"; Program.nominaCalidad = ""; }))
             {
                 st.LoadModel();
+                using (AlAbrir<Form>(f =>
+                {
+                    if (f.Text != "Login Calidad") return;
+                    f.Controls.OfType<TextBox>().Single().Text = st.Ingeniero;
+                    f.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.OK).PerformClick();
+                }))
+                    st.Scan("FS:MENU:CAMBIARCALIDAD", 600);
+                Assert.Equal(st.Ingeniero, Program.nominaCalidad);
+
                 lp("cupsdisable PRINTERWO3");
                 Assert.Contains("disabled", lp("lpstat -p PRINTERWO3"));
                 st.Scan("FS:MENU:LIMPIARCOLA");
