@@ -3,6 +3,7 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using static BelreVex.Ingeniero.ControlesAdmin;
 
 namespace BelreVex.Ingeniero
 {
@@ -189,41 +190,6 @@ namespace BelreVex.Ingeniero
             }
         }
 
-        private static Button CrearBoton(string texto, EventHandler click)
-        {
-            var boton = new Button
-            {
-                Text = texto,
-                AutoSize = true,
-                Height = 40,
-                FlatStyle = FlatStyle.Flat,
-                ForeColor = Color.White,
-                Font = new Font("Microsoft Sans Serif", 12F)
-            };
-            boton.Click += click;
-            return boton;
-        }
-
-        private static Label CrearEtiqueta(string texto)
-        {
-            return new Label { Text = texto, AutoSize = true, ForeColor = Color.White, Font = new Font("Microsoft Sans Serif", 12F), Margin = new Padding(12, 8, 3, 3) };
-        }
-
-        private static DataGridView CrearGrid()
-        {
-            return new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                ReadOnly = true,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                MultiSelect = false,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                BackgroundColor = Color.FromArgb(50, 50, 50)
-            };
-        }
-
         private void InitializeComponent()
         {
             var header = new Label
@@ -244,7 +210,7 @@ namespace BelreVex.Ingeniero
             txtNombre = new TextBox { Width = 320, Font = new Font("Microsoft Sans Serif", 12F) };
             cboTipo = new ComboBox { Width = 180, Font = new Font("Microsoft Sans Serif", 12F), DropDownStyle = ComboBoxStyle.DropDown };
             var datosUsuario = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(6) };
-            datosUsuario.Controls.AddRange(new Control[] { CrearEtiqueta("Nómina"), txtNomina, CrearEtiqueta("Nombre"), txtNombre, CrearEtiqueta("Tipo"), cboTipo });
+            datosUsuario.Controls.AddRange(new Control[] { CrearEtiqueta("Nómina", 12), txtNomina, CrearEtiqueta("Nombre", 12), txtNombre, CrearEtiqueta("Tipo", 12), cboTipo });
             var botonesUsuario = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, BackColor = Color.SteelBlue, Padding = new Padding(6) };
             botonesUsuario.Controls.Add(CrearBoton("Agregar", btnAgregar_Click));
             botonesUsuario.Controls.Add(CrearBoton("Modificar", btnModificar_Click));
@@ -260,7 +226,7 @@ namespace BelreVex.Ingeniero
             gridPintores.SelectionChanged += (s, e) => txtPintor.Text = PintorSeleccionado ?? "";
             txtPintor = new TextBox { Width = 320, Font = new Font("Microsoft Sans Serif", 12F) };
             var datosPintor = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 48, Padding = new Padding(6) };
-            datosPintor.Controls.AddRange(new Control[] { CrearEtiqueta("Nombre"), txtPintor });
+            datosPintor.Controls.AddRange(new Control[] { CrearEtiqueta("Nombre", 12), txtPintor });
             var botonesPintor = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, BackColor = Color.SteelBlue, Padding = new Padding(6) };
             botonesPintor.Controls.Add(CrearBoton("Agregar", btnAgregarPintor_Click));
             botonesPintor.Controls.Add(CrearBoton("Renombrar", btnModificarPintor_Click));

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using static BelreVex.Ingeniero.ControlesAdmin;
 
 namespace BelreVex.Ingeniero
 {
@@ -201,18 +202,6 @@ namespace BelreVex.Ingeniero
             txtModelo.Text = txtSnp.Text = cboArea.Text = txtModeloCliente.Text = txtDescripcion.Text = txtAncho.Text = txtAlto.Text = "";
             MostrarImagen(null);
             grid.ClearSelection();
-        }
-
-        private static Button CrearBoton(string texto, EventHandler click)
-        {
-            var boton = new Button { Text = texto, AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, Font = new Font("Microsoft Sans Serif", 12F) };
-            boton.Click += click;
-            return boton;
-        }
-
-        private static Label CrearEtiqueta(string texto)
-        {
-            return new Label { Text = texto, AutoSize = true, ForeColor = Color.White, Font = new Font("Microsoft Sans Serif", 12F), Margin = new Padding(3, 8, 3, 3) };
         }
 
         private void InitializeComponent()

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using static BelreVex.Ingeniero.ControlesAdmin;
 
 namespace BelreVex.Ingeniero
 {
@@ -227,33 +228,6 @@ namespace BelreVex.Ingeniero
         }
 
         // ---- Diseño ----
-
-        private static Button CrearBoton(string texto, EventHandler click)
-        {
-            var boton = new Button { Text = texto, AutoSize = true, Height = 40, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, Font = new Font("Microsoft Sans Serif", 12F) };
-            boton.Click += click;
-            return boton;
-        }
-
-        private static Label CrearEtiqueta(string texto)
-        {
-            return new Label { Text = texto, AutoSize = true, ForeColor = Color.White, Font = new Font("Microsoft Sans Serif", 12F), Margin = new Padding(3, 8, 3, 3) };
-        }
-
-        private static DataGridView CrearGrid()
-        {
-            return new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                ReadOnly = true,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                MultiSelect = false,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                BackgroundColor = Color.FromArgb(50, 50, 50)
-            };
-        }
 
         private static TabPage CrearPestana(string titulo, DataGridView grid, Control[] datos, Button[] botones)
         {
