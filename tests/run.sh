@@ -4,8 +4,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 # Forms under test need a display; the vision scripts need Debian's python3 (with cv2) first.
+# -noreset: a server that resets when its last client leaves refuses the next class's first
+# connection for a moment, and Mono's WinForms fails for the whole process after that.
 if [ -z "${DISPLAY:-}" ]; then
-  pgrep -f "Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 >/dev/null 2>&1 &)
+  pgrep -f "Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 -noreset >/dev/null 2>&1 &)
+  for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
   export DISPLAY=:99
 fi
 export PATH=/usr/bin:$PATH
@@ -35,7 +38,7 @@ for c in $classes; do
   # A class whose runner stopped before its summary (a crash or the time limit) counts as failed.
   if [ "$n" -eq 0 ] || [ "$r" -ne 0 ]; then rc=1; fi
   [ "$n" -gt 0 ] || { n=1; f=1; }
-  grep -E "\[FAIL\]" /tmp/belrevex-class.log || true
+  grep -E -A6 "\[FAIL\]" /tmp/belrevex-class.log || true
   echo "$c: $((n - f)) passed, $f failed"
   total=$((total + n)); failed=$((failed + f))
 done
