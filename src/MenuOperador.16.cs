@@ -984,8 +984,9 @@ namespace BelreVex
             }
             else if (Program.inspeccion == "SI")
             {
-                // GP12 is modal. Focus returns to the code input afterwards.
-                TurnosGP12 form = new BelreVex.Ventanas_Disyuntivas.TurnosGP12(Program.modelo);
+                // GP12 is modal. Focus returns to the code input afterwards. It is given the
+                // CodPieza that Next() writes to ReportePaintTR (the ModeloPaint name).
+                TurnosGP12 form = new BelreVex.Ventanas_Disyuntivas.TurnosGP12(Program.descripcion);
                 form.ShowDialog();
                 txtCodigo.Focus();
             }

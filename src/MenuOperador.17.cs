@@ -211,8 +211,10 @@ namespace BelreVex
                         {
                             // Estos valores deben venir de tu captura o variables definidas en Program:
                             cmdGetSerial.Parameters.AddWithValue("@numberPart", Program.modelo);
-                            cmdGetSerial.Parameters.AddWithValue("@workOrderIny", Program.WO);
-                            cmdGetSerial.Parameters.AddWithValue("@loteIny", Program.lote);
+                            // Sin WO o lote se usa "", lo mismo que lleva la etiqueta impresa
+                            // (NULL no se igualaría nunca y el serial volvería a 1).
+                            cmdGetSerial.Parameters.AddWithValue("@workOrderIny", Program.WO ?? "");
+                            cmdGetSerial.Parameters.AddWithValue("@loteIny", Program.lote ?? "");
 
                             object result = cmdGetSerial.ExecuteScalar();
                             // No earlier row for this part, WO and lot means numbering starts at
@@ -241,8 +243,8 @@ namespace BelreVex
                         cmdInsert.Parameters.AddWithValue("@numberPart", Program.modelo);
                         cmdInsert.Parameters.AddWithValue("@serialPart", ultimoSerial);
                         cmdInsert.Parameters.AddWithValue("@box", boxVal);
-                        cmdInsert.Parameters.AddWithValue("@workOrderIny", Program.WO);
-                        cmdInsert.Parameters.AddWithValue("@loteIny", Program.lote);
+                        cmdInsert.Parameters.AddWithValue("@workOrderIny", Program.WO ?? "");
+                        cmdInsert.Parameters.AddWithValue("@loteIny", Program.lote ?? "");
                         cmdInsert.Parameters.AddWithValue("@created", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
                         cmdInsert.ExecuteNonQuery();

@@ -113,7 +113,7 @@ public partial class MenuOperador : BelreVex.Classes_Modelo_labels.BaseScaledFor
         private volatile bool _s7M20BaselinePendiente = true;
         bool m21AnteriorAlvitor = false;
         bool plcConnected = false;
-        bool x0Anterior = true; // o según el estado físico inicial
+        bool x0Anterior = false; // un flanco OFF exige haber leído X0 en ON
         bool plcConnectedSmart = false;
         private int prevLH = -1;
         private int prevRH = -1;

@@ -602,6 +602,9 @@ namespace BelreVex
                 return false;
 
             e.Handled = true;
+            // The footer menu QRs (FS:MENU…) are commands in this mode too, not slot codes.
+            if (TryHandleSingleInputCommand(txtCodigo.Text.Trim()))
+                return true;
             if (_multiPartPrepared && !_multiPartStarted)
                 HandleMultiPartStartupValidation();
             else if (_multiPartStarted)

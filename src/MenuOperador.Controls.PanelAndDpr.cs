@@ -267,6 +267,18 @@ namespace BelreVex
         }
         private void btnCapturar_Click(object sender, EventArgs e)
         {
+            // The first press shows the live camera in panelcamaraIA and starts it; the next ones
+            // count the label's orange marks in the last frame.
+            if (vision == null)
+            {
+                panelcamaraIA.Controls.Clear();
+                panelcamaraIA.Controls.Add(camera);
+                panelcamaraIA.Controls.Add(label23);
+                panelcamaraIA.Visible = true;
+                panelcamaraIA.BringToFront();
+                IniciarVision();
+                return;
+            }
             try
             {
                 // The count is only logged; the success toast appears even when it is zero.

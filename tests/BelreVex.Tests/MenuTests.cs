@@ -226,6 +226,10 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
                         .Select(s => s.Modelo + "/" + s.WO + "/" + s.PrinterName + "/" + s.SinglePrinterName);
                     Assert.Equal(new[] { "BVX-TEST-01/WO5001/PRINTERWO2/PRINTERSINGLE2", "MJINY01/WO5002/PRINTERWO3/PRINTERSINGLE3" }, slots);
                     Assert.Equal(2, ((System.Collections.IDictionary)Get(st.Form, "_multiSlotControls")).Count);
+                    // A footer menu scan is a command in a started multi-part run too, not a slot code.
+                    st.Scan("FS:MENU");
+                    Assert.True(((Control)Get(st.Form, "_footerQrMenuPanel")).Visible);
+                    st.Scan("FS:MENU");
 
                     // 24 M2.0 + M2.1 pairs fill both boxes: each slot reports its box to its own
                     // WO and prints its box label on its own queue.
@@ -273,28 +277,34 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
 
         // INYECCION with traceability: each "MODEL$" single label takes the next serial of
         // ProduccionZenlanix for model, WO and lot (box by SNP), and the printed label
-        // MODEL+WO+LOT+serial is what the operator scans before the next one prints.
-        [Fact]
-        public void Job26_InyeccionSingleLabelsTakeConsecutiveSerials()
+        // MODEL+WO+LOT+serial is what the operator scans before the next one prints. The serials
+        // follow on across a restart, also with no WO or lot yet ("" as on the label).
+        [Theory]
+        [InlineData("WOMJ", "LMJ")]
+        [InlineData(null, null)]
+        public void Job26_InyeccionSingleLabelsTakeConsecutiveSerials(string wo, string lote)
         {
             using (var st = new Station(() =>
             {
-                Program.modo = "INYECCION"; Program.trazabilidad = "SI"; Program.labelsingle = "SI"; Program.WO = "WOMJ"; Program.lote = "LMJ";
+                Program.modo = "INYECCION"; Program.trazabilidad = "SI"; Program.labelsingle = "SI"; Program.WO = wo; Program.lote = lote;
             }))
             {
                 try
                 {
                     st.Exec("UPDATE ModeloEstacion SET area = 'INYECCION', labelsingle = 'SI' WHERE modelo = @m;");
+                    Call(st.Form, "ReiniciarConsecutivo");
                     st.LoadModel();
                     st.Scan(st.Modelo + "$");
-                    st.Scan(st.Modelo + "+WOMJ+LMJ+0001");
+                    st.Scan(st.Modelo + "+" + wo + "+" + lote + "+0001");
                     Assert.True(Until(() => st.Count("SELECT COUNT(*) FROM Procesada WHERE NumParte = @m") == 1, 3000), "La etiqueta impresa no contó.");
+                    // As after a restart, the next serial is read back from ProduccionZenlanix.
+                    Call(st.Form, "ReiniciarConsecutivo");
                     st.Scan(st.Modelo + "$");
                     using (var c = new MySqlConnection(MySql))
                     using (var cmd = new MySqlCommand("SELECT GROUP_CONCAT(CONCAT(SERIALPART, '/', BOX, '/', WORKORDERINY, '/', LOTEINY) ORDER BY id) FROM ProduccionZenlanix WHERE NUMBERPART = @m;", c))
                     {
                         c.Open(); cmd.Parameters.AddWithValue("@m", st.Modelo);
-                        Assert.Equal("1/1/WOMJ/LMJ,2/1/WOMJ/LMJ", Convert.ToString(cmd.ExecuteScalar()));
+                        Assert.Equal(string.Format("1/1/{0}/{1},2/1/{0}/{1}", wo, lote), Convert.ToString(cmd.ExecuteScalar()));
                     }
                 }
                 finally { MySqlRun("DELETE FROM ProduccionZenlanix WHERE NUMBERPART = @m;", "@m", st.Modelo); }
@@ -438,6 +448,53 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
                 Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", null);
                 try { plc.Kill(); } catch { }
                 foreach (var f in new[] { ctl, log, img }) try { File.Delete(f); } catch { }
+            }
+        }
+
+        // Capturar (FS:MENU:CAPTURAR): the first press shows the station camera (the stand-in
+        // serving a label with three orange marks) in the camera panel; the next one counts the
+        // marks in the last frame and tells the operator to scan the QR.
+        [Fact]
+        public void Job28_CapturarShowsCameraThenCountsOrangeMarks()
+        {
+            string png = Path.Combine(Path.GetTempPath(), "menu-cap-" + Guid.NewGuid().ToString("N") + ".png");
+            using (var bmp = new System.Drawing.Bitmap(640, 480))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                g.Clear(System.Drawing.Color.WhiteSmoke);
+                foreach (int x in new[] { 120, 300, 480 }) g.FillEllipse(System.Drawing.Brushes.DarkOrange, x, 200, 60, 60);
+                bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            string[] fuente = { Program.visionSourceType, Program.visionUsbMoniker };
+            TextWriter consola = Console.Out;
+            var log = new StringWriter();
+            Func<Control, string> textos = null;
+            textos = c => c.Text + "\n" + string.Concat(c.Controls.Cast<Control>().Select(textos));
+            Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", "Etiqueta=" + png);
+            try
+            {
+                using (var st = new Station(() => { Program.visionSourceType = "USB"; Program.visionUsbMoniker = png; }))
+                {
+                    st.LoadModel();
+                    st.Scan("FS:MENU:CAPTURAR", 300);
+                    var panel = (Panel)Get(st.Form, "panelcamaraIA");
+                    var camera = (PictureBox)Get(st.Form, "camera");
+                    Assert.True(panel.Visible && camera.Parent == panel, "La cámara no se mostró en el panel.");
+                    Assert.True(Until(() => camera.Image != null, 10000), "La cámara no mostró ningún frame.");
+                    Console.SetOut(TextWriter.Synchronized(log));
+                    st.Scan("FS:MENU:CAPTURAR", 300);
+                    Console.SetOut(consola);
+                    ((EtiquetaVisionService)Get(st.Form, "vision")).StopCamera();
+                    Assert.Contains("Naranjas detectados: 3", log.ToString());
+                    Assert.Contains("Etiqueta detectada.", string.Concat(Application.OpenForms.Cast<Form>().Select(textos)));
+                }
+            }
+            finally
+            {
+                Console.SetOut(consola);
+                Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", null);
+                Program.visionSourceType = fuente[0]; Program.visionUsbMoniker = fuente[1];
+                try { File.Delete(png); } catch { }
             }
         }
 

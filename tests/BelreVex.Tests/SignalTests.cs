@@ -159,6 +159,7 @@ namespace BelreVex.Tests
                 Program.labelsingle = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
                 Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
                 Program.finaIntegration = "NO"; Program.plcS7Alarmado = "NO"; Program.trazabilidad = "NO"; Program.PartesSimultaneas = 1; Program.MultiPartSignalMode = "NINGUNA";
+                Program.OperatorScannerDeviceId = ""; Program.QaScannerDeviceId = ""; Program.SetMultiPartInputAssignments(null);
                 Program.WO = ""; Program.snp = 0; Program.modelo = ""; Program.descripcion = ""; Program.clientem = "";
                 settings(this);
                 MultiRunProfileStore.RefreshGeneralDefaults(); // the station's settings, as a start-up after Img
@@ -246,7 +247,7 @@ namespace BelreVex.Tests
 
         // ---------------------------------------------------------------- job 22
 
-        // Each PLC source, once connected, counts exactly one piece per signal with the model
+        // Each PLC source, once connected, counts nothing at rest and exactly one piece per signal with the model
         // loaded: S7 M2.0 rising edge, S7-200 SMART MD10 change, Modbus register bit falling edge,
         // Modbus double [A] falling edge, NModbus coil 2049 rising edge.
         [Theory]
@@ -272,7 +273,9 @@ namespace BelreVex.Tests
                 st.LoadModel();
                 Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000), plc.Output);
                 Pump(1200);
+                // The line at rest counts nothing when the link comes up.
                 int before = st.Count();
+                Assert.Equal(0, before);
                 plc.Send(pulse);
                 Assert.True(Until(() => st.Count() == before + 1, 6000), fuente + ": la señal no contó pieza.");
                 Pump(1500);
@@ -501,6 +504,43 @@ namespace BelreVex.Tests
             }
         }
 
+        // Side-driven multi-part (2 slots, no ALVITOR signal): a side starts only with its
+        // assigned keyboard/scanner connected. Slot 1's keyboard id typed in CONFIG SCANNER is not
+        // among the connected devices, so the start stops and asks for the supervisor to reopen
+        // the set-up; cancelled, the station stays unprepared with the scanner box closed.
+        [Fact]
+        public void Job25_SideDrivenStartNeedsTheAssignedDeviceConnected()
+        {
+            var motivos = new List<string>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.OfType<ModeloCambio>().ToList())
+                { motivos.Add(((Label)Get(f, "lblMensaje")).Text); f.Close(); }
+            };
+            timer.Start();
+            try
+            {
+                using (var st = new Station("PIEZA PRUEBA LH", s =>
+                {
+                    Program.PartesSimultaneas = 2;
+                    Program.SaveMultiPartInputAssignments(new[]
+                    {
+                        new MultiPartInputAssignment { SlotIndex = 1, RoleCode = "NPLI0", KeyboardDeviceId = "USB\\VID_046D&PID_C31C\\KBDLH0001" },
+                        new MultiPartInputAssignment { SlotIndex = 2, RoleCode = "NPLD0", ScannerDeviceId = "USB\\VID_05E0&PID_1200\\SCNRH0001" }
+                    });
+                }))
+                {
+                    Assert.True(Until(() => motivos.Count > 0, 5000), "No se pidió supervisor.");
+                    Pump(300);
+                    Assert.Equal(new[] { "Teclado de Slot 1 — Izquierdo no detectado — conecta al mismo puerto USB o reconfigura" }, motivos);
+                    Assert.False((bool)Get(st.Form, "_multiPartPrepared"));
+                    Assert.False(((TextBox)Get(st.Form, "txtCodigo")).Enabled);
+                }
+            }
+            finally { timer.Stop(); }
+        }
+
         // ---------------------------------------------------------------- job 26
 
         // Traceability (FINES, trazabilidad=SI): the internal label PN+WO+lote+serial of
@@ -567,14 +607,17 @@ namespace BelreVex.Tests
                 Assert.True(Until(() => ContarDefectos(st, mapa[1]) == 1, 3000), "El defecto no llegó a ProcesadaDefectos.");
 
                 int turnos = 0;
+                bool sinRegistros = false;
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (s, e) =>
                 {
-                    foreach (var f in Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.TurnosGP12>().ToList()) { turnos++; f.Close(); }
+                    foreach (var f in Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.TurnosGP12>().ToList())
+                    { turnos++; sinRegistros |= f.Controls["lblNoData"] != null; f.Close(); }
                 };
                 timer.Start();
                 try { st.Scan("FS:MENU:EFICIENCIA"); } finally { timer.Stop(); }
                 Assert.Equal(1, turnos);
+                Assert.False(sinRegistros, "TurnosGP12 no mostró la pieza de la hora.");
 
                 Program.ensam_inspeccion = "SI";
                 st.Scan("FS:MENU:EFICIENCIA");
@@ -720,6 +763,37 @@ namespace BelreVex.Tests
                 Assert.True((bool)Call(st.Form, "TryHandleFinaPieceScan", args));
                 Pump(300);
                 Assert.Equal(2, celdas.Count(x => x == 3));
+                Assert.Equal(0, st.Count());
+            }
+        }
+
+        // FINA role check with the scanners set in CONFIG SCANNER: a scan typed at the keyboard
+        // carries no device identification and is refused as unidentified; one device set for both
+        // roles is refused as a duplicate before any identification. The PLC's pending cell stays
+        // pending and nothing counts.
+        [Theory]
+        [InlineData("USB\\VID_05E0&PID_1200\\QAS00001", "sin identificación")]
+        [InlineData("USB\\VID_05E0&PID_1200\\OPR00001", "duplicada")]
+        public void Job24_FinaRefusesUnidentifiedScanAndDuplicateScanners(string calidad, string alerta)
+        {
+            string host = NewHost();
+            using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
+            using (var st = new Station("PIEZA PRUEBA LH", s =>
+            {
+                Program.iptcp = host; Program.finaIntegration = "SI";
+                Program.OperatorScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId("USB\\VID_05E0&PID_1200\\OPR00001");
+                Program.QaScannerDeviceId = MultiPartRoleCatalog.NormalizeDeviceId(calidad);
+            }))
+            {
+                st.LoadModel();
+                Assert.True(Until(() => plc.Output.Contains("cliente conectado"), 5000));
+                Pump(1000);
+                plc.Send("pulse M2.0 400");
+                var celdas = (List<int>)Get(st.Form, "estadoCeldas");
+                Assert.True(Until(() => celdas.Count(x => x == 3) == 1, 5000));
+                st.Scan(st.Modelo);
+                Assert.Contains(alerta, (string)Get(st.Form, "_cajaFlowAlertText"));
+                Assert.Equal(1, celdas.Count(x => x == 3));
                 Assert.Equal(0, st.Count());
             }
         }
