@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 # -noreset: a server that resets when its last client leaves refuses the next class's first
 # connection for a moment, and Mono's WinForms fails for the whole process after that.
 if [ -z "${DISPLAY:-}" ]; then
-  pgrep -f "Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 -noreset >/dev/null 2>&1 &)
+  pgrep -f "^Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 -noreset >/dev/null 2>&1 &)
   for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
   export DISPLAY=:99
 fi
