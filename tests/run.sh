@@ -6,9 +6,15 @@ cd "$(dirname "$0")/.."
 # Forms under test need a display; the vision scripts need Debian's python3 (with cv2) first.
 # -noreset: a server that resets when its last client leaves refuses the next class's first
 # connection for a moment, and Mono's WinForms fails for the whole process after that.
-if [ -z "${DISPLAY:-}" ]; then
-  pgrep -f "^Xvfb :99" >/dev/null || (Xvfb :99 -screen 0 1366x768x24 -noreset >/dev/null 2>&1 &)
+ensure_x() {
+  pgrep -f "^Xvfb :99" >/dev/null && return
+  rm -f /tmp/.X99-lock /tmp/.X11-unix/X99   # left by a server that died
+  (Xvfb :99 -screen 0 1366x768x24 -noreset >/dev/null 2>&1 &)
   for i in $(seq 50); do [ -e /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+}
+own_x=""
+if [ -z "${DISPLAY:-}" ]; then
+  own_x=1; ensure_x
   export DISPLAY=:99
 fi
 export PATH=/usr/bin:$PATH
@@ -28,6 +34,8 @@ classes=$(grep -hoE "public (sealed )?class [A-Za-z]*Tests\b" tests/BelreVex.Tes
 : > /tmp/belrevex-tests.log
 total=0; failed=0; rc=0
 for c in $classes; do
+  # Each class finds its display up, even if the server went away during the one before.
+  [ -z "$own_x" ] || ensure_x
   set +e
   (cd "$out" && LD_PRELOAD=$preload timeout 900 mono "$runner" BelreVex.Tests.dll -class "BelreVex.Tests.$c" -parallel none -noshadow) > /tmp/belrevex-class.log 2>&1
   r=$?
