@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
@@ -28,32 +29,9 @@ namespace BelreVex.Tests
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
         }
 
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return f.GetValue(o);
-            }
-            throw new MissingMemberException(name);
-        }
-
         static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
-        }
-
-        static void Pump(int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
-        }
-
-        static bool Until(Func<bool> cond, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-            return cond();
         }
 
         static void MySqlRun(string sql, params object[] pares)

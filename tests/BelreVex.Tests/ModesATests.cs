@@ -20,6 +20,7 @@ using BelreVex.Consulta_Altas.SAP;
 using BelreVex.Operador;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
@@ -98,16 +99,6 @@ namespace BelreVex.Tests
             return f;
         }
 
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return f.GetValue(f.IsStatic ? null : o);
-            }
-            throw new MissingMemberException(name);
-        }
-
         static void Set(object o, string name, object value)
         {
             o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(o, value);
@@ -119,19 +110,6 @@ namespace BelreVex.Tests
             object r = mi.Invoke(mi.IsStatic ? null : o, args);
             if (r is Task t) { while (!t.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); } t.GetAwaiter().GetResult(); }
             return r;
-        }
-
-        static void Pump(int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static bool Until(Func<bool> cond, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); Thread.Sleep(20); }
-            return cond();
         }
 
         void Sqlite(string sql, params object[] args)

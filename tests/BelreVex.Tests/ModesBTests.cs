@@ -17,6 +17,7 @@ using BelreVex.Operador;
 using BelreVex.Ventanas_Disyuntivas;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
@@ -78,16 +79,6 @@ namespace BelreVex.Tests
             return f;
         }
 
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return f.GetValue(f.IsStatic ? null : o);
-            }
-            throw new MissingMemberException(name);
-        }
-
         static void Call(object o, string name, params object[] args)
         {
             MethodInfo mi = null;
@@ -104,19 +95,6 @@ namespace BelreVex.Tests
         {
             ((TextBox)Get(form, caja)).Text = texto;
             Call(form, handler, Get(form, caja), new KeyEventArgs(Keys.Enter));
-        }
-
-        static void Pump(int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static bool Until(Func<bool> cond, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); Thread.Sleep(20); }
-            return cond();
         }
 
         void Sqlite(string sql, params object[] args)

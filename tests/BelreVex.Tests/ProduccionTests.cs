@@ -14,6 +14,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
@@ -101,25 +102,10 @@ namespace BelreVex.Tests
             using (var cmd = new OdbcCommand(sql, c)) { c.Open(); object o = cmd.ExecuteScalar(); return o == null || o == DBNull.Value ? 0 : Convert.ToInt64(o); }
         }
 
-        static object Get(object o, string name) =>
-            o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
         static void Set(object o, string name, object v) =>
             o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(o, v);
         static object Call(object o, string name, params object[] args) =>
             o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
-
-        static void Pump(int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static bool Until(Func<bool> cond, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); Thread.Sleep(20); }
-            return cond();
-        }
 
         /// <summary>Answers the first shown modal of type T (while a ShowDialog runs its loop).</summary>
         static System.Windows.Forms.Timer Answer<T>(Action<T> act) where T : Form

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
@@ -97,16 +98,6 @@ namespace BelreVex.Tests
         }
 
         // ---------------------------------------------------------------- station (MenuOperador)
-
-        static object Get(object o, string name)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return f.GetValue(o);
-            }
-            throw new MissingMemberException(name);
-        }
 
         static void Set(object o, string name, object value)
         {
@@ -230,19 +221,6 @@ namespace BelreVex.Tests
                 catch { }
                 try { File.Delete(Db); } catch { }
             }
-        }
-
-        static void Pump(int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        static bool Until(Func<bool> cond, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Application.DoEvents(); Thread.Sleep(20); }
-            return cond();
         }
 
         // ---------------------------------------------------------------- job 22
