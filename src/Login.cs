@@ -474,6 +474,7 @@ namespace BelreVex {
                         } else if (Program.modo == "LinePaint") {
                             AbrirFormularioOperador(new MenuOperadorLineasPintura());
                         } else if (Program.modo == "KIOSKOPRINTER") {
+                            ResetLoginAfterFormClosed();
                             return;
                         } else {
                             AbrirFormularioOperador(new MenuOperador());

@@ -300,19 +300,23 @@ namespace BelreVex
         }
 
         private static Icon appIcon;
+        private static readonly ConditionalWeakTable<Form, object> formsWithIcon = new ConditionalWeakTable<Form, object>();
 
         /// <summary>
         /// Each form gets its own clone, so disposing one form's icon does not touch the cached
-        /// shared one. Any failure is swallowed.
+        /// shared one, and gets it once: under Mono setting Icon raises Idle again. Any failure is swallowed.
         /// </summary>
         public static void ApplyAppIcon(Form form)
         {
-            if (form == null || form.IsDisposed) return;
+            if (form == null || form.IsDisposed || formsWithIcon.TryGetValue(form, out _)) return;
             try
             {
                 Icon icon = GetAppIcon();
                 if (icon != null)
+                {
                     form.Icon = (Icon)icon.Clone();
+                    formsWithIcon.Add(form, null);
+                }
             }
             catch
             {

@@ -92,6 +92,8 @@ namespace BelreVex.Tests
 
         public string Salida { get { lock (lineas) return string.Join("\n", lineas); } }
         public bool Vivo => !proceso.HasExited;
+        /// <summary>CPU seconds used: utime + stime of /proc/PID/stat (Mono's TotalProcessorTime reads 0 for a child).</summary>
+        public double Cpu => File.ReadAllText("/proc/" + proceso.Id + "/stat").Split(')')[1].Split(' ').Skip(12).Take(2).Sum(t => long.Parse(t)) / 100.0;
         public bool Vio(string texto) => Salida.IndexOf(texto, StringComparison.OrdinalIgnoreCase) >= 0;
 
         public bool Espera(string texto, int ms)
@@ -160,6 +162,10 @@ namespace BelreVex.Tests
             Arranque segundo = programa.Iniciar();
             Thread.Sleep(programa.HastaLeerModo + TimeSpan.FromSeconds(5));
             Assert.True(segundo.Vivo, segundo.Salida);   // held by its "ya está en ejecución" box
+            // Img left alone is idle: the process does not keep a CPU busy.
+            double cpu = programa.Primero.Cpu;
+            Thread.Sleep(3000);
+            Assert.True(programa.Primero.Cpu - cpu < 0.5, "CPU en 3 s: " + (programa.Primero.Cpu - cpu));
             Assert.False(segundo.Vio("No hay datos"), segundo.Salida);
             Assert.False(programa.Primero.Vio("sincroniz"), programa.Primero.Salida);
             Assert.Equal(1, Inicios());
@@ -381,7 +387,8 @@ namespace BelreVex.Tests
         {
             Program.modo = "KIOSKOPRINTER";
             string op = Usuario("SU", "Operador Update", "Operador");
-            using (var dialogos = new Dialogos())
+            string ing = Usuario("SI", "Ingeniero Update", "Ingeniero");
+            using (var dialogos = new Dialogos((f, t) => { if (f is MenuIngeniero) f.Close(); else Dialogos.Aceptar(f); }))
             using (Login login = MostrarLogin())   // its start-up update check has returned
             {
                 Button refresco = Campo<Button>(login, "_btnActualizarLogin");
@@ -395,6 +402,10 @@ namespace BelreVex.Tests
                 // The login goes its way (in KIOSKOPRINTER Login stays on screen).
                 Esperar(() => Program.nomina == op && Usuarios.Nomina == "");
                 Assert.True(login.Visible);
+                // The next login (an engineer's) goes through.
+                Entrar(login, ing);
+                Esperar(() => dialogos.Vistos.Count == 2);
+                Assert.Equal("MenuIngeniero", dialogos.Vistos[1].Split(':')[0]);
             }
         }
 
