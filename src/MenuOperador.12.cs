@@ -811,7 +811,8 @@ namespace BelreVex
                 }
                 else if (resultado == true && txtCodigo.Enabled == true)
                 {
-                    // Ya está habilitado, no hacer nada
+                    // Ya está habilitado (e.g. after a box closed): only the fill bar follows the reloaded WO.
+                    BelreVex.UI.ZenlanixFillBar.UpdateFromWorkOrder(panelProgreso, dtWorkOrder);
                 }
                 else if (resultado == true)
                 {
@@ -824,7 +825,7 @@ namespace BelreVex
                     {
                         txtCodigo.Enabled = true;
                         MostrarMensajeTemporal("✅ Procediendo con la producción.", 2);
-                        // The fill bar is updated only on this manual path, not by the timer.
+                        // The fill bar is updated by this manual refresh, not by the timer.
                         BelreVex.UI.ZenlanixFillBar.UpdateFromWorkOrder(panelProgreso, dtWorkOrder);
 
                         txtCodigo.Focus();

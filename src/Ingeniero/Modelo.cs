@@ -170,6 +170,7 @@ namespace BelreVex.Ingeniero
                 else
                     MessageBox.Show("No se realizó ningún cambio.", "Modelos", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 CargarModelos();
+                Limpiar();
             }
             catch (Exception ex)
             {

@@ -163,14 +163,14 @@ namespace BelreVex.Ingeniero
                 MessageBox.Show("Error al buscar el modelo: " + ex.Message, "Modelos pintura", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            Ejecutar(() => ConsultaModeloPintura.Alta(nombre, imagenModelo, cboLinea.Text.Trim()), "Modelo agregado.", CargarModelos);
+            Ejecutar(() => ConsultaModeloPintura.Alta(nombre, imagenModelo, cboLinea.Text.Trim()), "Modelo agregado.", () => { CargarModelos(); LimpiarModelo(); });
         }
 
         private void btnModificarModelo_Click(object sender, EventArgs e)
         {
             if (string.IsNullOrWhiteSpace(modeloSeleccionado) || !ModeloCompleto()) return;
             string anterior = modeloSeleccionado;
-            Ejecutar(() => ConsultaModeloPintura.Modificar(anterior, txtModelo.Text.Trim(), imagenModelo, cboLinea.Text.Trim()), "Modelo modificado.", CargarModelos);
+            Ejecutar(() => ConsultaModeloPintura.Modificar(anterior, txtModelo.Text.Trim(), imagenModelo, cboLinea.Text.Trim()), "Modelo modificado.", () => { CargarModelos(); LimpiarModelo(); });
         }
 
         private void btnEliminarModelo_Click(object sender, EventArgs e)
@@ -213,7 +213,7 @@ namespace BelreVex.Ingeniero
             Ejecutar(() => ConsultaModeloPintura.ExisteNum(numero)
                     ? ConsultaModeloPintura.ModificarNum(numero, datos)
                     : ConsultaModeloPintura.AltaNum(numero, datos),
-                "Imagen del número de parte guardada.", CargarNumeros);
+                "Imagen del número de parte guardada.", () => { CargarNumeros(); gridNumeros.ClearSelection(); txtNumParte.Text = ""; imagenNumero = null; Mostrar(picNumero, null); });
         }
 
         private void btnEliminarNumero_Click(object sender, EventArgs e)

@@ -179,6 +179,20 @@ CREATE TABLE "OPTM_SFES_MO" (
   "OPTM_ERROR" VARCHAR(254),
   "OPTM_TASKREMARK" VARCHAR(254)
 );
+-- SAP applies each reported box to its OptiPro order (passed and rejected quantities); a removed
+-- record takes its quantities back.
+CREATE OR REPLACE FUNCTION optm_sfes_mo_orden() RETURNS TRIGGER LANGUAGE plpgsql AS $$
+DECLARE r "OPTM_SFES_MO" := NEW; s INTEGER := 1;
+BEGIN
+  IF TG_OP = 'DELETE' THEN r := OLD; s := -1; END IF;
+  UPDATE "@OPTM_PRODORDR"
+     SET "U_O_PASSEDQTY" = COALESCE("U_O_PASSEDQTY", 0) + s * COALESCE(r."OPTM_PASSEDQTY", 0),
+         "U_O_REJQTY" = COALESCE("U_O_REJQTY", 0) + s * COALESCE(r."OPTM_REJCTDQTY", 0)
+   WHERE "U_O_ORDRNO" = r."OPTM_WO";
+  RETURN NULL;
+END $$;
+CREATE OR REPLACE TRIGGER optm_sfes_mo_orden AFTER INSERT OR DELETE ON "OPTM_SFES_MO"
+  FOR EACH ROW EXECUTE FUNCTION optm_sfes_mo_orden();
 
 -- Routings (JPH)
 CREATE TABLE "@OPTMPRD_ROUT_HDR" (

@@ -194,8 +194,9 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
         [Fact]
         public void ModeloChangesReachModeloEstacionAtTheNextLoginSync()
         {
-            string modelo = "DJ-" + sufijo;
-            limpieza.Add($"DELETE FROM Modelo WHERE NombreModelo='{modelo}'");
+            string modelo = "DJ-" + sufijo, otro = "DJA-" + sufijo;
+            limpieza.Add($"DELETE FROM Modelo WHERE NombreModelo IN ('{modelo}','{otro}')");
+            Assert.True(ConsultaModelo.Alta(otro, null, "10", "FINES", null, null, null, null));
             byte[] png = Png(Color.Orange);
             using (var frm = Mostrar(new Modelo()))
             {
@@ -208,6 +209,8 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
                 Campo<TextBox>(frm, "txtAlto").Text = "20.25";
                 frm.GetType().GetField("imagen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(frm, png);
                 Assert.Equal(new[] { "Modelo agregado." }, Ejecutar(frm, "btnAgregar_Click"));
+                // The reloaded grid leaves no other model in the fields for the next Modificar.
+                Assert.Equal(new[] { "Selecciona el modelo a modificar." }, Ejecutar(frm, "btnModificar_Click"));
 
                 // Adding lists the model at this station; its row is filled at the next sync,
                 // which keeps the station-only columns.
@@ -290,9 +293,11 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
         [Fact]
         public void ModeloPaintAdminsPaintModelsAndPartNumberImagesInGp12()
         {
-            string modelo = "DJP-" + sufijo, renombrado = "DJP2-" + sufijo, numero = "DJNP-" + sufijo;
-            limpieza.Add($"DELETE FROM ModeloPaint WHERE NombreModelo IN ('{modelo}','{renombrado}')");
-            limpieza.Add($"DELETE FROM NoPaIMG WHERE NumParteClave='{numero}'");
+            string modelo = "DJP-" + sufijo, renombrado = "DJP2-" + sufijo, otro = "DJPA-" + sufijo, numero = "DJNP-" + sufijo, otroNumero = "DJNA-" + sufijo;
+            limpieza.Add($"DELETE FROM ModeloPaint WHERE NombreModelo IN ('{modelo}','{renombrado}','{otro}')");
+            limpieza.Add($"DELETE FROM NoPaIMG WHERE NumParteClave IN ('{numero}','{otroNumero}')");
+            Assert.True(ConsultaModeloPintura.Alta(otro, null, "LINEA 2"));
+            Assert.True(ConsultaModeloPintura.AltaNum(otroNumero, Png(Color.Red)));
             byte[] png = Png(Color.Blue), png2 = Png(Color.Green);
             const BindingFlags privado = BindingFlags.NonPublic | BindingFlags.Instance;
             using (var frm = Mostrar(new ModeloPaint()))
@@ -301,7 +306,9 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
                 Campo<ComboBox>(frm, "cboLinea").Text = "LINEA 1";
                 frm.GetType().GetField("imagenModelo", privado).SetValue(frm, png);
                 Assert.Equal(new[] { "Modelo agregado." }, Ejecutar(frm, "btnAgregarModelo_Click"));
+                Assert.Empty(Ejecutar(frm, "btnModificarModelo_Click")); // no other model left selected
                 Campo<TextBox>(frm, "txtModelo").Text = modelo;
+                Campo<ComboBox>(frm, "cboLinea").Text = "LINEA 1";
                 Assert.Equal(new[] { "El modelo " + modelo + " ya existe." }, Ejecutar(frm, "btnAgregarModelo_Click"));
 
                 Seleccionar(Campo<DataGridView>(frm, "gridModelos"), "NombreModelo", modelo);
@@ -314,11 +321,14 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
                 Campo<TextBox>(frm, "txtNumParte").Text = numero;
                 frm.GetType().GetField("imagenNumero", privado).SetValue(frm, png);
                 Assert.Equal(new[] { "Imagen del número de parte guardada." }, Ejecutar(frm, "btnGuardarNumero_Click"));
+                Assert.Empty(Ejecutar(frm, "btnEliminarNumero_Click")); // no other number left selected
+                Campo<TextBox>(frm, "txtNumParte").Text = numero;
                 frm.GetType().GetField("imagenNumero", privado).SetValue(frm, png2);
                 Ejecutar(frm, "btnGuardarNumero_Click");
                 Assert.Equal(1, Convert.ToInt32(MySqlEscalar($"SELECT COUNT(*) FROM NoPaIMG WHERE NumParteClave='{numero}'")));
                 Assert.Equal(png2, (byte[])MySqlEscalar($"SELECT IMG FROM NoPaIMG WHERE NumParteClave='{numero}'"));
 
+                Campo<TextBox>(frm, "txtNumParte").Text = numero;
                 Assert.Equal(new[] { "¿Eliminar el número de parte " + numero + "?", "Número de parte eliminado." }, Ejecutar(frm, "btnEliminarNumero_Click"));
                 Assert.False(ConsultaModeloPintura.ExisteNum(numero));
 

@@ -263,6 +263,8 @@ namespace BelreVex.Tests
             Assert.True(refused, "Un QR de otra caja fue aceptado.");
             Assert.True(Sap("SELECT COUNT(*) FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > " + sfesAntes + " AND \"OPTM_WO\" = 'WO5001'") >= 1);
             Assert.True(Until(() => (int)Get(f, "con") == 0 && Celdas(f).All(c => c == 0), 5000), "No se abrió caja nueva.");
+            // SAP applies the box to WO5001; the refresh after the box shows it on the WO AVANCE bar.
+            Assert.True(Until(() => (int)Get(((Panel)Get(f, "panelProgreso")).Tag, "ok") >= 24, 20000), "La barra WO AVANCE no avanzó con la caja.");
         }
 
         // ---------------------------------------------------------------- job 21

@@ -195,6 +195,8 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             DataRow sfes = Assert.Single(orden.Query("SELECT * FROM \"OPTM_SFES_MO\" WHERE \"OPTM_WO\" = '" + orden.WorkOrder + "'").Rows.Cast<DataRow>());
             Assert.Equal(24m, Convert.ToDecimal(sfes["OPTM_PASSEDQTY"]));
             Assert.Equal(10, Convert.ToInt32(sfes["OPTM_FROM_OPR"]));
+            // SAP applies the box to the order, whose passed quantity the WO AVANCE bar shows.
+            Assert.Equal(24, Convert.ToInt32(WorkS.ObtenerDatosFiltradosPorNumeroParte(orden.Item, "C001", 0, false).Rows[0]["FGCantOK"]));
             Assert.Equal("L-" + orden.WorkOrder, Program.lote);
             Assert.Equal(2, WorkS.ObtenerSiguienteCajaSap(orden.WorkOrder));
 
