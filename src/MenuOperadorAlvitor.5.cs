@@ -604,13 +604,13 @@ namespace BelreVex
 
 
         /// <summary>
-        /// Reads the label layout for one part number from respaldo.db next to the executable.
+        /// Reads the label layout for one part number from the program database (Program.dbPath).
         /// Returns an empty table when nothing matches, or null after showing the error when the
         /// database cannot be read.
         /// </summary>
         private DataTable CargarDatosEtiquetaModelo(string nombreModelo)
         {
-            string connectionString = $"Data Source={Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "respaldo.db")};Version=3;";
+            string connectionString = $"Data Source={Program.dbPath};Version=3;";
 
             string query = @"
     SELECT Id, Texto, dimXDato, dimYDato, tamXDato, tamYDato, Tipo, Font, FontNumber

@@ -3123,12 +3123,12 @@ namespace BelreVex
         }
 
         /// <summary>
-        /// The label layout comes from respaldo.db in the program folder. It returns null on error
-        /// after showing a message.
+        /// The label layout comes from the program database (Program.dbPath). It returns null on
+        /// error after showing a message.
         /// </summary>
         private DataTable CargarDatosEtiquetaModelo(string nombreModelo)
         {
-            string rutaBaseDatos = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "respaldo.db");
+            string rutaBaseDatos = Program.dbPath;
             string connectionString = $"Data Source={rutaBaseDatos};Version=3;";
 
             string queryDatos = @"

@@ -2561,7 +2561,7 @@ COALESCE(cantidad, 0)                     AS cantidad
                 GuardarDefectosEnBaseAsync();
 
                 // Reinicio total si se termina release
-                if (lastSeq >= cajasporrelease)
+                if (lastSeq > cajasporrelease)
                 {
                     MostrarMensajeTemporal("YA SE LLENO EL PALLET, DE ESE REALEASE", 2);
                     reiniciar();

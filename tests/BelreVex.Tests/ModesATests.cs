@@ -309,20 +309,29 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job29_Bookeron_PairedEdgesFillTheBoxAndEachSideIsReceivedInSapAtSnp()
+        public void Job29_Bookeron_StartPrintsTheSingleLabelAndPairedEdgesFillTheBoxReceivedInSapAtSnp()
         {
             var lh = Sap(2, 1, 48, 48);
             var rh = Sap(2, 1, 48, 48);
             Modelo(lh.Item, 2, "PIEZA PRUEBA LH");
             Modelo(rh.Item, 2, "PIEZA PRUEBA RH");
-            int wo1 = Pdfs("PRINTERWO1"), wo2 = Pdfs("PRINTERWO2");
+            // labelsingle: Iniciar prints the model's single label (its datosEtiquetaModelo layout).
+            Program.labelsingle = "SI";
+            Sqlite("UPDATE ModeloEstacion SET dimx = 50, dimy = 25; INSERT INTO datosEtiquetaModelo (NumeroParteModelo, Texto, dimXDato, dimYDato, tamXDato, tamYDato, Tipo) VALUES (@p0, 'SENCILLA', 2, 2, 40, 5, 'TEXTO'), (@p0, @p0, 30, 8, 15, 15, 'QR');", lh.Item);
+            var dialogos = new Dialogos();
+            limpiar.Add(dialogos);
+            int wo1 = Pdfs("PRINTERWO1"), wo2 = Pdfs("PRINTERWO2"), sencilla = Pdfs("PRINTERSINGLE");
             using (var plc = new S7())
             {
                 var f = Alvitor(plc);
+                ((TextBox)Get(f, "txtModelo")).Text = lh.Item;
                 Call(f, "btnIniciar_Click", f, EventArgs.Empty);
                 Assert.True(Until(() => (bool)Get(f, "plcConnected"), 20000), "El PLC no se conectó tras Iniciar.");
                 Assert.Equal(lh.Item, ((Label)Get(f, "label1")).Text);
                 Assert.Equal(rh.Item, ((Label)Get(f, "label8")).Text);
+                Assert.True(Until(() => Pdfs("PRINTERSINGLE") > sencilla, 20000), "Sin etiqueta sencilla en PRINTERSINGLE. " + string.Join(" / ", dialogos.Vistos));
+                Assert.Empty(dialogos.Vistos);
+                Assert.Equal(new object[] { "SENCILLA", lh.Item }, ((DataTable)Get(f, "datosEtiqueta")).Rows.Cast<DataRow>().Select(r => r["Texto"]).ToArray());
 
                 Par(plc);
                 Assert.Equal("1", ((Label)Get(f, "txtContadorAmbos")).Text);
@@ -530,9 +539,9 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void PassTrue_RestartResumesThePartialMexicoBoxAndClosesItUnderTheSameSerial()
+        public void PassTrue_RestartResumesThePartialMexicoBoxAndAReleaseOfTwoBoxesIsFullAfterTheSecond()
         {
-            var item = Sap(4, 2, 48, 48, 100);
+            var item = Sap(4, 2, 48, 4, 100);
             Modelo(item.Item, 4, "PIEZA PASSTRUE");
             var f = PassTrue(item);
             Escanear(f, item.Item + "/20261213/0001-8001/LH/X");
@@ -547,6 +556,19 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             Assert.Equal(filas.Rows[0][1], filas.Rows[1][1]);
             Assert.Equal(0, (int)Get(g, "conteoActual"));
             Assert.True(Until(() => Pdfs("PRINTERWO") > pdfs, 20000), "Sin etiqueta de caja México en PRINTERWO.");
+            // A release of 4 with SNP 2 is two boxes: box 2/2 follows at once, and only its close fills the pallet.
+            Assert.Equal("ProductionMode", Get(g, "_estadoActual").ToString());
+            Assert.EndsWith("2/2", ((Label)Get(g, "boxcaja")).Text);
+            Call(g, "ToggleRitmoEscaneo"); // one piece every half second
+            foreach (string pieza in new[] { "8003/LH", "8004/RH" })
+            {
+                Assert.True(Until(() => (bool)Get(g, "puedeRegistrarOK"), 3000));
+                Escanear(g, item.Item + "/20261213/0001-" + pieza + "/X");
+            }
+            filas = MySqlRows("SELECT cantidad, serial_number FROM Traspaleos WHERE numero_parte = @p ORDER BY id", item.Item);
+            Assert.Equal(new[] { 1, 2, 1, 2 }, filas.Rows.Cast<DataRow>().Select(x => Convert.ToInt32(x[0])).ToArray());
+            Assert.EndsWith("002", filas.Rows[3][1].ToString());
+            Assert.Equal("EsperandoNumParte", Get(g, "_estadoActual").ToString());
         }
 
         [Theory]
