@@ -8,7 +8,8 @@ namespace BelreVex
 {
     /// <summary>
     /// "Resumen de registros": the pieces this station reported to MySQL Reporte on the chosen
-    /// day, counted per work order and part, with the rows themselves below.
+    /// day, counted per work order and piece serial, with the rows themselves below. In GP12 the
+    /// pieces inspected that day to ReportePaintTR, counted per part and result.
     /// </summary>
     public class OperadorRes : Form
     {
@@ -51,17 +52,23 @@ namespace BelreVex
         private void Cargar()
         {
             string fecha = dtpFecha.Value.ToString("yyyy-MM-dd");
+            // GP12 writes one ReportePaintTR row per piece (it has no station column), never Reporte.
+            bool gp12 = Program.modo == "GP12";
             try
             {
                 using (MySqlConnection conn = Conexion.ObtenerConexion())
                 {
                     conn.Open();
-                    dgvResumen.DataSource = Consultar(conn,
-                        "SELECT WorkOrder, numidpart AS NumParte, COUNT(*) AS Piezas FROM Reporte " +
-                        "WHERE Fecha = @fecha AND numestacion = @estacion GROUP BY WorkOrder, numidpart ORDER BY WorkOrder;", fecha);
-                    DataTable detalle = Consultar(conn,
-                        "SELECT CodigoQR, Fecha, Hora, WorkOrder, NoLugarEnCaja, Area, numidpart AS NumParte FROM Reporte " +
-                        "WHERE Fecha = @fecha AND numestacion = @estacion ORDER BY Hora DESC;", fecha);
+                    dgvResumen.DataSource = Consultar(conn, gp12
+                        ? "SELECT NumParte, CodPieza, Tipo, COUNT(*) AS Piezas FROM ReportePaintTR " +
+                          "WHERE Fecha = @fecha GROUP BY NumParte, CodPieza, Tipo ORDER BY NumParte;"
+                        : "SELECT WorkOrder, numidpart AS SeriePieza, COUNT(*) AS Piezas FROM Reporte " +
+                          "WHERE Fecha = @fecha AND numestacion = @estacion GROUP BY WorkOrder, numidpart ORDER BY WorkOrder;", fecha);
+                    DataTable detalle = Consultar(conn, gp12
+                        ? "SELECT NumParte, CodPieza, Fecha, Hora, Tipo, Linea, nomina FROM ReportePaintTR " +
+                          "WHERE Fecha = @fecha ORDER BY Hora DESC;"
+                        : "SELECT CodigoQR, Fecha, Hora, WorkOrder, NoLugarEnCaja, Area, numidpart AS SeriePieza FROM Reporte " +
+                          "WHERE Fecha = @fecha AND numestacion = @estacion ORDER BY Hora DESC;", fecha);
                     dgvDetalle.DataSource = detalle;
                     lblTotal.Text = "Total: " + detalle.Rows.Count;
                 }

@@ -216,6 +216,24 @@ namespace BelreVex.Tests
             }
             Assert.Equal("66.67%", ((Label)Get(f, "label14")).Text);
 
+            // Resumen (OperadorRes, modal) shows the day's pieces, counted per part and result.
+            DataTable resumen = null, detalle = null;
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var res = Application.OpenForms.OfType<OperadorRes>().FirstOrDefault(x => x.Visible);
+                if (res == null) return;
+                resumen = (DataTable)((DataGridView)Get(res, "dgvResumen")).DataSource;
+                detalle = (DataTable)((DataGridView)Get(res, "dgvDetalle")).DataSource;
+                res.Close();
+            };
+            timer.Start();
+            try { Click(f, "btnRep_Click"); }
+            finally { timer.Stop(); timer.Dispose(); }
+            string filtro = "NumParte = 'MBT-" + key + "'";
+            Assert.Equal(3, detalle.Select(filtro).Length);
+            Assert.Equal(new[] { defecto + ":1", "OK:2" }, resumen.Select(filtro, "Tipo").Select(r => r["Tipo"] + ":" + r["Piezas"]));
+
             Click(f, "btnAgregar_Click");
 
             var rep = MySqlRows("SELECT id, OK, NG, Total, Linea, nomina, NombrePintor FROM ReportePaint WHERE CodPieza = @p0", modelo);
