@@ -606,6 +606,7 @@ namespace BelreVex
                                 }
                                 else
                                 {
+                                    datosEtiqueta = CargarDatosEtiquetaModelo(Program.modelo); // carga datos desde la bd segun el modelo
                                     GenerarQR();
                                     Imprimir();
                                 }

@@ -179,7 +179,7 @@ CREATE TABLE "OPTM_SFES_MO" (
   "OPTM_ERROR" VARCHAR(254),
   "OPTM_TASKREMARK" VARCHAR(254)
 );
--- SAP applies each reported box to its OptiPro order (passed and rejected quantities); a removed
+-- SAP applies each reported box to its production order (passed and rejected quantities); a removed
 -- record takes its quantities back.
 CREATE OR REPLACE FUNCTION optm_sfes_mo_orden() RETURNS TRIGGER LANGUAGE plpgsql AS $$
 DECLARE r "OPTM_SFES_MO" := NEW; s INTEGER := 1;

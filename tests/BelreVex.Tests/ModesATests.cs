@@ -353,6 +353,26 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
+        public void Bookeron_AModelStartedByItsScanPrintsItsSingleLabel()
+        {
+            Program.sap = 0; Program.labelsingle = "SI";
+            Modelo("BVXAESCANEO", 2, "PIEZA PRUEBA LH");
+            Sqlite("UPDATE ModeloEstacion SET dimx = 50, dimy = 25; INSERT INTO datosEtiquetaModelo (NumeroParteModelo, Texto, dimXDato, dimYDato, tamXDato, tamYDato, Tipo) VALUES (@p0, 'SENCILLA', 2, 2, 40, 5, 'TEXTO');", "BVXAESCANEO");
+            var dialogos = new Dialogos();
+            limpiar.Add(dialogos);
+            int sencilla = Pdfs("PRINTERSINGLE");
+            using (var plc = new S7())
+            {
+                var f = Alvitor(plc);
+                var txt = (TextBox)Get(f, "txtModelo");
+                txt.Text = "BVXAESCANEO";
+                Call(f, "txtModelo_KeyPress", txt, new KeyPressEventArgs('\r'));
+                Assert.True(Until(() => Pdfs("PRINTERSINGLE") > sencilla, 20000), "Sin etiqueta sencilla en PRINTERSINGLE. " + string.Join(" / ", dialogos.Vistos));
+                Assert.Empty(dialogos.Vistos);
+            }
+        }
+
+        [Fact]
         public void Alvitor_UnpairedEdgeWaitsForItsPartnerAndM27IsClearedByTheStation()
         {
             using (var plc = new S7())
