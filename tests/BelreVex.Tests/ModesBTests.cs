@@ -160,7 +160,11 @@ namespace BelreVex.Tests
             string modelo = "MBT Defensa " + key, numpart = "MBT-" + key;
             pintor = "MBT Pintor " + key;
             defecto = "MBT Grumo " + key;
-            MySql("INSERT INTO Lineas (Linea) SELECT 'Linea 2' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM Lineas WHERE Linea = 'Linea 2')");
+            if (MySqlRows("SELECT 1 FROM Lineas WHERE Linea = 'Linea 2'").Rows.Count == 0)
+            {
+                MySql("INSERT INTO Lineas (Linea) VALUES ('Linea 2')");
+                limpiar.Add(() => MySql("DELETE FROM Lineas WHERE Linea = 'Linea 2'"));
+            }
             MySql("INSERT INTO ModeloPaint (NombreModelo, Linea, numpart, numpartiny, Proceso, SNP, correo, JPH) VALUES (@p0, 'Linea 2', @p1, @p1, 'MANUAL', 6, @p2, 60)", modelo, numpart, correo);
             MySql("INSERT INTO Pintores (Nombre, Tipo) VALUES (@p0, 'PINTADO')", pintor);
             MySql("INSERT INTO DefectoPaint (NombreDefecto) VALUES (@p0)", defecto);

@@ -571,37 +571,48 @@ namespace BelreVex.Tests
         // ---------------------------------------------------------------- job 27
 
         // Inspection mode: a defect number typed at the scanner is recorded in ProcesadaDefectos
-        // under its catalogue name and counts as NG of the run; Eficiencia opens TurnosGP12 in
-        // inspection and EnsambleJPH in assembly inspection.
+        // under its catalogue name (a DefectoPaint row of the test's own) and counts as NG of the
+        // run; Eficiencia opens TurnosGP12 in inspection and EnsambleJPH in assembly inspection.
         [Fact]
         public void Job27_DefectNumberIsRecordedAndEficienciaOpensItsWindow()
         {
+            string defecto = "SIGT Grumo " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Action<string> sql = texto =>
+            {
+                using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
+                using (var cmd = new MySqlCommand(texto, c)) { c.Open(); cmd.Parameters.AddWithValue("@d", defecto); cmd.ExecuteNonQuery(); }
+            };
             using (var st = new Station("PIEZA PRUEBA LH", s => { Program.inspeccion = "SI"; }))
             {
-                st.LoadModel();
-                var mapa = (Dictionary<int, string>)Get(st.Form, "mapaDefectos");
-                Assert.True(mapa.ContainsKey(1), "No se cargó el catálogo de defectos.");
-                st.Scan("1");
-                Assert.True(Until(() => ContarDefectos(st, mapa[1]) == 1, 3000), "El defecto no llegó a ProcesadaDefectos.");
-
-                int turnos = 0;
-                bool sinRegistros = false;
-                var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += (s, e) =>
+                try
                 {
-                    foreach (var f in Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.TurnosGP12>().ToList())
-                    { turnos++; sinRegistros |= f.Controls["lblNoData"] != null; f.Close(); }
-                };
-                timer.Start();
-                try { st.Scan("FS:MENU:EFICIENCIA"); } finally { timer.Stop(); }
-                Assert.Equal(1, turnos);
-                Assert.False(sinRegistros, "TurnosGP12 no mostró la pieza de la hora.");
+                    sql("INSERT INTO DefectoPaint (NombreDefecto) VALUES (@d);");
+                    st.LoadModel();
+                    var mapa = (Dictionary<int, string>)Get(st.Form, "mapaDefectos");
+                    Assert.True(mapa.ContainsValue(defecto), "No se cargó el catálogo de defectos.");
+                    st.Scan(mapa.Single(d => d.Value == defecto).Key.ToString());
+                    Assert.True(Until(() => ContarDefectos(st, defecto) == 1, 3000), "El defecto no llegó a ProcesadaDefectos.");
 
-                Program.ensam_inspeccion = "SI";
-                st.Scan("FS:MENU:EFICIENCIA");
-                var jph = Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.EnsambleJPH>().SingleOrDefault();
-                Assert.NotNull(jph);
-                jph.Close();
+                    int turnos = 0;
+                    bool sinRegistros = false;
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (var f in Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.TurnosGP12>().ToList())
+                        { turnos++; sinRegistros |= f.Controls["lblNoData"] != null; f.Close(); }
+                    };
+                    timer.Start();
+                    try { st.Scan("FS:MENU:EFICIENCIA"); } finally { timer.Stop(); }
+                    Assert.Equal(1, turnos);
+                    Assert.False(sinRegistros, "TurnosGP12 no mostró la pieza de la hora.");
+
+                    Program.ensam_inspeccion = "SI";
+                    st.Scan("FS:MENU:EFICIENCIA");
+                    var jph = Application.OpenForms.OfType<BelreVex.Ventanas_Disyuntivas.EnsambleJPH>().SingleOrDefault();
+                    Assert.NotNull(jph);
+                    jph.Close();
+                }
+                finally { sql("DELETE FROM ReportePaintTR WHERE Tipo = @d; DELETE FROM DefectoPaint WHERE NombreDefecto = @d;"); }
             }
         }
 

@@ -27,6 +27,7 @@ namespace BelreVex.Tests
             Assert.True(legacy.IsLegacyFallback);
             Assert.Equal(new Rectangle(1, 2, 30, 40), legacy.Roi);
             Assert.Empty(legacy.SubRois);
+            VisionRoiStore.DeleteRoi(np, 0, 0); VisionRoiStore.DeleteRoi(np, 640, 480); VisionRoiStore.DeleteSubRois(np, 640, 480);
         }
     }
 }
