@@ -218,17 +218,7 @@ namespace BelreVex.Ingeniero
                 TextAlign = ContentAlignment.MiddleCenter
             };
 
-            grid = new DataGridView
-            {
-                Dock = DockStyle.Fill,
-                ReadOnly = true,
-                AllowUserToAddRows = false,
-                AllowUserToDeleteRows = false,
-                MultiSelect = false,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-                BackgroundColor = Color.FromArgb(50, 50, 50)
-            };
+            grid = CrearGrid();
             grid.SelectionChanged += grid_SelectionChanged;
 
             var fuente = new Font("Microsoft Sans Serif", 12F);

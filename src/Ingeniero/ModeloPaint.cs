@@ -213,7 +213,7 @@ namespace BelreVex.Ingeniero
             Ejecutar(() => ConsultaModeloPintura.ExisteNum(numero)
                     ? ConsultaModeloPintura.ModificarNum(numero, datos)
                     : ConsultaModeloPintura.AltaNum(numero, datos),
-                "Imagen del número de parte guardada.", () => { CargarNumeros(); gridNumeros.ClearSelection(); txtNumParte.Text = ""; imagenNumero = null; Mostrar(picNumero, null); });
+                "Imagen del número de parte guardada.", () => { CargarNumeros(); gridNumeros.ClearSelection(); LimpiarNumero(); });
         }
 
         private void btnEliminarNumero_Click(object sender, EventArgs e)
@@ -222,6 +222,11 @@ namespace BelreVex.Ingeniero
             if (string.IsNullOrWhiteSpace(numero)) return;
             if (MessageBox.Show("¿Eliminar el número de parte " + numero + "?", "Modelos pintura", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             Ejecutar(() => ConsultaModeloPintura.BajaNum(numero), "Número de parte eliminado.", CargarNumeros);
+            LimpiarNumero();
+        }
+
+        private void LimpiarNumero()
+        {
             txtNumParte.Text = "";
             imagenNumero = null;
             Mostrar(picNumero, null);
