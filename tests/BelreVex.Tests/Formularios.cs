@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -9,6 +11,14 @@ namespace BelreVex.Tests
     /// <summary>Drives the forms under test: their private fields and the message loop.</summary>
     internal static class Formularios
     {
+        /// <summary>The repository's root folder (stubs/, src/, db/).</summary>
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot([CallerFilePath] string self = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
+        }
+
         public static object Get(object o, string name)
         {
             for (Type t = o.GetType(); t != null; t = t.BaseType)

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
@@ -21,13 +20,7 @@ namespace BelreVex.Tests
     // MenuOperador is a form, so these tests need a display.
     public class MenuTests
     {
-        static readonly string Root = FindRoot();
         static readonly string MySql = ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
-
-        static string FindRoot([CallerFilePath] string self = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
-        }
 
         static object Call(object o, string name, params object[] args)
         {

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,17 +31,11 @@ namespace BelreVex.Tests
     // SAP items of its own (random key) and removes them and its MySQL rows afterwards.
     public class ModesATests : IDisposable
     {
-        static readonly string Root = FindRoot();
         static int nextHost = new Random().Next(200, 250);
         readonly string db = Path.Combine(Path.GetTempPath(), "modesa-" + Guid.NewGuid().ToString("N") + ".db");
         readonly string oldDb = Program.dbPath;
         readonly List<IDisposable> limpiar = new List<IDisposable>();
         readonly List<string> items = new List<string>();
-
-        static string FindRoot([CallerFilePath] string self = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
-        }
 
         public ModesATests()
         {

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,16 +28,10 @@ namespace BelreVex.Tests
     // defects and addresses of its own (random key) and removes its MySQL rows afterwards.
     public class ModesBTests : IDisposable
     {
-        static readonly string Root = FindRoot();
         readonly string key = new Random(Guid.NewGuid().GetHashCode()).Next(100000, 999999).ToString();
         readonly string db = Path.Combine(Path.GetTempPath(), "modesb-" + Guid.NewGuid().ToString("N") + ".db");
         readonly string oldDb = Program.dbPath, oldModo = Program.modo;
         readonly List<Action> limpiar = new List<Action>();
-
-        static string FindRoot([CallerFilePath] string self = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
-        }
 
         public ModesBTests()
         {

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -28,8 +27,6 @@ namespace BelreVex.Tests
     public class ProduccionTests : IDisposable
     {
         const string Modelo = "BVX-TEST-01";
-        static readonly string Root = FindRoot();
-        static string FindRoot([CallerFilePath] string self = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
         static string Cs => ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
 
         readonly string db = Path.Combine(Path.GetTempPath(), "prod-" + Guid.NewGuid().ToString("N") + ".db");

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -26,13 +25,7 @@ namespace BelreVex.Tests
     // (stubs/devices/start.sh). MenuOperador is a form, so these tests need a display.
     public class SignalTests
     {
-        static readonly string Root = FindRoot();
         static int nextHost = new Random().Next(0, 230);
-
-        static string FindRoot([CallerFilePath] string self = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
-        }
 
         // ---------------------------------------------------------------- device stand-ins
 
