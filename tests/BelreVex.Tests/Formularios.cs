@@ -3,8 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
 
 namespace BelreVex.Tests
 {
@@ -17,6 +19,14 @@ namespace BelreVex.Tests
         static string FindRoot([CallerFilePath] string self = "")
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
+        }
+
+        /// <summary>The program's own respaldo.db schema: the CREATE script of Program.Main (Program.2.cs).</summary>
+        public static string EsquemaRespaldo()
+        {
+            var m = Regex.Match(File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs")), "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
+            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
+            return m.Groups["sql"].Value.Replace("\"\"", "\"");
         }
 
         public static object Get(object o, string name)

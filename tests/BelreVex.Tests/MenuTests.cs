@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -49,9 +48,7 @@ namespace BelreVex.Tests
             public Station(Action settings, string modelo = null, int snp = 6)
             {
                 Modelo = modelo ?? "MJT" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-                var m = Regex.Match(File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs")), "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-                Assert.True(m.Success);
-                Exec(m.Groups["sql"].Value.Replace("\"\"", "\""));
+                Exec(EsquemaRespaldo());
                 Exec("INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion) VALUES (@m, " + snp + ", 'FRONTIER', @m || '-C', 'PIEZA MENU'); " +
                      "INSERT INTO Usuarios (Nomina, Nombre, TipoUsuario) VALUES (@i, 'Ing Menu', 'Ingeniero');");
                 Program.dbPath = Db;

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -39,10 +38,7 @@ namespace BelreVex.Tests
 
         public ModesATests()
         {
-            string src = File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs"));
-            var m = Regex.Match(src, "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
-            Sqlite(m.Groups["sql"].Value.Replace("\"\"", "\""));
+            Sqlite(EsquemaRespaldo());
             Program.dbPath = db;
             Program.estacion = "18"; Program.nombre = "Operador ModesA"; Program.nomina = "MAT01";
             Program.sap = 1; Program.workOrderSiNo = "SI"; Program.olsdos = 0; Program.olsdosGeneral = 0;

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -35,10 +34,7 @@ namespace BelreVex.Tests
 
         public ModesBTests()
         {
-            string src = File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs"));
-            var m = Regex.Match(src, "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
-            Sqlite(m.Groups["sql"].Value.Replace("\"\"", "\""));
+            Sqlite(EsquemaRespaldo());
             Program.dbPath = db;
             Program.estacion = "31"; Program.nombre = "Operador ModesB"; Program.nomina = "MBT" + key;
             Program.sap = 0; Program.olsdos = 0; Program.trazabilidad = "NO"; Program.carga = "NO";

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
@@ -38,10 +37,7 @@ namespace BelreVex.Tests
 
         public ProduccionTests()
         {
-            string src = File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs"));
-            var m = Regex.Match(src, "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
-            Local(m.Groups["sql"].Value.Replace("\"\"", "\""));
+            Local(EsquemaRespaldo());
             Local("INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion, dimx, dimy) VALUES ('" + Modelo + "', 24, 'FRONTIER', 'CUST-PN-TEST-01', 'MODELO DE PRUEBA BVX', 5, 3);" +
                   "INSERT INTO Usuarios (Nomina, Nombre, TipoUsuario) VALUES ('" + Ing + "', 'Ing Prueba', 'Ingeniero'), ('" + estacion + "S', 'Sup Prueba', 'Supervisor'), ('" + estacion + "Q', 'Calidad Prueba', 'Operador');");
             Program.dbPath = db;

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
@@ -122,13 +121,10 @@ namespace BelreVex.Tests
             public Station(string descripcion, Action<Station> settings, string modelo = null)
             {
                 Modelo = modelo ?? "SIGT-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-                string src = File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs"));
-                var m = Regex.Match(src, "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-                Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
                 using (var c = new SQLiteConnection("Data Source=" + Db + ";Version=3;"))
                 {
                     c.Open();
-                    using (var cmd = new SQLiteCommand(m.Groups["sql"].Value.Replace("\"\"", "\""), c)) cmd.ExecuteNonQuery();
+                    using (var cmd = new SQLiteCommand(EsquemaRespaldo(), c)) cmd.ExecuteNonQuery();
                     using (var cmd = new SQLiteCommand("INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente, descripcion) VALUES (@m, 6, 'FRONTIER', @c, @d);", c))
                     {
                         cmd.Parameters.AddWithValue("@m", Modelo);
