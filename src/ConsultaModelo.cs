@@ -1223,9 +1223,6 @@ LIMIT 1;
                                         double tamy = Convert.ToDouble(reader["tamYDato"]);
                                         string tipo = reader["Tipo"].ToString();
                                         string Font = reader["Font"]?.ToString();
-                                        // "as double?" gives null unless the provider returns a
-                                        // double, so FontNumber and angle are stored as NULL
-                                        // otherwise.
                                         double? fontNumber = reader["FontNumber"] as double?;
                                         double? angle = reader["angle"] as double?;
 

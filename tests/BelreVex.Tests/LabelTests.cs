@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Odbc;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -181,6 +182,36 @@ VALUES (@m, @m, 2, 2, 0, 0, 'TEXTO', 'Arial', 10, 0), (@m, 'QR-UIP', 30, 4, 15, 
             finally
             {
                 MySqlExec("DELETE FROM datosEtiquetaModelo WHERE NumeroParteModelo = @m", ("@m", modelo));
+            }
+        }
+
+        [Fact]
+        public void LoginSyncBringsTheFieldFontSizeAndAngleToTheStation()
+        {
+            string modelo = "T-UIP-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string dbPathAnterior = Program.dbPath;
+            Program.dbPath = Path.Combine(Path.GetTempPath(), modelo + ".db");
+            MySqlExec(@"INSERT INTO datosEtiquetaModelo (NumeroParteModelo, Texto, dimXDato, dimYDato, tamXDato, tamYDato, Tipo, Font, FontNumber, angle)
+VALUES (@m, @m, 2, 2, 0, 0, 'TEXTO', 'Arial', 7, 90)", ("@m", modelo));
+            try
+            {
+                using (var c = new SQLiteConnection("Data Source=" + Program.dbPath + ";Version=3;"))
+                using (var cmd = new SQLiteCommand(Formularios.EsquemaRespaldo() + "INSERT INTO ModeloEstacion (modelo) VALUES (@m);", c))
+                {
+                    c.Open();
+                    cmd.Parameters.AddWithValue("@m", modelo);
+                    cmd.ExecuteNonQuery();
+                    ConsultaModelo.SincronizarDatosEtiquetaModeloDesdeSQLServer();
+                    cmd.CommandText = "SELECT FontNumber || ' ' || angle FROM datosEtiquetaModelo WHERE NumeroParteModelo = @m";
+                    Assert.Equal("7.0 90.0", cmd.ExecuteScalar());
+                }
+            }
+            finally
+            {
+                MySqlExec("DELETE FROM datosEtiquetaModelo WHERE NumeroParteModelo = @m", ("@m", modelo));
+                SQLiteConnection.ClearAllPools();
+                File.Delete(Program.dbPath);
+                Program.dbPath = dbPathAnterior;
             }
         }
 
