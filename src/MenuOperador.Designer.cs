@@ -457,8 +457,8 @@ namespace BelreVex
             this.chart1.Size = new Size(952, 310);
             this.chart1.Visible = false;
             this.PanelEnsJPH.Name = "PanelEnsJPH";
-            this.PanelEnsJPH.Location = new Point(965, 620);
-            this.PanelEnsJPH.Size = new Size(952, 310);
+            this.PanelEnsJPH.Location = new Point(965, 318);
+            this.PanelEnsJPH.Size = new Size(952, 612);
             this.PanelEnsJPH.Visible = false;
             this.label11.Name = "label11";
             this.label11.Location = new Point(1420, 135);

@@ -225,6 +225,25 @@ namespace BelreVex.Tests
             Assert.True(Until(() => Celdas(g).Count(c => c != 0) == 3, 5000), "La caja no se restauró tras reiniciar.");
         }
 
+        // Issue 20: after pieces of the order, "Actualizar" loads the JPH hour table and the row of
+        // the current hour shows its text (Mono draws none in a row too short for its font).
+        [Fact]
+        public void JphHourTableShowsTheCurrentHourRow()
+        {
+            var f = AbrirConModelo();
+            for (int i = 1; i <= 2; i++) Escanear(f, "P" + Modelo + "-J" + estacion.Substring(4) + i);
+            Call(f, "actual_Click", null, EventArgs.Empty);
+            var grid = ((Panel)Get(f, "PanelEnsJPH")).Controls[0].Controls.OfType<DataGridView>().Single();
+            Assert.True(Until(() => grid.Visible && grid.Rows.Count == 24, 20000), "La tabla JPH no cargó sus horas.");
+            var fila = grid.GetRowDisplayRectangle(grid.Rows.Cast<DataGridViewRow>().Single(r => true.Equals(r.Tag)).Index, false);
+            using (var bmp = new System.Drawing.Bitmap(grid.Width, grid.Height))
+            {
+                grid.DrawToBitmap(bmp, grid.ClientRectangle);
+                Assert.True(Enumerable.Range(fila.Left, fila.Width).Any(x => Enumerable.Range(fila.Top, fila.Height).Any(y => bmp.GetPixel(x, y).GetBrightness() > 0.5f)),
+                    "La fila de la hora actual (" + fila.Height + " px) no muestra texto.");
+            }
+        }
+
         // ---------------------------------------------------------------- job 20
 
         // The piece that fills the box sends the receipt to the SAP stand-in, prints the box label
