@@ -569,9 +569,9 @@ namespace BelreVex
             this.Controls.Add(this.label13);
             this.Controls.Add(this.label12);
             this.Controls.Add(this.label11);
+            this.Controls.Add(this.panelDefectos);
             this.Controls.Add(this.PanelEnsJPH);
             this.Controls.Add(this.chart1);
-            this.Controls.Add(this.panelDefectos);
             this.Controls.Add(this.panelCaja);
             this.Controls.Add(this.label19);
             this.Controls.Add(this.label18);
