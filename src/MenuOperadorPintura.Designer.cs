@@ -511,8 +511,8 @@ namespace BelreVex
             // PanelJPH
             // 
             this.PanelJPH.Name = "PanelJPH";
-            this.PanelJPH.Location = new System.Drawing.Point(960, 95);
-            this.PanelJPH.Size = new System.Drawing.Size(310, 105);
+            this.PanelJPH.Location = new System.Drawing.Point(1280, 10);
+            this.PanelJPH.Size = new System.Drawing.Size(630, 660);
             this.PanelJPH.Visible = false;
             // 
             // chart1
@@ -683,7 +683,7 @@ namespace BelreVex
             // 
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.FromArgb(60, 60, 60);
-            this.ClientSize = new System.Drawing.Size(1280, 768);
+            this.ClientSize = new System.Drawing.Size(1920, 768);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Name = "MenuOperadorPintura";

@@ -238,6 +238,29 @@ namespace BelreVex.Tests
             Assert.True(((ToolStripButton)Get(f, "btnIniciar")).Enabled);
         }
 
+        /// <summary>Issue 20: after pieces and the JPH panel's refresh (what its 60 s timer calls), the
+        /// hour's OK count is drawn in its row; Mono draws no text in a row too short for its font.</summary>
+        [Fact]
+        public void Gp12_el_panel_JPH_dibuja_las_piezas_de_la_hora()
+        {
+            string modelo = ModeloPintura(0, out string pintor, out string defecto);
+            var f = IniciarPintura(modelo, pintor);
+            Click(f, "btnsi_Click");
+            Defecto(f, defecto);
+
+            var jph = (JphPanelControl)Get(f, "_jphControl");
+            var grid = (DataGridView)Get(jph, "_grid");
+            jph.Recargar();
+            Assert.True(Until(() => grid.Rows.Cast<DataGridViewRow>().Any(r => "1".Equals(r.Cells["OK"].Value)), 5000), "El panel JPH no cargó la pieza OK");
+            using (var bmp = new Bitmap(grid.Width, grid.Height))
+            {
+                grid.DrawToBitmap(bmp, new Rectangle(Point.Empty, grid.Size));
+                int verde = Color.FromArgb(0, 150, 50).ToArgb(); // the colour of an hour's OK count; no other cell here is green
+                Assert.True(Enumerable.Range(0, bmp.Width).Any(x => Enumerable.Range(0, bmp.Height).Any(y => bmp.GetPixel(x, y).ToArgb() == verde)),
+                    $"El OK de la hora no se dibuja: filas de {grid.Rows[0].Height} px, letra de {grid.DefaultCellStyle.Font.Height} px");
+            }
+        }
+
         [Fact]
         public void Gp12_bajo_objetivo_desde_la_pieza_100_muestra_aviso_y_envia_el_preventivo()
         {
