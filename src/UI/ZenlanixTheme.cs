@@ -103,7 +103,8 @@ namespace BelreVex.UI
 
         private static void ApplyGrid(DataGridView grid)
         {
-            if (!IsSystemBack(grid.BackgroundColor)) return;
+            // A grid that sets its own text colour (JphPanelControl) keeps its own cell styles.
+            if (!IsSystemBack(grid.BackgroundColor) || !IsSystemFore(grid.DefaultCellStyle.ForeColor)) return;
             grid.BackgroundColor = ZenlanixColors.GRID_BG;
             grid.GridColor = C_GridLine;
             grid.EnableHeadersVisualStyles = false;
