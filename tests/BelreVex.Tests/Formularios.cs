@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -37,6 +40,16 @@ namespace BelreVex.Tests
                 if (f != null) return f.GetValue(f.IsStatic ? null : o);
             }
             throw new MissingMemberException(name);
+        }
+
+        /// <summary>The colours (ARGB) a control draws inside an area of its own, as it draws itself.</summary>
+        public static HashSet<int> Colores(Control c, Rectangle area)
+        {
+            using (var bmp = new Bitmap(c.Width, c.Height))
+            {
+                c.DrawToBitmap(bmp, new Rectangle(Point.Empty, c.Size));
+                return new HashSet<int>(Enumerable.Range(area.Left, area.Width).SelectMany(x => Enumerable.Range(area.Top, area.Height).Select(y => bmp.GetPixel(x, y).ToArgb())));
+            }
         }
 
         public static void Pump(int ms)

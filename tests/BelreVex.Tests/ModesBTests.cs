@@ -252,16 +252,12 @@ namespace BelreVex.Tests
             var grid = (DataGridView)Get(jph, "_grid");
             jph.Recargar();
             Assert.True(Until(() => grid.Rows.Cast<DataGridViewRow>().Any(r => "1".Equals(r.Cells["OK"].Value)), 5000), "El panel JPH no cargó la pieza OK");
-            using (var bmp = new Bitmap(grid.Width, grid.Height))
-            {
-                grid.DrawToBitmap(bmp, new Rectangle(Point.Empty, grid.Size));
-                var colores = new HashSet<int>(Enumerable.Range(0, bmp.Width).SelectMany(x => Enumerable.Range(0, bmp.Height).Select(y => bmp.GetPixel(x, y).ToArgb())));
-                // The colour of an hour's OK count; no other cell here is green.
-                Assert.True(colores.Contains(Color.FromArgb(0, 150, 50).ToArgb()),
-                    $"El OK de la hora no se dibuja: filas de {grid.Rows[0].Height} px, letra de {grid.DefaultCellStyle.Font.Height} px");
-                // The TOTAL is drawn in the grid's own text colour, dark on its light rows.
-                Assert.True(colores.Contains(Color.FromArgb(20, 30, 60).ToArgb()), "El TOTAL de la hora no se ve sobre su fila");
-            }
+            var colores = Colores(grid, new Rectangle(Point.Empty, grid.Size));
+            // The colour of an hour's OK count; no other cell here is green.
+            Assert.True(colores.Contains(Color.FromArgb(0, 150, 50).ToArgb()),
+                $"El OK de la hora no se dibuja: filas de {grid.Rows[0].Height} px, letra de {grid.DefaultCellStyle.Font.Height} px");
+            // The TOTAL is drawn in the grid's own text colour, dark on its light rows.
+            Assert.True(colores.Contains(Color.FromArgb(20, 30, 60).ToArgb()), "El TOTAL de la hora no se ve sobre su fila");
         }
 
         [Fact]

@@ -236,12 +236,8 @@ namespace BelreVex.Tests
             var grid = ((Panel)Get(f, "PanelEnsJPH")).Controls[0].Controls.OfType<DataGridView>().Single();
             Assert.True(Until(() => grid.Visible && grid.Rows.Count == 24, 20000), "La tabla JPH no cargó sus horas.");
             var fila = grid.GetRowDisplayRectangle(grid.Rows.Cast<DataGridViewRow>().Single(r => true.Equals(r.Tag)).Index, false);
-            using (var bmp = new System.Drawing.Bitmap(grid.Width, grid.Height))
-            {
-                grid.DrawToBitmap(bmp, grid.ClientRectangle);
-                Assert.True(Enumerable.Range(fila.Left, fila.Width).Any(x => Enumerable.Range(fila.Top, fila.Height).Any(y => bmp.GetPixel(x, y).GetBrightness() > 0.5f)),
-                    "La fila de la hora actual (" + fila.Height + " px) no muestra texto.");
-            }
+            Assert.True(Colores(grid, fila).Any(c => System.Drawing.Color.FromArgb(c).GetBrightness() > 0.5f),
+                "La fila de la hora actual (" + fila.Height + " px) no muestra texto.");
         }
 
         // ---------------------------------------------------------------- job 20
