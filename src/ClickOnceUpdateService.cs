@@ -81,7 +81,8 @@ namespace BelreVex
                 };
                 deployment.UpdateProgressChanged += onProgress;
                 deployment.UpdateCompleted += onComplete;
-                deployment.UpdateAsync();
+                try { deployment.UpdateAsync(); }
+                catch { deployment.UpdateProgressChanged -= onProgress; deployment.UpdateCompleted -= onComplete; form.Close(); throw; }
                 return await done.Task;
             }
             catch (Exception ex)
