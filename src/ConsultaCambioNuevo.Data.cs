@@ -134,7 +134,7 @@ namespace BelreVex
             WHERE
               ( (Fecha = @hoyOp AND HoraCambio >= '07:00:00')
                 OR
-                (Fecha = @manianaOp AND HoraCambio <= '06:00:00') )
+                (Fecha = @manianaOp AND HoraCambio < '07:00:00') )
              AND Planta = 'Planta 2'
             ORDER BY 
               FIELD(Turno,'1st Shift','2nd Shift','3rd Shift'),
@@ -286,7 +286,7 @@ namespace BelreVex
             WHERE
               ( (Fecha = @hoyOp AND HoraCambio >= '07:00:00')
                 OR
-                (Fecha = @manianaOp AND HoraCambio <= '06:00:00') )
+                (Fecha = @manianaOp AND HoraCambio < '07:00:00') )
               AND HoraCambio IS NOT NULL
               AND HoraInicio IS NULL
               AND Planta = 'Planta 2'
