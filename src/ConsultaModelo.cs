@@ -370,13 +370,11 @@ namespace BelreVex
                             if (!reader.IsDBNull(reader.GetOrdinal("img")))
                             {
                                 byte[] imgBytes = (byte[])reader["img"];
-                                // The stream is disposed while the Image is still alive. GDI+
+                                // The stream is left open while the Image is alive. GDI+
                                 // images built with Image.FromStream normally need their stream
                                 // open for their whole lifetime.
-                                using (MemoryStream ms = new MemoryStream(imgBytes))
-                                {
-                                    imagen = Image.FromStream(ms);
-                                }
+                                MemoryStream ms = new MemoryStream(imgBytes);
+                                imagen = Image.FromStream(ms);
                             }
 
                             return true;
@@ -426,10 +424,8 @@ namespace BelreVex
                         if (!reader.IsDBNull(reader.GetOrdinal("img")))
                         {
                             byte[] imgBytes = (byte[])reader["img"];
-                            using (MemoryStream ms = new MemoryStream(imgBytes))
-                            {
-                                info.Imagen = Image.FromStream(ms);
-                            }
+                            MemoryStream ms = new MemoryStream(imgBytes);
+                            info.Imagen = Image.FromStream(ms);
                         }
 
                         return true;
@@ -1403,8 +1399,7 @@ LIMIT 1;
         }
         /// <summary>
         /// Looks up a model by exact name and returns it as Modelos.Mod entries. The query selects
-        /// only NombreModelo but NumEtiquetas is also read, so that column must be present in the
-        /// result.
+        /// only NombreModelo; Modelo has no NumEtiquetas column, so Etiqueta stays null.
         /// </summary>
         public static List<Modelos.Mod> buscar(string Modelo)
         {
@@ -1421,7 +1416,6 @@ LIMIT 1;
                 {
                     Modelos.Mod o = new Modelos.Mod();
                     o.NomModelo = dr["NombreModelo"].ToString();
-                    o.Etiqueta = dr["NumEtiquetas"].ToString();
                     lista.Add(o);
                 }
                 dr.Close();
