@@ -93,7 +93,7 @@ namespace BelreVex
 			}
 		}
 		/// <summary>
-		/// Each Mod read here expects both NombreModelo and NumEtiquetas from the reader, and the
+		/// Each Mod read here carries only NombreModelo (ModeloPaint has no NumEtiquetas), and the
 		/// list is empty when no row matches.
 		/// </summary>
 		public static List<Mod> buscar(string Modelo)
@@ -112,9 +112,6 @@ namespace BelreVex
 				{
 					Mod mode = new Mod();
 					mode.NomModelo = dataReader["NombreModelo"].ToString();
-					// The indexer throws if the selected columns do not include NumEtiquetas, so
-					// the query and this read must stay in step.
-					mode.Etiqueta = dataReader["NumEtiquetas"].ToString();
 
 					mod.Add(mode);
 				}
