@@ -179,8 +179,8 @@ namespace BelreVex
         }
 
         /// <summary>
-        /// Same lookup as the defect version: it selects only NombreModelo, so reading NumEtiquetas
-        /// throws for any row found.
+        /// Same lookup as the defect version: it selects only NombreModelo; ModeloPaint has no
+        /// NumEtiquetas column.
         /// </summary>
         public static List<Mod> buscar(string Modelo)
         {
@@ -202,8 +202,6 @@ namespace BelreVex
                     Mod modelito = new Mod();
 
                     modelito.NomModelo = leer["NombreModelo"].ToString();
-
-                    modelito.Etiqueta = leer["NumEtiquetas"].ToString();
 
                     lista.Add(modelito);
                 }
