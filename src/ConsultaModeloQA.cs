@@ -85,8 +85,7 @@ namespace BelreVex
 			}
 		}
 		/// <summary>
-		/// Reads NumEtiquetas from each row as well, so the selected columns must include it or the
-		/// indexer throws.
+		/// Reads only NombreModelo from each row; ModeloPaint has no NumEtiquetas column.
 		/// </summary>
 		public static List<Mod> buscar(string Modelo)
 		{
@@ -103,7 +102,6 @@ namespace BelreVex
 				{
 					Mod mode = new Mod();
 					mode.NomModelo = dataReader["NombreModelo"].ToString();
-					mode.Etiqueta = dataReader["NumEtiquetas"].ToString();
 					mod.Add(mode);
 				}
 				dataReader.Close();
