@@ -329,6 +329,7 @@ namespace BelreVex.Consulta_Altas.SAP {
                     if (tieneResumenReal && _backflushLoadingForm != null && !_backflushLoadingForm.IsDisposed) {
                         System.Text.StringBuilder sb = new System.Text.StringBuilder();
                         sb.AppendLine($"✓ Tiempo real del backflush: {(totalReal/1000.0):0.0}s");
+                        if (BelreVex.ConexionIxnedor.IxnedorApiClient.UltimoBackflushFases != null)
                         foreach (var par in BelreVex.ConexionIxnedor.IxnedorApiClient.UltimoBackflushFases) {
                             sb.AppendLine($"✓ {BelreVex.ConexionIxnedor.IxnedorApiClient.FaseAmigable(par.Key)}: {(par.Value/1000.0):0.0}s");
                         }
