@@ -190,6 +190,11 @@ ORDER BY rn";
                 // null.
                 return null;
             }
+            finally
+            {
+                if (conn != null)
+                    conn.Dispose();
+            }
         }
 
     }
