@@ -79,10 +79,11 @@ namespace BelreVex.Consulta_Altas.SAP
                 else
                 {
                     string raw = Convert.ToString(timeValue, CultureInfo.InvariantCulture).Trim();
-                    // The HHMM fallback runs only when TimeSpan.TryParse rejects the text. For
+                    // The HHMM fallback runs when TimeSpan.TryParse rejects the text or reads it as
+                    // a day or more. For
                     // example "1,430" loses its comma to become "1430", which gives 14:30. Short
                     // values are left-padded, so "45" becomes "0045", which gives 00:45.
-                    if (!TimeSpan.TryParse(raw, CultureInfo.InvariantCulture, out time))
+                    if (!TimeSpan.TryParse(raw, CultureInfo.InvariantCulture, out time) || time.TotalDays >= 1)
                     {
                         raw = raw.Replace(",", "").PadLeft(4, '0');
                         if (raw.Length >= 4 && int.TryParse(raw.Substring(0, 2), out int h) && int.TryParse(raw.Substring(2, 2), out int m))
@@ -346,6 +347,10 @@ ORDER BY rn";
                 Console.WriteLine("❌ Error en ObtenerDatosIxnedorNewBackflushPorNumeroParte: " + ex?.ToString());
                 if (mostrarDiagnostico) MostrarMensajeTemporal("❌ Error al consultar WO nativa NEWBACKFLUSH.", 2);
                 return null;
+            }
+            finally
+            {
+                hana?.Dispose();
             }
         }
 
