@@ -588,6 +588,11 @@ FROM eligibles WHERE rn = 1;";
                     }
 
                 }
+                else if (salt == 0)
+                {
+                    MostrarMensajeTemporal("EL SNP PRIMARIO ES 0 CONTACTE A SU SUPERVISOR Y CONTROL DE PRODUCCION", 2);
+                    return null;
+                }
 
                 // === Acceso seguro a SNP alterno ===
 
