@@ -597,6 +597,13 @@ WHERE rn = 1;";
                     }
                 }
 
+                if (salt == 0 && dt.Rows[0].IsNull("SNP"))
+                {
+                    MostrarMensajeTemporal(
+                        "EL SNP PRIMARIO ES 0 CONTACTE A SU SUPERVISOR Y CONTROL DE PRODUCCION", 2);
+                    return null;
+                }
+
                 // 3) Debug (ya siendo snpAlterno una variable int)
                 Console.WriteLine("SNP NORMAL : " + snp.ToString());
                 Console.WriteLine("SNP ALTER : " + snpAlterno.ToString());
