@@ -562,7 +562,13 @@ namespace BelreVex.Consulta_Altas.SAP
 
                 if (Program.olsdos == 1)
                 {
-                    InsertByPieceReportRealese(dtWorkOrder, docEntry, registros);
+                    ConsultaReporte.GuardarOlsReleasePendiente(workOrder, itemCode, snpOverride, loteWO, workOrder);
+                    if (!InsertByPieceReportRealese(dtWorkOrder, docEntry, registros))
+                    {
+                        MostrarMensajeTemporal("❌ SAP OK, pero falló Release. Reescanee la pieza final para reintentar sin duplicar SAP.", 7);
+                        return false;
+                    }
+                    ConsultaReporte.BorrarOlsReleasePendiente(workOrder, itemCode);
                     Imprimir_ClickLabelSNPRELEASE(dtWorkOrder, Program.nombre, loteWO, 0, printerName, snpOverride);
                 }
                 else
