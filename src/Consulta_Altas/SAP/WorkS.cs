@@ -459,6 +459,7 @@ namespace BelreVex.Consulta_Altas.SAP
                     {
                         var detallesBuilder = new System.Text.StringBuilder();
                         detallesBuilder.AppendLine($"✓ Tiempo real del backflush: {realTotalMs / 1000.0:0.0}s");
+                        if (ConexionIxnedor.IxnedorApiClient.UltimoBackflushFases != null)
                         foreach (var fase in ConexionIxnedor.IxnedorApiClient.UltimoBackflushFases)
                         {
                             detallesBuilder.AppendLine($"✓ {ConexionIxnedor.IxnedorApiClient.FaseAmigable(fase.Key)}: {fase.Value / 1000.0:0.0}s");
