@@ -84,9 +84,15 @@ namespace BelreVex
 
                     modelito.NomModelo = leer["NombreDefecto"].ToString();
 
-                    // The query selects only NombreDefecto, so reading NumEtiquetas here throws as
-                    // soon as a row is returned.
-                    modelito.Etiqueta = leer["NumEtiquetas"].ToString();
+                    // The query selects only NombreDefecto, so NumEtiquetas is read only when the
+                    // reader returns that column.
+                    for (int i = 0; i < leer.FieldCount; i++)
+                    {
+                        if (leer.GetName(i) == "NumEtiquetas")
+                        {
+                            modelito.Etiqueta = leer["NumEtiquetas"].ToString();
+                        }
+                    }
 
                     lista.Add(modelito);
                 }
