@@ -254,13 +254,14 @@ public static class DefectosLoader
                     {
                         try
                         {
-                            // A database failure is swallowed so the callback and navigation still
-                            // run.
+                            // A database failure is reported to the operator; the callback and
+                            // navigation still run.
                             await InsertarProcesadaDefectosAsync(numSerie, fecha, hora, nombreSolo);
                         }
-                        catch
+                        catch (Exception ex)
                         {
                             // si falla DB, se continúa igual
+                            MessageBox.Show("No se pudo registrar el defecto: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
 
