@@ -90,7 +90,9 @@ namespace BelreVex.Forms
                 }
             }
 
+            var anterior = pictureBox1.Image;
             pictureBox1.Image = frame;
+            anterior?.Dispose();
         }
 
         private void pictureBox1_MouseDown(object sender, MouseEventArgs e)
