@@ -148,9 +148,8 @@ namespace Generico
             }
             catch (Exception ex)
             {
-                // If this throws again, logExcepciones calls back here; the recursion ends only
-                // because the inner try blocks swallow errors.
-                ex.logExcepciones(MethodBase.GetCurrentMethod());
+                // A failure of the log write is only traced, so logging never calls itself again.
+                Debug.WriteLine(ex.Message);
             }
         }
 
