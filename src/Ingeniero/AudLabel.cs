@@ -444,7 +444,7 @@ namespace BelreVex.Ingeniero
             if (clientPartNumber != null) clientPartNumber.Enabled = !string.IsNullOrWhiteSpace(item.ModeloCliente);
             // This call is not awaited on purpose, so the ERP query runs in the background while
             // typing continues. Its result is applied later only if it is still current.
-            ApplySelectedPartNumberAsync();
+            if (!applyingImportedLabel) ApplySelectedPartNumberAsync();
         }
 
         private async Task ApplySelectedPartNumberAsync()
@@ -777,6 +777,7 @@ namespace BelreVex.Ingeniero
             // Only the Normal format has Date and Hour boxes to receive the values.
             if (label == null || selectedLabelType != AuditLabelType.ZenlanixNormal) return;
             applyingImportedLabel = true;
+            Interlocked.Increment(ref sapLookupVersion);
             try
             {
                 // The imported QR is used verbatim in place of the composed one.
