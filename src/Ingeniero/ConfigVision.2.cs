@@ -297,8 +297,8 @@ namespace BelreVex.Ingeniero
             tabPagCamara.Controls.Add(btnLimpiarSubRois);
 
             // ── Barra 4: info ROI + contador + color ──
-            lblROI = MkLabel("ROI: sin definir", 4, barBot + 34, camaraW - 8, 18, 9, false, ZenlanixColors.CYAN);
-            lblRoiEstado = MkLabel("", 4, barBot + 52, camaraW - 8, 18, 9, false, ZenlanixColors.CYAN);
+            lblROI = MkLabel("ROI: sin definir", 4, barBot + 34, camaraW / 2 - 8, 18, 9, false, ZenlanixColors.CYAN);
+            lblRoiEstado = MkLabel("", camaraW / 2, barBot + 34, camaraW / 2 - 4, 18, 9, false, ZenlanixColors.CYAN);
             lblModelo = MkLabel("Modelo: —", 4, barBot + 54, camaraW - 8, 20, 10, true, ZenlanixColors.WHITE);
             lblContadorFotos = MkLabel("Fotos: 0", 4, barBot + 76, 200, 18, 9, false, ZenlanixColors.GREEN_OK);
             lblColorEsperado = MkLabel("Esperado: —", 4, barBot + 94, camaraW - 8, 16, 8, false, ZenlanixColors.OFF_WHITE);
@@ -1943,10 +1943,10 @@ namespace BelreVex.Ingeniero
                                            && _camara.IsRunning
                                            && !string.IsNullOrWhiteSpace(_modeloActual);
                 }
-                else if (_roiReal.Width > 0 && frame != null)
+                else if (_roiReal.Width > 0 && frame != null && lblRoiEstado.ForeColor == ZenlanixColors.GREEN_OK)
                 {
-                    // While a ROI is loaded, the status label shows the live frame size on every
-                    // frame.
+                    // While a saved ROI is shown, the status label shows the live frame size on
+                    // every frame.
                     lblRoiEstado.Text = $"ROI guardado | Frame {frameW}x{frameH}";
                     lblRoiEstado.ForeColor = ZenlanixColors.GREEN_OK;
                 }
