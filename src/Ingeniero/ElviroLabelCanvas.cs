@@ -295,9 +295,11 @@ namespace BelreVex.Ingeniero
             using (var path = new GraphicsPath())
             using (var outline = new Pen(Color.White, 4f) { LineJoin = LineJoin.Round })
             {
-                // AddString takes the em size in world units, so points are converted with DpiY:
-                // 21 pt at 96 DPI is 28 units.
-                path.AddString(text ?? string.Empty, font.FontFamily, (int)font.Style, g.DpiY * size / 72f, new RectangleF(x, y, width, height), StringFormat.GenericDefault);
+                // AddString takes the em size in world units, so points are converted with the page
+                // units per inch: 21 pt on a 96 DPI screen is 28 units.
+                PointF[] inch = { new PointF(0, 0), new PointF(0, g.DpiY) };
+                g.TransformPoints(CoordinateSpace.Page, CoordinateSpace.Device, inch);
+                path.AddString(text ?? string.Empty, font.FontFamily, (int)font.Style, (inch[1].Y - inch[0].Y) * size / 72f, new RectangleF(x, y, width, height), StringFormat.GenericDefault);
                 // The white stroke is drawn first and the black fill over it, leaving a white halo
                 // around the glyphs. Reversing the order would cover the glyphs with white.
                 g.DrawPath(outline, path);
