@@ -150,7 +150,7 @@ namespace BelreVex.Ingeniero
             // Quotes are doubled so the text cannot end the RowFilter string literal, and "["
             // becomes "[[]" so LIKE treats it as a literal bracket. For example, O'Brien[2 becomes
             // O''Brien[[]2.
-            string text = (search.Text ?? string.Empty).Trim().Replace("'", "''").Replace("[", "[[]");
+            string text = (search.Text ?? string.Empty).Trim().Replace("'", "''").Replace("[", "[[]").Replace("*", "[*]").Replace("%", "[%]");
             // LIKE in a RowFilter only works on strings, so the numeric Id and IdInsertado are
             // converted first. An empty or blank search clears the filter and shows every row.
             source.Filter = string.IsNullOrWhiteSpace(text)
