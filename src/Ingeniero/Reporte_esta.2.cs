@@ -98,7 +98,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -153,7 +153,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -192,7 +192,7 @@ namespace BelreVex.Ingeniero
                             WHERE 
                                 -- Considerar desde las 7:00 AM de @FechaInicio hasta las 7:00 AM de @FechaFin
                                 ((Fecha = @FechaInicio AND Hora >= '22:30') OR
-                                (Fecha > @FechaInicio AND Fecha < @FechaFin) OR
+                                (Fecha > @FechaInicio AND Fecha < @FechaFin AND (Hora >= '22:30' OR Hora < '07:00')) OR
                                 (Fecha = @FechaFin AND Hora < '07:00'))
                                 AND (@Linea IS NULL OR Linea = @Linea)
                             GROUP BY  Linea,CodPieza, FechaPintado, NombrePintor
@@ -203,13 +203,13 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
                                 -- Considerar desde las 7:00 AM de @FechaInicio hasta las 7:00 AM de @FechaFin
                                 ((r.Fecha = @FechaInicio AND r.Hora >= '22:30') OR
-                                (r.Fecha > @FechaInicio AND r.Fecha < @FechaFin) OR
+                                (r.Fecha > @FechaInicio AND r.Fecha < @FechaFin AND (r.Hora >= '22:30' OR r.Hora < '07:00')) OR
                                 (r.Fecha = @FechaFin AND r.Hora < '07:00')) AND
                                  (@Linea IS NULL OR r.Linea = @Linea) AND TipoDefecto IS NOT NULL AND TipoDefecto <> '' -- Filtra valores vacíos o nulos
                                     AND CantidadDefecto IS NOT NULL
@@ -260,7 +260,7 @@ namespace BelreVex.Ingeniero
                                 CodPieza,
                                 FechaPintado,
                                 NombrePintor,
-                                STRING_AGG(CAST(CONCAT(TipoDefecto, ': ', CantidadDefecto) AS NVARCHAR(MAX)), ', ') AS DetalleDefectos
+                                GROUP_CONCAT(CONCAT(TipoDefecto, ': ', CantidadDefecto) SEPARATOR ', ') AS DetalleDefectos
                             FROM Reporte r
                             LEFT JOIN Reporte_Defecto rd ON r.reporte_id = rd.reporte_id
                             WHERE 
@@ -744,7 +744,7 @@ namespace BelreVex.Ingeniero
                         // their content.
                         worksheet.Columns.AutoFit();
 
-                        chartPorcentajeTotal.SetSourceData(worksheet.Range[$"A{tabla.Rows.Count + 4}:B{tabla.Rows.Count + 5}"]);
+                        chartPorcentajeTotal.SetSourceData(worksheet.Range[$"A{tabla.Rows.Count + 8}:B{tabla.Rows.Count + 9}"]);
                         chartPorcentajeTotal.ApplyDataLabels(XlDataLabelsType.xlDataLabelsShowValue, Type.Missing);
 
                         chartPorcentajeTotal.SeriesCollection(1).DataLabels().NumberFormat = "0.00%";
