@@ -232,7 +232,7 @@ namespace BelreVex.Ingeniero
                 // The filter is applied only when Enter is pressed.
                 if (e.KeyChar == Convert.ToChar(Keys.Enter))
                 {
-                    reporte1.Tables[0].DefaultView.RowFilter = "WorkOrder like ' %'";
+                    reporte1.Tables[0].DefaultView.RowFilter = "WorkOrder like '" + ((TextBox)sender).Text.Replace("'", "''").Replace("[", "[[]").Replace("*", "[*]").Replace("%", "[%]") + "%'";
                 }
 
             }
