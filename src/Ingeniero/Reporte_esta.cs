@@ -215,7 +215,7 @@ namespace BelreVex.Ingeniero
                             WHERE 
                                 -- Considerar desde las 7:00 AM de @FechaInicio hasta las 7:00 AM de @FechaFin
                                 ((Fecha = @FechaInicio AND Hora >= '22:30') OR
-                                (Fecha > @FechaInicio AND Fecha < @FechaFin) OR
+                                (Fecha > @FechaInicio AND Fecha < @FechaFin AND (Hora >= '22:30' OR Hora < '07:00')) OR
                                 (Fecha = @FechaFin AND Hora < '07:00'))
                                 AND (@Linea IS NULL OR Linea = @Linea)
                             GROUP BY  Linea,CodPieza, FechaPintado, NombrePintor
@@ -232,7 +232,7 @@ namespace BelreVex.Ingeniero
                             WHERE 
                                 -- Considerar desde las 7:00 AM de @FechaInicio hasta las 7:00 AM de @FechaFin
                                 ((r.Fecha = @FechaInicio AND r.Hora >= '22:30') OR
-                                (r.Fecha > @FechaInicio AND r.Fecha < @FechaFin) OR
+                                (r.Fecha > @FechaInicio AND r.Fecha < @FechaFin AND (r.Hora >= '22:30' OR r.Hora < '07:00')) OR
                                 (r.Fecha = @FechaFin AND r.Hora < '07:00')) AND
                                  (@Linea IS NULL OR r.Linea = @Linea) AND TipoDefecto IS NOT NULL AND TipoDefecto <> '' -- Filtra valores vacíos o nulos
                                     AND CantidadDefecto IS NOT NULL
@@ -793,7 +793,7 @@ namespace BelreVex.Ingeniero
 
 
                             ws.Columns.AutoFit();
-                            grafico3.SetSourceData(ws.Range["A" + (tabla.Rows.Count + 4) + ":" + "B" + (tabla.Rows.Count + 5)]);
+                            grafico3.SetSourceData(ws.Range["A" + (tabla.Rows.Count + 8) + ":" + "B" + (tabla.Rows.Count + 9)]);
                             grafico3.ApplyDataLabels(Excel.XlDataLabelsType.xlDataLabelsShowValue);
                             Excel.DataLabels dataLa = grafico3.SeriesCollection(1).DataLabels();
                             dataLa.NumberFormat = $"0.00%";
