@@ -34,8 +34,9 @@ namespace BelreVex
         {
             InitializeComponent();
 
-            // dtWorkOrder is set only when sap is 1. Other modes leave it null, and the olsdos
-            // release checks index it directly.
+            // dtWorkOrder is stored in every mode, because the olsdos release checks index it
+            // directly.
+            dtWorkOrder = dtworkorder;
             if (Program.sap == 1)
             {
                 if (im == 1)
