@@ -531,6 +531,7 @@ namespace BelreVex
         {
             // Este Input sigue modal mientras se recupera la cola.
             await BelreVex.Classes_Modelo_labels.SpoolerTastks.ReiniciarColaConRecuperacionAsync();
+            if (IsDisposed || !IsHandleCreated) return;
             BeginInvoke((MethodInvoker)(() =>
             {
                 if (!IsDisposed && txtInput.CanFocus)
