@@ -29,16 +29,21 @@ namespace BelreVex
 //ICPROGRAMADORTIPO PLC S7-200 SMART SERIES
 //=============================================
 
+private bool leyendoSmart;
+
 public void IniciarPLC_S7200Smart()
 {
     if (timerSmart == null)
     {
         timerSmart = new Timer();
         timerSmart.Interval = 300;
-        // The tick does not guard against overlap, so with a slow connect or read a second
-        // Task.Run can start while the previous one is still using smartPlc.
+        // Ticks that arrive while the previous connect or read is still running are skipped.
         timerSmart.Tick += async (s, e) =>
         {
+            if (leyendoSmart) return;
+            leyendoSmart = true;
+            try
+            {
             await Task.Run(() =>
             {
                 try
@@ -80,6 +85,11 @@ public void IniciarPLC_S7200Smart()
                 }
                 catch { }
             });
+            }
+            finally
+            {
+                leyendoSmart = false;
+            }
         };
     }
 
@@ -95,13 +105,13 @@ private void LeerDatosSmartPLC()
     try
     {
     // Read returns a boxed value; the cast assumes MD addresses come back as uint. A failed read
-    // returns quietly without dropping the connection.
+    // is rethrown so the caller drops the connection.
     lh = (uint)smartPlc.Read("MD10");
     rh = (uint)smartPlc.Read("MD20");
     }
     catch
     {
-        return;
+        throw;
     }
 
 
@@ -502,7 +512,11 @@ private void plcr()
             {
                 // A successful connect ends the tick; the first read happens on the following
                 // tick.
-                int conn = await ConectarPLCAsync();
+                if (leyendoPLC) return;
+                leyendoPLC = true;
+                int conn;
+                try { conn = await ConectarPLCAsync(); }
+                finally { leyendoPLC = false; }
                 if (conn == 0)
                 {
                     plcConnected = true;
@@ -731,8 +745,7 @@ private async Task LeerDatosPLCAsync()
                 return;
             }
 
-            // Falling edges; if both drop on the same read only [A] fires, and [B]'s edge is lost
-            // because lastX1 is updated anyway.
+            // Falling edges; each side is checked on its own, so both can fire on the same read.
             if (!X0_actual && lastX0)
             {
                 this.BeginInvoke(new Action(() =>
@@ -740,7 +753,7 @@ private async Task LeerDatosPLCAsync()
                     ManejarFlanco("[A]");
                 }));
             }
-            else if (!X1_actual && lastX1)
+            if (!X1_actual && lastX1)
             {
                 this.BeginInvoke(new Action(() =>
                 {
