@@ -631,6 +631,8 @@ namespace BelreVex
 
                     // The next box is the last box recorded for this work order and Program.modelo
                     // plus one. With no row, or a non-numeric box, it starts at 1.
+                    try
+                    {
                     using (MySqlConnection conn = Conexion.ObtenerConexion())
                     {
                         const string sql = @"
@@ -664,6 +666,12 @@ namespace BelreVex
                     label18.Text = nextBox.ToString();
                     label18.Visible = true;
                     label17.Visible = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("[DEBUG] Error al obtener último box: " + ex.Message);
+                        MostrarMensajeTemporal("ERROR DE CONEXION INTERNET O CONEXION A BASE DE DATOS SAP", 2);
+                    }
 
 
                 }
