@@ -670,8 +670,9 @@ if (puerto != null && puerto.IsOpen)
                 }
                 }
 
-                catch (Exception)
+                catch (Exception ex)
             {
+                await EscribirLogErrorAsync(ex);
             }
 
         }
