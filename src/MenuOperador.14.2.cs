@@ -25,6 +25,7 @@ namespace BelreVex
             PositionQaPanelForCurrentMode();
             // Clearing first makes sure that repeated calls never stack labels from an earlier
             // status.
+            DisposeQaControls(panelcamaraIA.Controls);
             panelcamaraIA.Controls.Clear();
             panelcamaraIA.BackColor = Color.FromArgb(22, 40, 56);
             panelcamaraIA.Visible = true;
@@ -64,6 +65,7 @@ namespace BelreVex
             if (ShouldPrioritizePrinterSingleQr()) return;
             PositionQaPanelForCurrentMode();
 
+            DisposeQaControls(panelcamaraIA.Controls);
             panelcamaraIA.Controls.Clear();
             panelcamaraIA.BackColor = Color.FromArgb(18, 28, 38);
             panelcamaraIA.Visible = true;
@@ -163,7 +165,22 @@ namespace BelreVex
             using (QRCoder.QRCodeData data = generator.CreateQrCode(payload, QRCoder.QRCodeGenerator.ECCLevel.Q))
             using (QRCoder.QRCode qr = new QRCoder.QRCode(data))
             {
-                return qr.GetGraphic(8, Color.White, darkColor, true);
+                return qr.GetGraphic(8, darkColor, Color.White, true);
+            }
+        }
+
+        private void DisposeQaControls(Control.ControlCollection controls)
+        {
+            for (int i = controls.Count - 1; i >= 0; i--)
+            {
+                Control c = controls[i];
+                if (c == camera || c == label23 || c == _vfControl || c == _vfControlROI) continue;
+                DisposeQaControls(c.Controls);
+                Font font = c is Label && c.Parent != null && !ReferenceEquals(c.Font, c.Parent.Font) ? c.Font : null;
+                Image image = (c as PictureBox)?.Image;
+                c.Dispose();
+                font?.Dispose();
+                image?.Dispose();
             }
         }
 
