@@ -961,8 +961,8 @@ namespace BelreVex
                         {
 
                             // An order is still loading, so the piece that just filled the box is
-                            // rolled back. The counter, the last history row, the last pending
-                            // record, the last defect and the reserved cell are all undone, so the
+                            // rolled back. The counter, the history rows, pending records and
+                            // defects of this scan and the reserved cell are all undone, so the
                             // same piece can be scanned again later.
                             if (_procesandoOrden)
                             {
@@ -972,10 +972,10 @@ namespace BelreVex
                                 labelWO.Visible = false;
                                 txtCodigo.Enabled = true;
 
-                                con--;
+                                con -= amountL02;
                                 lblContador.Text = "Contador: " + con.ToString();
                                 labelSNP.Text = "SNP: " + Program.snp.ToString();
-                                if (listHistorial.Items.Count > 0)
+                                for (int k = 0; k < amountL02 && listHistorial.Items.Count > 0; k++)
                                 {
                                     int lastIndex = listHistorial.Items.Count - 1;
                                     listHistorial.Items.RemoveAt(lastIndex);
@@ -987,7 +987,7 @@ namespace BelreVex
                                     }
 
                                 }
-                                if (registrosTemporales.Count > 0)
+                                for (int k = 0; k < amountL02 && registrosTemporales.Count > 0; k++)
                                 {
                                     int lastIndex = registrosTemporales.Count - 1;
                                     registrosTemporales.RemoveAt(lastIndex);
@@ -995,7 +995,7 @@ namespace BelreVex
 
                                 if (Program.ensam_inspeccion == "SI" || Program.inspeccion == "SI")
                                 {
-                                    if (registrosDefectos.Count > 0)
+                                    for (int k = 0; k < amountL02 && registrosDefectos.Count > 0; k++)
                                     {
                                         registrosDefectos.RemoveAt(registrosDefectos.Count - 1);
                                     }
@@ -1102,18 +1102,18 @@ namespace BelreVex
                                     else
                                     {
                                         // SendData failed, so the same rollback as the
-                                        // pending-order case runs. The box stays one short of SNP
-                                        // and the last piece must be rescanned.
+                                        // pending-order case runs. The box drops back by the slots
+                                        // of this scan and the last piece must be rescanned.
                                         Program.ngtotal = 0;
                                         Program.oktotal = 0;
                                         txtCodigoWO.Visible = false;
                                         labelWO.Visible = false;
                                         txtCodigo.Enabled = true;
 
-                                        con--;
+                                        con -= amountL02;
                                         lblContador.Text = "Contador: " + con.ToString();
                                         labelSNP.Text = "SNP: " + Program.snp.ToString();
-                                        if (listHistorial.Items.Count > 0)
+                                        for (int k = 0; k < amountL02 && listHistorial.Items.Count > 0; k++)
                                         {
                                             int lastIndex = listHistorial.Items.Count - 1;
                                             listHistorial.Items.RemoveAt(lastIndex);
@@ -1125,7 +1125,7 @@ namespace BelreVex
                                             }
 
                                         }
-                                        if (registrosTemporales.Count > 0)
+                                        for (int k = 0; k < amountL02 && registrosTemporales.Count > 0; k++)
                                         {
                                             int lastIndex = registrosTemporales.Count - 1;
                                             registrosTemporales.RemoveAt(lastIndex);
@@ -1133,7 +1133,7 @@ namespace BelreVex
 
                                         if (Program.ensam_inspeccion == "SI" || Program.inspeccion == "SI")
                                         {
-                                            if (registrosDefectos.Count > 0)
+                                            for (int k = 0; k < amountL02 && registrosDefectos.Count > 0; k++)
                                             {
                                                 registrosDefectos.RemoveAt(registrosDefectos.Count - 1);
                                             }
