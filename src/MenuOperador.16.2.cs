@@ -127,7 +127,7 @@ namespace BelreVex
 
                 using (MySqlCommand comando = new MySqlCommand(query, conexion))
                 {
-                    conexion.OpenAsync();
+                    conexion.Open();
                     object result = comando.ExecuteScalar();
                     return result == null ? string.Empty : result.ToString();
                 }
