@@ -841,8 +841,9 @@ namespace BelreVex
                 }
                 catch (Exception ex)
                 {
-                    // On failure the in-memory serial has already been incremented and is not
-                    // restored, so the next insert skips a number unless the cache is reset.
+                    // On failure the cached serial is cleared, so the next insert reads the last
+                    // stored serial from the database again.
+                    ultimoSerial = 0;
                     trans.Rollback();
                     MessageBox.Show("Error al insertar: " + ex.Message);
                     return false;
