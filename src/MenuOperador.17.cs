@@ -257,6 +257,7 @@ namespace BelreVex
                 }
                 catch (Exception ex)
                 {
+                    ultimoSerial = 0;
                     transaction.Rollback();
                     MessageBox.Show("Error al insertar: " + ex.Message);
                     return false;
