@@ -652,7 +652,7 @@ WHERE CodPieza = @modelo
                     btnZona.ForeColor = Color.White;
                 };
 
-                btnZona.Click += (sender, e) =>
+                btnZona.Click += async (sender, e) =>
                 {
                     // The lambda captures this iteration's defecto, so each button writes its own
                     // zone text.
@@ -662,10 +662,18 @@ WHERE CodPieza = @modelo
                     string fechaActual = DateTime.Now.ToString("yyyy-MM-dd");
                     string horaActual = DateTime.Now.ToString("HH:mm:ss");
 
-                    // The insert call is not awaited. The click handler moves on to Next without
-                    // waiting for the insert to finish or checking its result.
-                    ConsultaReporte.InsertarProcesadaDefectosAsync(
-                        descripcionActual, fechaActual, horaActual, txtCodigo.Text);
+                    // The insert is awaited; if it fails, the handler shows the error and does
+                    // not move on to Next.
+                    try
+                    {
+                        await ConsultaReporte.InsertarProcesadaDefectosAsync(
+                            descripcionActual, fechaActual, horaActual, txtCodigo.Text);
+                    }
+                    catch (Exception ex)
+                    {
+                        MostrarMensajeTemporal("⚠️ Error al registrar defecto.\n" + ex.Message, 2);
+                        return;
+                    }
 
                     Next();
                     txtDefectos.Focus();
