@@ -433,7 +433,12 @@ namespace BelreVex
                 // the y locations would be taken relative to the shifted origin.
                 ResetFooterQrMenuScroll();
                 _footerQrMenuPanel.AutoScrollMinSize = Size.Empty;
-                _footerQrMenuPanel.Controls.Clear();
+                while (_footerQrMenuPanel.Controls.Count > 0)
+                {
+                    Control oldRow = _footerQrMenuPanel.Controls[0];
+                    DisposeFooterQrRowImages(oldRow);
+                    oldRow.Dispose();
+                }
 
                 int y = 8;
                 AddFooterQrMenuRow("Iniciar", "INICIAR", btnIniciar, ref y);
@@ -476,6 +481,19 @@ namespace BelreVex
             // starts it scrolling downward.
             _footerQrMenuScrollPauseTicks = 18;
             _footerQrMenuScrollDirection = 1;
+        }
+
+        private void DisposeFooterQrRowImages(Control control)
+        {
+            foreach (Control child in control.Controls) DisposeFooterQrRowImages(child);
+            if (!(control is PictureBox pic) || pic.Image == null) return;
+            Image img = pic.Image;
+            if (tlstrpFooter != null)
+                foreach (ToolStripItem ti in tlstrpFooter.Items)
+                    if (ti.Image == img) return;
+            if (_footerChangeQaItem != null && _footerChangeQaItem.Image == img) return;
+            pic.Image = null;
+            img.Dispose();
         }
 
 
