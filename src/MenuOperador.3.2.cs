@@ -14,7 +14,10 @@ namespace BelreVex
         private void MostrarQRCodigosDeModelos(List<string> modelos)
         {
             StopQrAutoScroll();
+            List<Control> anteriores = panelQR.Controls.Cast<Control>().ToList();
+            DisposeQrBoardResources(panelQR);
             panelQR.Controls.Clear();
+            foreach (Control anterior in anteriores) anterior.Dispose();
             if (modelos == null) modelos = new List<string>();
 
             Console.WriteLine("GENERANDO QR AYUDA");
@@ -195,7 +198,9 @@ namespace BelreVex
                         byte[] qrBytes = Convert.FromBase64String(extraOpal);
                         using (System.IO.MemoryStream ms = new System.IO.MemoryStream(qrBytes))
                         {
-                            Image imgQr = Image.FromStream(ms);
+                            Image imgQr;
+                            using (Image fuente = Image.FromStream(ms))
+                                imgQr = new Bitmap(fuente);
                             int opalQrSize = 1000;
                             PictureBox picOpal = new PictureBox
                             {
@@ -300,6 +305,21 @@ namespace BelreVex
             panelQR.BringToFront();
             UpdateQrCustomScrollbar();
             StartQrAutoScrollIfNeeded();
+        }
+
+        private static void DisposeQrBoardResources(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                DisposeQrBoardResources(child);
+                if (child is PictureBox pic && pic.Image != null)
+                {
+                    Image img = pic.Image;
+                    pic.Image = null;
+                    img.Dispose();
+                }
+                if (child is Label lbl) lbl.Font.Dispose();
+            }
         }
 
         // Scrollbar ultra minimalista propia para el QR de ayuda. No usamos la ScrollBar WinForms ni
