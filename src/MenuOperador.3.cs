@@ -18,6 +18,8 @@ namespace BelreVex
 			// Stop first: this also clears _qrAutoScrollContent, so a pending tick cannot move
 			// content that is about to be removed.
 			StopQrAutoScroll();
+			foreach (Control old in panelQR.Controls.Cast<Control>().ToList())
+				if (!ReferenceEquals(old, _qrScrollTrack)) DisposeQrContent(old);
 			panelQR.Controls.Clear();
 			if (modelos == null)
 				modelos = new List<string>();
@@ -164,7 +166,7 @@ namespace BelreVex
 					// instead of stopping the rest of the grid.
 					try {
 						byte[] bytes = Convert.FromBase64String(CadenaB64);
-						using (var ms = new System.IO.MemoryStream(bytes)) {
+						{ var ms = new System.IO.MemoryStream(bytes);
 							var img = System.Drawing.Image.FromStream(ms);
 							int opalSize = 1000;
 							PictureBox imgOPAL = new PictureBox {
@@ -263,6 +265,7 @@ namespace BelreVex
 					SetQrScrollFromThumbTop(desiredTop);
 				};
 			}
+			if (!ReferenceEquals(_qrScrollTrack.Parent, panelQR)) panelQR.Controls.Add(_qrScrollTrack);
 			if (_qrScrollThumb == null || _qrScrollThumb.IsDisposed)
 			{
 				_qrScrollThumb = new Panel {
@@ -301,6 +304,16 @@ namespace BelreVex
 			// handler.
 			panelQR.MouseWheel -= PanelQr_MouseWheel;
 			panelQR.MouseWheel += PanelQr_MouseWheel;
+		}
+		private static void DisposeQrContent(Control control)
+		{
+			foreach (Control child in control.Controls.Cast<Control>().ToList()) DisposeQrContent(child);
+			PictureBox pic = control as PictureBox;
+			Image img = pic != null ? pic.Image : null;
+			Font font = control.Parent != null && !ReferenceEquals(control.Font, control.Parent.Font) ? control.Font : null;
+			control.Dispose();
+			if (img != null) img.Dispose();
+			if (font != null) font.Dispose();
 		}
 		private void PanelQr_MouseWheel(object sender, MouseEventArgs e)
 		{
