@@ -244,7 +244,7 @@ namespace BelreVex
 
             _modelLoadInProgress = true;
 
-            if (txtModelo.Text.StartsWith("P", StringComparison.OrdinalIgnoreCase))
+            if (txtModelo.Text.StartsWith("P", StringComparison.OrdinalIgnoreCase) && txtModelo.Text.Split('-').Length >= 3)
             {
                 var partes = txtModelo.Text.Split('-');
                 txtModelo.Text = partes[0];
