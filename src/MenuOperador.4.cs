@@ -290,7 +290,7 @@ namespace BelreVex
             _modelLoadInProgress = true;
 
             // Verificar si la cadena comienza con "P"
-            if (txtModelo.Text.StartsWith("P", StringComparison.OrdinalIgnoreCase))
+            if (txtModelo.Text.StartsWith("P", StringComparison.OrdinalIgnoreCase) && txtModelo.Text.Split('-').Length >= 3)
             {
                 // Dividir por '-' y tomar la primera parte
                 string[] partes = txtModelo.Text.Split('-');
@@ -298,7 +298,7 @@ namespace BelreVex
                 partes[0] = partes[0].Substring(1);  // Eliminar la "P" de esa parte
                 txtModelo.Text = partes[0] + '-' + partes[1] + '-' + partes[2];
             }
-            if (Program.modo == "SLIDING")
+            if (Program.modo == "SLIDING" && txtModelo.Text.Split(' ')[0].Split('-').Length >= 2)
             {
                 string[] cod = txtModelo.Text.Split(' ');
                 string[] codp = cod[0].Split('-');
@@ -480,8 +480,9 @@ namespace BelreVex
                         // Datos desde DataTable
                         string ran = dtWorkOrder.Rows[0]["U_OPTM_RAN"].ToString().Trim();
                         string np = dtWorkOrder.Rows[0]["Número Parte"].ToString().Trim();
-                        int qtyReleased = Convert.ToInt32(dtWorkOrder.Rows[0]["QuantityRealese"]);
-                        int qtyPlanned = Convert.ToInt32(dtWorkOrder.Rows[0]["FGCantPlan"]);
+                        decimal.TryParse(Convert.ToString(dtWorkOrder.Rows[0]["QuantityRealese"]), NumberStyles.Number, CultureInfo.InvariantCulture, out var qtyReleasedRaw);
+                        int qtyReleased = (int)Math.Truncate(qtyReleasedRaw);
+                        int qtyPlanned = fgCantPlan;
                         int snp = Program.snp;
                         int UPP = Convert.ToInt32(dtWorkOrder.Rows[0]["Unid por Pallet"]);
 
