@@ -181,10 +181,13 @@ namespace BelreVex
             }
             finally
             {
-                // Input is re-enabled and refocused even if a slot refresh throws, so the operator
-                // is never left with a disabled scan box.
+                // Input is re-enabled and refocused even if a slot refresh throws, unless a close
+                // is running or its retry is still pending.
                 _multiMaterialRefreshRunning = false;
-                txtCodigo.Enabled = true;
+                if (!_multiPartFinalizing && !_multiRetryButton.Visible)
+                {
+                    txtCodigo.Enabled = true;
+                }
                 txtCodigo.Focus();
             }
         }
