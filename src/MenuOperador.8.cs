@@ -614,6 +614,8 @@ namespace BelreVex
 
             return "";
         }
+        private bool _smartTickEnCurso;
+
         public void IniciarPLC_S7200Smart()
 {
             if (timerSmart == null)
@@ -621,6 +623,9 @@ namespace BelreVex
                 timerSmart = new System.Windows.Forms.Timer();
                 timerSmart.Interval = 300;
                 timerSmart.Tick += async (s, e) => {
+                    if (_smartTickEnCurso) return;
+                    _smartTickEnCurso = true;
+                    try {
                     await Task.Run(() => {
                         try
                         {
@@ -644,6 +649,7 @@ namespace BelreVex
                         }
                         catch {}
                     });
+                    } finally { _smartTickEnCurso = false; }
                 };
             }
             if (!timerSmart.Enabled) timerSmart.Start();
@@ -656,7 +662,7 @@ namespace BelreVex
             try {
                 rawMD10 = (uint)smartPlc.Read("MD10");
                 rawMD20 = (uint)smartPlc.Read("MD20");
-            } catch { return; }
+            } catch { throw; }
 
             // A counter above int.MaxValue throws here. The caller's catch then marks the PLC
             // disconnected.
