@@ -115,6 +115,9 @@ namespace BelreVex
                     Program.nomina,
                     Program.nominaCalidad);
 
+                if (idInsertado == -1)
+                    MostrarMensajeTemporal("No se pudo guardar el registro de " + slot.Modelo + ".", duration: 4);
+
                 if (idInsertado != -1 && slot.UsesPaintInspection)
                 {
                     var ahora = DateTime.Now;
@@ -137,9 +140,10 @@ namespace BelreVex
             }
             catch (Exception ex)
             {
-                // Failures are only logged; the part has already been counted in memory either
-                // way.
+                // Failures are logged and shown to the operator; the part has already been counted
+                // in memory either way.
                 Console.WriteLine("Error guardando registro multi: " + ex.Message);
+                MostrarMensajeTemporal("No se pudo guardar el registro de " + slot.Modelo + ".", duration: 4);
             }
         }
 
