@@ -483,7 +483,7 @@ namespace BelreVex
                             ManejarFlanco("[A]", true, "PLC S7Smart");
                         }));
             }
-            else if (!x1 && lastX1)
+            if (!x1 && lastX1)
             {
                 BeginInvoke(new Action(() =>
                         {
