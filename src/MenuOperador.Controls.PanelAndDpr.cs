@@ -653,8 +653,10 @@ namespace BelreVex
                 // ✅ Validar si el código coincide con `Program.modelo` o `clientem`; Permitir código con "p" al inicio
                 string textoIngresado = txtCodigoWO.Text;
 
-                // Si comienza con "p", eliminar la "p"
-                if (textoIngresado.StartsWith("p", StringComparison.OrdinalIgnoreCase))
+                // Si comienza con "p" y no coincide tal cual, eliminar la "p"
+                if (textoIngresado.StartsWith("p", StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(textoIngresado, Program.modelo, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(Program.clientem, textoIngresado, StringComparison.OrdinalIgnoreCase))
                 {
                     textoIngresado = textoIngresado.Substring(1); // Eliminar la "p"
                 }
