@@ -30,7 +30,10 @@ namespace BelreVex
         {
             registrosTemporales.Clear();
             List<Registro> cajaMysql = new List<Registro>();
+            bool mysqlLeido = true;
 
+            try
+            {
             using (MySqlConnection conn = Conexion.ObtenerConexion())
             {
                 conn.Open();
@@ -92,6 +95,12 @@ namespace BelreVex
                     }
                 }
             }
+            }
+            catch (Exception exMysql)
+            {
+                mysqlLeido = false;
+                Console.WriteLine("Error al leer caja desde MySQL, se usa solo SQLite: " + exMysql.Message);
+            }
 
             // Reads four boxes' worth of local rows (snp=10 gives 40). This leaves room for
             // out-of-range and repeated slots before slot 1 of the current box is reached.
@@ -142,6 +151,7 @@ namespace BelreVex
             bool ultimaCajaCompleta = Program.olsdos == 1 && ConsultaReporte.ObtenerOlsReleasePendiente(Program.WO, Program.modelo) != null;
 
             // Runs before the merge. The merge below uses cajaMysql exactly as it was read above.
+            if (mysqlLeido)
             SincronizarHuecosMysqlCajaActualAsync(
                 cajaSqlite,
                 cajaMysql,
