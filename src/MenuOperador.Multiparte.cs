@@ -360,7 +360,7 @@ namespace BelreVex
                 bool[] results;
 
                 // With the new backflush mode active the slots are sent one after another.
-                // Otherwise they are sent in parallel on the thread pool.
+                // Otherwise they are also sent one after another on the thread pool.
                 if (Program.ModoNewBackflushActivo())
                 {
                     var resultadosSecuenciales = new List<bool>();
@@ -372,8 +372,10 @@ namespace BelreVex
                 }
                 else
                 {
-                    var tasks = slotsPendientes.Select(slot => Task.Run(() => FinalizarSlotMultiParte(slot))).ToArray();
-                    results = await Task.WhenAll(tasks);
+                    var resultados = new List<bool>();
+                    foreach (RunSlotContext slot in slotsPendientes)
+                        resultados.Add(await Task.Run(() => FinalizarSlotMultiParte(slot)));
+                    results = resultados.ToArray();
                 }
 
                 // Boxes are only reset when every slot succeeded. Slots that did succeed keep
