@@ -573,9 +573,9 @@ namespace BelreVex
                         {
                             GuardarRegistrosEnBaseDeDatosAsync();
                         }
-                        // Records are cleared here only when workOrderSiNo is lowercase "no". With
-                        // "SI" they stay until the work order is confirmed.
-                        if (con == Program.snp && Program.workOrderSiNo == "no")
+                        // Records are cleared here only when workOrderSiNo is not "SI" and the box
+                        // was just reset. With "SI" they stay until the work order is confirmed.
+                        if (con == 0 && Program.workOrderSiNo != "SI")
                         {
                             registrosTemporales.Clear();
                         }
@@ -799,7 +799,6 @@ namespace BelreVex
             const string query = @"
         SELECT qr_code
         FROM trazabilidad.report_realease
-        WHERE = 
         ORDER BY created DESC
         LIMIT 1;";
 
@@ -1145,7 +1144,7 @@ namespace BelreVex
                 ctrl.Height = (int)(ctrl.Height * scaleY);
 
                 // Ajustamos la fuente si el control la tiene definida
-                if (ctrl.Font != null)
+                if (ctrl.Font != null && (parent == this || !ReferenceEquals(ctrl.Font, parent.Font)))
                 {
                     ctrl.Font = new Font(
                         ctrl.Font.FontFamily,
