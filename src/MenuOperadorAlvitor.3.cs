@@ -172,7 +172,7 @@ namespace BelreVex
                             {
                                 byte[] imagenBytes = (byte[])filaNumImg["IMG"];
 
-                                using (MemoryStream ms = new MemoryStream(imagenBytes))
+                                MemoryStream ms = new MemoryStream(imagenBytes);
                                 {
                                     Image img = Image.FromStream(ms);
                                     picModelo.Image = img;
@@ -657,7 +657,7 @@ namespace BelreVex
                                     {
                                         byte[] imagenBytes = (byte[])filaNumImg["IMG"];
 
-                                        using (MemoryStream ms = new MemoryStream(imagenBytes))
+                                        MemoryStream ms = new MemoryStream(imagenBytes);
                                         {
                                             Image img = Image.FromStream(ms);
                                             picModelo.Image = img;
@@ -864,7 +864,7 @@ namespace BelreVex
                 StringBuilder mensajeTotales = new StringBuilder();
                 mensajeTotales.AppendLine("Totales de defectos:");
                 // The global totals are added to per record here and set back to zero after the
-                // message, so each save reports only this batch. An exception skips that reset.
+                // message or after an error, so each save reports only this batch.
                 int piezastotal = Program.ngtotal + Program.oktotal;
                 System.DateTime horaActual = DateTime.Now;
 
@@ -940,6 +940,11 @@ namespace BelreVex
             catch (Exception ex)
             {
                 MessageBox.Show("Ocurrió un error inesperado:\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                Program.ngtotal = 0;
+                Program.oktotal = 0;
             }
 
         }
