@@ -197,7 +197,7 @@ namespace BelreVex
                     MostrarMensajeTemporal("✅ Procediendo con la producción.", 2);
                 }
                 //iniciar plc
-                plcr();
+                if (resultado != false) plcr();
             }
             else
             {
@@ -509,9 +509,8 @@ namespace BelreVex
                     Console.WriteLine("⚠️ No se procesó (null)");
                 }
 
-                // The second line is judged on its own. If line 1 failed and line 2 passed, the
-                // plcr() call here starts the controller reading again even after DetenerPlcr()
-                // above.
+                // The second line is judged on its own, but a pass here restarts the controller
+                // reading only when line 1 did not fail.
                 if (puedeContinuarun == false)
                 {
                     DetenerPlcr();
@@ -548,7 +547,7 @@ namespace BelreVex
                     }
 
                     //iniciar plc
-                    plcr();
+                    if (resultado != false) plcr();
                 }
                 else
                 {
