@@ -284,6 +284,8 @@ namespace BelreVex
         /// </summary>
         private static readonly List<(DataTable dt, List<Registro> registros, int lado)> _colaPendientesSAP = new();
 
+        private static bool _reintentandoSAP = false;
+
         private void IniciarTimerReintento()
         {
             // Guards against creating a second timer, which would give two independent retry loops
@@ -291,9 +293,14 @@ namespace BelreVex
             if (_timerReintento != null) return;
             _timerReintento = new System.Windows.Forms.Timer { Interval = 30000 }; // cada 30 segundos
             // The async lambda is void-returning, so a tick does not wait for the previous run to
-            // finish. If one pass over the queue takes longer than 30 seconds, the next pass can
-            // start before it ends.
-            _timerReintento.Tick += async (s, e) => await ReintentarEnviosSAP();
+            // finish. A tick that arrives while a pass over the queue is still running is skipped.
+            _timerReintento.Tick += async (s, e) =>
+            {
+                if (_reintentandoSAP) return;
+                _reintentandoSAP = true;
+                try { await ReintentarEnviosSAP(); }
+                finally { _reintentandoSAP = false; }
+            };
             _timerReintento.Start();
             Console.WriteLine("[Reintento SAP] Timer iniciado.");
         }
