@@ -102,6 +102,7 @@ namespace BelreVex
         /// the interval at which records left in SQLite are retried against the central database.
         /// </summary>
         private static System.Timers.Timer _timer = new System.Timers.Timer(180000);
+        private static bool _timerSuscrito = false;
         /// <summary>
         /// Central database ids of the pieces saved for the current box. They wait here until a
         /// work order is scanned and are then stamped with it in a single UPDATE.
@@ -824,9 +825,9 @@ namespace BelreVex
                                                 txtCodigoWO.Text = input.SinBackflushNumberPart;
                                                 txtCodigoWO.Visible = true;
                                                 txtCodigoWO.Enabled = true;
-                                                // The part-number handler is called directly with
-                                                // Enter, exactly as if the operator had scanned it.
-                                                TxtCodigoWO_KeyPress(txtCodigoWO, new KeyPressEventArgs((char)Keys.Enter));
+                                                // Once the piece is saved, the part-number handler is
+                                                // called with Enter, exactly as if the operator had scanned it.
+                                                GuardarRegistrosEnBaseDeDatosAsync().ContinueWith(t => TxtCodigoWO_KeyPress(txtCodigoWO, new KeyPressEventArgs((char)Keys.Enter)), TaskScheduler.FromCurrentSynchronizationContext());
                                                 return;
                                             }
                                             string result = input.Result; // Obtén el valor del resultado
@@ -842,6 +843,7 @@ namespace BelreVex
                                                 txtWO.Text = "";
                                                 txtWO.Visible = false;
                                                 txtCodigoWO.Visible = true;
+                                                txtCodigoWO.Enabled = true;
                                                 txtCodigoWO.Focus();
                                                 txtCodigoWO.Select();
                                             }
@@ -849,11 +851,15 @@ namespace BelreVex
                                             {
                                                 // Si no es válido, mostrar un mensaje de error
                                                 MessageBox.Show("El código ingresado no es válido. Debe comenzar con 'WO0'.", "Error de Validación", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                                txtWO.Enabled = true;
+                                                txtWO.Focus();
                                             }
                                         }
                                         else
                                         {
                                             MessageBox.Show("No se ingresó un código válido.", "Acción Cancelada", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                            txtWO.Enabled = true;
+                                            txtWO.Focus();
                                         }
                                 }
                             }
@@ -1026,6 +1032,7 @@ namespace BelreVex
                     txtWO.Text = "";
                     txtWO.Visible = false;
                     txtCodigoWO.Visible = true;
+                    txtCodigoWO.Enabled = true;
                     txtCodigoWO.Focus();
                     txtCodigoWO.Select();
                 }
@@ -1892,6 +1899,8 @@ namespace BelreVex
         /// </summary>
         public static void IniciarTimer()
         {
+            if (_timerSuscrito) return;
+            _timerSuscrito = true;
             _timer.Elapsed += async (sender, e) => await VerificarYSubirRegistrosAsync();
             _timer.AutoReset = true;
             _timer.Start();
@@ -2023,8 +2032,8 @@ namespace BelreVex
         }
 
         /// <summary>
-        /// Copies the SQLite rows into the central table. Area is taken from Program.area at upload
-        /// time, not from the stored column.
+        /// Copies the SQLite rows into the central table. Area is taken from the stored column of
+        /// each row.
         /// </summary>
         private static async Task<bool> InsertarRegistrosEnSQLServerAsync(List<Registro> registros)
         {
@@ -2052,12 +2061,12 @@ namespace BelreVex
                                     cmd.Parameters.AddWithValue("@Hora", registro.Hora);
                                     cmd.Parameters.AddWithValue("@WorkOrder", registro.WorkOrder ?? (object)DBNull.Value);
                                     cmd.Parameters.AddWithValue("@NoLugarEnCaja", registro.NoLugarEnCaja);
-                                    cmd.Parameters.AddWithValue("@Area", Program.area);
+                                    cmd.Parameters.AddWithValue("@Area", registro.Area);
 
                                     var result = await cmd.ExecuteScalarAsync();
                                     // LAST_INSERT_ID returns an unsigned value, so it is converted
                                     // through text.
-                                    if (result != null && int.TryParse(result.ToString(), out int idInsertado))
+                                    if (registro.WorkOrder == null && result != null && int.TryParse(result.ToString(), out int idInsertado))
                                     {
                                         idsInsertadosTemp.Add(idInsertado);
                                     }
@@ -2065,9 +2074,9 @@ namespace BelreVex
                             }
 
                             transaction.Commit();
-                            // The new central ids join the current box's list, so they get the
-                            // next work order stamped on them.
-                            idsInsertados.AddRange(idsInsertadosTemp);
+                            // Central ids of rows still without a work order join the current
+                            // box's list, so they get the next work order stamped on them.
+                            lock (idsInsertados) { idsInsertados.AddRange(idsInsertadosTemp); }
                             return true;
                         }
                         catch (Exception ex)
@@ -2102,7 +2111,7 @@ namespace BelreVex
                 if (idInsertado != -1)
                 {
                     Console.WriteLine($"ORIGINAL REGISTRO A SQL SERVER{registro.NumSerie}, {registro.Fecha}, {registro.Hora}, {null}, {registro.NoLugarEnCaja}, {Program.area}");
-                    idsInsertados.Add(idInsertado);   // 🔹 Lo manda a combinar
+                    lock (idsInsertados) { idsInsertados.Add(idInsertado); }   // 🔹 Lo manda a combinar
                 }
                 else
                 {
@@ -2132,9 +2141,13 @@ namespace BelreVex
         private static async Task<bool> ActualizarWorkOrderSQLAsync(string workOrder)
         {
             // With no ids, no UPDATE is sent, since the IN list would be empty.
-            if (idsInsertados.Count == 0) return false;
+            string sql;
+            lock (idsInsertados)
+            {
+                if (idsInsertados.Count == 0) return false;
 
-            string sql = "UPDATE Reporte SET WorkOrder = @workOrder WHERE Id IN (" + string.Join(",", idsInsertados) + ")";
+                sql = "UPDATE Reporte SET WorkOrder = @workOrder WHERE Id IN (" + string.Join(",", idsInsertados) + ")";
+            }
 
             try
             {
@@ -2149,7 +2162,7 @@ namespace BelreVex
                     {
                         // The ids are cleared only when rows were updated. Otherwise they stay and
                         // receive the next work order.
-                        idsInsertados.Clear();
+                        lock (idsInsertados) { idsInsertados.Clear(); }
                         return true;
                     }
                 }
@@ -2254,7 +2267,8 @@ namespace BelreVex
                 Hora TEXT,
                 WorkOrder TEXT,
                 NoLugarEnCaja INTEGER,
-                Area TEXT
+                Area TEXT,
+                numestacion
             );";
 
                     using (var cmd = new System.Data.SQLite.SQLiteCommand(createTableQuery, conn))
