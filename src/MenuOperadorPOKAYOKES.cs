@@ -71,6 +71,10 @@ namespace BelreVex
 
         private string _tipoCaja = "nada";
 
+        private long ultimoRowIntentado = 0;
+
+        private static bool _timerIniciado = false;
+
         public MenuOperadorPOKAYOKES()
         {
 
@@ -214,13 +218,14 @@ namespace BelreVex
                 snp_ele.Items.Add("BR");
                 snp_ele.SelectedIndex = -1;
             }
-
-            // The box types replace the earlier items, so the list always ends with the two box
-            // types, whatever the mode.
-            snp_ele.Items.Clear();
-            snp_ele.Items.Add("CAJA PLASTICA");
-            snp_ele.Items.Add("CAJA CARTON");
-            snp_ele.SelectedIndex = -1;
+            else
+            {
+                // Outside FINES mode the list holds the two box types.
+                snp_ele.Items.Clear();
+                snp_ele.Items.Add("CAJA PLASTICA");
+                snp_ele.Items.Add("CAJA CARTON");
+                snp_ele.SelectedIndex = -1;
+            }
         }
 
         /// <summary>
@@ -562,7 +567,7 @@ namespace BelreVex
         private void EjecutarBloqueUI(long currentRowID, string plPartNo)
         {
             // Without a chosen box type (_tipoCaja "nada"), no model is started from a Result row.
-            if (txtModelo.Enabled && !txtCodigo.Enabled && _tipoCaja != "nada")
+            if (txtModelo.Enabled && !txtCodigo.Enabled && _tipoCaja != "nada" && currentRowID != ultimoRowIntentado)
             {
                 using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + Program.dbPath + ";Version=3;")) // Conexion a basedatoslocal;
                 {
@@ -575,6 +580,7 @@ namespace BelreVex
                         int exists = Convert.ToInt32(cmdSelect.ExecuteScalar());
                         if (exists == 0)
                         {
+                            ultimoRowIntentado = currentRowID;
                             txtModelo.Text = plPartNo;
                             txtModelo.Focus();
                             txtModelo_KeyPress(txtModelo, new KeyPressEventArgs((char)Keys.Enter));
@@ -1849,8 +1855,9 @@ namespace BelreVex
                     }
                     else
                     {
+                        string modeloCaja = Program.modelo;
                         registroExitoso = await Task.Run(() =>
-                            ConsultaReporte.AltaRegistroDefecto(Program.modelo, fechaFormateada, horaFormato, contadorDefectos, null, null)
+                            ConsultaReporte.AltaRegistroDefecto(modeloCaja, fechaFormateada, horaFormato, contadorDefectos, null, null)
                             );
                     }
                     if (registroExitoso)
@@ -2202,6 +2209,9 @@ namespace BelreVex
         // Timer que cada 3 minutos verifica la conexión y manda los registros pendientes
         public static void IniciarTimer()
         {
+            if (_timerIniciado)
+                return;
+            _timerIniciado = true;
             _timer.Elapsed += async (sender, e) => await VerificarYSubirRegistrosAsync();  // Método asíncrono
             _timer.AutoReset = true;  // Repetir el timer
             _timer.Start();           // Iniciar el timer
@@ -2372,7 +2382,7 @@ namespace BelreVex
                                     cmd.Parameters.AddWithValue("@Hora", registro.Hora);
                                     cmd.Parameters.AddWithValue("@WorkOrder", (object)registro.WorkOrder ?? DBNull.Value);
                                     cmd.Parameters.AddWithValue("@NoLugarEnCaja", registro.NoLugarEnCaja);
-                                    cmd.Parameters.AddWithValue("@Area", Program.area);
+                                    cmd.Parameters.AddWithValue("@Area", registro.Area);
                                     // 1) Ejecutar este INSERT
                                     object result = await cmd.ExecuteScalarAsync();
 
@@ -2603,7 +2613,7 @@ namespace BelreVex
                 {
                     await conn.OpenAsync();
 
-                    // 1️⃣ **Crear la tabla si no existe (sin numestacion)**
+                    // 1️⃣ **Crear la tabla si no existe (con numestacion)**
                     string createTableQuery = @"
             CREATE TABLE IF NOT EXISTS Reportes (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -2612,7 +2622,8 @@ namespace BelreVex
                 Hora TEXT,
                 WorkOrder TEXT,
                 NoLugarEnCaja INTEGER,
-                Area TEXT
+                Area TEXT,
+                numestacion TEXT
             );";
 
                     using (SQLiteCommand cmd = new SQLiteCommand(createTableQuery, conn))
