@@ -444,7 +444,8 @@ namespace BelreVex
                         double planOK = Convert.ToDouble(row["FGCantPlan"]);
                         double fgCantOK = Convert.ToDouble(row["FGCantOK"]);
                         double fgCantScr = Convert.ToDouble(row["FGCantScr"]);
-                        double fgSNP = Convert.ToDouble(row["SNP"]);
+                        object snpValue = row["SNP"];
+                        double fgSNP = snpValue != DBNull.Value ? Convert.ToDouble(snpValue) : 0;
 
 
 
