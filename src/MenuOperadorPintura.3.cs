@@ -164,7 +164,7 @@ namespace BelreVex
                     // after connecting.
                     using (SmtpClient smtp = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"] ?? "smtp.exmail.qq.com", int.TryParse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"], out int puertoSmtp) ? puertoSmtp : 587))
                     {
-                        smtp.Credentials = new NetworkCredential("gp12.pintura@plant.example", "<SMTP_PASSWORD>");
+                        smtp.Credentials = new NetworkCredential("gp12.pintura@plant.example", System.Configuration.ConfigurationManager.AppSettings["SmtpPassword"]);
                         smtp.EnableSsl = true;
                         // The timeout is in milliseconds: 300000 ms is 5 minutes that Send may
                         // block before throwing.
