@@ -165,6 +165,8 @@ namespace BelreVex
                 // stopped first so they do not fire while the dialog is open.
                 if (!btnIniciar.Enabled)
                 {
+                    bool codigoActivo = timerCodigo.Enabled;
+                    bool fotoActivo = timerFoto.Enabled;
                     timerCodigo.Stop();
                     timerFoto.Stop();
                     ModeloCambio ventanaCambio = new ModeloCambio("Numero de Nomina de supervisor para cerrar", 0);
@@ -213,6 +215,12 @@ namespace BelreVex
                             process.Close();
                         }
                         Close();
+                        return;
+                    }
+                    else
+                    {
+                        if (codigoActivo) timerCodigo.Start();
+                        if (fotoActivo) timerFoto.Start();
                     }
                 }
 
