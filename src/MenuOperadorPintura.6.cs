@@ -526,18 +526,17 @@ namespace BelreVex
             comboBoxpintura.Paint += new PaintEventHandler(comboBoxpintura_Paint);
             listHistorial.DrawItem += new DrawItemEventHandler(ListHistorial_DrawItem);
             comboBoxpintura.SelectedIndex = -1;
-            // These KeyDown and KeyPress handlers are attached a second time after the earlier
-            // subscriptions, so each keystroke invokes txtDefectos_TextChanged and
-            // txtDefectos_KeyPress twice.
+            // The earlier KeyDown and KeyPress subscriptions are removed before these are added,
+            // so each keystroke invokes txtDefectos_TextChanged and txtDefectos_KeyPress once.
             txtDefectos.KeyDown += txtDefectos_KeyDown;
+            txtDefectos.KeyDown -= txtDefectos_TextChanged;
             txtDefectos.KeyDown += txtDefectos_TextChanged;
+            txtDefectos.KeyPress -= txtDefectos_KeyPress;
             txtDefectos.KeyPress += txtDefectos_KeyPress;
 
             // — eventos de teclado y temporizador —
 
-            timer = new Timer();
-            timer.Interval = 500;               // 0,5 s
-            timer.Tick += new EventHandler(Timer_Tick);
+            this.FormClosed += (s, e) => timer.Dispose();
             Numimg = ConsultaModeloPintura.GetNumPart();
             foreach (DataRow row in Numimg.Rows)
             {
@@ -581,10 +580,11 @@ namespace BelreVex
 
             try
             {
-                // The lambda reads txtModelo.Text from a worker thread. ProcesarOrden returns a
+                // txtModelo.Text is read on the UI thread before the work starts. ProcesarOrden returns a
                 // nullable result: false opens the work-order window, true enables defect capture,
                 // and null is reported as a connection error.
-                var resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+                string textoModelo = txtModelo.Text;
+                var resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
                 // The timestamp is set only after a successful await. A run that throws does not
                 // start the 60-second cooldown.
                 _ultimoProceso = DateTime.Now;
