@@ -196,10 +196,13 @@ namespace BelreVex
                             if (row["IMG"] != DBNull.Value)
                             {
                                 byte[] imgBytes = (byte[])row["IMG"];
+                                Image imagenAnterior = pictureBoxModelo.Image;
                                 using (MemoryStream ms = new MemoryStream(imgBytes))
+                                using (Image imgTemp = Image.FromStream(ms))
                                 {
-                                    pictureBoxModelo.Image = Image.FromStream(ms);
+                                    pictureBoxModelo.Image = new Bitmap(imgTemp);
                                 }
+                                imagenAnterior?.Dispose();
                             }
                             else
                             {
@@ -449,7 +452,7 @@ namespace BelreVex
                         double fgCantPlan = Convert.ToDouble(dr["FGCantPlan"]);
                         double fgCantOK = Convert.ToDouble(dr["FGCantOK"]);
                         double fgCantScr = Convert.ToDouble(dr["FGCantScr"]);
-                        double snp = Convert.ToDouble(dr["SNP"]);
+                        double snp = dr["SNP"] != DBNull.Value ? Convert.ToDouble(dr["SNP"]) : 0;
 
                         // ✅ Validación del valor en relación con 'snp'
                         double check = fgCantPlan - (fgCantOK + fgCantScr);
@@ -526,6 +529,7 @@ namespace BelreVex
 
             List<string> alertas = new List<string>();
 
+            if (dtMaterials != null)
             foreach (DataRow row in dtMaterials.Rows)
             {
                 string componente = row["Componente"].ToString();
