@@ -651,9 +651,9 @@ namespace BelreVex
                                 {
                                     for (int i = 0; i < 3; i++)
                                     {
-                                        formZona.Opacity = 0.5;
+                                        formZona.Invoke((MethodInvoker)(() => formZona.Opacity = 0.5));
                                         await Task.Delay(100);
-                                        formZona.Opacity = 1;
+                                        formZona.Invoke((MethodInvoker)(() => formZona.Opacity = 1));
                                         await Task.Delay(100);
                                     }
                                 });
@@ -1154,6 +1154,12 @@ namespace BelreVex
                     int registrosOk = Program.oktotal > 0 ? Program.oktotal : 0;
                     //Agregar nuevo registro QA
                     string modeloseleccionado = comboBoxModelos.Text;
+                    if (string.IsNullOrWhiteSpace(modeloseleccionado))
+                    {
+                        // Modelo tecleado sin elegirlo en la lista: se arma "Descripcion (numpart)" como en la lista.
+                        DataRow filaModelo = modelos?.Select().FirstOrDefault(r => string.Equals(r["numpart"].ToString(), txtModelo.Text.Trim(), StringComparison.OrdinalIgnoreCase));
+                        modeloseleccionado = (filaModelo != null ? filaModelo["Descripcion"].ToString() : "") + " (" + txtModelo.Text.Trim() + ")";
+                    }
                     string descripcion = "";
                     string wo = "";
 
@@ -1361,7 +1367,7 @@ namespace BelreVex
         /// </summary>
         private void btnIniciar_Click(object sender, EventArgs e)
         {
-            if(txtModelo.Text != "")
+            if(txtModelo.Text != "" && txtModelo.Text != "Ingrese el modelo...")
             {
                 if (formZona != null)
                 {
