@@ -247,21 +247,28 @@ namespace BelreVex
                     var registro = pendientes[i];
                     int idInsertado = firstId + i;
                     // The key is marked confirmed before the local insert. If
-                    // InsertarProcesadaAsync throws, this record is not resent, but the ones after
-                    // it in the loop stay pending.
+                    // InsertarProcesadaAsync throws, the error is logged and the loop goes on, so
+                    // no record of this batch is resent.
                     _reportesSnpDifferentConfirmados.Add(ClaveReporteSnpDifferent(registro));
                     idsInsertados.Add(idInsertado);
 
-                    await ConsultaReporte.InsertarProcesadaAsync(
-                        idInsertado,
-                        Program.modelo,
-                        registro.Fecha,
-                        registro.Hora,
-                        Program.WO,
-                        registro.NoLugarEnCaja,
-                        Program.area,
-                        Program.estacion,
-                        registro.Parametro);
+                    try
+                    {
+                        await ConsultaReporte.InsertarProcesadaAsync(
+                            idInsertado,
+                            Program.modelo,
+                            registro.Fecha,
+                            registro.Hora,
+                            Program.WO,
+                            registro.NoLugarEnCaja,
+                            Program.area,
+                            Program.estacion,
+                            registro.Parametro);
+                    }
+                    catch (Exception exLocal)
+                    {
+                        Console.WriteLine("[SNP_DIFERENT] Falló el registro local de IdInsertado=" + idInsertado + ": " + exLocal.Message);
+                    }
                 }
 
                 Services.SystemEventLogService.Info(
@@ -770,6 +777,7 @@ namespace BelreVex
                 panelDefectos.SendToBack();
             }
 
+            DisposeChildControls(panelcamaraIA);
             panelcamaraIA.Controls.Clear();
             panelcamaraIA.BackColor = Color.FromArgb(22, 40, 56);
             panelcamaraIA.Visible = true;
@@ -822,6 +830,7 @@ namespace BelreVex
                 panelDefectos.SendToBack();
             }
 
+            DisposeChildControls(panelcamaraIA);
             panelcamaraIA.Controls.Clear();
             panelcamaraIA.BackColor = Color.FromArgb(18, 28, 38);
             panelcamaraIA.Visible = true;
@@ -863,6 +872,22 @@ namespace BelreVex
 
             panelcamaraIA.Controls.Add(CreateQaProcessCard("QAPROCESSOK", "OK", Color.FromArgb(34, 150, 86), new Point(14, top), new Size(cardWidth, cardHeight)));
             panelcamaraIA.Controls.Add(CreateQaProcessCard("QAPROCESSNG", "NG", Color.FromArgb(190, 55, 55), new Point(28 + cardWidth, top), new Size(cardWidth, cardHeight)));
+        }
+
+        private void DisposeChildControls(Control parent)
+        {
+            foreach (Control child in parent.Controls.Cast<Control>().ToArray())
+            {
+                if (child == camera || child == label23 || child == _vfControl || child == _vfControlROI) continue;
+                DisposeChildControls(child);
+                Font font = child.Font;
+                bool ownFont = !ReferenceEquals(font, parent.Font);
+                Image image = (child as PictureBox)?.Image;
+                child.Dispose();
+                image?.Dispose();
+                if (ownFont)
+                    font.Dispose();
+            }
         }
 
         private Control CreateQaProcessCard(string qrPayload, string title, Color color, Point location, Size size)
@@ -925,7 +950,7 @@ namespace BelreVex
             using (QRCoder.QRCodeData data = generator.CreateQrCode(payload, QRCoder.QRCodeGenerator.ECCLevel.Q))
             using (QRCoder.QRCode qr = new QRCoder.QRCode(data))
             {
-                return qr.GetGraphic(8, Color.White, darkColor, true);
+                return qr.GetGraphic(8, darkColor, Color.White, true);
             }
         }
 
