@@ -37,8 +37,9 @@ public class ModernCalendar : Control
         // The month name follows the current culture, but the weekday letters are fixed in
         // Spanish.
         string monthYear = currentMonth.ToString("MMMM yyyy").ToUpper();
-        TextRenderer.DrawText(g, monthYear, new Font(Font.FontFamily, 10, FontStyle.Bold),
-            headerRect, Color.Black, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        using (Font headerFont = new Font(Font.FontFamily, 10, FontStyle.Bold))
+            TextRenderer.DrawText(g, monthYear, headerFont,
+                headerRect, Color.Black, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
         DrawArrow(g, new Rectangle(10, 10, 20, 20), true);
         DrawArrow(g, new Rectangle(Width - 30, 10, 20, 20), false);
