@@ -42,7 +42,7 @@ CREATE TABLE IF NOT EXISTS MultiRunProfile (
                 // COLLATE NOCASE applies only to the modelo comparison; estacion still matches
                 // case-sensitively.
                 using (var cmd = new SQLiteCommand(
-                    "SELECT configuracion FROM MultiRunProfile WHERE estacion=@e AND modelo=@m COLLATE NOCASE;", conn))
+                    "SELECT configuracion FROM MultiRunProfile WHERE estacion=@e AND modelo=@m COLLATE NOCASE ORDER BY actualizado_en DESC, rowid DESC LIMIT 1;", conn))
                 {
                     cmd.Parameters.AddWithValue("@e", Program.estacion.Trim());
                     cmd.Parameters.AddWithValue("@m", modelo.Trim());
