@@ -294,7 +294,8 @@ namespace BelreVex.Operador
 
             foreach (var kv in ordenadosDef)
             {
-                int idx = bars.Points.AddXY(kv.Key, kv.Value);
+                int idx = bars.Points.AddXY(bars.Points.Count + 1, kv.Value);
+                bars.Points[idx].AxisLabel = kv.Key;
                 bars.Points[idx].Label = kv.Value.ToString(); // SIEMPRE el número (no porcentaje)
 
                 // Colores por tipo
@@ -312,7 +313,8 @@ namespace BelreVex.Operador
             // Barra OK al final
             if (okCount > 0)
             {
-                int idx = bars.Points.AddXY("OK", okCount);
+                int idx = bars.Points.AddXY(bars.Points.Count + 1, okCount);
+                bars.Points[idx].AxisLabel = "OK";
                 bars.Points[idx].Label = okCount.ToString(); // número también para OK
                 bars.Points[idx].Color = Color.Green;
                 bars.Points[idx].Font = new Font("Arial", 12, FontStyle.Bold);
@@ -360,9 +362,10 @@ namespace BelreVex.Operador
                     // Acumula SOLO con ---> registrosRealesNG  <---
                     accPct += (yVal / registrosRealesNG) * 100.0;
 
-                    // Punto en X = índice de defecto por NOMBRE para mantener alineación exacta con barras
+                    // Punto en X = posición 1-based de la barra para mantener alineación exacta con barras
                     string xCat = bars.Points[i].AxisLabel; // mismo nombre que la barra
-                    int cumIdxPt = cum.Points.AddXY(xCat, accPct);
+                    int cumIdxPt = cum.Points.AddXY(i + 1, accPct);
+                    cum.Points[cumIdxPt].AxisLabel = xCat;
                     cum.Points[cumIdxPt].Label = accPct.ToString("0.##") + "%";
 
                     // Primer cruce >= 95% por X (categoría)
