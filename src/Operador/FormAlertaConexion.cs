@@ -299,12 +299,12 @@ namespace BelreVex.Operador
                 // Reintento de nuevo
                 AlertaConexionMgr.Update(_mensajeActual, _tituloActual, _allowEsc);
             }
-            catch
+            catch (Exception ex)
             {
                 // Error inesperado → también apagar frame para no “quedarse negro”
                 Limpiar();
                 AlertaConexionMgr.Hide();
-                throw;
+                System.Diagnostics.Trace.TraceError(ex.ToString());
             }
         }
 
@@ -324,6 +324,7 @@ namespace BelreVex.Operador
             // Listed error numbers count as connection problems. Others fall back to a message
             // text search, so a message containing "connect" or "timeout" is also retried.
             if (!(ex is MySql.Data.MySqlClient.MySqlException myEx)) return false;
+            if (myEx.Number == 1153) return false; // packet too large: retrying cannot succeed
             switch (myEx.Number)
             {
                 case 2003: // unable to connect / any error connecting
