@@ -537,7 +537,7 @@ namespace BelreVex.Operador
                         btnIniciar.Enabled = true;
                         registrosTemporales.Clear();
                 
-                        txtModelo.Text = "";
+                        txtModelo.Text = "Ingrese el modelo...";
                         txtModelo.Enabled = true;
 
                     }
@@ -1193,7 +1193,7 @@ namespace BelreVex.Operador
             btnIniciar.Enabled = true;
             txtModelo.Enabled = true;
           
-            txtModelo.Text = "";
+            txtModelo.Text = "Ingrese el modelo...";
 
             registrosTemporales.Clear();
       
@@ -1332,8 +1332,10 @@ namespace BelreVex.Operador
         
             private void IniciarSesion()
         {
+            FinalizarSesion();
             conn = Conexion.ObtenerConexion();
             conn.Open();
+            if (_cmdInsert != null) _cmdInsert.Connection = conn;
         }
         /// <summary>
         /// Reopens the shared connection if it is closed or broken. It is called before every scan
@@ -1474,7 +1476,7 @@ SELECT EXISTS(
   WHERE TRIM(boxchinasn)   = TRIM(@lote)
     AND TRIM(numero_parte) = TRIM(@pn)
     AND fechastr IS NOT NULL
-    AND REPLACE(TRIM(fechastr), '-', '') = TRIM(@fechaStr)
+    AND REPLACE(TRIM(fechastr), '-', '') = REPLACE(TRIM(@fechaStr), '-', '')
 )";
             MySqlCommand cmdDup = new MySqlCommand(sql, conn);
            cmdDup.Parameters.AddWithValue("@lote", lote);
