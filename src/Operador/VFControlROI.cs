@@ -48,6 +48,7 @@ namespace BelreVex.Operador
         private volatile bool _plcRunning = false;
         private volatile bool _esperandoPlc = false; // esperando que PLC mande M1
         private volatile bool _m1Anterior = false;
+        private volatile int _plcGen = 0;
 
         // ── Events ──────────────────────────
         /// <summary> Un pulso de M1 es detectado por el PLC polling. </summary>
@@ -506,6 +507,7 @@ namespace BelreVex.Operador
             // The TCP connect blocks, so it runs off the UI thread. The poll thread starts only
             // after a successful first connect; on failure _plcRunning stays as it was and no loop
             // is started.
+            int gen = _plcGen;
             new Thread(() =>
             {
                 try
@@ -519,8 +521,10 @@ namespace BelreVex.Operador
                     _tcp.SendTimeout    = 1000;
                     var factory = new NModbus.ModbusFactory();
                     _master = factory.CreateMaster(_tcp);
+                    if (gen != _plcGen) { try { _tcp?.Close(); } catch { } _tcp = null; _master = null; return; }
                     SetLbl(lblPLC, "PLC: Conectado ✅", Color.FromArgb(0, 220, 100));
                     _plcRunning = true;
+                    if (_plcThread != null && _plcThread.IsAlive) return;
                     _plcThread = new Thread(PlcLoop) { IsBackground = true };
                     _plcThread.Start();
                 }
@@ -990,6 +994,7 @@ namespace BelreVex.Operador
 
             // With _plcRunning cleared, PlcLoop exits on its next pass and any reconnect attempts
             // stop.
+            _plcGen++;
             _plcRunning    = false;
             _esperandoPlc  = false;
             _conteoAprobado = false;
@@ -1037,6 +1042,10 @@ namespace BelreVex.Operador
             {
                 // The same teardown as Detener, minus the UI updates, since the controls are being
                 // disposed.
+                _camaraWatchdog?.Stop();
+                _camaraWatchdog?.Dispose();
+                _camaraWatchdog = null;
+                _plcGen++;
                 _plcRunning = false;
                 try { _tcp?.Close(); } catch { }
                 DetenerCamara();
