@@ -283,7 +283,7 @@ namespace BelreVex
             try
             {
                 Icon icon = GetAppIcon();
-                if (icon != null) form.Icon = (Icon)icon.Clone();
+                if (icon != null && !ReferenceEquals(form.Icon, icon)) form.Icon = icon;
             }
             catch { }
         }
