@@ -1404,9 +1404,9 @@ CREATE TABLE IF NOT EXISTS LinePaintPendienteSync (
                 Console.WriteLine(a);
 
                 // Correr comandos elevados en segundo plano
-                EjecutarCMDAdmin("net stop spooler");
-                EjecutarCMDAdmin("del %systemroot%\\System32\\spool\\printers\\* /Q");
-                EjecutarCMDAdmin("net start spooler");
+                Task.Run(() => EjecutarCMDAdmin("net stop spooler")).GetAwaiter().GetResult();
+                Task.Run(() => EjecutarCMDAdmin("del %systemroot%\\System32\\spool\\printers\\* /Q")).GetAwaiter().GetResult();
+                Task.Run(() => EjecutarCMDAdmin("net start spooler")).GetAwaiter().GetResult();
 
                 MessageBox.Show("✔️ Spooler reiniciado y cola limpiada correctamente.", "Éxito",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
