@@ -94,7 +94,7 @@ namespace BelreVex
         ORDER BY created DESC
         LIMIT 1;", conn))
                 {
-                    conn.OpenAsync();
+                    conn.Open();
 
                     var result = cmd.ExecuteScalar(); // para una sola columna
                     return result == null ? string.Empty : result.ToString();
@@ -704,7 +704,7 @@ namespace BelreVex
             float fontSize = panelWidth < 500 ? 8f : 8.5f;
             foreach (Label label in new[] { _lblInfoParteRuntime, _lblInfoSapRuntime, _lblInfoCajaRuntime, _lblInfoConteoRuntime, _lblInfoNgRuntime, _lblSignalStatusRuntime, _lblCameraStatusRuntime })
             {
-                if (label != null && !label.IsDisposed)
+                if (label != null && !label.IsDisposed && (label.Font.Size != fontSize || !label.Font.Bold))
                     label.Font = new Font("Segoe UI", fontSize, FontStyle.Bold);
             }
         }
