@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 public static class PythonVisionService
 {
@@ -38,10 +39,11 @@ public static class PythonVisionService
 
         using (Process p = Process.Start(start))
         {
-            // Stdout is read to the end before stderr; if the script fills the stderr pipe first,
-            // both sides can block.
+            // Stderr is read in the background while stdout is read to the end, so neither pipe
+            // can fill and block.
+            Task<string> errorTask = p.StandardError.ReadToEndAsync();
             string result = p.StandardOutput.ReadToEnd().Trim();
-            string error = p.StandardError.ReadToEnd();
+            string error = errorTask.Result;
             p.WaitForExit();
 
             // Any stderr text, warnings included, discards a valid stdout result.
@@ -54,7 +56,7 @@ public static class PythonVisionService
         }
     }
     /// <summary>
-    /// Same launch as the QR reader, but stderr is redirected and never read, and every failure or
+    /// Same launch as the QR reader, but stderr is redirected, read and discarded, and every failure or
     /// empty output maps to "NO_ETIQUETA".
     /// </summary>
     public static string DetectarPresenciaEtiqueta(string roiImagePath)
@@ -79,6 +81,7 @@ public static class PythonVisionService
 
         using (Process p = Process.Start(start))
         {
+            p.BeginErrorReadLine();
             string outp = p.StandardOutput.ReadToEnd().Trim();
             p.WaitForExit();
 
