@@ -344,6 +344,7 @@ namespace QualaZa
         {
             // proceso imágenes
             var (maskTest, invMaskTest, roiTest) = ProcesarImagen(test);
+            if (roiTest == null) return;
 
             // genero máscaras y resultados
             Mat bestDiff = null, bestRef = null;
@@ -375,6 +376,7 @@ namespace QualaZa
             }
 
 
+            if (bestDiff == null) return;
             if (bestDiff.Channels() == 3)
                 Cv2.CvtColor(bestDiff, bestDiff, ColorConversionCodes.BGR2GRAY);
             // Min-max stretch on a 0/255 mask leaves it unchanged unless it is all one value. An
