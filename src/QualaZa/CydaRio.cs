@@ -27,11 +27,7 @@ namespace QualaZa
             {
                 // A rectangle starting at or past the right or bottom edge gets width or height ≤
                 // 0 and is skipped below.
-                var sub = new Rect(
-                    Math.Max(0, parcial.X),
-                    Math.Max(0, parcial.Y),
-                    Math.Min(parcial.Width, roi.Cols - parcial.X),
-                    Math.Min(parcial.Height, roi.Rows - parcial.Y));
+                var sub = RectDentro(parcial, roi.Size());
 
                 if (sub.Width <= 0 || sub.Height <= 0)
                     continue;
@@ -525,6 +521,8 @@ namespace QualaZa
             Mat test_gris = test_imgs.maskFinal;
             Mat test_relieve = test_imgs.maskDefectos;
             Mat original = test_imgs.original;
+            if (original == null)
+                return;
 
             double mejorPorc = double.MaxValue;
             int mejorGrandes = int.MaxValue;
