@@ -93,6 +93,28 @@ namespace QualaZa
                 }
             }
 
+            /// <summary>
+            /// Copies the current set under the lock. The caller owns and disposes the copied Mats.
+            /// </summary>
+            public static List<RefOkCache> ObtenerRefsCopia(
+                string carpeta, List<OpenCvSharp.Rect> subRoisOcv)
+            {
+                lock (_lock)
+                {
+                    return ObtenerRefs(carpeta, subRoisOcv)
+                        .Select(r => new RefOkCache
+                        {
+                            NombreArchivo    = r.NombreArchivo,
+                            Roi              = r.Roi.Clone(),
+                            NormalizadaLocal = r.NormalizadaLocal.Clone(),
+                            BrilloMedio      = r.BrilloMedio,
+                            ColorMedio       = r.ColorMedio,
+                            Histograma       = r.Histograma
+                        })
+                        .ToList();
+                }
+            }
+
             public static Dictionary<string, byte> ObtenerTolerancia(
                 string modelo, List<RefOkCache> refs, int celda, Mat maskAnalisis)
             {
@@ -195,7 +217,8 @@ namespace QualaZa
 
         /// <summary>
         /// Precomputed data for one reference image. Roi and NormalizadaLocal belong to
-        /// MasterCache. Histograma has 16 bins summing to 1, or all zero.
+        /// MasterCache, except in copies, which the caller disposes. Histograma has 16 bins
+        /// summing to 1, or all zero.
         /// </summary>
         private sealed class RefOkCache
         {
@@ -272,15 +295,17 @@ namespace QualaZa
             Mat DecodificarRoi(byte[] bytes)
             {
                 Mat img = Cv2.ImDecode(bytes, ImreadModes.Color);
-                if (img == null || img.Empty()) return null;
+                if (img == null || img.Empty()) { img?.Dispose(); return null; }
                 // The origin is raised to 0 and the size cut to the image. Example: 640 wide, roiX
                 // 600, roiW 100 gives width 40.
                 var rect = new OpenCvSharp.Rect(
                     Math.Max(0, roiX), Math.Max(0, roiY),
                     Math.Min(roiW, img.Cols - roiX), Math.Min(roiH, img.Rows - roiY));
-                if (rect.Width <= 0 || rect.Height <= 0) return null;
+                if (rect.Width <= 0 || rect.Height <= 0) { img.Dispose(); return null; }
                 // The clone makes the crop independent of the decoded image.
-                return new Mat(img, rect).Clone();
+                using (img)
+                using (var recorte = new Mat(img, rect))
+                    return recorte.Clone();
             }
 
             if (fotos == null || fotos.Count == 0)
@@ -341,7 +366,7 @@ namespace QualaZa
             if (piePrimeraOK) colorPiezaFactor = colorPiezaEsperado;
 
             // Cargar refs OK desde caché RAM (deserializar + aprender solo si cambió algo)
-            var refsProcessed = MasterCache.ObtenerRefs(carpeta, subRoisOcv);
+            var refsProcessed = MasterCache.ObtenerRefsCopia(carpeta, subRoisOcv);
             // The mask is sized from the first photo's ROI and is reused for every photo and
             // reference.
             Mat mascaraAnalisis = CrearMascaraAnalisisDefectos(roiPrimeraAjustada.Size(), subRoisOcv);
@@ -617,21 +642,21 @@ namespace QualaZa
             // ── Calcular consenso ─────────────────────────────────────────────
             int minVotos = Math.Max(1, alMenos);
             var consensoGrandes = votosGrandes.Where(kv => kv.Value >= minVotos).ToList();
-            // Colour contamination must be seen in every submitted photo, not only the aligned
-            // ones. With 3 photos a zone needs votes from all 3. With a single photo the minimum
+            // Colour contamination must be seen in every aligned photo. With 3 aligned photos a
+            // zone needs votes from all 3. With a single photo the minimum
             // becomes int.MaxValue, so one photo can never report colour contamination.
-            int minFotosManchaColor = fotos.Count >= 2 ? fotos.Count : int.MaxValue;
+            int minFotosManchaColor = fotos.Count >= 2 && alMenos >= 2 ? alMenos : int.MaxValue;
             var consensoColorSubRoi = votosColorSubRoi.Where(kv => kv.Value >= minFotosManchaColor).ToList();
             bool defectoPorAccionMecanica = consensoColorSubRoi.Count > 0;
             // El color tecnico es la medicion LAB de referencia: manchas y rayones son validaciones separadas.
             bool defectosRealesVisuales = consensoGrandes.Count > 0 || defectoPorAccionMecanica;
 
             // ── Resultado de defectos ─────────────────────────────────────────
-            int fotosMinimasRelieve = fotos.Count >= 2 ? fotos.Count : int.MaxValue;
+            int fotosMinimasRelieve = fotos.Count >= 2 && alMenos >= 2 ? alMenos : int.MaxValue;
             var rayonesReales = ConsolidarRayonesRelieve(superficiesRelieve, fotosMinimasRelieve);
             bool rayonesRelieveDetectados = rayonesReales.Count > 0;
 
-            int fotosMinimasRayonColor = fotos.Count >= 2 ? fotos.Count : int.MaxValue;
+            int fotosMinimasRayonColor = fotos.Count >= 2 && alMenos >= 2 ? alMenos : int.MaxValue;
             var rayonesColorReales = ConsolidarRayonesRelieve(rayonesCromaticos, fotosMinimasRayonColor);
             bool rayonesColorDetectados = rayonesColorReales.Count > 0;
 
@@ -753,6 +778,11 @@ namespace QualaZa
                 $"[VISION TIEMPO] total:{swTotal.ElapsedMilliseconds}ms fotos:{fotos.Count} refs:{refsProcessed.Count}");
 
             mascaraAnalisis?.Dispose();
+            foreach (var r in refsProcessed)
+            {
+                r.Roi?.Dispose();
+                r.NormalizadaLocal?.Dispose();
+            }
             return resultado;
         }
 
