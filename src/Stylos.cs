@@ -37,11 +37,13 @@ namespace BelreVex
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center
             })
+            using (Font font = new Font("Segoe UI", 10F, FontStyle.Regular))
+            using (SolidBrush textBrush = new SolidBrush(fgColor))
             {
                 e.Graphics.DrawString(
                     text,
-                    new Font("Segoe UI", 10F, FontStyle.Regular),
-                    new SolidBrush(fgColor),
+                    font,
+                    textBrush,
                     e.Bounds,
                     sf
                 );
