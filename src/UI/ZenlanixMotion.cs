@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace BelreVex.UI
@@ -27,6 +28,9 @@ namespace BelreVex.UI
 
         // Timers por control (hover/focus)
         private static readonly Dictionary<Control, Timer> _timers = new Dictionary<Control, Timer>();
+
+        // Controls whose Tag holds a non-string object are marked here instead of in Tag.
+        private static readonly ConditionalWeakTable<Control, object> _wired = new ConditionalWeakTable<Control, object>();
 
         public static void Wire(Control root)
         {
@@ -133,6 +137,7 @@ namespace BelreVex.UI
         {
             if (IsMotionExcluded(c)) return;
             if (c.Tag != null && c.Tag.ToString().Contains(TAG_KEY)) return;
+            if (_wired.TryGetValue(c, out _)) return;
 
             // --- Hover (Button) sin conectar a dinámicos ---
             if (c is Button)
@@ -169,7 +174,10 @@ namespace BelreVex.UI
                 AnimateY(c, startLoc.Y, 160);
             };
 
-            c.Tag = (c.Tag?.ToString() + "|FS_MOTION");
+            if (c.Tag == null || c.Tag is string)
+                c.Tag = (c.Tag?.ToString() + "|FS_MOTION");
+            else
+                _wired.Add(c, TAG_KEY);
         }
 
         private static void AttachHoverColor(Control c, Color from, Color to)
@@ -214,14 +222,26 @@ namespace BelreVex.UI
             int steps = Math.Max(1, ms / TICK);
             int i = 0;
 
-            StartTimer(c, t =>
+            var timer = new Timer { Interval = TICK };
+            timer.Tick += (s, e) =>
             {
+                if (c.IsDisposed)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                    return;
+                }
                 double p = EaseOutCubic(i / (double)steps);
                 int y = (int)(startY + (targetY - startY) * p);
                 c.Location = new Point(c.Location.X, y);
                 i++;
-                if (i > steps) StopTimer(c);
-            });
+                if (i > steps)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                }
+            };
+            timer.Start();
         }
 
         internal static void StartTimer(Control c, Action<Timer> tick)
