@@ -21,6 +21,7 @@ namespace BelreVex.Ventanas_Disyuntivas
         private int _limiteReimpresionesr;
         private VideoCaptureDevice videoSource;
         private Bitmap lastFrame;
+        private readonly object _frameLock = new object();
         private PictureBox picEncabezado;
         private ToolStrip tlstrpFooter;
         private ToolStripSeparator toolStripSeparator1;
@@ -75,12 +76,16 @@ namespace BelreVex.Ventanas_Disyuntivas
             }
         private void btnCapturar_Click(object sender, EventArgs e)
         {
-            if (lastFrame == null)
-                return;
+            Bitmap roi;
+            lock (_frameLock)
+            {
+                if (lastFrame == null)
+                    return;
 
-            // The copy is cut from the frame that already has the green rectangle drawn on it, so
-            // the outline appears in the saved image.
-            Bitmap roi = lastFrame.Clone(etiquetaROI, lastFrame.PixelFormat);
+                // The copy is cut from the frame that already has the green rectangle drawn on it, so
+                // the outline appears in the saved image.
+                roi = lastFrame.Clone(etiquetaROI, lastFrame.PixelFormat);
+            }
 
             // The image is written under the directory that holds the backup path, so the detector
             // reads a file that is overwritten on every capture.
@@ -124,14 +129,17 @@ namespace BelreVex.Ventanas_Disyuntivas
             {
                 // The previous frame is disposed before it is replaced, so only one frame bitmap
                 // is held at a time.
-                lastFrame?.Dispose();
-                lastFrame = (Bitmap)eventArgs.Frame.Clone();
-
-                using (Graphics g = Graphics.FromImage(lastFrame))
+                lock (_frameLock)
                 {
-                    using (Pen pen = new Pen(Color.Lime, 3))
+                    lastFrame?.Dispose();
+                    lastFrame = (Bitmap)eventArgs.Frame.Clone();
+
+                    using (Graphics g = Graphics.FromImage(lastFrame))
                     {
-                        g.DrawRectangle(pen, etiquetaROI);
+                        using (Pen pen = new Pen(Color.Lime, 3))
+                        {
+                            g.DrawRectangle(pen, etiquetaROI);
+                        }
                     }
                 }
 
@@ -159,7 +167,7 @@ namespace BelreVex.Ventanas_Disyuntivas
             }
 
             videoSource =
-                new VideoCaptureDevice(cams[1].MonikerString);
+                new VideoCaptureDevice(cams[Math.Min(1, cams.Count - 1)].MonikerString);
 
             videoSource.NewFrame +=
                 VideoSource_NewFrame;
