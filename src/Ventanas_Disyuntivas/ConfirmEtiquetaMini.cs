@@ -182,7 +182,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                 return;
             }
 
-            videoSource = new VideoCaptureDevice(videoDevices[1].MonikerString);
+            videoSource = new VideoCaptureDevice(videoDevices[videoDevices.Count > 1 ? 1 : 0].MonikerString);
             videoSource.NewFrame += VideoSource_NewFrame;
             videoSource.Start();
         }
