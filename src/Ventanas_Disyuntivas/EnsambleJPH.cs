@@ -163,9 +163,9 @@ namespace BelreVex.Ventanas_Disyuntivas
 
             // para que no te lo tape el grid de arriba
             panelDerecho.Controls.Add(grid);
-            // Bringing the grid to the front changes its place in the panel's docking order. This
-            // step keeps it at the bottom and stops the filled gridOps from covering it.
-            grid.BringToFront();
+            // Sending the grid to the back changes its place in the panel's docking order. This
+            // step docks it first at the bottom and stops the filled gridOps from covering it.
+            grid.SendToBack();
 
             return grid;
         }
@@ -323,6 +323,8 @@ namespace BelreVex.Ventanas_Disyuntivas
                     {
                         chartEnsamble.Series.Clear();
                         chartEnsamble.ChartAreas.Clear();
+                        var lblSinDatos = this.Controls["lblNoData"];
+                        if (lblSinDatos != null) lblSinDatos.Visible = false;
                         chartEnsamble.Titles.Clear();
                         chartEnsamble.Annotations.Clear();
 
