@@ -18,6 +18,8 @@ namespace BelreVex.Ventanas_Disyuntivas
     public partial class FrmVisionProduccion : BaseScaledForm
     {
         private IVisionFrameSource _camara;
+        private readonly object _camaraLock = new object();
+        private int _camaraGeneracion = 0;
         private readonly object _frameLock = new object();
         private Bitmap _frameActual;
         private Bitmap _pendingUiFrame;
@@ -100,9 +102,9 @@ namespace BelreVex.Ventanas_Disyuntivas
             btnSeleccionarImagen = Btn("🖼 Imagen", 886, y, 95, 28, ZenlanixColors.BLUE_LIGHT, ZenlanixColors.WHITE);
             btnCompararImagen = Btn("Comparar Img", 986, y, 115, 28, ZenlanixColors.GREEN_OK, ZenlanixColors.BLUE_DARK);
             btnCompararImagen.Enabled = false;
-            btnLimpiarImagen = Btn("Clear", 1106, y, 65, 28, ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
+            btnLimpiarImagen = Btn("Clear", ClientSize.Width - 8 - 70 - 5 - 65, y - 32, 65, 28, ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
             btnLimpiarImagen.Enabled = false;
-            btnConectarPLC = Btn("🔌 PLC", 1176, y, 70, 28, ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
+            btnConectarPLC = Btn("🔌 PLC", ClientSize.Width - 8 - 70, y - 32, 70, 28, ZenlanixColors.BLUE_MID, ZenlanixColors.CYAN);
             btnTomarFoto = Btn("📸 Tomar Foto y Contar", 770, y, 220, 28, Color.FromArgb(0, 120, 215), Color.White);
             btnTomarFoto.Visible = false;
 
@@ -400,8 +402,12 @@ namespace BelreVex.Ventanas_Disyuntivas
         /// </summary>
         private void DetenerCamara(Action onDone = null)
         {
-            IVisionFrameSource vieja = _camara;
-            _camara = null;
+            IVisionFrameSource vieja;
+            lock (_camaraLock)
+            {
+                vieja = _camara;
+                _camara = null;
+            }
 
             // With no current source, onDone runs at once on the caller's thread. Otherwise it
             // runs on the background thread after disposal, even if Dispose throws.
@@ -500,6 +506,12 @@ namespace BelreVex.Ventanas_Disyuntivas
             if (settings == null)
                 return;
 
+            int gen;
+            lock (_camaraLock)
+            {
+                gen = ++_camaraGeneracion;
+            }
+
             // When a source existed, the new one is created and started on the disposal thread,
             // after the old one has been released.
             DetenerCamara(() =>
@@ -510,7 +522,25 @@ namespace BelreVex.Ventanas_Disyuntivas
                     nueva.FrameReceived += Camara_NewFrame;
                     nueva.SourceError += Camara_SourceError;
                     nueva.Start();
-                    _camara = nueva;
+                    bool vigente;
+                    lock (_camaraLock)
+                    {
+                        vigente = gen == _camaraGeneracion;
+                        if (vigente)
+                            _camara = nueva;
+                    }
+                    if (!vigente)
+                    {
+                        // A newer selection was made meanwhile; this source is released.
+                        try
+                        {
+                            nueva.FrameReceived -= Camara_NewFrame;
+                            nueva.SourceError -= Camara_SourceError;
+                            nueva.Dispose();
+                        }
+                        catch { }
+                        return;
+                    }
                     _cameraFaultActive = false;
                 }
                 catch (Exception ex)
@@ -716,6 +746,12 @@ namespace BelreVex.Ventanas_Disyuntivas
                 btnConectarPLC.Text = "🔌 PLC";
                 btnConectarPLC.BackColor = ZenlanixColors.BLUE_MID;
                 lblPLC.Text = "PLC: Desconectado";
+                lblPLC.ForeColor = Color.Gray;
+            }
+            else if (_plcThread != null && _plcThread.IsAlive)
+            {
+                // The previous loop has not finished yet.
+                lblPLC.Text = "PLC: Deteniendo...";
                 lblPLC.ForeColor = Color.Gray;
             }
             else
@@ -1096,13 +1132,13 @@ namespace BelreVex.Ventanas_Disyuntivas
 
             if (r.ImagenMarcada != null)
             {
-                // A GDI+ Bitmap built from a stream needs that stream for its lifetime. A clone is
-                // taken before the stream is disposed.
+                // A GDI+ Bitmap built from a stream needs that stream for its lifetime. A pixel
+                // copy is taken before the stream is disposed.
                 using (var ms = new System.IO.MemoryStream(r.ImagenMarcada))
                 {
                     var bmp = new Bitmap(ms);
                     var prev = pbResultado.Image;
-                    pbResultado.Image = (Bitmap)bmp.Clone();
+                    pbResultado.Image = new Bitmap(bmp);
                     bmp.Dispose();
                     prev?.Dispose();
                 }
