@@ -51,6 +51,12 @@ namespace BelreVex.Ventanas_Disyuntivas
                 }
             };
 
+            comboOpciones.SelectedIndexChanged += (s, ev) =>
+            {
+                if (comboOpciones.SelectedIndex > 0)
+                    comboOpciones.ForeColor = Color.Black;
+            };
+
             loteTextBox.Text = "Ingrese el LOTE";
             loteTextBox.ForeColor = Color.Gray;
 
