@@ -494,9 +494,9 @@ namespace BelreVex.Ventanas_Disyuntivas
                         string operadorStr = opsByHourName.TryGetValue(hh, out var nm) ? nm : "—";
                         int okv = ht.TryGetValue(hh, out var vbt) ? vbt : 0;
                         int ngv = hrt.TryGetValue(hh, out var vrt) ? vrt : 0;
-                        // The grid's total is rebuilt here as OK + NG from the per-hour
-                        // dictionaries instead of being read from the SQL Total column.
-                        int totalv = okv + ngv; // ← GUARANTIZA OK + NG
+                        // The grid's total is read from the SQL Total column, the same value the
+                        // chart uses, so rows typed RETRABAJO or PULIDO are left out.
+                        int totalv = calidad.TryGetValue(hh, out var vtot) ? vtot : 0;
 
                         // When a target exists, hours with nothing counted show "0%" rather than a
                         // blank.
