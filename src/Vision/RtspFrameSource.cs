@@ -28,7 +28,7 @@ namespace BelreVex.Vision
         private readonly string _streamUrl;
         private readonly object _syncRoot = new object();
 
-        private Thread _worker;
+        private volatile Thread _worker;
         private OpenCvSharp.VideoCapture _capture;
         private volatile bool _stopRequested;
         private volatile bool _isRunning;
@@ -73,7 +73,7 @@ namespace BelreVex.Vision
 
         /// <summary>
         /// Frames keep being read until the worker sees the stop flag; the 2 s join may time out,
-        /// after which the capture is released anyway under the lock.
+        /// after which the worker releases its own capture when it exits.
         /// </summary>
         public void Stop()
         {
@@ -85,7 +85,8 @@ namespace BelreVex.Vision
                 catch { }
             }
             _worker = null;
-            ReleaseCapture();
+            if (worker == null || worker == Thread.CurrentThread || !worker.IsAlive)
+                ReleaseCapture();
             _isRunning = false;
         }
 
@@ -103,7 +104,7 @@ namespace BelreVex.Vision
         {
             try
             {
-                while (!_stopRequested)
+                while (!ShouldStop())
                 {
                     OpenCvSharp.VideoCapture capture = null;
                     try
@@ -120,11 +121,11 @@ namespace BelreVex.Vision
                         // can release it through ReleaseCapture.
                         lock (_syncRoot)
                         {
-                            _capture = capture;
+                            if (!ShouldStop()) _capture = capture;
                         }
 
                         int readFailures = 0;
-                        while (!_stopRequested)
+                        while (!ShouldStop())
                         {
                             using (OpenCvSharp.Mat frame = new OpenCvSharp.Mat())
                             {
@@ -153,16 +154,23 @@ namespace BelreVex.Vision
                     }
                     finally
                     {
+                        lock (_syncRoot)
+                        {
+                            if (ReferenceEquals(_capture, capture)) _capture = null;
+                        }
                         CloseCapture(capture);
                     }
 
-                    if (!_stopRequested) SleepBeforeRetry();
+                    if (!ShouldStop()) SleepBeforeRetry();
                 }
             }
             finally
             {
-                ReleaseCapture();
-                _isRunning = false;
+                if (ReferenceEquals(_worker, Thread.CurrentThread))
+                {
+                    ReleaseCapture();
+                    _isRunning = false;
+                }
             }
         }
 
@@ -239,8 +247,13 @@ namespace BelreVex.Vision
 
         private void SleepBeforeRetry()
         {
-            for (int i = 0; i < 15 && !_stopRequested; i++)
+            for (int i = 0; i < 15 && !ShouldStop(); i++)
                 Thread.Sleep(100);
+        }
+
+        private bool ShouldStop()
+        {
+            return _stopRequested || !ReferenceEquals(_worker, Thread.CurrentThread);
         }
 
         private void ConfigureFfmpegLowLatency()
