@@ -54,6 +54,7 @@ namespace BelreVex
 
             header.Controls.Add(lblTitle);
             this.Controls.Add(header);
+            picBanner.Dock = DockStyle.Top;
 
             // DataGridView
             dataGridView1.Parent = this;
@@ -62,13 +63,13 @@ namespace BelreVex
             // flicker while scrolling. If this fails, the grid just draws unbuffered.
             try { typeof(DataGridView).InvokeMember("DoubleBuffered", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.SetProperty, null, dataGridView1, new object[] { true }); } catch { }
 
-            // top = 50 + 14 = 64. With a 1700x1030 client area the grid is 1700 - 28 = 1672 wide
-            // and 1030 - 64 - 14 = 952 high.
-            int top = header.Height + 14;
+            // top = 50 + 85 + 14 = 149. With a 1700x1030 client area the grid is 1700 - 28 = 1672 wide
+            // and 1030 - 149 - 96 - 14 = 771 high.
+            int top = header.Height + picBanner.Height + 14;
             int pad = 14;
 
             dataGridView1.Location = new Point(pad, top);
-            dataGridView1.Size = new Size(ClientSize.Width - pad * 2, ClientSize.Height - top - 14);
+            dataGridView1.Size = new Size(ClientSize.Width - pad * 2, ClientSize.Height - top - tlstrpFooter.Height - 14);
             // Anchoring all four sides keeps these margins if the form is resized.
             dataGridView1.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
