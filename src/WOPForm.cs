@@ -26,7 +26,7 @@ public partial class WOPForm : Form{
   // is therefore already updated when they position themselves from it.
   countBadge.Location=new Point(headerPanel.Width-countBadge.Width-24,28); headerPanel.Resize += (s,e)=> countBadge.Left=headerPanel.ClientSize.Width-countBadge.Width-24;
   headerPanel.Controls.AddRange(new Control[]{accent,title,subtitle,countBadge});
-  if(cierreAutomatico) ConfigurarCierreAutomatico(headerPanel);
+  if(cierreAutomatico){ ConfigurarCierreAutomatico(headerPanel); FormClosed += (s,e)=>_timerCierreAutomatico.Stop(); }
 
   TextBox searchBox=null; Timer searchTimer=null;
   if(buscarDiagnostico!=null){
@@ -57,12 +57,13 @@ public partial class WOPForm : Form{
     headerPanel.Resize += (s,e)=> refreshButton.Location=new Point(searchContainer.Left-refreshButton.Width-8,24);
     searchContainer.Location=new Point(countBadge.Left-searchContainer.Width-14,24); refreshButton.Location=new Point(searchContainer.Left-refreshButton.Width-8,24);
     searchTimer=new Timer{ Interval=350 };
-    var loadingDots=new Timer{ Interval=250 }; int dots=0;
+    var loadingDots=new Timer{ Interval=250 }; int dots=0; int consultaActual=0;
+    FormClosed += (s,e)=>{ searchTimer.Stop(); loadingDots.Stop(); };
     // Cycles through 0 to 3 dots.
     loadingDots.Tick += (s,e)=>{ dots=(dots+1)%4; subtitle.Text="BUSCANDO"+new string('.',dots); };
     searchTimer.Tick += async (s,e)=>{
       // The timer is stopped first so that one pause produces exactly one query.
-      searchTimer.Stop(); var texto=searchBox.Text.Trim();
+      searchTimer.Stop(); var texto=searchBox.Text.Trim(); int consulta=++consultaActual;
       // Removes one leading label that suggestions may carry, so only the value after it is
       // searched.
       if(texto.StartsWith("Parte cliente:",StringComparison.OrdinalIgnoreCase)) texto=texto.Substring("Parte cliente:".Length).Trim(); else if(texto.StartsWith("Parte:",StringComparison.OrdinalIgnoreCase)) texto=texto.Substring("Parte:".Length).Trim();
@@ -76,14 +77,14 @@ public partial class WOPForm : Form{
         // term that returns an order keeps its row. Columns come from the first non-null result.
         // If every term returns null, an empty table is shown.
         DataTable encontrados=await Task.Run(()=>{ DataTable combinado=null; foreach(var termino in terminos){ var parcial=buscarDiagnostico(termino); if(parcial==null) continue; if(combinado==null) combinado=parcial.Clone(); foreach(DataRow dr in parcial.Rows){ var wo=dr.Table.Columns.Contains("Work Order")?dr["Work Order"].ToString():string.Empty; bool existe=combinado.AsEnumerable().Any(x=>x["Work Order"].ToString().Equals(wo,StringComparison.OrdinalIgnoreCase)); if(!existe) combinado.ImportRow(dr); } } return combinado??new DataTable(); });
-        loadingDots.Stop(); MostrarTarjetasDiagnostico(encontrados); subtitle.Text=encontrados.Rows.Count+" resultado(s) de diagnóstico. Máximo 20 por búsqueda."; }
-      catch(Exception ex){ loadingDots.Stop(); subtitle.Text="No se pudo consultar el diagnóstico: "+ex.Message; }
+        if(consulta!=consultaActual) return; loadingDots.Stop(); MostrarTarjetasDiagnostico(encontrados); subtitle.Text=encontrados.Rows.Count+" resultado(s) de diagnóstico. Máximo 20 por búsqueda."; }
+      catch(Exception ex){ if(consulta!=consultaActual) return; loadingDots.Stop(); subtitle.Text="No se pudo consultar el diagnóstico: "+ex.Message; }
     };
     // Each keystroke restarts the 350 ms timer, so a query runs only after typing pauses.
-    searchBox.TextChanged += (s,e)=>{ searchTimer.Stop(); loadingDots.Start(); searchTimer.Start(); };
+    searchBox.TextChanged += (s,e)=>{ consultaActual++; searchTimer.Stop(); loadingDots.Start(); searchTimer.Start(); };
     // Clear raises TextChanged, which restarts the debounce and the dots. About 350 ms later the
     // tick sees empty text, shows the initial cards again and stops the dots.
-    refreshButton.Click += (s,e)=>{ searchTimer.Stop(); loadingDots.Stop(); searchBox.Clear(); MostrarTarjetasDiagnostico(_datosIniciales); subtitle.Text="Órdenes disponibles para esta estación, ordenadas por prioridad."; };
+    refreshButton.Click += (s,e)=>{ consultaActual++; searchTimer.Stop(); loadingDots.Stop(); searchBox.Clear(); MostrarTarjetasDiagnostico(_datosIniciales); subtitle.Text="Órdenes disponibles para esta estación, ordenadas por prioridad."; };
 
   // The part filter exists only in diagnostic mode and only when automatic close is off.
   if(!cierreAutomatico){
@@ -262,7 +263,7 @@ void ConfigurarCierreAutomatico(Panel header){ var segundos=60; var contador=new
 void MostrarTarjetasDiagnostico(DataTable datos){
  // Outside diagnostic mode there are no cards, so this does nothing. Layout is suspended while all
  // cards are replaced so they are laid out once.
- if(_cards==null) return; _cards.SuspendLayout(); _cards.Controls.Clear();
+ if(_cards==null) return; _cards.SuspendLayout(); var anteriores=_cards.Controls.Cast<Control>().ToArray(); _cards.Controls.Clear(); foreach(var anterior in anteriores) anterior.Dispose();
  // A null or empty table shows a message instead of cards.
  if(datos==null || datos.Rows.Count==0){ _cards.Controls.Add(new Label{Text="No se encontraron Work Orders con ese dato.",ForeColor=Color.FromArgb(190,210,224),Font=new Font("Segoe UI",12),AutoSize=true,Margin=new Padding(14)}); _cards.ResumeLayout(); return;}
  // Positions start at 1 and follow the table's row order.
@@ -343,6 +344,7 @@ void ConfigurarAutoScrollTarjetas(){
  // A user scroll pauses auto-scroll for 6 s. The check after the await avoids touching a disposed
  // form.
  _cards.Scroll+=async (s,e)=>{ if(_moviendoAutoScroll) return; _pausarAutoScroll=true; await Task.Delay(6000); if(!IsDisposed) _pausarAutoScroll=false; };
+ FormClosed += (s,e)=>_autoScrollCards.Stop();
  _autoScrollCards.Start();
 }
 /// <summary>
