@@ -607,7 +607,12 @@ namespace BelreVex.ZebraMonitor
             // Removes the prefix Windows commonly puts on standard TCP/IP port names, so a port
             // name can be used directly as a host.
             if (text.StartsWith("IP_", StringComparison.OrdinalIgnoreCase))
+            {
                 text = text.Substring(3);
+                var suffix = text.LastIndexOf('_');
+                if (suffix > 0 && suffix < text.Length - 1 && text.Substring(suffix + 1).All(char.IsDigit))
+                    text = text.Substring(0, suffix);
+            }
 
             // The port suffix is dropped because the connection always uses ZebraPort. The check
             // is colon > 0, so a leading colon is kept.
