@@ -589,9 +589,9 @@ WHERE work_order =  @work_order";
         private void LoadRansForNumberPart()
         {
             string selectedOrder = cbBoxWo.SelectedItem?.ToString();
-            // The part is the text before the first hyphen of "numpart -- description", so "A100
+            // The part is the text before the first " -- " of "numpart -- description", so "A100
             // -- Tapa" gives "A100".
-            string numeroParte = selectedOrder?.Split('-')[0].Trim();
+            string numeroParte = selectedOrder?.Split(new[] { " -- " }, StringSplitOptions.None)[0].Trim();
 
             if (!string.IsNullOrEmpty(numeroParte))
             {
@@ -881,6 +881,7 @@ LIMIT 1;";
                                 {
                                     MessageBox.Show("No se encontró información para el número de serie o parte especificado.",
                                                     "Orden no encontrada", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                    return;
                                 }
                             }
                         }
@@ -889,6 +890,7 @@ LIMIT 1;";
                     {
                         MessageBox.Show("Error al consultar la base de datos: " + ex.Message,
                                         "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
                     }
                     finally
                     {
@@ -922,6 +924,8 @@ LIMIT 1;";
 
                 using (MySqlConnection conn = Conexion.ObtenerConexion())
                 {
+                    try
+                    {
                     conn.Open();
 
                     // The row is matched on both serial and work order, because the same serial
@@ -977,6 +981,13 @@ LIMIT 1;";
                     }
 
                     conn.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Error al consultar la base de datos: " + ex.Message,
+                                        "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                 }
 
                 
