@@ -252,7 +252,7 @@ namespace BelreVex
                 txtModelo.Text = partes[0] + "-" + partes[1] + "-" + partes[2];
             }
 
-            if (Program.modo == "SLIDING")
+            if (Program.modo == "SLIDING" && txtModelo.Text.Split(' ')[0].Split('-').Length >= 2)
             {
                 var cod = txtModelo.Text.Split(' ');
                 var codp = cod[0].Split('-');
