@@ -813,7 +813,7 @@ namespace BelreVex
                             if (filaNumImg["IMG"] != DBNull.Value)
                             {
                                 byte[] imagenBytes = (byte[])filaNumImg["IMG"];
-                                using (MemoryStream ms = new MemoryStream(imagenBytes))
+                                MemoryStream ms = new MemoryStream(imagenBytes);
                                 {
                                     Image img = Image.FromStream(ms);
                                     picModelo.Image = img;
