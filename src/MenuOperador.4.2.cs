@@ -757,7 +757,7 @@ namespace BelreVex
                             {
                                 // Convertir el campo BLOB en una imagen
                                 byte[] imagenBytes = (byte[])filaNumImg["IMG"];
-                                using (var ms = new MemoryStream(imagenBytes))
+                                var ms = new MemoryStream(imagenBytes);
                                 {
                                     var img = Image.FromStream(ms); // Crear objeto Image desde el flujo
                                     picModelo.Image = img;
