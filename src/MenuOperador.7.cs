@@ -536,7 +536,8 @@ namespace BelreVex
             {
                 _multiMaterialRefreshRunning = false;
                 // In ALVITOR mode the pair is driven by the PLC, so the scan box stays disabled.
-                txtCodigo.Enabled = !IsAlvitorMultiPartMode;
+                if (IsAlvitorMultiPartMode || (!_multiPartFinalizing && !_multiRetryButton.Visible))
+                    txtCodigo.Enabled = !IsAlvitorMultiPartMode;
                 if (txtCodigo.Enabled)
                     txtCodigo.Focus();
             }
