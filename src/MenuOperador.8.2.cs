@@ -124,7 +124,17 @@ namespace BelreVex
                 _multiMaterialTimer = new System.Windows.Forms.Timer();
                 // 120000 ms, so material is rechecked every two minutes.
                 _multiMaterialTimer.Interval = 120000;
-                _multiMaterialTimer.Tick += async (s, e) => await RefreshMultiPartMaterialsAsync();
+                _multiMaterialTimer.Tick += async (s, e) =>
+                {
+                    try
+                    {
+                        await RefreshMultiPartMaterialsAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Error refrescando materiales multi slot: " + ex.Message);
+                    }
+                };
             }
 
             if (!_multiMaterialTimer.Enabled)
