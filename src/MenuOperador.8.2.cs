@@ -801,13 +801,12 @@ namespace BelreVex
                     }
                 }
 
-                // Each pending slot is finalized on a worker thread in parallel. Task.WhenAll
-                // waits for all of them, even when some return false.
-                Task<bool>[] tasks = _multiSlots
-                    .Where(s => !s.SendDataOk)
-                    .Select(s => Task.Run(() => FinalizarSlotMultiParte(s)))
-                    .ToArray();
-                bool[] results = await Task.WhenAll(tasks);
+                // Each pending slot is finalized on a worker thread, one after another, and all of
+                // them are tried even when some return false.
+                List<bool> resultados = new List<bool>();
+                foreach (RunSlotContext pendiente in _multiSlots.Where(s => !s.SendDataOk).ToList())
+                    resultados.Add(await Task.Run(() => FinalizarSlotMultiParte(pendiente)));
+                bool[] results = resultados.ToArray();
 
                 // Boxes are reset only when every slot succeeded. On any failure, all counts stay,
                 // so the retry resends only slots without SendDataOk.
