@@ -462,7 +462,7 @@ namespace BelreVex
         }
 
         /// <summary>
-        /// Save failures are only written to the console. The record already added to
+        /// Save failures are written to the console and shown. The record already added to
         /// RegistrosTemporales stays in memory either way.
         /// </summary>
         private async Task GuardarRegistroMultiAsync(RunSlotContext slot, Registro registro)
@@ -480,6 +480,9 @@ namespace BelreVex
                     registro.Parametro,
                     Program.nomina,
                     Program.nominaCalidad);
+
+                if (idInsertado == -1)
+                    MostrarMensajeTemporal("No se pudo guardar el registro de " + slot.Modelo + ".", 4);
 
                 // A paint detail row is written only when the main insert did not return -1 and
                 // the slot uses paint inspection.
@@ -504,6 +507,7 @@ namespace BelreVex
             catch (Exception ex)
             {
                 Console.WriteLine("Error guardando registro multi: " + ex.Message);
+                MostrarMensajeTemporal("No se pudo guardar el registro de " + slot.Modelo + ".", 4);
             }
         }
 
