@@ -295,7 +295,9 @@ namespace BelreVex {
             if (e.KeyChar == (char)Keys.Enter) {
                 string valor = txtCodigoWO.Text;
 
-                if (valor.StartsWith("p", StringComparison.OrdinalIgnoreCase)) {
+                if (valor.StartsWith("p", StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(valor, Program.modelo, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(Program.clientem, valor, StringComparison.OrdinalIgnoreCase)) {
                     valor = valor.Substring(1);
                 }
 
