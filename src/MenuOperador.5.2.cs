@@ -43,7 +43,10 @@ namespace BelreVex
                 // list can stay empty or partly rebuilt.
                 registrosTemporales.Clear();
                 var registrosDb = new List<Registro>();
+                bool mysqlLeido = true;
 
+                try
+                {
                 using (MySqlConnection conexion = Conexion.ObtenerConexion())
                 {
                     conexion.Open();
@@ -102,6 +105,12 @@ namespace BelreVex
                             }
                         }
                     }
+                }
+                }
+                catch (Exception exMysql)
+                {
+                    mysqlLeido = false;
+                    Console.WriteLine("Error al leer caja desde MySQL, se usa solo SQLite: " + exMysql.Message);
                 }
                 // The processed history is read with four times the box size as its limit. This
                 // gives room to find the newest entry for every position even when positions were
@@ -223,7 +232,7 @@ namespace BelreVex
                 // counts as closed and counting starts from zero.
                 if (totalCaja >= Program.snp)
                 {
-                    if (tieneOlsReleasePendiente || (tieneReleaseProcesada && !tieneReleaseDb))
+                    if (tieneOlsReleasePendiente || (tieneReleaseProcesada && !tieneReleaseDb && mysqlLeido))
                     {
                         registrosTemporales.RemoveAll(r => r.NoLugarEnCaja >= Program.snp);
                         totalCaja = registrosTemporales.Count;
