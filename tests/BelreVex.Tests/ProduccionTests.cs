@@ -187,6 +187,24 @@ namespace BelreVex.Tests
             Assert.Empty(Celdas(f));
         }
 
+        // A station model whose own code starts with P and has one dash is looked up as it is:
+        // with no open order it reaches the same diagnostic.
+        [Fact]
+        public void Job18_ModelCodeStartingWithPIsLookedUpAsIs()
+        {
+            string modelo = "PBVX-" + estacion.Substring(4);
+            Local("INSERT INTO ModeloEstacion (modelo, snp, area) VALUES ('" + modelo + "', 24, 'FRONTIER');");
+            var f = Abrir();
+            bool diagnostico = false;
+            using (Answer<WOPForm>(w => { diagnostico = true; w.Close(); }))
+            {
+                Iniciar(f, modelo);
+                Assert.True(Until(() => diagnostico, 40000), "No se buscó la WO del modelo " + modelo + ".");
+            }
+            Assert.Equal("", Program.WO);
+            Assert.True(((TextBox)Get(f, "txtCodigo")).Enabled);
+        }
+
         // ---------------------------------------------------------------- job 19
 
         // Part labels fill the cells one by one into SQLite Procesada and MySQL Reporte; a repeated
