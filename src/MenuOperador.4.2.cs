@@ -456,8 +456,9 @@ namespace BelreVex
                         Console.WriteLine($"[DEBUG] obtenidos de dtWorkOrder → WO='{wo}', Parte='{part}'");
                         string ran = dtWorkOrder.Rows[0]["U_OPTM_RAN"].ToString().Trim();
                         string np = dtWorkOrder.Rows[0]["Número Parte"].ToString().Trim();
-                        int qtyReleased = Convert.ToInt32(dtWorkOrder.Rows[0]["QuantityRealese"]);
-                        int qtyPlanned = Convert.ToInt32(dtWorkOrder.Rows[0]["FGCantPlan"]);
+                        decimal.TryParse(Convert.ToString(dtWorkOrder.Rows[0]["QuantityRealese"]), NumberStyles.Number, CultureInfo.InvariantCulture, out var qtyReleasedRaw);
+                        int qtyReleased = (int)Math.Truncate(qtyReleasedRaw);
+                        int qtyPlanned = fgCantPlan;
                         int snp = Program.snp;                                  // piezas por caja
                         int UPP = Convert.ToInt32(dtWorkOrder.Rows[0]["Unid por Pallet"]);    // unidades por pallet
 
