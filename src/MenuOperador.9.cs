@@ -200,6 +200,8 @@ namespace BelreVex
         }
 
 
+        private bool leyendoPlcr;
+
         private void plcr()
         {
             if (timerplcr == null)
@@ -208,6 +210,9 @@ namespace BelreVex
                 timerplcr.Interval = 500; // ciclo estable
                 timerplcr.Tick += async (s, e) =>
                 {
+                    if (leyendoPlcr) return;
+                    leyendoPlcr = true;
+                    try {
                     if (plcConnected)
                     {
                         if (tcp == null || master == null || !tcp.Connected)
@@ -247,6 +252,7 @@ namespace BelreVex
                         tcp = null;
                         master = null;
                     }
+                    } finally { leyendoPlcr = false; }
                 };
             }
 
