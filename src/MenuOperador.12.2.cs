@@ -656,8 +656,8 @@ public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
 
                 // --- Consulta SQL para recuperar el último BOX
                 int lastBox = 0;
-                // A database failure here is not caught and ends this async void handler with an
-                // exception.
+                try
+                {
                 using (MySqlConnection conn = Conexion.ObtenerConexion())
                 using (MySqlCommand cmd = new MySqlCommand(@"
                                 SELECT box
@@ -690,6 +690,12 @@ public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
                 label18.Text = nextBox.ToString();
                 label18.Visible = true;
                 label17.Visible = true;
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("[DEBUG] Error al obtener último box: " + ex.Message);
+                    MostrarMensajeTemporal("ERROR DE CONEXION INTERNET O CONEXION A BASE DE DATOS SAP", 2);
+                }
             }
 
             CargarJPHDesdeWorkOrderAsync(Program.jph, Program.modelo);
