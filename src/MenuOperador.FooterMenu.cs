@@ -29,7 +29,12 @@ namespace BelreVex
                 // the y locations would be taken relative to the shifted origin.
                 ResetFooterQrMenuScroll();
                 _footerQrMenuPanel.AutoScrollMinSize = Size.Empty;
-                _footerQrMenuPanel.Controls.Clear();
+                while (_footerQrMenuPanel.Controls.Count > 0)
+                {
+                    Control oldRow = _footerQrMenuPanel.Controls[0];
+                    foreach (Control child in oldRow.Controls) if (child is PictureBox pic && pic.Image != null) { Image img = pic.Image; pic.Image = null; img.Dispose(); }
+                    oldRow.Dispose();
+                }
 
                 int y = 8;
                 AddFooterQrMenuRow("Iniciar", "INICIAR", btnIniciar, ref y);
