@@ -361,6 +361,29 @@ namespace BelreVex.Tests
             Assert.True(((ToolStripButton)Get(f, "btnIniciar")).Enabled);
         }
 
+        // A model typed into the model box, without picking it in the list, is saved under its
+        // numpart and the description of modeloQA.
+        [Fact]
+        public void Qa_el_modelo_tecleado_se_guarda_con_su_numpart_y_descripcion()
+        {
+            string numpart = "MBR-" + key, desc = "MBT Mica " + key;
+            MySql("INSERT INTO modeloQA (numpart, Descripcion) VALUES (@p0, @p1)", numpart, desc);
+            limpiar.Add(() => MySql(@"DELETE FROM reporteQA_Defectos WHERE reporte_id IN (SELECT id FROM reporteQA WHERE numpart = @p0 OR operador = @p1);
+                DELETE FROM reporteQA WHERE numpart = @p0 OR operador = @p1; DELETE FROM modeloQA WHERE numpart = @p0;", numpart, Program.nomina));
+            Program.modo = "QA";
+
+            var f = Abrir(new MenuOperadorQA());
+            ((TextBox)Get(f, "txtModelo")).Text = numpart;
+            Click(f, "btnIniciar_Click");
+            Assert.Equal(numpart, Program.modelo);
+            Click(f, "btnsi_Click");
+            Click(f, "btnAgregar_Click");
+
+            var rep = MySqlRows("SELECT Descripcion, TotalOK FROM reporteQA WHERE numpart = @p0", numpart);
+            Assert.Single(rep.Rows);
+            Assert.Equal(new object[] { desc, 1 }, rep.Rows[0].ItemArray);
+        }
+
         // ---------------------------------------------------------------- RECUPERACIONOPAL (job 35)
 
         [Fact]
