@@ -358,6 +358,36 @@ namespace BelreVex.Tests
             Assert.Equal(1, Celdas(f).Count(c => c != 0));
         }
 
+        // The OK/NG QRs of the quality decision panel are read as QAPROCESSOK and QAPROCESSNG.
+        [Fact]
+        public void Job23_LosQrOkNgDelPanelDeCalidadSeLeen()
+        {
+            Program.labelsingle = "SI"; Program.QAIN = "SI"; Program.nominaCalidad = estacion + "Q";
+            MultiRunProfileStore.RefreshGeneralDefaults();
+            var f = Abrir();
+            Iniciar(f, Modelo + "$");
+            Assert.True(Until(() => Celdas(f).Count == 24, 20000));
+            Escanear(f, Modelo + "$");
+            Assert.True(Until(() => Call(f, "GetOldestPrinterSinglePrintedLabel") != null, 10000), "MODEL$ no imprimió etiqueta viva.");
+            Pump(800); // the printed label is scannable after the station's delay
+            Escanear(f, "BVX-T EST-01+" + DateTime.Now.ToString("MM/dd/yyyy"));
+            Assert.NotNull(Get(f, "qaTemp"));
+
+            var qr = new OpenCvSharp.QRCodeDetector();
+            var leidos = ((Panel)Get(f, "panelcamaraIA")).Controls.OfType<Panel>()
+                .SelectMany(c => c.Controls.OfType<PictureBox>())
+                .Select(p =>
+                {
+                    using (var ms = new MemoryStream())
+                    {
+                        p.Image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                        using (var img = OpenCvSharp.Cv2.ImDecode(ms.ToArray(), OpenCvSharp.ImreadModes.Color))
+                            return qr.DetectAndDecode(img, out _);
+                    }
+                }).ToList();
+            Assert.Equal(new[] { "QAPROCESSOK", "QAPROCESSNG" }, leidos);
+        }
+
         // ---------------------------------------------------------------- rules beneath
 
         // Part-label formats per mode/area (TryParsePartWithSerialScan): dash format keeps three
