@@ -893,8 +893,9 @@ namespace BelreVex
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await EscribirLogErrorAsync(ex);
             }
         }
 
