@@ -494,12 +494,13 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         {
             string serie = "PKOFF" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
             items.Add(serie);
-            Program.area = "ENSAMBLE";
+            // After a box closes the station's area is cleared; rows kept offline keep their own area.
+            Program.area = "";
             Sqlite("INSERT INTO Reportes (CodigoQR, Fecha, Hora, WorkOrder, NoLugarEnCaja, Area, numestacion) VALUES (@p0, '2026-01-02', '10:00:00', NULL, 1, 'ENSAMBLE', '18'), (@p0, '2026-01-02', '10:00:05', NULL, 2, 'ENSAMBLE', '18');", serie);
             Call(typeof(MenuOperadorPOKAYOKES), "VerificarYSubirRegistrosAsync");
             Assert.Equal(0, SqliteCount("SELECT COUNT(*) FROM Reportes WHERE CodigoQR = @p0", serie));
-            var subidos = MySqlRows("SELECT NoLugarEnCaja FROM Reporte WHERE CodigoQR = @p ORDER BY NoLugarEnCaja", serie);
-            Assert.Equal(new[] { 1, 2 }, subidos.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])).ToArray());
+            var subidos = MySqlRows("SELECT NoLugarEnCaja, Area FROM Reporte WHERE CodigoQR = @p ORDER BY NoLugarEnCaja", serie);
+            Assert.Equal(new[] { "1 ENSAMBLE", "2 ENSAMBLE" }, subidos.Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1]).ToArray());
         }
 
         // ---------------------------------------------------------------- job 33: PASSTRUE
