@@ -196,11 +196,13 @@ namespace BelreVex
                         else
                         {
                             byte[] imagenBytes = (byte[])imgField;
-
+                            System.Drawing.Image imagenAnterior = pictureBoxModelo.Image;
                             using (MemoryStream ms = new MemoryStream(imagenBytes))
+                            using (System.Drawing.Image imgTemp = System.Drawing.Image.FromStream(ms))
                             {
-                                pictureBoxModelo.Image = System.Drawing.Image.FromStream(ms);
+                                pictureBoxModelo.Image = new System.Drawing.Bitmap(imgTemp);
                             }
+                            imagenAnterior?.Dispose();
                         }
 
                         break; // Salir después de procesar la fila correcta
@@ -515,6 +517,7 @@ namespace BelreVex
 
             List<string> advertenciasMaterial = new List<string>();
 
+            if (dtMaterials != null)
             foreach (DataRow rowMat in dtMaterials.Rows)
             {
                 string componente = rowMat["Componente"].ToString();
