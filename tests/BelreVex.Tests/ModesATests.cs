@@ -410,6 +410,35 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             }
         }
 
+        [Fact]
+        public void Alvitor_SlidingWithoutWorkOrderTakesTheSameParameterAgainInTheNextBox()
+        {
+            Program.sap = 0; Program.workOrderSiNo = "NO"; Program.testing = 1;
+            limpiar.Add(new Accion(() => Program.testing = 0));
+            var dialogos = new Dialogos();
+            limpiar.Add(dialogos);
+            using (var plc = new S7())
+            {
+                var f = Alvitor(plc);
+                Program.modo = "SLIDING"; Program.area = "SLIDING"; Program.modelo = "BVX-SL"; Program.snp = 2;
+                var txt = (TextBox)Get(f, "txtCodigo");
+                Action<string> escanear = parametro =>
+                {
+                    txt.Enabled = true;
+                    txt.Text = "BVX-SL " + parametro + " FT:1 RT:2 FF:3 RF:4";
+                    Call(f, "txtCodigo_KeyPress", txt, new KeyPressEventArgs('\r'));
+                    Pump(700);
+                };
+                escanear("P1");
+                escanear("P2");
+                Assert.Equal("Contador: 0", ((Label)Get(f, "lblContador")).Text);
+                // A new box: the first box's parameters are no longer in it.
+                escanear("P1");
+                Assert.Equal("Contador: 1", ((Label)Get(f, "lblContador")).Text);
+                Assert.Empty(dialogos.Vistos);
+            }
+        }
+
         // ---------------------------------------------------------------- job 32: POKAYOKE
 
         // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
