@@ -660,6 +660,16 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
+        public void Job34_Almacen_ARepeatedBoxWithADashedDateIsRefused()
+        {
+            var item = Sap(4, 2, 48, 48, 100);
+            var f = Almacen(item, "JALDAVAN");
+            Caja(f, item.Item + "#2026-12-13#LOTE1#" + item.Item + "#MAT01");
+            Caja(f, item.Item + "#2026-12-13#LOTE1#" + item.Item + "#MAT01");
+            Assert.Equal(1, MySqlRows("SELECT id FROM Traspaleos WHERE numero_parte = @p", item.Item).Rows.Count);
+        }
+
+        [Fact]
         public void Job34_Almacen_PrilavelBoxesNumberFrom999AndAFullPackAddsItsMasterLabel()
         {
             var item = Sap(4, 2, 8, 48, 100);
