@@ -564,6 +564,11 @@ namespace BelreVex.Operador
                                 "Error",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            finally
+            {
+                Program.ngtotal = 0;
+                Program.oktotal = 0;
+            }
         }
        
         public static void MostrarMensajeTemporal(string texto, int tiempoEnSegundos = 2)
