@@ -171,8 +171,8 @@ namespace BelreVex.Ingeniero
             tabPagCamara.Controls.Add(btnLimpiarROI); tabPagCamara.Controls.Add(btnTomarFoto);
             tabPagCamara.Controls.Add(btnCalibrar);   tabPagCamara.Controls.Add(btnToggleSubRoi);
             tabPagCamara.Controls.Add(btnLimpiarSubRois);
-            lblROI        = MkLabel("ROI: sin definir", 4, btnsY + 34, camW, 18, 9f, false, ZenlanixColors.CYAN);
-            lblRoiEstado  = MkLabel("", 4, btnsY + 52, camW, 18, 9f, false, ZenlanixColors.CYAN);
+            lblROI        = MkLabel("ROI: sin definir", 4, btnsY + 34, camW / 2 - 8, 18, 9f, false, ZenlanixColors.CYAN);
+            lblRoiEstado  = MkLabel("", camW / 2, btnsY + 34, camW / 2 - 4, 18, 9f, false, ZenlanixColors.CYAN);
             lblModelo     = MkLabel("Modelo: —", 4, btnsY + 54, camW, 20, 10f, true, ZenlanixColors.WHITE);
             lblContadorFotos = MkLabel("Fotos: 0", 4, btnsY + 76, 200, 18, 9f, false, ZenlanixColors.GREEN_OK);
             cmbColorLetras = CrearComboColor(4, btnsY + 94, 170);
@@ -1706,7 +1706,7 @@ namespace BelreVex.Ingeniero
                     btnConfigCam.Enabled = _camara != null && _camara.IsRunning && _camara.SupportsConfigurationDialog;
                     btnTomarFoto.Enabled = _camara != null && _camara.IsRunning && !string.IsNullOrWhiteSpace(_modeloActual);
                 }
-                else if (_roiReal.Width > 0 && frame != null)
+                else if (_roiReal.Width > 0 && frame != null && lblRoiEstado.ForeColor == ZenlanixColors.GREEN_OK)
                 {
                     lblRoiEstado.Text = $"ROI guardado | Frame {frameWidthActual}x{frameHeightActual}";
                     lblRoiEstado.ForeColor = ZenlanixColors.GREEN_OK;
