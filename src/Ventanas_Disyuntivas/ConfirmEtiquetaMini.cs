@@ -33,6 +33,7 @@ namespace BelreVex.Ventanas_Disyuntivas
         private int _reimpresionesActuales = 0;
         private VideoCaptureDevice videoSource;
         private Bitmap lastFrame;
+        private readonly object _frameLock = new object();
         // ROI fija (sin OpenCV): X=1100, Y=450, W=250, H=120
         private Rectangle etiquetaROI = new Rectangle(1100, 450, 250, 120);
         private bool _etiquetaDetectada = false;
@@ -98,10 +99,14 @@ namespace BelreVex.Ventanas_Disyuntivas
         /// </summary>
         private void btnCapturar_Click(object sender, EventArgs e)
         {
-            if (lastFrame == null) return;
+            Bitmap roi;
+            lock (_frameLock)
+            {
+                if (lastFrame == null) return;
 
-            // 1. Recortar ROI fija del frame actual
-            Bitmap roi = lastFrame.Clone(etiquetaROI, lastFrame.PixelFormat);
+                // 1. Recortar ROI fija del frame actual
+                roi = lastFrame.Clone(etiquetaROI, lastFrame.PixelFormat);
+            }
 
             // 2. Asegurar carpeta de archivos temporales
             string basePath = System.IO.Path.GetDirectoryName(DBPaths.GetRespaldoPath());
@@ -147,14 +152,17 @@ namespace BelreVex.Ventanas_Disyuntivas
         {
             try
             {
-                lastFrame?.Dispose();
-                lastFrame = (Bitmap)eventArgs.Frame.Clone();
-
-                using (Graphics g = Graphics.FromImage(lastFrame))
+                lock (_frameLock)
                 {
-                    using (Pen pen = new Pen(Color.Lime, 3))
+                    lastFrame?.Dispose();
+                    lastFrame = (Bitmap)eventArgs.Frame.Clone();
+
+                    using (Graphics g = Graphics.FromImage(lastFrame))
                     {
-                        g.DrawRectangle(pen, etiquetaROI);
+                        using (Pen pen = new Pen(Color.Lime, 3))
+                        {
+                            g.DrawRectangle(pen, etiquetaROI);
+                        }
                     }
                 }
 
