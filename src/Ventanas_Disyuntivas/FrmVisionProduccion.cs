@@ -43,6 +43,8 @@ namespace BelreVex.Ventanas_Disyuntivas
         // ── Estado ──
         private List<VisionUsbCameraInfo> _camarasUsb = new List<VisionUsbCameraInfo>();
         private IVisionFrameSource _camara;
+        private readonly object _camaraLock = new object();
+        private int _camaraGeneracion = 0;
         private Bitmap _frameActual;
         private readonly object _frameLock = new object();
         private long _frameActualSequence = 0;
@@ -525,8 +527,12 @@ namespace BelreVex.Ventanas_Disyuntivas
         /// </summary>
         private void DetenerCamara(Action onDone = null)
         {
-            var oldCamera = _camara;
-            _camara = null;
+            IVisionFrameSource oldCamera;
+            lock (_camaraLock)
+            {
+                oldCamera = _camara;
+                _camara = null;
+            }
 
             if (oldCamera == null)
             {
@@ -646,6 +652,12 @@ namespace BelreVex.Ventanas_Disyuntivas
             var desired = CrearAjustesCamaraActuales();
             if (desired == null) return;
 
+            int gen;
+            lock (_camaraLock)
+            {
+                gen = ++_camaraGeneracion;
+            }
+
             DetenerCamara(() =>
             {
                 try
@@ -656,7 +668,25 @@ namespace BelreVex.Ventanas_Disyuntivas
                     nueva.FrameReceived += Camara_NewFrame;
                     nueva.SourceError += Camara_SourceError;
                     nueva.Start();
-                    _camara = nueva;
+                    bool vigente;
+                    lock (_camaraLock)
+                    {
+                        vigente = gen == _camaraGeneracion;
+                        if (vigente)
+                            _camara = nueva;
+                    }
+                    if (!vigente)
+                    {
+                        // A newer selection was made meanwhile; this source is released.
+                        try
+                        {
+                            nueva.FrameReceived -= Camara_NewFrame;
+                            nueva.SourceError -= Camara_SourceError;
+                            nueva.Dispose();
+                        }
+                        catch { }
+                        return;
+                    }
                     _cameraFaultActive = false;
                 }
                 catch (Exception ex)
@@ -856,6 +886,13 @@ namespace BelreVex.Ventanas_Disyuntivas
                 btnConectarPLC.Text = "🔌 PLC";
                 btnConectarPLC.BackColor = ZenlanixColors.BLUE_MID;
                 lblPLC.Text = "PLC: Desconectado";
+                lblPLC.ForeColor = Color.Gray;
+                return;
+            }
+            if (_plcThread != null && _plcThread.IsAlive)
+            {
+                // The previous loop has not finished yet.
+                lblPLC.Text = "PLC: Deteniendo...";
                 lblPLC.ForeColor = Color.Gray;
                 return;
             }
@@ -1351,7 +1388,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                 var old       = pbResultado.Image;
                 // The PictureBox gets its own clone. The previous image is disposed only after the
                 // new one is assigned.
-                pbResultado.Image = (Bitmap)img.Clone();
+                pbResultado.Image = new Bitmap(img);
                 img.Dispose();
                 old?.Dispose();
             }
