@@ -196,13 +196,13 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
         }
 
         /// <summary>Opens Estadisticas with the given choices and presses "Generar reporte".</summary>
-        private List<string> GenerarReporte(string linea, DateTime dia, string turno, string correo = "ingenieria@planta.mx")
+        private List<string> GenerarReporte(string linea, DateTime dia, string turno, string correo = "ingenieria@planta.mx", string periodo = "1 Día")
         {
             using (var form = new Reporte_esta())
             using (var dialogos = new Dialogos())
             {
                 Campo<DateTimePicker>(form, "dateTimePickerInicio").Value = dia;
-                Campo<ComboBox>(form, "comboBoxPeriodo").SelectedItem = "1 Día";
+                Campo<ComboBox>(form, "comboBoxPeriodo").SelectedItem = periodo;
                 Campo<ComboBox>(form, "comboBoxTurno").SelectedItem = turno;
                 Campo<ComboBox>(form, "comboBoxLinea").SelectedItem = linea;
                 Campo<TextBox>(form, "txtCorreo").Text = correo;
@@ -219,8 +219,8 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             return dir;
         }
 
-        private static string Archivo(string turno, string linea, DateTime dia) =>
-            Path.Combine(@"C:\Reportes", $"Reporte_{turno}_1 Día_{linea}_{dia:yyyyMMdd}.xlsx");
+        private static string Archivo(string turno, string linea, DateTime dia, string periodo = "1 Día") =>
+            Path.Combine(@"C:\Reportes", $"Reporte_{turno}_{periodo}_{linea}_{dia:yyyyMMdd}.xlsx");
 
         [Fact]
         public void EstadisticasExportsTheShiftOfOneLineWithItsFigures()
@@ -273,6 +273,26 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
 
                 var todoElDia = Csv(Archivo("TodosLosTurnos", linea, dia));
                 Assert.Equal(new[] { "PZA-D", "PZA-N" }, todoElDia.Select(f => f[0]).Where(c => c.StartsWith("PZA-")).OrderBy(c => c));
+            }
+            finally { BorrarPiezas(linea); }
+        }
+
+        [Fact]
+        public void WeeklyNightShiftReportLeavesOutTheDayShiftsOfTheMiddleDays()
+        {
+            string linea = "T-LIN-" + clave;
+            DateTime dia = new DateTime(2020, 3, 16);
+            MySql("INSERT INTO Lineas (Linea) VALUES (@l)", ("@l", linea));
+            PiezaPintada(linea, "PZA-N", dia.AddDays(2).AddHours(2), 9, 1);     // night of the 17th
+            PiezaPintada(linea, "PZA-D", dia.AddDays(3).AddHours(10), 20, 0);   // 1st shift of the 19th
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(Carpeta(), @"C:\Reportes"));
+                GenerarReporte(linea, dia, "3er Turno (10:30PM A 7:00AM Del siguiente dia)", periodo: "7 Días");
+
+                var noche = Csv(Archivo("3erTurno", linea, dia, "7 Días"));
+                Assert.Equal(new[] { "PZA-N", "9", "1", "10" }, noche.Single(f => f[0] == "PZA-N").Take(4));
+                Assert.DoesNotContain(noche, f => f[0] == "PZA-D");
             }
             finally { BorrarPiezas(linea); }
         }
