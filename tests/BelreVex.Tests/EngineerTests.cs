@@ -558,6 +558,23 @@ VALUES (@i, @n, '2020-03-10', '09:00:00', 'WO-1', 1, 'PINTURA', 'EST1', 'P1'); S
             Assert.Empty(Auditoria("ROWS_UPDATED"));
         }
 
+        [Fact]
+        public void ProcesadaSearchFindsAPartNumberWithAnAsterisk()
+        {
+            long uno = Procesada("NP*1", 101);
+            Procesada("NP-2", 102);
+            using (var manager = new ProcesadaSqliteManager())
+            using (new Dialogos())
+            {
+                manager.Show();
+                Pump();
+                Campo<TextBox>(manager, "search").Text = "NP*1";
+                var visibles = Campo<BindingSource>(manager, "source").Cast<DataRowView>().Select(v => Convert.ToInt64(v["Id"]));
+                Assert.Equal(new[] { uno }, visibles);
+                manager.Close();
+            }
+        }
+
         // ---- MenuIngeniero: passwords of GESTOR PROCESADA and Modo ----
 
         [Fact]
