@@ -486,10 +486,8 @@ LIMIT 1";
                         if (!reader.IsDBNull(reader.GetOrdinal("img")))
                         {
                             byte[] imgBytes = (byte[])reader["img"];
-                            using (MemoryStream ms = new MemoryStream(imgBytes))
-                            {
-                                info.Imagen = Image.FromStream(ms);
-                            }
+                            MemoryStream ms = new MemoryStream(imgBytes);
+                            info.Imagen = Image.FromStream(ms);
                         }
 
                         return true;
@@ -564,10 +562,8 @@ ORDER BY multi_slot, modelo;";
                             if (!reader.IsDBNull(reader.GetOrdinal("img")))
                             {
                                 byte[] imgBytes = (byte[])reader["img"];
-                                using (MemoryStream ms = new MemoryStream(imgBytes))
-                                {
-                                    info.Imagen = Image.FromStream(ms);
-                                }
+                                MemoryStream ms = new MemoryStream(imgBytes);
+                                info.Imagen = Image.FromStream(ms);
                             }
 
                             configs.Add(new MultiSlotConfig
@@ -674,10 +670,8 @@ ORDER BY modelo;";
                         if (!reader.IsDBNull(reader.GetOrdinal("img")))
                         {
                             byte[] imgBytes = (byte[])reader["img"];
-                            using (MemoryStream ms = new MemoryStream(imgBytes))
-                            {
-                                baseInfo.Imagen = Image.FromStream(ms);
-                            }
+                            MemoryStream ms = new MemoryStream(imgBytes);
+                            baseInfo.Imagen = Image.FromStream(ms);
                         }
 
                         // Each role gets its own ModeloEstacionInfo copy so RoleCode and the side
