@@ -68,6 +68,7 @@ namespace BelreVex
         {
             InitializeComponent();
 
+            dtWorkOrder = dtworkorder;
             //panel y estatus impresora
             if (Program.sap == 1)
             {
@@ -82,8 +83,6 @@ namespace BelreVex
                     btnCancelar.Visible = false;
                 }
 
-                // dtWorkOrder is only assigned when Program.sap is 1. Otherwise it stays null, and
-                // GetWorkOrderColumnValue returns empty for every column.
                 dtWorkOrder = dtworkorder; // <--- Aquí se asigna
 
             }
