@@ -68,7 +68,8 @@ namespace BelreVex
                     done.TrySetResult(e.Error == null && !e.Cancelled);
                 };
                 deployment.UpdateProgressChanged += onProgress; deployment.UpdateCompleted += onComplete;
-                deployment.UpdateAsync();
+                try { deployment.UpdateAsync(); }
+                catch { deployment.UpdateProgressChanged -= onProgress; deployment.UpdateCompleted -= onComplete; form.Close(); throw; }
                 return await done.Task;
             }
             catch (Exception ex) { Console.WriteLine("[CLICKONCE] No inició actualización: " + ex.Message); return false; }
