@@ -683,5 +683,19 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             Assert.Equal(item.Key + "-0", filas.Rows[0]["ran"]);
             Assert.Equal("[)>\u001e06\u001d1S999000001\u001dV586881\u001dLQ8\u001dP" + item.Item + "\u001dQ4\u001dR" + item.Key + "-0\u0004", filas.Rows[0]["qr_code"]);
         }
+
+        // The reprint window of the mode lists the RANs of the station's part, whose number (as
+        // BVX-TEST-01) may carry hyphens.
+        [Fact]
+        public void Job34_Almacen_ReprintListsTheRansOfAPartWithHyphens()
+        {
+            string parte = "BVX-RP-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
+            items.Add(parte);
+            MySql("INSERT INTO ModelosAlmacenPass (numpart, descripcion, CLIENTE) VALUES (@p, 'ALMACEN PRUEBA', 'JALDAVAN');" +
+                  "INSERT INTO Traspaleos (numero_parte, descripcion, cantidad, ran, usuario, serial_number, qr_code) VALUES (@p, 'ALMACEN PRUEBA', 4, CONCAT('RAN-', @p), 'MAT01', '999000001', 'QR');", parte);
+            Program.modo = "PASSTRUEALMACEN";
+            using (var f = new imprerealese(parte, 0))
+                Assert.Equal(new object[] { "RAN-" + parte }, ((ComboBox)Get(f, "ranCombo")).Items.Cast<object>().ToArray());
+        }
     }
 }
