@@ -406,6 +406,22 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
         }
 
         [Fact]
+        public void MultiRunProfileLoadsTheLastSavedWhenTheModelWasSavedInAnotherCase()
+        {
+            string estacion = Program.estacion;
+            try
+            {
+                Program.estacion = "EST-" + sufijo;
+                MultiRunProfileStore.Save(new MultiRunProfile { Modelo = "MRC-" + sufijo, Conteo = 3 });
+                MultiRunProfileStore.Save(new MultiRunProfile { Modelo = "mrc-" + sufijo.ToLowerInvariant(), Conteo = 4 });
+
+                Assert.True(MultiRunProfileStore.TryLoad("MRC-" + sufijo, out var leido));
+                Assert.Equal(4, leido.Conteo);
+            }
+            finally { Program.estacion = estacion; }
+        }
+
+        [Fact]
         public void MultiRunProfileRefusesBlankModelOrStation()
         {
             string estacion = Program.estacion;
