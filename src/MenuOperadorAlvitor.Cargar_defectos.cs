@@ -355,7 +355,7 @@ namespace BelreVex
                     // Each closure captures its own partes and defectoc, so every button reacts
                     // with the name it was built with.
                     string defectoc = partes[1].Trim();
-                    btnDefecto.Click += (sender, e) =>
+                    btnDefecto.Click += async (sender, e) =>
                     {
                         if (Program.inspeccion == "SI")
                         {
@@ -411,7 +411,8 @@ namespace BelreVex
                         string codigo = txtCodigo.Text;               // defecto seleccionado
 
                         // registrar el defecto en segundo plano
-                        ConsultaReporte.InsertarProcesadaDefectosAsync(pn, f, h, codigo);
+                        try { await ConsultaReporte.InsertarProcesadaDefectosAsync(pn, f, h, codigo); }
+                        catch (Exception ex) { MessageBox.Show("No se pudo registrar el defecto: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
                         Next();
                         txtCodigo.Focus();
                     };
