@@ -835,8 +835,8 @@ namespace BelreVex
         }
 
         /// <summary>
-        /// Confirms the filled box's part number after the work order. A leading "p" is dropped,
-        /// and the result must equal the model or Program.clientem before the work order is updated
+        /// Confirms the filled box's part number after the work order. A leading "p" is dropped
+        /// unless the code matches as it is, and the result must equal the model or Program.clientem before the work order is updated
         /// and the box reset.
         /// </summary>
         private void TxtCodigoWO_KeyPress(object sender, KeyPressEventArgs e)
@@ -844,7 +844,9 @@ namespace BelreVex
             if (e.KeyChar == (char)Keys.Return)
             {
                 string modeloval = txtCodigoWO.Text;
-                if (modeloval.StartsWith("p", StringComparison.OrdinalIgnoreCase))
+                if (modeloval.StartsWith("p", StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(modeloval, Program.modelo, StringComparison.OrdinalIgnoreCase) &&
+                    !string.Equals(Program.clientem, modeloval, StringComparison.OrdinalIgnoreCase))
                     {
                         modeloval = modeloval.Substring(1);
                     }
