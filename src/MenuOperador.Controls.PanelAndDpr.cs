@@ -230,7 +230,7 @@ namespace BelreVex
                 };
 
                 // Evento al hacer clic en el botón
-                btnZona.Click += (sender, e) =>
+                btnZona.Click += async (sender, e) =>
                 {
                     // Each lambda captures its own loop element, so every button writes its own
                     // defect.
@@ -241,9 +241,17 @@ namespace BelreVex
                     // The WO is read when the button is clicked, not when the popup was built.
                     string wo = txtCodigo.Text;
 
-                    // The insert is not awaited, so Next() and the focus change run at once,
-                    // before the insert finishes.
-                    _ = ConsultaReporte.InsertarProcesadaDefectosAsync(modelo, fecha, hora, wo);
+                    // The insert is awaited; if it fails, the handler shows the error and does
+                    // not move on to Next.
+                    try
+                    {
+                        await ConsultaReporte.InsertarProcesadaDefectosAsync(modelo, fecha, hora, wo);
+                    }
+                    catch (Exception ex)
+                    {
+                        MostrarMensajeTemporal("⚠️ Error al registrar defecto.\n" + ex.Message, 2);
+                        return;
+                    }
                     Next();
 
                     txtDefectos.Focus();
