@@ -73,7 +73,9 @@ namespace BelreVex
 
             // Dibujar texto
             string itemText = comboBoxpintura.GetItemText(comboBoxpintura.Items[e.Index]);
-            e.Graphics.DrawString(itemText, new Font("Arial", 12, FontStyle.Bold), new SolidBrush(textColor), e.Bounds);
+            using (Font font = new Font("Arial", 12, FontStyle.Bold))
+            using (SolidBrush textBrush = new SolidBrush(textColor))
+                e.Graphics.DrawString(itemText, font, textBrush, e.Bounds);
 
             // Dibujar un anillo alrededor
             e.DrawFocusRectangle();
