@@ -75,7 +75,9 @@ namespace BelreVex
 
             // Obtener el texto y centrarlo
             string text = comboBoxpintura.GetItemText(comboBoxpintura.Items[e.Index]);
-            e.Graphics.DrawString(text, new Font("Arial", 12, FontStyle.Bold), new SolidBrush(textColor), e.Bounds);
+            using (Font font = new Font("Arial", 12, FontStyle.Bold))
+            using (SolidBrush textBrush = new SolidBrush(textColor))
+                e.Graphics.DrawString(text, font, textBrush, e.Bounds);
 
             // Dibujar el borde del ítem
             e.DrawFocusRectangle();
