@@ -584,7 +584,7 @@ WHERE X.""BoxSeq"" = ?";
                     // First tries standard forms such as "14:30". Otherwise it treats the value as
                     // HHMM digits, removing commas and left-padding, so "930" becomes "0930",
                     // which is 09:30.
-                    if (!TimeSpan.TryParse(rawTime, CultureInfo.InvariantCulture, out timePart)) {
+                    if (!TimeSpan.TryParse(rawTime, CultureInfo.InvariantCulture, out timePart) || timePart.TotalDays >= 1) {
                         rawTime = rawTime.Replace(",", string.Empty).PadLeft(4, '0');
                         if (rawTime.Length >= 4) {
                             int hh;
