@@ -504,7 +504,8 @@ namespace BelreVex.Consulta_Altas.SAP
                         // Custommessage/multi con OLS: NO creamos Release final todavía.
                         // Imprimimos etiqueta OLS marcada en release_report/report_realease.box=1 y esperamos el LAST PIECE del precinto.
                         // El Release(181) final numerado sale recién en LoadPart cuando la etiqueta final se imprime correctamente.
-                        InsertByPieceReportRealese(dtWorkOrder, nativeDocNum, registros);
+                        if (!InsertByPieceReportRealese(dtWorkOrder, nativeDocNum, registros))
+                            return false;
                         Imprimir_ClickLabelSNPRELEASE(dtWorkOrder, Program.nombre, nativeLoteForMulti, 0, printerName, snpOverride);
                     }
                     else
@@ -639,7 +640,8 @@ namespace BelreVex.Consulta_Altas.SAP
                     {
                         // Custommessage/multi con OLS: NO creamos Release final todavía.
                         // Esperamos LAST PIECE del precinto; ahí se crea/numera Release(181).
-                        InsertByPieceReportRealese(dtWorkOrder, nativeDocNum, registros);
+                        if (!InsertByPieceReportRealese(dtWorkOrder, nativeDocNum, registros))
+                            return false;
                         Imprimir_ClickLabelSNPRELEASE(dtWorkOrder, Program.nombre, nativeLoteForMulti, 0, printerName, snpOverride);
                     }
                     else
@@ -693,7 +695,13 @@ namespace BelreVex.Consulta_Altas.SAP
 
                 if (Program.olsdos == 1)
                 {
-                    InsertByPieceReportRealese(dtWorkOrder, docEntry, registros);
+                    ConsultaReporte.GuardarOlsReleasePendiente(workOrder, itemCode, snpOverride, loteWO, workOrder);
+                    if (!InsertByPieceReportRealese(dtWorkOrder, docEntry, registros))
+                    {
+                        MostrarMensajeTemporal("❌ SAP OK, pero falló Release. Reescanee la pieza final para reintentar sin duplicar SAP.", 7);
+                        return false;
+                    }
+                    ConsultaReporte.BorrarOlsReleasePendiente(workOrder, itemCode);
                     Imprimir_ClickLabelSNPRELEASE(dtWorkOrder, Program.nombre, loteWO, 0, printerName, snpOverride);
                 }
                 else
