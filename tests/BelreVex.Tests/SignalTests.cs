@@ -705,6 +705,51 @@ namespace BelreVex.Tests
             }
         }
 
+        // Sliding: a material picked after the material box was emptied and left (its placeholder
+        // back in gray) is saved in SlidingTraza.
+        [Fact]
+        public void SlidingGuardaElMaterialElegidoTrasVaciarLaCaja()
+        {
+            string db = Path.Combine(Path.GetTempPath(), "sig-" + Guid.NewGuid().ToString("N") + ".db");
+            string modelo = "SIGS-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            string oldDb = Program.dbPath, oldModelo = Program.modelo, oldCliente = Program.clientem;
+            using (var c = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
+            {
+                c.Open();
+                using (var cmd = new SQLiteCommand(EsquemaRespaldo(), c)) cmd.ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("INSERT INTO BomOffline (Parent, Component1, Description1) VALUES (@m, 'MAT-SIG-2', 'COMPONENTE PRUEBA');", c))
+                { cmd.Parameters.AddWithValue("@m", modelo); cmd.ExecuteNonQuery(); }
+            }
+            Program.dbPath = db; Program.modelo = modelo; Program.clientem = "";
+            var sliding = new BelreVex.Ventanas_Disyuntivas.InicioSliding();
+            try
+            {
+                sliding.Show();
+                var opciones = (ComboBox)Get(sliding, "comboOpciones");
+                var lineas = (ComboBox)Get(sliding, "comboLinea");
+                Assert.True(Until(() => opciones.Items.Count > 1 && lineas.Items.Count > 1, 5000), "InicioSliding sin opciones.");
+                opciones.Text = "";
+                typeof(Control).GetMethod("OnLostFocus", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(opciones, new object[] { EventArgs.Empty });
+                opciones.SelectedIndex = 1; lineas.SelectedIndex = 1;
+                var lote = (TextBox)Get(sliding, "loteTextBox");
+                lote.Text = "LT-" + modelo; lote.ForeColor = System.Drawing.Color.Black;
+                Call(sliding, "btnAceptar_Click", null, EventArgs.Empty);
+                Assert.True(Until(() =>
+                {
+                    using (var c = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
+                    using (var cmd = new SQLiteCommand("SELECT COUNT(*) FROM SlidingTraza WHERE Lote = 'LT-' || @m", c))
+                    { c.Open(); cmd.Parameters.AddWithValue("@m", modelo); return Convert.ToInt32(cmd.ExecuteScalar()) == 1; }
+                }, 3000), "SlidingTraza sin registro.");
+            }
+            finally
+            {
+                sliding.Close(); sliding.Dispose();
+                Program.dbPath = oldDb; Program.modelo = oldModelo; Program.clientem = oldCliente;
+                SQLiteConnection.ClearAllPools();
+                try { File.Delete(db); } catch { }
+            }
+        }
+
         static Func<bool> Esperar(int ms)
         {
             Stopwatch sw = null;
