@@ -605,6 +605,43 @@ namespace BelreVex.Tests
             }
         }
 
+        // Eficiencia in inspection (TurnosGP12): the grid's efficiency of an hour holding an OK and
+        // a RETRABAJO row is the one its chart point shows.
+        [Fact]
+        public void TurnosGP12GridYGraficaDanLaMismaEficiencia()
+        {
+            string pieza = "SIGP-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            DateTime ahora = DateTime.Now;
+            Action<string> sql = texto =>
+            {
+                using (var c = new MySqlConnection(ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString))
+                using (var cmd = new MySqlCommand(texto, c))
+                {
+                    c.Open();
+                    cmd.Parameters.AddWithValue("@p", pieza);
+                    cmd.Parameters.AddWithValue("@f", ahora.Date);
+                    cmd.Parameters.AddWithValue("@h", ahora.TimeOfDay);
+                    cmd.ExecuteNonQuery();
+                }
+            };
+            try
+            {
+                sql("INSERT INTO ModeloPaint (NombreModelo, numpart, JPH) VALUES (@p, @p, 10);");
+                sql("INSERT INTO ReportePaintTR (NumParte, CodPieza, Fecha, Hora, Tipo) VALUES (@p, @p, @f, @h, 'OK'), (@p, @p, @f, @h, 'RETRABAJO');");
+                using (var turnos = new BelreVex.Ventanas_Disyuntivas.TurnosGP12(pieza))
+                {
+                    var chart = (System.Windows.Forms.DataVisualization.Charting.Chart)Get(turnos, "chartGP12");
+                    double x = ahora.Date.AddHours(ahora.Hour).ToOADate();
+                    var punto = chart.Series.Single(se => se.Name == "Eficiencia x Hora (%)").Points.Single(pt => Math.Abs(pt.XValue - x) < 1e-6);
+                    Assert.Equal("10%", punto.Label);
+                    var grid = (DataGridView)(chart.Parent ?? turnos).Controls["panelOps"].Controls["gridOps"];
+                    var fila = ((DataTable)grid.DataSource).Rows.Cast<DataRow>().Single(r => (string)r["Hora"] == ahora.ToString("HH:00"));
+                    Assert.Equal(punto.Label, fila["Eficiencia"]);
+                }
+            }
+            finally { sql("DELETE FROM ReportePaintTR WHERE CodPieza = @p; DELETE FROM ModeloPaint WHERE NombreModelo = @p;"); }
+        }
+
         static int ContarDefectos(Station st, string defecto)
         {
             using (var c = new SQLiteConnection("Data Source=" + st.Db + ";Version=3;"))
