@@ -7,7 +7,7 @@ namespace BelreVex
 {
     /// <summary>
     /// Fields of MenuOperadorAlvitor's work-order and serial-line flow. The work-order checks of
-    /// the two sides (ProcesarOrden, ProcesarOrdenun) are in Program.3.cs.
+    /// the two sides (ProcesarOrden, ProcesarOrdenun) are in MenuOperadorAlvitor.ProcesarOrden.cs.
     /// </summary>
     public partial class MenuOperadorAlvitor
     {
