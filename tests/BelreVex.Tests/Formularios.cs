@@ -24,11 +24,11 @@ namespace BelreVex.Tests
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
         }
 
-        /// <summary>The program's own respaldo.db schema: the CREATE script of Program.Main (Program.2.cs).</summary>
+        /// <summary>The program's own respaldo.db schema: the CREATE script of Program.Main (Program.Main.cs).</summary>
         public static string EsquemaRespaldo()
         {
-            var m = Regex.Match(File.ReadAllText(Path.Combine(Root, "src", "Program.2.cs")), "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
-            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.2.cs");
+            var m = Regex.Match(File.ReadAllText(Path.Combine(Root, "src", "Program.Main.cs")), "string queryCreateModo = @\"(?<sql>(?:[^\"]|\"\")*)\";");
+            Assert.True(m.Success, "No se encontró el esquema de respaldo.db en Program.Main.cs");
             return m.Groups["sql"].Value.Replace("\"\"", "\"");
         }
 

@@ -36,7 +36,7 @@ namespace BelreVex.Tests
             }
         }
 
-        /// <summary>A station database with the program's own schema (Program.2.cs) holding one
+        /// <summary>A station database with the program's own schema (Program.Main.cs) holding one
         /// model and an engineer, and the Program settings of a FRONTIER station.</summary>
         sealed class Station : IDisposable
         {
