@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Job 11 (MenuIngeniero "Sistema" → ConfigVision), against MariaDB and a temporary respaldo.db,
+    // MenuIngeniero "Sistema" → ConfigVision, against MariaDB and a temporary respaldo.db,
     // with the stand-in camera serving a picture of the part (VisionTests.Pieza). The form is shown
     // on the test display; its dialogs are answered as an engineer would (Yes / Guardar / password).
     public sealed class ConfigVisionTests : IDisposable
@@ -76,7 +76,7 @@ CREATE TABLE VisionColorProfile (
             try { Directory.Delete(carpeta, true); } catch (IOException) { }
         }
 
-        // ---- Job 11 ----
+        // ---- the whole set-up, as production reads it ----
 
         [Fact]
         public void ConfigVisionGuardaFuenteRoiSubRoisFotoYPerfilQueLeeLaProduccion()

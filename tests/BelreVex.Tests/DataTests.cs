@@ -15,12 +15,12 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Jobs 3 (user sync at login), 7 (Usuarios), 8 (Modelos / ModeloPaint) and the data rules
+    // The user sync at login, Usuarios, Modelos / ModeloPaint and the data rules
     // beneath them, against MariaDB and a temporary respaldo.db. The forms are shown on the test
     // display; their message boxes are answered with their first button (OK / Yes).
     public sealed class DataTests : IDisposable
     {
-        // The local tables these jobs use, as Program.Main creates them in respaldo.db.
+        // The local tables these tests use, as Program.Main creates them in respaldo.db.
         private const string EsquemaLocal = @"
 CREATE TABLE IF NOT EXISTS Usuarios (
   Nomina TEXT PRIMARY KEY,
@@ -81,7 +81,7 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
             try { Directory.Delete(carpeta, true); } catch (IOException) { }
         }
 
-        // ---- Job 3: users synced from MySQL into SQLite at login ----
+        // ---- users synced from MySQL into SQLite at login ----
 
         [Fact]
         public void LoginSyncUpsertsServerUsersAndDeletesStaleLocalOnes()
@@ -102,7 +102,7 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
             Assert.False(ConsultaUsuarios.Existe(stale));
         }
 
-        // ---- Job 7: MenuIngeniero "Usuarios" ----
+        // ---- MenuIngeniero "Usuarios" ----
 
         [Fact]
         public void MenuUsuariosAddsModifiesAndDeletesUserAndPainter()
@@ -189,7 +189,7 @@ CREATE TABLE IF NOT EXISTS VisionColorProfile (
             Assert.Equal("Primero", ConsultaUsuarios.Encontrar(nomina));
         }
 
-        // ---- Job 8: MenuIngeniero "Modelos" (Modelo, ModeloPaint in GP12) ----
+        // ---- MenuIngeniero "Modelos" (Modelo, ModeloPaint in GP12) ----
 
         [Fact]
         public void ModeloChangesReachModeloEstacionAtTheNextLoginSync()

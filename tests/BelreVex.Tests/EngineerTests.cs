@@ -86,8 +86,8 @@ namespace BelreVex.Tests
         public void Dispose() => timer.Dispose();
     }
 
-    // Jobs 10 (Reportes, Defectos, Estadisticas, DOCUMENTACION), 13 (Logs del sistema), 14 (GESTOR
-    // PROCESADA) and MenuIngeniero's Modo, as an engineer runs them, against MariaDB and a temporary
+    // Reportes, Defectos, Estadisticas, DOCUMENTACION, Logs del sistema, GESTOR
+    // PROCESADA and MenuIngeniero's Modo, as an engineer runs them, against MariaDB and a temporary
     // respaldo.db (its event log and Procesada table).
     public class EngineerTests : IDisposable
     {
@@ -174,7 +174,7 @@ namespace BelreVex.Tests
             return filas;
         }
 
-        // ---- Job 10: Estadisticas (Reporte_esta) ----
+        // ---- Estadisticas (Reporte_esta) ----
 
         /// <summary>Reporte rows of one paint line (and their defects) on the given day/hour.</summary>
         private void PiezaPintada(string linea, string pieza, DateTime cuando, int ok, int ng, params (string, int)[] defectos)
@@ -319,7 +319,7 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             finally { BorrarPiezas(linea); }
         }
 
-        // ---- Job 10: Reportes, Defectos, DOCUMENTACION ----
+        // ---- Reportes, Defectos, DOCUMENTACION ----
 
         [Fact]
         public void ReportesListsThePaintReportAndFiltersItByText()
@@ -419,7 +419,7 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             }
         }
 
-        // ---- Job 13: Logs del sistema ----
+        // ---- Logs del sistema ----
 
         [Fact]
         public void LogViewerFiltersTheEventLogAndExportsItAsCsv()
@@ -499,7 +499,7 @@ VALUES (@qr, @f, @h, 0, 'PINTURA', @l, @p, '2020-03-01', 'PINTOR PRUEBA', @ok, @
             Assert.Contains("[FALLBACK_" + clave + "] sin base", File.ReadAllText(fallback));
         }
 
-        // ---- Job 14: GESTOR PROCESADA ----
+        // ---- GESTOR PROCESADA ----
 
         private long Procesada(string numParte, int idInsertado) =>
             Convert.ToInt64(Sqlite(@"INSERT INTO Procesada (IdInsertado, NumParte, Fecha, Hora, WorkOrder, NoLugarEnCaja, Area, Estacion, Parametro)

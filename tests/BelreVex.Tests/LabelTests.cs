@@ -15,7 +15,7 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Jobs 4 (printer set-up), 9 (UIPRINTER), 12 (AudLabel) and 39 (OLS reprint): labels printed
+    // Printer set-up, UIPRINTER, AudLabel and OLS reprint: labels printed
     // into the stand-in CUPS queues (stubs/printers: each job becomes a PDF in
     // ${LABELS_PDF_DIR:-~/PDF}/<QUEUE>/), the OLS tables in MariaDB, the SAP stand-in's OITM.
     public class LabelTests
@@ -74,7 +74,7 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---- Job 4: CONFIG IMP ----
+        // ---- CONFIG IMP ----
 
         [Fact]
         public void PrinterSetUpListsTheQueuesAndPrintsATestLabelIntoOne()
@@ -158,7 +158,7 @@ namespace BelreVex.Tests
             Assert.False(File.Exists(lockFile));
         }
 
-        // ---- Job 9: UIPRINTER ----
+        // ---- UIPRINTER ----
 
         [Fact]
         public void UiprinterPrintsTheModelLayoutIntoTheSingleQueue()
@@ -215,7 +215,7 @@ VALUES (@m, @m, 2, 2, 0, 0, 'TEXTO', 'Arial', 7, 90)", ("@m", modelo));
             }
         }
 
-        // ---- Job 12: AudLabel ----
+        // ---- AudLabel ----
 
         [Fact]
         public void AudLabelFindsTheItemInSapByTheAlternateNumber()
@@ -268,7 +268,7 @@ VALUES (@m, @m, 2, 2, 0, 0, 'TEXTO', 'Arial', 7, 90)", ("@m", modelo));
             }
         }
 
-        // ---- Job 39: OLS reprint ----
+        // ---- OLS reprint ----
 
         private static string NuevaWoOls(out DataTable dtWorkOrder)
         {

@@ -13,7 +13,7 @@ using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
-    // Jobs 26-28 of MenuOperador not covered by SignalTests: INYECCION's consecutive numbering of
+    // The parts of MenuOperador not covered by SignalTests: INYECCION's consecutive numbering of
     // single labels (ProduccionZenlanix), the DPR alert, the low-material alert after "Actualizar
     // SAP", the inactivity alert (Alerta2), and the footer commands Limpiar cola and Eliminar.
     // MenuOperador is a form, so these tests need a display.
@@ -123,7 +123,7 @@ namespace BelreVex.Tests
             return t;
         }
 
-        // ---------------------------------------------------------------- job 25
+        // ---------------------------------------------------------------- slots and multi-run profiles
 
         // A second SAP item and open work order (WO5002) beside BVX-TEST-01 / WO5001 in the SAP
         // stand-in, so that each slot has its own.
@@ -165,7 +165,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // station's printer_slot_N / printer_single_slot_N; a full pair of boxes closes each slot
         // on its own WO and queue.
         [Fact]
-        public void Job25_EachSlotHasItsOwnWorkOrderAndPrinters()
+        public void EachSlotHasItsOwnWorkOrderAndPrinters()
         {
             Sap(SapItem2);
             string pdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
@@ -222,7 +222,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // MultiRun: a profile saved for a model (as FrmMultiRunProfiles saves it) is applied when
         // that model starts; another model keeps the station's general settings.
         [Fact]
-        public void Job25_MultiRunProfileAppliedWhenItsModelStarts()
+        public void MultiRunProfileAppliedWhenItsModelStarts()
         {
             using (var st = new Station(() => { Program.multirun = "SI"; }))
             {
@@ -241,7 +241,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
             }
         }
 
-        // ---------------------------------------------------------------- job 26
+        // ---------------------------------------------------------------- INYECCION single labels
 
         // INYECCION with traceability: each "MODEL$" single label takes the next serial of
         // ProduccionZenlanix for model, WO and lot (box by SNP), and the printed label
@@ -250,7 +250,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         [Theory]
         [InlineData("WOMJ", "LMJ")]
         [InlineData(null, null)]
-        public void Job26_InyeccionSingleLabelsTakeConsecutiveSerials(string wo, string lote)
+        public void InyeccionSingleLabelsTakeConsecutiveSerials(string wo, string lote)
         {
             using (var st = new Station(() =>
             {
@@ -279,12 +279,12 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
             }
         }
 
-        // ---------------------------------------------------------------- job 27
+        // ---------------------------------------------------------------- alerts
 
         // Inspection: the DPR of the day's ReportePaintTR rows of the model (via ModeloPaint)
         // below 95 % shows the blinking panel; at 95 % it is hidden again.
         [Fact]
-        public void Job27_DprBelowTargetBlinksAndStopsAtTarget()
+        public void DprBelowTargetBlinksAndStopsAtTarget()
         {
             using (var st = new Station(() => { Program.inspeccion = "SI"; }))
             {
@@ -318,7 +318,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // SAP: "Actualizar SAP" (FS:MENU:ACTUALIZAR) reads the work order's materials again; a
         // component with stock for 5 boxes or fewer raises the low-material alert.
         [Fact]
-        public void Job27_ActualizarSapRaisesLowMaterialAlert()
+        public void ActualizarSapRaisesLowMaterialAlert()
         {
             string hana = ConfigurationManager.AppSettings["HanaConnectionString"];
             Action<int> stock = n =>
@@ -347,7 +347,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // Inactivity: timerCodigo opens Alerta2; only an engineer's nómina closes it, and then the
         // scanner input and the timer run again (also without SAP, where no update timer exists).
         [Fact]
-        public void Job27_InactivityOpensAlerta2UntilAnEngineerReleases()
+        public void InactivityOpensAlerta2UntilAnEngineerReleases()
         {
             using (var st = new Station(() => { }))
             {
@@ -372,14 +372,14 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
             }
         }
 
-        // ---------------------------------------------------------------- job 28
+        // ---------------------------------------------------------------- vision and footer commands
 
         // Camera vision (sistemavision, FRONTIER): the model start puts VFControl in front of the
         // camera panel, connected to the S7 at Program.iptcp and fed by the stand-in camera; an
         // M20.0 rising edge runs a cycle and its verdict is written to M20.1 (NG here: the model
         // has no ROI for the camera's resolution).
         [Fact]
-        public void Job28_CameraVisionCycleOnM20EdgeWritesVerdict()
+        public void CameraVisionCycleOnM20EdgeWritesVerdict()
         {
             string host = null;
             for (int i = 0; host == null; i++)
@@ -423,7 +423,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // serving a label with three orange marks) in the camera panel; the next one counts the
         // marks in the last frame and tells the operator to scan the QR.
         [Fact]
-        public void Job28_CapturarShowsCameraThenCountsOrangeMarks()
+        public void CapturarShowsCameraThenCountsOrangeMarks()
         {
             string png = Path.Combine(Path.GetTempPath(), "menu-cap-" + Guid.NewGuid().ToString("N") + ".png");
             using (var bmp = new System.Drawing.Bitmap(640, 480))
@@ -470,7 +470,7 @@ DELETE FROM ""@OPTMPRD_ROUT_HDR"" WHERE ""Code"" = 'RT-MJINY01'; DELETE FROM ""O
         // ultimo" is reachable from its scan and asks for a supervisor (ModeloCambio); in the QA
         // flow "Cambiar calidad" replaces the quality inspector with a known, different nómina.
         [Fact]
-        public void Job28_CambiarCalidadLimpiarColaEliminarUltimo()
+        public void CambiarCalidadLimpiarColaEliminarUltimo()
         {
             Func<string, string> lp = a =>
             {

@@ -22,7 +22,7 @@ using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
-    // Jobs 29, 32, 33 and 34 (issue 11): the operator forms of the BOOKERON, POKAYOKE, PASSTRUE and
+    // The operator forms of the BOOKERON, POKAYOKE, PASSTRUE and
     // PASSTRUEALMACEN modes, each driven through its own handlers on a form that is shown (they are
     // forms, so these tests need a display) against MariaDB, the SAP stand-in (stubs/sap), the S7
     // stand-in (stubs/devices/s7_plc.py on a loopback address of its own, since S7 uses the fixed
@@ -284,7 +284,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             public void Dispose() { try { if (!p.HasExited) p.Kill(); p.WaitForExit(2000); } catch { } }
         }
 
-        // ---------------------------------------------------------------- job 29: BOOKERON
+        // ---------------------------------------------------------------- BOOKERON
 
         MenuOperadorAlvitor Alvitor(S7 plc)
         {
@@ -298,7 +298,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job29_Bookeron_StartPrintsTheSingleLabelAndPairedEdgesFillTheBoxReceivedInSapAtSnp()
+        public void Bookeron_StartPrintsTheSingleLabelAndPairedEdgesFillTheBoxReceivedInSapAtSnp()
         {
             var lh = Sap(2, 1, 48, 48);
             var rh = Sap(2, 1, 48, 48);
@@ -439,7 +439,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             }
         }
 
-        // ---------------------------------------------------------------- job 32: POKAYOKE
+        // ---------------------------------------------------------------- POKAYOKE
 
         // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
         // (stubs/pokayoke, created by stubs/services.sh); the test's rows are removed afterwards.
@@ -473,7 +473,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job32_Pokayoke_MachineResultsFillTheBoxSapAtSnpAndTheRowIsNotReplayed()
+        public void Pokayoke_MachineResultsFillTheBoxSapAtSnpAndTheRowIsNotReplayed()
         {
             var item = Sap(2, 1, 48, 48);
             Modelo(item.Item, 2, "PIEZA POKAYOKE");
@@ -532,7 +532,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             Assert.Equal(new[] { "1 ENSAMBLE", "2 ENSAMBLE" }, subidos.Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1]).ToArray());
         }
 
-        // ---------------------------------------------------------------- job 33: PASSTRUE
+        // ---------------------------------------------------------------- PASSTRUE
 
         MenuOperadorPassTrue PassTrue(SapItem item)
         {
@@ -552,7 +552,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job33_PassTrue_CentralPairMakesOneTraspaleoWithTheBoxQrAndARepeatedSerialIsRefused()
+        public void PassTrue_CentralPairMakesOneTraspaleoWithTheBoxQrAndARepeatedSerialIsRefused()
         {
             var item = Sap(4, 2, 48, 48, 100);
             Modelo(item.Item, 4, "PIEZA PASSTRUE");
@@ -624,7 +624,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             Assert.Equal(permitida, (bool)t.GetMethod("EsRepeticionCentralPermitida", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new[] { args[1], ladoGuardado }));
         }
 
-        // ---------------------------------------------------------------- job 34: PASSTRUEALMACEN
+        // ---------------------------------------------------------------- PASSTRUEALMACEN
 
         MenuOperadorPassTrueAlmacen Almacen(SapItem item, string cliente)
         {
@@ -645,7 +645,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job34_Almacen_JaldavanBoxGetsTheRanSerialAndARepeatedBoxIsRefused()
+        public void Almacen_JaldavanBoxGetsTheRanSerialAndARepeatedBoxIsRefused()
         {
             var item = Sap(4, 2, 48, 48, 100);
             var f = Almacen(item, "JALDAVAN");
@@ -660,7 +660,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job34_Almacen_ARepeatedBoxWithADashedDateIsRefused()
+        public void Almacen_ARepeatedBoxWithADashedDateIsRefused()
         {
             var item = Sap(4, 2, 48, 48, 100);
             var f = Almacen(item, "JALDAVAN");
@@ -670,7 +670,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         }
 
         [Fact]
-        public void Job34_Almacen_PrilavelBoxesNumberFrom999AndAFullPackAddsItsMasterLabel()
+        public void Almacen_PrilavelBoxesNumberFrom999AndAFullPackAddsItsMasterLabel()
         {
             var item = Sap(4, 2, 8, 48, 100);
             var f = Almacen(item, "PRILAVEL");
@@ -687,7 +687,7 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
         // The reprint window of the mode lists the RANs of the station's part, whose number (as
         // BVX-TEST-01) may carry hyphens.
         [Fact]
-        public void Job34_Almacen_ReprintListsTheRansOfAPartWithHyphens()
+        public void Almacen_ReprintListsTheRansOfAPartWithHyphens()
         {
             string parte = "BVX-RP-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
             items.Add(parte);

@@ -19,7 +19,7 @@ using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
-    // Jobs 30, 31, 35 and 36 (issue 11): the operator forms of the GP12, QA, RECUPERACIONOPAL and
+    // The operator forms of the GP12, QA, RECUPERACIONOPAL and
     // LinePaint modes, driven through their own handlers against MariaDB, a temporary respaldo.db
     // built with the program's schema, the label printer queues (stubs/printers) and the SMTP
     // stand-in (stubs/smtp). The forms are shown (the paint form only records the painter of a
@@ -185,7 +185,7 @@ namespace BelreVex.Tests
         static void Defecto(Form f, string defecto) =>
             ((Panel)Get(f, "panelDefectos")).Controls.OfType<Button>().Single(b => b.Text.EndsWith("-" + defecto)).PerformClick();
 
-        // ---------------------------------------------------------------- GP12 (job 30)
+        // ---------------------------------------------------------------- GP12
 
         [Fact]
         public void Gp12_cada_pieza_va_a_ReportePaintTR_y_el_cierre_guarda_el_resumen()
@@ -238,7 +238,7 @@ namespace BelreVex.Tests
             Assert.True(((ToolStripButton)Get(f, "btnIniciar")).Enabled);
         }
 
-        /// <summary>Issue 20: after pieces and the JPH panel's refresh (what its 60 s timer calls), the
+        /// <summary>After pieces and the JPH panel's refresh (what its 60 s timer calls), the
         /// hour's OK count is drawn in its row; Mono draws no text in a row too short for its font.</summary>
         [Fact]
         public void Gp12_el_panel_JPH_dibuja_las_piezas_de_la_hora()
@@ -330,7 +330,7 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---------------------------------------------------------------- QA (job 31)
+        // ---------------------------------------------------------------- QA
 
         [Fact]
         public void Qa_la_inspeccion_se_guarda_en_reporteQA_con_sus_defectos()
@@ -384,7 +384,7 @@ namespace BelreVex.Tests
             Assert.Equal(new object[] { desc, 1 }, rep.Rows[0].ItemArray);
         }
 
-        // ---------------------------------------------------------------- RECUPERACIONOPAL (job 35)
+        // ---------------------------------------------------------------- RECUPERACIONOPAL
 
         [Fact]
         public void Recuperacion_imprime_cada_etiqueta_la_valida_en_orden_y_guarda_el_registro()
@@ -421,7 +421,7 @@ namespace BelreVex.Tests
             Assert.True(Until(() => Pdfs("PRINTERSINGLE") >= antes + 2, 15000), "Las dos etiquetas no llegaron a PRINTERSINGLE");
         }
 
-        // ---------------------------------------------------------------- LinePaint (job 36)
+        // ---------------------------------------------------------------- LinePaint
 
         [Fact]
         public void LinePaint_el_lote_abierto_contado_y_cerrado_llega_a_MySQL()

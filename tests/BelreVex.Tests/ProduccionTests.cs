@@ -16,7 +16,7 @@ using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
-    // Jobs 18-21 and 23 (issue 9): MenuOperador's production flow as an operator runs it, driven
+    // MenuOperador's production flow as an operator runs it, driven
     // through the form's own handlers (txtModelo/txtCodigo KeyPress, imp_Click). The station is a
     // temporary respaldo.db made with the program's schema, in FRONTIER with WorkOrderSiNo=SI; the
     // model is the SAP stand-in's BVX-TEST-01 (stubs/sap/seed.sql: WO5001, SNP 24). Each test has a
@@ -152,12 +152,12 @@ namespace BelreVex.Tests
             return f;
         }
 
-        // ---------------------------------------------------------------- job 18
+        // ---------------------------------------------------------------- model scan and work order
 
         // The model QR finds WO5001 in the SAP stand-in, checks its materials and draws the box
         // grid of the SNP with the fill bar of the order.
         [Fact]
-        public void Job18_ModelScanFindsTheWorkOrderChecksMaterialsAndDrawsTheBox()
+        public void ModelScanFindsTheWorkOrderChecksMaterialsAndDrawsTheBox()
         {
             var f = AbrirConModelo();
             var materiales = f.dtMaterials;
@@ -172,7 +172,7 @@ namespace BelreVex.Tests
         // A model of the station with no open order in SAP is not started: the diagnostic of the
         // station's open orders (WOPForm) is shown instead.
         [Fact]
-        public void Job18_ModelWithoutOpenWorkOrderShowsTheDiagnostic()
+        public void ModelWithoutOpenWorkOrderShowsTheDiagnostic()
         {
             Local("INSERT INTO ModeloEstacion (modelo, snp, area) VALUES ('BVX-SINWO-" + estacion + "', 24, 'FRONTIER');");
             var f = Abrir();
@@ -190,7 +190,7 @@ namespace BelreVex.Tests
         // A station model whose own code starts with P and has one dash is looked up as it is:
         // with no open order it reaches the same diagnostic.
         [Fact]
-        public void Job18_ModelCodeStartingWithPIsLookedUpAsIs()
+        public void ModelCodeStartingWithPIsLookedUpAsIs()
         {
             string modelo = "PBVX-" + estacion.Substring(4);
             Local("INSERT INTO ModeloEstacion (modelo, snp, area) VALUES ('" + modelo + "', 24, 'FRONTIER');");
@@ -205,13 +205,13 @@ namespace BelreVex.Tests
             Assert.True(((TextBox)Get(f, "txtCodigo")).Enabled);
         }
 
-        // ---------------------------------------------------------------- job 19
+        // ---------------------------------------------------------------- part labels fill the box
 
         // Part labels fill the cells one by one into SQLite Procesada and MySQL Reporte; a repeated
         // label is refused; a wrong one raises Alerta until an engineer's badge ("$*") releases it;
         // a restart restores the box.
         [Fact]
-        public void Job19_LabelsFillTheBoxRepeatsAndWrongCodesAreRefusedAndRestartRestores()
+        public void LabelsFillTheBoxRepeatsAndWrongCodesAreRefusedAndRestartRestores()
         {
             var f = AbrirConModelo();
             string s = estacion.Substring(4);
@@ -243,7 +243,7 @@ namespace BelreVex.Tests
             Assert.True(Until(() => Celdas(g).Count(c => c != 0) == 3, 5000), "La caja no se restauró tras reiniciar.");
         }
 
-        // Issue 20: after pieces of the order, "Actualizar" loads the JPH hour table and the row of
+        // After pieces of the order, "Actualizar" loads the JPH hour table and the row of
         // the current hour shows its text (Mono draws none in a row too short for its font).
         [Fact]
         public void JphHourTableShowsTheCurrentHourRow()
@@ -258,13 +258,13 @@ namespace BelreVex.Tests
                 "La fila de la hora actual (" + fila.Height + " px) no muestra texto.");
         }
 
-        // ---------------------------------------------------------------- job 20
+        // ---------------------------------------------------------------- full box: SAP and QA close
 
         // The piece that fills the box sends the receipt to the SAP stand-in, prints the box label
         // and asks quality for the box QR: a wrong QR is refused, the right one closes the box
         // (CajaLog) and opens an empty one.
         [Fact]
-        public void Job20_FullBoxReportsToSapAndClosesOnTheRightQaScan()
+        public void FullBoxReportsToSapAndClosesOnTheRightQaScan()
         {
             Program.testing = 1; // station setting: the first piece leaves the box one short
             MultiRunProfileStore.RefreshGeneralDefaults();
@@ -293,12 +293,12 @@ namespace BelreVex.Tests
             Assert.True(Until(() => (int)Get(((Panel)Get(f, "panelProgreso")).Tag, "ok") >= 24, 20000), "La barra WO AVANCE no avanzó con la caja.");
         }
 
-        // ---------------------------------------------------------------- job 21
+        // ---------------------------------------------------------------- Imprimir: the single label
 
         // "Imprimir" asks for a supervisor: an engineer's nómina prints the single label into
         // PRINTERSINGLE, the area's counter advances and LogImpresionEtiquetasSingle gets the row.
         [Fact]
-        public void Job21_ImprimirWithAnEngineerPrintsTheSingleLabelAndAdvancesTheCounter()
+        public void ImprimirWithAnEngineerPrintsTheSingleLabelAndAdvancesTheCounter()
         {
             Program.labelsingle = "SI";
             MultiRunProfileStore.RefreshGeneralDefaults();
@@ -319,13 +319,13 @@ namespace BelreVex.Tests
             Assert.True(Until(() => Directory.GetFiles(dir).Length > pdfs, 15000), "La etiqueta no llegó a PRINTERSINGLE.");
         }
 
-        // ---------------------------------------------------------------- job 23
+        // ---------------------------------------------------------------- printer-single QA
 
         // Printer-single QA: MODEL$ prints a live label, its scan waits for quality; QAPROCESSOK
         // counts it, QAPROCESSNG asks the defect in QaDefectScanForm, records it as NG and frees
         // the cell.
         [Fact]
-        public void Job23_QaOkCountsThePieceAndQaNgRecordsTheScannedDefect()
+        public void QaOkCountsThePieceAndQaNgRecordsTheScannedDefect()
         {
             Program.labelsingle = "SI"; Program.QAIN = "SI"; Program.nominaCalidad = estacion + "Q";
             MultiRunProfileStore.RefreshGeneralDefaults();
@@ -360,7 +360,7 @@ namespace BelreVex.Tests
 
         // The OK/NG QRs of the quality decision panel are read as QAPROCESSOK and QAPROCESSNG.
         [Fact]
-        public void Job23_LosQrOkNgDelPanelDeCalidadSeLeen()
+        public void LosQrOkNgDelPanelDeCalidadSeLeen()
         {
             Program.labelsingle = "SI"; Program.QAIN = "SI"; Program.nominaCalidad = estacion + "Q";
             MultiRunProfileStore.RefreshGeneralDefaults();

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Jobs 18 and 20 on the SAP side (issue 9): WorkS against the SAP stand-in (stubs/sap, through
+    // Work orders and box reports on the SAP side: WorkS against the SAP stand-in (stubs/sap, through
     // the HanaConnectionString ODBC setting) and IxnedorApiClient against the Ixnedor stand-in
     // (stubs/ixnedor). Each test works on a work order of its own (SapOrden: item, OptiPro and
     // native order, sales order line, BOM, bin and stock under one random key) and removes it, its
@@ -81,7 +81,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             }).ToList();
         }
 
-        // Job 18: scanning the model finds its work order in SAP with the SNP and release fields,
+        // Scanning the model finds its work order in SAP with the SNP and release fields,
         // and the material of the work order covers a box.
         [Fact]
         public void IniciarModeloEncuentraWorkOrderYMaterial()
@@ -102,7 +102,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.True(WorkS.CheckMaterialsAvailability(mat));
         }
 
-        // Job 18, material check (a shortage opens dgvWO): the bin stock (100, one piece of
+        // Material check (a shortage opens dgvWO): the bin stock (100, one piece of
         // material per piece) must cover the SNP times the BOM quantity, on both SAP sources.
         [Theory]
         [InlineData("NO", 24, true)]
@@ -121,7 +121,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal(alcanza, WorkS.CheckMaterialsAvailability(mat));
         }
 
-        // Job 18 without an open work order: an unknown part gives an empty table (not null, which
+        // Without an open work order: an unknown part gives an empty table (not null, which
         // MenuOperador reads as a connection fault), and a work order already produced is no longer
         // offered; the WOPForm diagnostic lists it as completed.
         [Fact]
@@ -143,7 +143,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal("completada", fila["Estado filtro"].ToString());
         }
 
-        // Job 18 with new_backflush=SI only takes parts SAP marks as OLS stations
+        // The work-order lookup with new_backflush=SI only takes parts SAP marks as OLS stations
         // (U_STATION_SFES = Y); for any other the diagnostic shows the KIOSKO block instead.
         [Theory]
         [InlineData("Y", true)]
@@ -181,7 +181,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal(48m, Convert.ToDecimal(fila["FGCantPlan"]));
         }
 
-        // Job 20 (SAP, OLS): the full box is reported to SAP as a production record with the lot
+        // Box report (SAP, OLS): the full box is reported to SAP as a production record with the lot
         // and operation of the work order, report_realease holds the release of its pieces, and the
         // next box number and released units advance.
         [Fact]
@@ -218,7 +218,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.True(WorkS.PuedeRegistrar(orden.WorkOrder, 48));
         }
 
-        // Job 20 in a multi-part slot (own SNP and printer, no OLS): the box goes to SAP on the
+        // Box report in a multi-part slot (own SNP and printer, no OLS): the box goes to SAP on the
         // slot's own connection and its label carries the box number SAP now counts.
         [Fact]
         public void CajaLlenaDeSlotReportaASapConSuSnpYCaja()
@@ -234,7 +234,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal("PRUEBA SAP", sfes["OPTM_TASKREMARK"].ToString());
         }
 
-        // Job 20 retry: when SAP already took the box but its release was not saved (the pending
+        // Box report retry: when SAP already took the box but its release was not saved (the pending
         // marker in respaldo.db), the rescan of the last piece saves the release and prints
         // without reporting the box to SAP a second time.
         [Fact]
@@ -251,7 +251,7 @@ INSERT INTO ModeloEstacion (modelo, snp, area, modeloCliente) VALUES (@m, 24, 'E
             Assert.Equal("L-" + orden.WorkOrder, Program.lote);
         }
 
-        // Job 20 with new_backflush=SI: the work order comes from the native order, the box goes
+        // Box report with new_backflush=SI: the work order comes from the native order, the box goes
         // to the Ixnedor backflush, which issues the material and receives the pieces in SAP; the
         // label takes the operation serial and receipt batch from the movement log.
         [Fact]

@@ -15,7 +15,7 @@ using static BelreVex.Tests.Formularios;
 
 namespace BelreVex.Tests
 {
-    // Jobs 22 and 24: MenuOperador's automatic signals (S7, S7-200 SMART, Modbus register, Modbus
+    // MenuOperador's automatic signals (S7, S7-200 SMART, Modbus register, Modbus
     // double, NModbus coil, CH340 line) and its device integrations (FX3G permit, READQRM28 with the
     // BVS reader, the S7 alarm modal, FINA), each driven through the stand-ins of stubs/devices/ over
     // their real protocols. The PLC clients use the fixed ports 102 and 502, so each stand-in binds a
@@ -189,7 +189,7 @@ namespace BelreVex.Tests
 
             public void Dispose()
             {
-                // The supervisor's close prompt is not part of these jobs.
+                // The supervisor's close prompt is not part of these tests.
                 try
                 {
                     Call(Form, "DetenerPlcr");
@@ -212,7 +212,7 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 22
+        // ---------------------------------------------------------------- PLC piece signals
 
         // Each PLC source, once connected, counts nothing at rest and exactly one piece per signal with the model
         // loaded: S7 M2.0 rising edge, S7-200 SMART MD10 change, Modbus register bit falling edge,
@@ -223,7 +223,7 @@ namespace BelreVex.Tests
         [InlineData("MODBUS", "modbus_plc.py", "502", "pulse hr10 400")]
         [InlineData("MODBUSDOUBLE", "modbus_plc.py", "502", "pulse hr10 400")]
         [InlineData("NMODBUS", "modbus_plc.py", "502", "pulse coil2049 400")]
-        public void Job22_EachPlcSignalCountsOnePiece(string fuente, string script, string port, string pulse)
+        public void EachPlcSignalCountsOnePiece(string fuente, string script, string port, string pulse)
         {
             string host = NewHost();
             using (var plc = new StandIn(script, port, "--host", host))
@@ -253,7 +253,7 @@ namespace BelreVex.Tests
         // Edge rule of the S7 MB2 path: a level already high at connect is only the baseline, a
         // level held high counts once, and only a new rising edge counts again.
         [Fact]
-        public void Job22_S7CountsRisingEdgesOnly()
+        public void S7CountsRisingEdgesOnly()
         {
             string host = NewHost();
             using (var plc = new StandIn("s7_plc.py", "102", "--host", host, "M2.0=1"))
@@ -275,7 +275,7 @@ namespace BelreVex.Tests
         // Modbus double: at most 2 OK signals in 20 s; the third is refused. A [B] signal with an
         // LH description is not counted.
         [Fact]
-        public void Job22_ModbusDoubleHoldsTwoPerWindowAndChecksSide()
+        public void ModbusDoubleHoldsTwoPerWindowAndChecksSide()
         {
             string host = NewHost();
             using (var plc = new StandIn("modbus_plc.py", "502", "--host", host))
@@ -294,7 +294,7 @@ namespace BelreVex.Tests
         // CH340 line (com=SI): "encendido" counts; "aceptado" within 15 s is held by the cooldown;
         // other text is only logged.
         [Fact]
-        public void Job22_Ch340LineCountsAndCooldownHolds()
+        public void Ch340LineCountsAndCooldownHolds()
         {
             RequirePtyShim();
             string link = Path.Combine(Path.GetTempPath(), "sig-ch340-" + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -316,13 +316,13 @@ namespace BelreVex.Tests
             File.Delete(link);
         }
 
-        // ---------------------------------------------------------------- job 24
+        // ---------------------------------------------------------------- device integrations
 
         // FX3G: without a valid WO and material the run does not start and M20 stays 0 (red
         // panel); with the SAP stand-in's WO the permit M20=1 is written and read back, a tray Y6
         // edge counts the [A] piece, and losing the link shows the red panel.
         [Fact]
-        public void Job24_Fx3gPermitTraysAndLostLink()
+        public void Fx3gPermitTraysAndLostLink()
         {
             RequirePtyShim();
             string link = Path.Combine(Path.GetTempPath(), "sig-fx3g-" + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -368,7 +368,7 @@ namespace BelreVex.Tests
         // READQRM28: the BVS reader's QR on 36701 is counted and answered with an M2.0 pulse
         // (written 1, then 0) on the S7; a plain M2.0 edge never counts in this mode.
         [Fact]
-        public void Job24_ReadQrM28CountsBvsQrAndPulsesM20()
+        public void ReadQrM28CountsBvsQrAndPulsesM20()
         {
             string host = NewHost();
             string modelo = new Random().Next(10000, 99999) + "SG" + new Random().Next(100, 999);
@@ -392,7 +392,7 @@ namespace BelreVex.Tests
         // S7 alarm (plc_s7_alarmado): M3.5 opens the modal and blocks counting; an engineer badge
         // is refused while M3.5 is on, accepted after it drops; each step is in the event log.
         [Fact]
-        public void Job24_S7AlarmBlocksUntilEngineerAuthorises()
+        public void S7AlarmBlocksUntilEngineerAuthorises()
         {
             string host = NewHost();
             string ing = "SIGI" + Guid.NewGuid().ToString("N").Substring(0, 5);
@@ -433,13 +433,13 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 25
+        // ---------------------------------------------------------------- multi-part slots
 
         // Multi-part with 2 slots (ALVITOR signal): Iniciar gives each slot its own model from
         // ModeloEstacion (multi_slot 1 and 2); each completed M2.0 + M2.1 pair counts one piece in
         // each slot, and an edge without its partner waits for it.
         [Fact]
-        public void Job25_TwoSlotsCountOnePiecePerM20M21Pair()
+        public void TwoSlotsCountOnePiecePerM20M21Pair()
         {
             string host = NewHost();
             using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
@@ -476,7 +476,7 @@ namespace BelreVex.Tests
         // among the connected devices, so the start stops and asks for the supervisor to reopen
         // the set-up; cancelled, the station stays unprepared with the scanner box closed.
         [Fact]
-        public void Job25_SideDrivenStartNeedsTheAssignedDeviceConnected()
+        public void SideDrivenStartNeedsTheAssignedDeviceConnected()
         {
             var motivos = new List<string>();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -508,13 +508,13 @@ namespace BelreVex.Tests
             finally { timer.Stop(); }
         }
 
-        // ---------------------------------------------------------------- job 26
+        // ---------------------------------------------------------------- traceability labels
 
         // Traceability (FINES, trazabilidad=SI): the internal label PN+WO+lote+serial of
         // ProduccionZenlanix comes first and is accepted only once it passed PIN (UPDATEENS is then
         // stamped); the customer label before it is refused, after it the piece counts.
         [Fact]
-        public void Job26_InternalLabelFirstThenCustomerLabel()
+        public void InternalLabelFirstThenCustomerLabel()
         {
             string cs = ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
             Action<string, string> sql = (texto, iny) =>
@@ -557,13 +557,13 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 27
+        // ---------------------------------------------------------------- inspection and Eficiencia
 
         // Inspection mode: a defect number typed at the scanner is recorded in ProcesadaDefectos
         // under its catalogue name (a DefectoPaint row of the test's own) and counts as NG of the
         // run; Eficiencia opens TurnosGP12 in inspection and EnsambleJPH in assembly inspection.
         [Fact]
-        public void Job27_DefectNumberIsRecordedAndEficienciaOpensItsWindow()
+        public void DefectNumberIsRecordedAndEficienciaOpensItsWindow()
         {
             string defecto = "SIGT Grumo " + Guid.NewGuid().ToString("N").Substring(0, 8);
             Action<string> sql = texto =>
@@ -649,14 +649,14 @@ namespace BelreVex.Tests
             { c.Open(); cmd.Parameters.AddWithValue("@d", defecto); return Convert.ToInt32(cmd.ExecuteScalar()); }
         }
 
-        // ---------------------------------------------------------------- job 28
+        // ---------------------------------------------------------------- footer menu, Sliding and FINA
 
         // Footer menu: "FS:MENU" opens the MENU button's QR panel and "FS:MENU:CLOSE" hides it;
         // an unknown or disabled command (Resumen without inspection) opens nothing; Detalles WO
         // opens dgvWO both from its FS:MENU:DETALLESWO scan and from its row of the panel; WO
         // abiertas, Sliding and Reiniciar corrida run from their scans.
         [Fact]
-        public void Job28_FooterMenuCommandsFromScanAndPanel()
+        public void FooterMenuCommandsFromScanAndPanel()
         {
             using (var st = new Station("TAPA PRUEBA LH", s => { Program.sap = 1; Program.workOrderSiNo = "SI"; }, "BVX-TEST-01"))
             {
@@ -803,7 +803,7 @@ namespace BelreVex.Tests
         // FINA: each M2.0 pulse reserves the next cell (yellow, pending operator scan) instead of
         // counting; a scan from an unidentified scanner is refused.
         [Fact]
-        public void Job24_FinaPulsesReserveCellsAndScansNeedARole()
+        public void FinaPulsesReserveCellsAndScansNeedARole()
         {
             string host = NewHost();
             using (var plc = new StandIn("s7_plc.py", "102", "--host", host))
@@ -834,7 +834,7 @@ namespace BelreVex.Tests
         [Theory]
         [InlineData("USB\\VID_05E0&PID_1200\\QAS00001", "sin identificación")]
         [InlineData("USB\\VID_05E0&PID_1200\\OPR00001", "duplicada")]
-        public void Job24_FinaRefusesUnidentifiedScanAndDuplicateScanners(string calidad, string alerta)
+        public void FinaRefusesUnidentifiedScanAndDuplicateScanners(string calidad, string alerta)
         {
             string host = NewHost();
             using (var plc = new StandIn("s7_plc.py", "102", "--host", host))

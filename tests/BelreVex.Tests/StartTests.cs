@@ -22,7 +22,7 @@ namespace BelreVex.Tests
     /// </summary>
     public sealed class ProgramaEnCarpeta : IDisposable
     {
-        public readonly string Carpeta = Path.Combine(Path.GetTempPath(), "startjobs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public readonly string Carpeta = Path.Combine(Path.GetTempPath(), "starttests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public readonly string Plantilla;
         public readonly Arranque Primero;
         public readonly TimeSpan HastaLeerModo;
@@ -114,7 +114,7 @@ namespace BelreVex.Tests
         }
     }
 
-    // Jobs 1 (start), 2 (station set-up in Img), 3 (Login), 5 (CONFIG SCANNER) and 6 (update check)
+    // The start, the station set-up in Img, Login, CONFIG SCANNER and the update check
     // as the program runs them, against MariaDB and a respaldo.db made by the program's own start;
     // then the rules they rest on (LeerModo's normalisation, the quality-inspector prompt).
     public sealed class StartTests : IClassFixture<ProgramaEnCarpeta>, IDisposable
@@ -130,7 +130,7 @@ namespace BelreVex.Tests
         public StartTests(ProgramaEnCarpeta programa)
         {
             this.programa = programa;
-            dbPath = Path.Combine(Path.GetTempPath(), "startjobs-" + sufijo + ".db");
+            dbPath = Path.Combine(Path.GetTempPath(), "starttests-" + sufijo + ".db");
             File.Copy(programa.Plantilla, dbPath);
             Program.dbPath = dbPath;
             // Login's awaits come back on the UI thread, as under Application.Run.
@@ -146,7 +146,7 @@ namespace BelreVex.Tests
             try { File.Delete(dbPath); } catch (IOException) { }
         }
 
-        // ---- Job 1: start ----
+        // ---- start ----
 
         [Fact]
         public void StartMakesRespaldoAndShowsImgRefusesASecondInstanceThenGoesStraightToLogin()
@@ -183,7 +183,7 @@ namespace BelreVex.Tests
 
         private int Inicios() => Convert.ToInt32(Escalar(programa.Respaldo, "SELECT COUNT(*) FROM SystemEventLog WHERE Paso = 'APPLICATION_START'"));
 
-        // ---- Job 2: Img ----
+        // ---- Img ----
 
         [Fact]
         public void ImgSavesTheChosenModeAndSettingsAndLoginDispatchesOnThem()
@@ -223,7 +223,7 @@ namespace BelreVex.Tests
             }
         }
 
-        // ---- Job 3: Login ----
+        // ---- Login ----
 
         [Fact]
         public void LoginShowsTheEngineersNameAndTypeAndOpensMenuIngeniero()
@@ -338,7 +338,7 @@ namespace BelreVex.Tests
                 Assert.Equal(pide, (bool)Llamar(login, "DebePedirLoginCalidad"));
         }
 
-        // ---- Job 5: CONFIG SCANNER ----
+        // ---- CONFIG SCANNER ----
 
         [Fact]
         public void ScannerConfigStoresTypedDeviceIdsAndTheNextStartReadsThemBack()
@@ -380,7 +380,7 @@ namespace BelreVex.Tests
                     frm.Controls.OfType<ComboBox>().OrderBy(c => c.Top).Select(c => c.Text));
         }
 
-        // ---- Job 6: update check ----
+        // ---- update check ----
 
         [Fact]
         public void NotNetworkDeployedTheRefreshIconSaysSoAndLoginStaysUsable()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Job 11 (ConfigVision): ROI and sub-ROIs saved per part number and resolution in MySQL.
+    // ConfigVision: ROI and sub-ROIs saved per part number and resolution in MySQL.
     public class VisionStoreTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BelreVex.Tests
 {
-    // Job 16 (FrmVisionProduccion): the cycle's verdict is QualaZaProduccion.Analizar on the captured
+    // FrmVisionProduccion: the cycle's verdict is QualaZaProduccion.Analizar on the captured
     // frames against the model's master ROI pictures (ConfigVision) and its Lab colour profile.
     public class VisionTests
     {
@@ -147,7 +147,7 @@ namespace BelreVex.Tests
             Assert.Equal(ok, r.OK);
         }
 
-        // Job 17 (FrmCalibracionROI): the station camera (here the stand-in camera serving a picture)
+        // FrmCalibracionROI: the station camera (here the stand-in camera serving a picture)
         // is shown live, and the rectangle dragged over it is cut from the real frame.
         [Fact]
         public void CalibracionMuestraLaCamaraYRecortaElRoiDelFrame()

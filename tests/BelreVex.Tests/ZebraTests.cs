@@ -60,7 +60,7 @@ namespace BelreVex.Tests
         }
     }
 
-    // Job 38 (Zebra ribbon monitor): ZebraStatusProvider reads ~HS / getvar of the printer at
+    // The Zebra ribbon monitor: ZebraStatusProvider reads ~HS / getvar of the printer at
     // zebra_monitor_ip; ribbon changes go to ZebraRibbonCambios in MySQL, or SQLite when MySQL is down.
     public class ZebraTests : IClassFixture<ZebraStandIn>
     {
