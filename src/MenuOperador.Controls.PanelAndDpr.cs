@@ -463,12 +463,12 @@ namespace BelreVex
             // The first call passes a null buffer, so it only writes the required size into
             // dwSize. The second call fills the buffer, and its result must equal that size or the
             // method falls through to IntPtr.Zero.
-            GetRawInputData(lParam, 0x10000003, IntPtr.Zero, ref dwSize, Marshal.SizeOf(typeof(RAWINPUTHEADER)));
+            GetRawInputData(lParam, RID_INPUT, IntPtr.Zero, ref dwSize, Marshal.SizeOf(typeof(RAWINPUTHEADER)));
 
             IntPtr buffer = Marshal.AllocHGlobal((int)dwSize);
             try
             {
-                if (GetRawInputData(lParam, 0x10000003, buffer, ref dwSize, Marshal.SizeOf(typeof(RAWINPUTHEADER))) == dwSize)
+                if (GetRawInputData(lParam, RID_INPUT, buffer, ref dwSize, Marshal.SizeOf(typeof(RAWINPUTHEADER))) == dwSize)
                 {
                     RAWINPUT raw = Marshal.PtrToStructure<RAWINPUT>(buffer);
                     return raw.header.hDevice;
@@ -492,7 +492,7 @@ namespace BelreVex
             System.Text.StringBuilder deviceName = new System.Text.StringBuilder(256);
             size = (uint)deviceName.Capacity;
 
-            GetRawInputDeviceInfo(deviceHandle, 0x20000007, deviceName, ref size);
+            GetRawInputDeviceInfo(deviceHandle, RIDI_DEVICENAME, deviceName, ref size);
             return deviceName.ToString();
         }
         private string GetSerialFromDevicePath(string devicePath)

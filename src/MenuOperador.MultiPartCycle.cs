@@ -771,8 +771,8 @@ namespace BelreVex
                                 if (!plcConnected)
                                 {
                                     bool normalTcp = IsS7NormalSignalMode();
-                                    int reconnectIntervalMs = normalTcp ? 750 : S7ReconexionPredeterminadaMs;
-                                    int tcpTimeoutMs = normalTcp ? 750 : 2000;
+                                    int reconnectIntervalMs = normalTcp ? S7ReconexionNormalMs : S7ReconexionPredeterminadaMs;
+                                    int tcpTimeoutMs = normalTcp ? S7TimeoutNormalMs : S7TimeoutPredeterminadoMs;
                                     // Reconnects are throttled to at most one every 750 ms in
                                     // normal mode, otherwise one per S7ReconexionPredeterminadaMs.
                                     if ((DateTime.Now - ultimoIntentoConexion).TotalMilliseconds < reconnectIntervalMs) return;

@@ -285,7 +285,7 @@ namespace BelreVex
                 catch { }
 
                 tcp = new TcpClient();
-                await tcp.ConnectAsync(Program.iptcp, 502);
+                await tcp.ConnectAsync(Program.iptcp, PLC_PORT);
                 master = Modbus.Device.ModbusIpMaster.CreateIp(tcp);
                 master.Transport.ReadTimeout = 1000;
                 master.Transport.WriteTimeout = 1000;
@@ -312,7 +312,7 @@ namespace BelreVex
             if (master == null) return;
 
             // Leer registro holding 10
-            ushort[] regs = master.ReadHoldingRegisters(UNIT_ID, 10, 1);
+            ushort[] regs = master.ReadHoldingRegisters(UNIT_ID, REG_INPUT_STATUS, 1);
 
             // Extraer los bits que te interesan
             bool x0 = (regs[0] & (1 << 0)) != 0;
@@ -347,7 +347,7 @@ namespace BelreVex
                 senalesOkModbusDouble.Dequeue();
             }
 
-            if (senalesOkModbusDouble.Count >= 2)
+            if (senalesOkModbusDouble.Count >= MaximoOkModbusDoubleEnVentana)
             {
                 DateTime liberaEn = senalesOkModbusDouble.Peek().Add(VentanaOkModbusDouble);
                 int segundos = Math.Max(1, (int)Math.Ceiling((liberaEn - ahora).TotalSeconds));
@@ -357,7 +357,7 @@ namespace BelreVex
             }
 
             senalesOkModbusDouble.Enqueue(ahora);
-            Console.WriteLine($"[PLC MODBUS DOUBLE] Cupo OK {senalesOkModbusDouble.Count}/{2} reservado.");
+            Console.WriteLine($"[PLC MODBUS DOUBLE] Cupo OK {senalesOkModbusDouble.Count}/{MaximoOkModbusDoubleEnVentana} reservado.");
             return true;
         }
 
@@ -413,7 +413,7 @@ namespace BelreVex
                                         tcpModbusDouble = new System.Net.Sockets.TcpClient();
 
                                         // CONECTAR USANDO ASYNC NUEVO PLC DOUBLE
-                                        await tcpModbusDouble.ConnectAsync(Program.iptcp, 502);
+                                        await tcpModbusDouble.ConnectAsync(Program.iptcp, PLC_PORT_DOUBLE);
 
                                         // CREAR MASTER NUEVO PLC DOUBLE
                                         masterModbusDouble = Modbus.Device.ModbusIpMaster.CreateIp(tcpModbusDouble);
@@ -468,7 +468,7 @@ namespace BelreVex
 
             try
             {
-                ushort[] regs = masterModbusDouble.ReadHoldingRegisters(UNIT_ID_DOUBLE, 10, 1);
+                ushort[] regs = masterModbusDouble.ReadHoldingRegisters(UNIT_ID_DOUBLE, REG_INPUT_STATUS_DOUBLE, 1);
                 x0 = (regs[0] & (1 << 0)) != 0;
                 x1 = (regs[0] & (1 << 1)) != 0;
             }
@@ -602,7 +602,7 @@ namespace BelreVex
             try
             {
                 // Leer bobina 2049 (validación)
-                bool[] resultDif = masterDif.ReadCoils(1, 2049, 1);
+                bool[] resultDif = masterDif.ReadCoils(UNIT_ID_DIF, MDifAddress0, 1);
                 m = resultDif[0];
             }
             catch
@@ -853,12 +853,12 @@ namespace BelreVex
 
                 // The deadline is recorded before the wait, so TryClearPendingReadQrM28M20 cannot
                 // end the pulse early while the 2 s delay is running.
-                _readQrM28M20ClearAfterUtc = DateTime.UtcNow.AddMilliseconds(2000);
+                _readQrM28M20ClearAfterUtc = DateTime.UtcNow.AddMilliseconds(ReadQrM28OkPulseMilliseconds);
                 _readQrM28M20ClearPending = true;
                 Console.WriteLine("[READQRM28] M2.0=1; pulso OK iniciado.");
                 try
                 {
-                    await Task.Delay(2000);
+                    await Task.Delay(ReadQrM28OkPulseMilliseconds);
                 }
                 finally
                 {

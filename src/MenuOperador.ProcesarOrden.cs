@@ -406,7 +406,7 @@ namespace BelreVex
                     Console.WriteLine($"Componente: {componente}, Descripción: {descripcion}, " +
                                       $"En Stock: {cantidadDisponible}");
 
-                    if (cajasPosiblesEstimadas <= 5)
+                    if (cajasPosiblesEstimadas <= LowMaterialBoxesThreshold)
                     {
 
                         Console.WriteLine("ENTRO CAJAS POSIBLES ");

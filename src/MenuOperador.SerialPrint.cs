@@ -837,7 +837,7 @@ namespace BelreVex
                     // Triggers are at least 15 seconds apart. The timestamp is set here, before
                     // the UI handles the signal, so a second trigger within 15 s is refused even
                     // if that print fails.
-                    if (comandoRecibido && segundosDesdeUltimaImpresion >= 15)
+                    if (comandoRecibido && segundosDesdeUltimaImpresion >= SerialCooldownSeconds)
                     {
                         ultimaImpresion = DateTime.Now;
                         Console.WriteLine(ultimaImpresion);
@@ -850,7 +850,7 @@ namespace BelreVex
                     {
                         // Computed on this thread and captured. A trigger 10 s after the last one
                         // reports 5 s left.
-                        double remainingSeconds = 15 - segundosDesdeUltimaImpresion;
+                        double remainingSeconds = SerialCooldownSeconds - segundosDesdeUltimaImpresion;
                         this.BeginInvoke(new MethodInvoker(() =>
                         {
                             ShowSerialCooldownWarning(remainingSeconds);

@@ -220,7 +220,7 @@ namespace BelreVex.UI
             RectangleF rightRect = new RectangleF(track.X + (third * 2), track.Y, third, track.Height);
 
             // Indicadores de color para que el operador identifique cada métrica
-            using (Font fs = CreateResponsiveFont(track.Height, BASE_SIDE_FONT, 9f, 15f))
+            using (Font fs = CreateResponsiveFont(track.Height, BASE_SIDE_FONT, BASE_SIDE_FONT, 15f))
             using (Font fc = CreateResponsiveFont(track.Height, BASE_CENTER_FONT, BASE_CENTER_FONT, 18f))
             using (Brush shadow = new SolidBrush(SHADOW))
             using (Brush txt = new SolidBrush(TEXTW))

@@ -19,7 +19,7 @@ namespace BelreVex.Vision
         /// Frames are queued at most once every 1/15 s; JPEGs arriving faster than that are dropped
         /// in QueueLatestJpeg rather than decoded.
         /// </summary>
-        private static readonly long MinQueueTicks = Stopwatch.Frequency / 15;
+        private static readonly long MinQueueTicks = Stopwatch.Frequency / TargetPreviewFps;
         /// <summary>
         /// A frame buffer growing past 24 MiB without an end marker is treated as corrupt and
         /// discarded, so a lost end marker cannot grow memory without bound.
