@@ -10,9 +10,7 @@ namespace BelreVex {
         public static MySqlConnection ObtenerConexion()
         {
             string conexion = ConfigurationManager.ConnectionStrings["MySQLConnection"].ConnectionString;
-            MySqlConnection Conectar = new MySqlConnection(conexion);
-
-            return Conectar;
+            return new MySqlConnection(conexion);
         }
 
     }

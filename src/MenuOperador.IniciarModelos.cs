@@ -528,7 +528,7 @@ namespace BelreVex
                                 $"RAN: {ran}\r\n" +
                                 $"CAJA NUMERO: {lastBox}";
 
-                            using (var inputForm = new Input("Trazabilidad", mensajeCajaAnterior, dtWorkOrder, (int)1))
+                            using (var inputForm = new Input("Trazabilidad", mensajeCajaAnterior, dtWorkOrder, 1))
                             {
                                 if (inputForm.ShowDialog() == DialogResult.OK)
                                 {

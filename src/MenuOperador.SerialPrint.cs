@@ -243,8 +243,7 @@ namespace BelreVex
                         if (startIndex >= 0)
                         {
                             int endIndex = name.IndexOf(")", startIndex);
-                            string comPort = name.Substring(startIndex + 1, endIndex - startIndex - 1); // Extraer "COM3"
-                            return comPort; // Retorna el puerto ("COM3", "COM4", etc.)
+                            return name.Substring(startIndex + 1, endIndex - startIndex - 1); // Retorna el puerto ("COM3", "COM4", etc.)
                         }
                     }
                 }

@@ -1065,8 +1065,7 @@ namespace BelreVex
                             int comPortEndIndex = deviceName.IndexOf(")", comPortStartIndex);
                             // Assumes a ")" follows "(COM". If it is missing, IndexOf returns -1
                             // and Substring throws.
-                            string portName = deviceName.Substring(comPortStartIndex + 1, comPortEndIndex - comPortStartIndex - 1);
-                            return portName;
+                            return deviceName.Substring(comPortStartIndex + 1, comPortEndIndex - comPortStartIndex - 1);
                         }
                     }
                 }

@@ -909,9 +909,7 @@ namespace BelreVex
    
 
             // Actualizar en SQL Server
-            bool actualizadoSQL = await ActualizarWorkOrderSQLAsync(workOrder);
-
-            return actualizadoSQL;
+            return await ActualizarWorkOrderSQLAsync(workOrder);
         }
 
 

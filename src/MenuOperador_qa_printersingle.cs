@@ -302,9 +302,7 @@ namespace BelreVex
 
         public static async Task<bool> ActualizarWorkOrderAsync(string workOrder)
         {
-            bool actualizadoSQL = await ActualizarWorkOrderSQLAsync(workOrder);
-
-            return actualizadoSQL;
+            return await ActualizarWorkOrderSQLAsync(workOrder);
         }
 
         /// <summary>

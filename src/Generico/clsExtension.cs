@@ -32,9 +32,7 @@ namespace Generico
                 var ser = new XmlSerializer(typeof(T));
                 TextReader reader = new StringReader(stringXML);
 
-                var obj = ser.Deserialize(reader) as T;
-
-                return obj;
+                return ser.Deserialize(reader) as T;
             }
             catch (Exception ex)
             {

@@ -342,7 +342,7 @@ namespace BelreVex.Operador
             int cross95Index = -1; // X (categoría) donde se cruza 95%
 
             // iterar SOLO defectos NG auténticos 
-            int endExclusive = (int)(bars.Points.Count - ((okCount > 0) ? 1 : 0));
+            int endExclusive = bars.Points.Count - ((okCount > 0) ? 1 : 0);
             // With no real NG the division above would be by zero, so the cumulative line is left
             // empty but still added to keep the legend entry.
             if (registrosRealesNG > 0 && endExclusive > 0)

@@ -2755,9 +2755,7 @@ VALUES
             int anioCorrespondiente = fecha.Year;
             string anioCodificado = ObtenerCodigoAnio(anioCorrespondiente);
 
-            string resultadoCodificado = anioCodificado + mesCodificado + diaCodificado;
-
-            return resultadoCodificado;
+            return anioCodificado + mesCodificado + diaCodificado;
         }
 
         private static string ObtenerCodigoDia(int dia)

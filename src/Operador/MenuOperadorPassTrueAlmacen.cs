@@ -922,8 +922,8 @@ namespace BelreVex.Operador
                
                 if (snp % i == 0)
                 {
-                    int f = (int)i;
-                    int c = (int)snp / i;
+                    int f = i;
+                    int c = snp / i;
 
                     // Priorizar la mejor distribución con menos diferencia entre filas y columnas
                     if (c >= f)
@@ -1847,9 +1847,7 @@ SELECT EXISTS(
             string anioCodigo = ObtenerCodigoAnio(anio);     // "H" para 2024, etc.
 
             // Resultado final
-            string resultado = anioCodigo + mesCodigo + diaCodigo;
-
-            return resultado;
+            return anioCodigo + mesCodigo + diaCodigo;
 
         }
         /// <summary>

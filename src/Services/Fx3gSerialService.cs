@@ -112,8 +112,7 @@ namespace BelreVex.Services
                 // Windows Management can be temporarily unavailable while the machine is starting.
             }
 
-            IReadOnlyList<string> result = ports.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
-            return result;
+            return ports.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public void Start()

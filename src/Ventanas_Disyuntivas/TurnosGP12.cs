@@ -327,7 +327,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                     {
                         BackColor = Color.FromArgb(50, Color.LightBlue),
                         IntervalType = DateTimeIntervalType.Hours,
-                        IntervalOffset = ((DateTime)inicioDia.AddHours(8)).ToOADate(),
+                        IntervalOffset = inicioDia.AddHours(8).ToOADate(),
                         StripWidth = 7.5,
                         Text = "Turno 2",
                         TextAlignment = StringAlignment.Near,
@@ -338,7 +338,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                     {
                         BackColor = Color.FromArgb(50, Color.LightPink),
                         IntervalType = DateTimeIntervalType.Hours,
-                        IntervalOffset = ((DateTime)inicioDia.AddHours(15.5)).ToOADate(),
+                        IntervalOffset = inicioDia.AddHours(15.5).ToOADate(),
                         StripWidth = 8.5,
                         Text = "Turno 3",
                         TextAlignment = StringAlignment.Near,

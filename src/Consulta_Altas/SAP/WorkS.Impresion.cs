@@ -462,7 +462,7 @@ namespace BelreVex.Consulta_Altas.SAP
             PO = dtWorkOrder.Rows[0]["U_PO"].ToString();
             PO_LINE = dtWorkOrder.Rows[0]["U_PO_Line"].ToString();
             // 1) Limpia el string (por si trae “a. m.” / “p. m.” en vez de AM/PM)
-            var txt = Ship.ToString().Trim().ToLower();
+            var txt = Ship.Trim().ToLower();
             txt = txt.Replace("a. m.", "AM").Replace("p. m.", "PM");
 
             // 2) Formatos típicos de Excel/SAP en MX

@@ -449,7 +449,7 @@ namespace BelreVex.Consulta_Altas.SAP
                 string lote_zenlanix = string.Empty;
                 string serialnumber = "";
                 // Normalizar la fecha recibida
-                string cleanedDate = shipping_date.ToString().Trim().ToLower();
+                string cleanedDate = shipping_date.Trim().ToLower();
                 // The text is lower-cased first, so "a. m."/"p. m." match in any case before they
                 // become the AM/PM tokens that "tt" parses under es-MX. An unparseable SHIPDATE
                 // throws, and the outer catch returns false with nothing inserted.
@@ -469,8 +469,7 @@ namespace BelreVex.Consulta_Altas.SAP
                 if (modo == "VENTILAS" || modo == "FRONTIER")
                     registro = "!GP?E";
                 else registro = "!CKSTR?V40131";
-                string prueba2 = workOrder.ToString().Trim();
-                string lastLoteZenlanix = prueba2;
+                string lastLoteZenlanix = workOrder;
                 string unit_of_measure = "KM";
                 string location = "WH";
                 string LOTSERIAL = "";
@@ -492,14 +491,14 @@ namespace BelreVex.Consulta_Altas.SAP
                 }
                 else
                     LOTSERIAL = registro.PadRight(17, ' ')
-                          + prueba2.PadRight(25, ' ')
+                          + workOrder.PadRight(25, ' ')
                           + unit_of_measure.PadRight(10, ' ')
                           + location.PadRight(10, ' ')
                           + fechaCortaEscaneo
-                          + "P" + numberPart.ToString().PadRight(24, ' ')
-                          + "Q" + snps.ToString().PadLeft(9, '0')
-                          + po.ToString().Trim() + po_line.ToString().Trim()
-                          + "A" + RAN.ToString().PadRight(14, ' ');
+                          + "P" + numberPart.PadRight(24, ' ')
+                          + "Q" + snps.PadLeft(9, '0')
+                          + po.Trim() + po_line.Trim()
+                          + "A" + RAN.PadRight(14, ' ');
 
                     Console.WriteLine("PASANDO EL QUANTITY");
                     Console.WriteLine("ULTIMO LASTLOTEZENLANIX      " + lote_zenlanix);
@@ -524,9 +523,9 @@ namespace BelreVex.Consulta_Altas.SAP
                         + numberPart.PadRight(25, ' ')
                         + "1433500".PadRight(20, ' ')
                         + fechaActual2.PadRight(10, ' ')
-                        + prueba2.PadRight(12, ' ')
-                        + "Q" + snps.ToString().PadLeft(9, '0')
-                        + "A" + RAN.ToString().PadRight(14, ' ')
+                        + workOrder.PadRight(12, ' ')
+                        + "Q" + snps.PadLeft(9, '0')
+                        + "A" + RAN.PadRight(14, ' ')
                         + qr_po_line.PadRight(19, ' ');
 
                     string reg2 = "!END?";
@@ -579,11 +578,11 @@ namespace BelreVex.Consulta_Altas.SAP
 
                     // Each piece gets a lote of the form WO-box-position. For example, WO123-7-4
                     // is position 4 in box 7.
-                    lastLoteZenlanix = $"{prueba2}-{idpiece}-{idPiece}";
+                    lastLoteZenlanix = $"{workOrder}-{idpiece}-{idPiece}";
                     
                     var rowParams = new Dictionary<string, object>
                     {
-                        ["@work_order"] = prueba2,
+                        ["@work_order"] = workOrder,
                         ["@number_part"] = numberPart,
                         ["@description"] = description,
                         ["@ran"] = RAN,
@@ -811,8 +810,7 @@ namespace BelreVex.Consulta_Altas.SAP
             string anioCodigo = ObtenerCodigoAnio(anio);
 
             // === Concatenar todo ===
-            string resultado =  anioCodigo+ mesCodigo + diaCodigo;
-            return resultado;
+            return anioCodigo+ mesCodigo + diaCodigo;
         }
 
         private static string ObtenerCodigoDia(int dia)
