@@ -1044,8 +1044,8 @@ namespace BelreVex {
                     return;
                 }
             }
-            FrmVisionProduccion prueba = new FrmVisionProduccion();
-            prueba.Show();
+            FrmVisionProduccion formVision = new FrmVisionProduccion();
+            formVision.Show();
         }
 
         private void btnCalibrarROI_Click(object sender, EventArgs e) {

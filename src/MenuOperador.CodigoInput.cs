@@ -440,10 +440,10 @@ namespace BelreVex
                     }
                     // All '$' characters are stripped so that "MODEL$" can be compared with
                     // Program.modelo.
-                    string modlatex = txtCodigo.Text;
-                    if (modlatex.Contains("$"))
+                    string modeloEscaneado = txtCodigo.Text;
+                    if (modeloEscaneado.Contains("$"))
                     {
-                        modlatex = modlatex.Replace("$", "");
+                        modeloEscaneado = modeloEscaneado.Replace("$", "");
                     }
 
                     // This is the manual single-label print path. It fires on "MODEL$" when
@@ -452,7 +452,7 @@ namespace BelreVex
                     // fires when PLC/COM input is configured. ban is set back to true at each
                     // registration.
                     if (((((txtCodigo.Text.EndsWith("$") && Program.labelsingle == "SI") &&
-                          string.Equals(Program.modelo, modlatex, StringComparison.OrdinalIgnoreCase))
+                          string.Equals(Program.modelo, modeloEscaneado, StringComparison.OrdinalIgnoreCase))
                          && Program.unoporunosinqr == "NO") || (ban == true && Program.unoporuno == 1)
                         ) && !HasAutomaticInputConfigured())
                     {

@@ -464,7 +464,7 @@ namespace BelreVex
                                 }
                             }
                         }
-                        int dore = fgCantPlan / Program.snp;
+                        int cajasPlan = fgCantPlan / Program.snp;
                         // Obtenemos WO y Parte directamente del DataRow
                         if (dtWorkOrder == null || dtWorkOrder.Rows.Count == 0)
                         {
@@ -601,7 +601,7 @@ namespace BelreVex
                         Program.box = nextBox;
                         Console.WriteLine($"[DEBUG] nextBox = {nextBox}");
 
-                        label16.Text = $"{dore}";
+                        label16.Text = $"{cajasPlan}";
                         label15.Text = "Total:";
                         label18.Text = $"{nextBox}";
                         AplicarLayoutInfoOls();

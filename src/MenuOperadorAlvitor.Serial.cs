@@ -19,8 +19,8 @@ namespace BelreVex
         private void toolStripButton1_Click(object sender, EventArgs e)
         {
 
-            ModeloCambio anp = new ModeloCambio("Nomina de Supervisor para imprimir WorkOrder", 0);
-            anp.ShowDialog();
+            ModeloCambio autorizacion = new ModeloCambio("Nomina de Supervisor para imprimir WorkOrder", 0);
+            autorizacion.ShowDialog();
             // Program.cambio is set to "SI" by the ModeloCambio dialog once a supervisor ID is
             // accepted; any other value stops here.
             if (Program.cambio == "SI")
@@ -54,8 +54,8 @@ namespace BelreVex
                 // work-order print for the LH work-order table.
                 if (Program.olsdos == 1)
                 {
-                    imprerealese Sanp = new imprerealese("", 0);
-                    Sanp.ShowDialog();
+                    imprerealese reimpresion = new imprerealese("", 0);
+                    reimpresion.ShowDialog();
                 }
                 else
                 {
@@ -70,8 +70,8 @@ namespace BelreVex
 
         private void toolStripButton2_Click(object sender, EventArgs e)
         {
-            ModeloCambio anp = new ModeloCambio("Nomina de Supervisor para imprimir WorkOrder", 0);
-            anp.ShowDialog();
+            ModeloCambio autorizacion = new ModeloCambio("Nomina de Supervisor para imprimir WorkOrder", 0);
+            autorizacion.ShowDialog();
             if (Program.cambio == "SI")
             {
 
@@ -99,8 +99,8 @@ namespace BelreVex
 
                 if (Program.olsdos == 1)
                 {
-                    imprerealese Sanp = new imprerealese("", 0);
-                    Sanp.ShowDialog();
+                    imprerealese reimpresion = new imprerealese("", 0);
+                    reimpresion.ShowDialog();
                 }
                 else
                 {
@@ -297,8 +297,8 @@ namespace BelreVex
 
         private void imp_Click(object sender, EventArgs e)
         {
-            ModeloCambio anp = new ModeloCambio("No de Nomina de supervisor para cerrar", 0);
-            anp.ShowDialog();
+            ModeloCambio autorizacion = new ModeloCambio("No de Nomina de supervisor para cerrar", 0);
+            autorizacion.ShowDialog();
 
             // Program.cambio is reset after printing so a later action has to ask for the
             // supervisor ID again.

@@ -14,7 +14,7 @@ namespace BelreVex
     /// </summary>
     public class cancelarmo : Form
     {
-        public string a1;
+        public string tipoUsuario;
         ToolStrip tlstrpFooter;
         ToolStripSeparator toolStripSeparator1;
         ToolStripSeparator toolStripSeparator3;
@@ -65,17 +65,17 @@ namespace BelreVex
                     // The raw text is used; no "$*" suffix is stripped or required.
                     Usuarios.Nomina = tbNomina.Text;
                     // aqui se busca
-                    List<Usuarios.Us> prueba = new List<Usuarios.Us>();
-                    prueba = ConsultaUsuarios.buscar(Usuarios.Nomina);
-                    // a1 takes the tipoUsuario of the last row returned.
-                    foreach (Usuarios.Us i in prueba)
+                    List<Usuarios.Us> usuarios = new List<Usuarios.Us>();
+                    usuarios = ConsultaUsuarios.buscar(Usuarios.Nomina);
+                    // tipoUsuario takes the user type of the last row returned.
+                    foreach (Usuarios.Us i in usuarios)
                     {
-                        this.a1 = i.tipoUsuario;
+                        this.tipoUsuario = i.tipoUsuario;
 
                     }
 
 
-                    if (ConsultaUsuarios.Existe(Usuarios.Nomina) && a1 == "Ingeniero")
+                    if (ConsultaUsuarios.Existe(Usuarios.Nomina) && tipoUsuario == "Ingeniero")
                     {
                         // Set before Close so FormClosing does not cancel it.
                         Program.cancelar = "SI";

@@ -113,10 +113,10 @@ namespace BelreVex.Ingeniero
 
         private void btnCancelar_Click(object sender, EventArgs e)
         {
-            Process[] p5 = Process.GetProcesses();
-            foreach (Process p6 in p5)
+            Process[] procesos = Process.GetProcesses();
+            foreach (Process proceso in procesos)
             {
-                p6.Close();
+                proceso.Close();
             }
             this.Close();
         }

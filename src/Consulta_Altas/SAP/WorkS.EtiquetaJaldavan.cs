@@ -105,11 +105,11 @@ namespace BelreVex.Consulta_Altas.SAP
                     TopMost = true
                 };
 
-                var ugr = Screen.FromControl(mainForm).WorkingArea;
+                var areaTrabajo = Screen.FromControl(mainForm).WorkingArea;
                 // Example: a 1920-wide working area gives 1840, capped to 1680. A 1366-wide area
                 // gives 1286, raised to 1300. A height of 1040 gives 920, capped to 700.
-                int width = hayReleases ? Math.Min(1680, Math.Max(1300, ugr.Width - 80)) : 1100;
-                int height = hayReleases ? Math.Min(700, Math.Max(560, ugr.Height - 120)) : 300;
+                int width = hayReleases ? Math.Min(1680, Math.Max(1300, areaTrabajo.Width - 80)) : 1100;
+                int height = hayReleases ? Math.Min(700, Math.Max(560, areaTrabajo.Height - 120)) : 300;
 
                 // The white form is 10 px larger and both forms are centred, which leaves a 5 px
                 // white frame around the dark one.

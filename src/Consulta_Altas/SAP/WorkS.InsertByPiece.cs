@@ -507,7 +507,7 @@ namespace BelreVex.Consulta_Altas.SAP
                     string fromdock = new string(' ', 100);
 
                     // 3.2) Construir el serialnumber
-                    string MoXbox = idpiece.ToString("D3");
+                    string boxSegment = idpiece.ToString("D3");
                     string qr_po_line = "";
 
 
@@ -516,8 +516,8 @@ namespace BelreVex.Consulta_Altas.SAP
                     // In this layout the serial is a fixed prefix plus the box (box 7 gives
                     // "1433500007"). PO, line, date code and box go into the separate QR segment.
                     string serialsNN = po + po_line + fechajuliana;
-                    serialnumber = "1433500" + MoXbox;
-                    qr_po_line = serialsNN + MoXbox;
+                    serialnumber = "1433500" + boxSegment;
+                    qr_po_line = serialsNN + boxSegment;
 
                     LOTSERIAL += serialnumber.PadRight(10, ' ')
                         + numberPart.PadRight(25, ' ')
@@ -553,7 +553,7 @@ namespace BelreVex.Consulta_Altas.SAP
                     var sn = po + po_line + fechajuliana;
                     // In the non-VENTILAS layout the serial is PO + line + date code + box, and it
                     // is the same for every piece in the box.
-                    serialnumber = sn + MoXbox;
+                    serialnumber = sn + boxSegment;
                     LOTSERIAL += "S" + serialnumber
                        .PadRight(16, ' ')
                        + fechaActual2
