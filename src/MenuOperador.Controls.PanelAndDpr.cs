@@ -340,9 +340,9 @@ namespace BelreVex
             // Icono de lista desplegable
             Point[] arrow = new Point[]
             {
-        new Point(e.Bounds.Right - SerialCooldownSeconds, e.Bounds.Top + 5),
+        new Point(e.Bounds.Right - 15, e.Bounds.Top + 5),
         new Point(e.Bounds.Right - 10, e.Bounds.Top + 5),
-        new Point(e.Bounds.Right - QrScrollBarWidth, e.Bounds.Top + 8)
+        new Point(e.Bounds.Right - 12, e.Bounds.Top + 8)
             };
             e.Graphics.FillPolygon(Brushes.White, arrow);
         }

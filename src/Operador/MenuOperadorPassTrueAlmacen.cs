@@ -290,7 +290,7 @@ namespace BelreVex.Operador
             Panel panelContenedor = new Panel
             {
                 Dock = DockStyle.Fill,
-                BackColor = Color.FromArgb(SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS), // 🔹 Gris oscuro profesional
+                BackColor = Color.FromArgb(60, 60, 60), // 🔹 Gris oscuro profesional
                 Padding = new Padding(5),
                 AutoScroll = (filasReq > formHeight / btnHeight)
             };
@@ -1121,9 +1121,7 @@ namespace BelreVex.Operador
 
                         // Glow externo (panel flotante con borde suave)
                         RectangleF glowRect = RectangleF.Inflate(r, 3, 3);
-                        // SCAN_TIMEOUT_MS (60) is used here only as an alpha value for a faint
-                        // outer glow.
-                        using (SolidBrush glowFill = new SolidBrush(Color.FromArgb(SCAN_TIMEOUT_MS, glowColor)))
+                        using (SolidBrush glowFill = new SolidBrush(Color.FromArgb(60, glowColor)))
                         {
                             using (GraphicsPath path = new GraphicsPath())
                             {
@@ -1934,7 +1932,7 @@ SELECT EXISTS(
             // 
             toolStripSeparator1.AutoSize = false;
             toolStripSeparator1.Name = "toolStripSeparator1";
-            toolStripSeparator1.Size = new System.Drawing.Size(SCAN_TIMEOUT_MS, 85);
+            toolStripSeparator1.Size = new System.Drawing.Size(60, 85);
             // 
             // btnIniciar
             // 
@@ -2076,7 +2074,7 @@ SELECT EXISTS(
             // label2
             // 
             label2.AutoSize = true;
-            label2.BackColor = System.Drawing.Color.FromArgb(SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS);
+            label2.BackColor = System.Drawing.Color.FromArgb(60, 60, 60);
             label2.Font = new System.Drawing.Font("Microsoft Sans Serif", 36F);
             label2.ForeColor = System.Drawing.SystemColors.Control;
             label2.Location = new System.Drawing.Point(714, 328);
@@ -2088,7 +2086,7 @@ SELECT EXISTS(
             // label3
             // 
             label3.AutoSize = true;
-            label3.BackColor = System.Drawing.Color.FromArgb(SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS);
+            label3.BackColor = System.Drawing.Color.FromArgb(60, 60, 60);
             label3.Font = new System.Drawing.Font("Microsoft Sans Serif", 36F);
             label3.ForeColor = System.Drawing.SystemColors.Control;
             label3.Location = new System.Drawing.Point(1304, 314);
@@ -2153,7 +2151,7 @@ SELECT EXISTS(
             // 
             AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            BackColor = System.Drawing.Color.FromArgb(SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS, SCAN_TIMEOUT_MS);
+            BackColor = System.Drawing.Color.FromArgb(60, 60, 60);
             ClientSize = new System.Drawing.Size(1924, 1061);
             ControlBox = false;
             Controls.Add(lblAvisoModelo);
