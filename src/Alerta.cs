@@ -23,7 +23,7 @@ namespace BelreVex
             // Replaces the designer's 10000 ms, giving a visible pulse rate of about 2.4 toggles
             // per second.
             timer1.Interval = 420;
-            this.FormClosing += new FormClosingEventHandler(Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(Alerta_FormClosing);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace BelreVex
         /// Closing is cancelled unless the global Program.alerta is "SI" or this window accepted a
         /// PLC authorization, so this.Close() and Alt+F4 both stay blocked until then.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void Alerta_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (Program.alerta == "SI" || AutorizacionAlarmaAceptada)
             {
@@ -148,7 +148,7 @@ namespace BelreVex
                                 tbNomina.Focus();
                                 return;
                             }
-                            // Must be set before Close(): Form1_FormClosing reads it and would
+                            // Must be set before Close(): Alerta_FormClosing reads it and would
                             // otherwise cancel the close. In this path Program.alerta is not
                             // touched.
                             AutorizacionAlarmaAceptada = true;

@@ -21,7 +21,7 @@ namespace BelreVex
                 "Debe escanear la etiqueta requerida antes de continuar con la producción.");
             // Overrides the designer's 1000 ms so the pulse matches Alerta.
             timer1.Interval = 420;
-            this.FormClosing += new FormClosingEventHandler(Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(Alerta2_FormClosing);
         }
 
         public string nombre;
@@ -43,7 +43,7 @@ namespace BelreVex
         /// Only the global Program.alerta == "SI" lets this window close. That flag is shared with
         /// Alerta.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void Alerta2_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (Program.alerta == "SI")
             {
@@ -77,7 +77,7 @@ namespace BelreVex
 
                     if (ConsultaUsuarios.Existe(Usuarios.Nomina) && tipo == "Ingeniero")
                     {
-                        // Must be set before Close(), or Form1_FormClosing cancels the close.
+                        // Must be set before Close(), or Alerta2_FormClosing cancels the close.
                         Program.alerta = "SI";
                         this.Close();
                     }

@@ -95,7 +95,7 @@ namespace BelreVex
 
 
             this.Text = title;
-            FormClosing += Form1_FormClosing;
+            FormClosing += Input_FormClosing;
             // In SAP sin-backflush mode outside OLSDOS, any prompt that asks for a WORK ORDER is
             // replaced, because that flow scans the box QR instead.
             lblPrompt.Text = Program.sap == 1
@@ -763,7 +763,7 @@ namespace BelreVex
         /// OK. Every other close is cancelled and DialogResult is cleared so no result leaks to the
         /// caller.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void Input_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (_finalQrMode)
             {

@@ -222,7 +222,7 @@ public partial class MenuOperador : BelreVex.Classes_Modelo_labels.BaseScaledFor
             snp_ele.DrawMode = DrawMode.OwnerDrawFixed;
             snp_ele.DrawItem += CustomDrawComboBox;
 
-            FormClosing += Form1_FormClosing;
+            FormClosing += MenuOperador_FormClosing;
             FormClosed += (s, e) =>
             {
                 // On close, the profile is reset and the FINA, M28, FX3G and Zebra integrations

@@ -582,7 +582,7 @@ namespace BelreVex
 			if (_toolStripBlocker == null) return;
 			_toolStripBlocker.Visible = false; // El bloqueador nunca se muestra
 		}
-		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+		private void MenuOperador_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			// This runs on every close attempt, including ones cancelled below.
 			ForceClearReadQrM28M20OnClose();

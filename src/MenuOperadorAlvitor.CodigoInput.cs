@@ -1014,7 +1014,7 @@ namespace BelreVex
         /// through ModeloCambio. If Program.cambio does not come back as "SI", the close is
         /// cancelled.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MenuOperadorAlvitor_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {

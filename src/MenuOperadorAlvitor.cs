@@ -427,7 +427,7 @@ namespace BelreVex
             // Inicializar componentes básicos
             InitializeComponent();
 
-            this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(this.MenuOperadorAlvitor_FormClosing);
             #region Configuraciones listHistorial (primera)
 
             listHistorial.View = View.Details;

@@ -167,7 +167,7 @@ namespace BelreVex
             }
             ArduinoListen();
             btnIniciar.Enabled = false;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MenuOperadorPIVA_FormClosing);
             listHistorial.View = View.Details;
             listHistorial.FullRowSelect = true;
             listHistorial.GridLines = true;
@@ -1142,7 +1142,7 @@ namespace BelreVex
         /// While a run is active (Start disabled), a user close needs supervisor approval. Without
         /// it the close is cancelled.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MenuOperadorPIVA_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {

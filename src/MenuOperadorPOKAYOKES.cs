@@ -110,7 +110,7 @@ namespace BelreVex
             int y = (screenHeight - this.Height) / 2;
             this.StartPosition = FormStartPosition.Manual;
             this.Location = new Point(x, y);
-            this.FormClosing += new FormClosingEventHandler(Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(MenuOperadorPOKAYOKES_FormClosing);
             // Configurar vista como Details
             listHistorial.View = View.Details;
             listHistorial.FullRowSelect = true;
@@ -1306,7 +1306,7 @@ namespace BelreVex
             }
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MenuOperadorPOKAYOKES_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Sólo actuar si la razón de cierre fue el botón [X] del usuario
             if (e.CloseReason == CloseReason.UserClosing)

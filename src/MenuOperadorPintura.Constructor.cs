@@ -338,7 +338,7 @@ namespace BelreVex
             lblHoraActual.BringToFront();
             lblFechaActual.BringToFront();
             label16.Text = Program.version;
-            this.FormClosing += Form1_FormClosing;
+            this.FormClosing += MenuOperadorPintura_FormClosing;
             CargarModelos();
             ConfigurarComboBoxModelos();
             comboBoxModelos.SelectedIndexChanged += comboBoxModelos_SelectedIndexChanged;
@@ -547,7 +547,7 @@ namespace BelreVex
 
 
 
-        private void Form1_Click(object sender, EventArgs e)
+        private void MenuOperadorPintura_Click(object sender, EventArgs e)
         {
             txtDefectos.Focus();
         }

@@ -456,7 +456,7 @@ namespace BelreVex
         /// Only a user close is intercepted. Shutdown, task manager and owner closes pass straight
         /// through.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MenuOperadorPintura_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (e.CloseReason == CloseReason.UserClosing)
             {

@@ -1016,13 +1016,13 @@ namespace BelreVex
             Console.WriteLine("Timer ejecutado.");
         }
         /// <summary>
-        /// Recursively hooks Form1_Click on the control and all its descendants. Controls added
+        /// Recursively hooks MenuOperadorPintura_Click on the control and all its descendants. Controls added
         /// later are not included.
         /// </summary>
         private void SetGlobalClickFocus(Control control)
         {
             // Asignar el evento Click a cualquier control
-            control.Click += Form1_Click;
+            control.Click += MenuOperadorPintura_Click;
 
             // Si el control tiene hijos (ej. Panel, GroupBox), recorrerlos también
             foreach (Control child in control.Controls)

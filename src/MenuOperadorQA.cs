@@ -61,7 +61,7 @@ namespace BelreVex
             
             InitializeComponent();
             LoadDefectos();
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MenuOperadorQA_FormClosing);
 
             CargarModelos();
             comboBoxModelos.SelectedIndexChanged += new EventHandler(comboBoxModelos_SelectedIndexChanged);
@@ -214,7 +214,7 @@ namespace BelreVex
 
         }
 
-        void Form1_Click(object sender, EventArgs e)
+        void MenuOperadorQA_Click(object sender, EventArgs e)
         {
             txtDefectos.Focus();
         }
@@ -609,7 +609,7 @@ namespace BelreVex
         /// </summary>
         private void SetGlobalClickFocus(Control control)
         {
-            control.Click += Form1_Click;
+            control.Click += MenuOperadorQA_Click;
 
             foreach (Control child in control.Controls)
             {
@@ -1278,7 +1278,7 @@ namespace BelreVex
         /// number through ModeloCambio, which reports approval by setting Program.cambio to "SI".
         /// Anything else cancels the close.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MenuOperadorQA_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Detecta si el usuario presiona la X
             if (e.CloseReason == CloseReason.UserClosing)

@@ -26,7 +26,7 @@ namespace BelreVex
         public cancelarmo()
         {
             InitializeComponent();
-            FormClosing += new FormClosingEventHandler(Form1_FormClosing);
+            FormClosing += new FormClosingEventHandler(cancelarmo_FormClosing);
             tbNomina.Focus();
             tbNomina.Select();
         }
@@ -40,7 +40,7 @@ namespace BelreVex
         /// Closing proceeds only when Program.cancelar is "SI"; btnCerrar_Click is blocked the same
         /// way.
         /// </summary>
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void cancelarmo_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (Program.cancelar == "SI")
             {

@@ -650,7 +650,7 @@ ORDER BY t.ran;";
             Program.nominasup="";
             this.Hide();
         }
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void imprerealese_FormClosing(object sender, FormClosingEventArgs e)
         {
 
         }

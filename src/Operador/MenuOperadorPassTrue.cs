@@ -725,7 +725,7 @@ namespace BelreVex.Operador
 
         #endregion
 
-        private void Form1_Click(object sender, EventArgs e)
+        private void MenuOperadorPassTrue_Click(object sender, EventArgs e)
         {
         }
 
@@ -837,7 +837,7 @@ namespace BelreVex.Operador
 
         private void SetGlobalClickFocus(Control control)
         {
-            control.Click += Form1_Click;
+            control.Click += MenuOperadorPassTrue_Click;
             foreach (Control child in control.Controls)
             {
                 SetGlobalClickFocus(child);

@@ -255,7 +255,7 @@ namespace BelreVex.Operador
                 }
             }
         }
-        private void Form1_Click(object sender, EventArgs e)
+        private void MenuOperadorPassTrueAlmacen_Click(object sender, EventArgs e)
         {
         }
         /// <summary>
@@ -446,7 +446,7 @@ namespace BelreVex.Operador
         }
         private void SetGlobalClickFocus(Control control)
         {
-            control.Click += new EventHandler(Form1_Click);
+            control.Click += new EventHandler(MenuOperadorPassTrueAlmacen_Click);
             foreach (Control child in control.Controls)
             {
                 SetGlobalClickFocus(child);
