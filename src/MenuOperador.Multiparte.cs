@@ -359,24 +359,13 @@ namespace BelreVex
                                                               .ToArray();
                 bool[] results;
 
-                // With the new backflush mode active the slots are sent one after another.
-                // Otherwise they are also sent one after another on the thread pool.
-                if (Program.ModoNewBackflushActivo())
+                // The slots are sent one after another on the thread pool.
+                var resultadosSecuenciales = new List<bool>();
+                foreach (RunSlotContext slot in slotsPendientes)
                 {
-                    var resultadosSecuenciales = new List<bool>();
-                    foreach (RunSlotContext slot in slotsPendientes)
-                    {
-                        resultadosSecuenciales.Add(await Task.Run(() => FinalizarSlotMultiParte(slot)));
-                    }
-                    results = resultadosSecuenciales.ToArray();
+                    resultadosSecuenciales.Add(await Task.Run(() => FinalizarSlotMultiParte(slot)));
                 }
-                else
-                {
-                    var resultados = new List<bool>();
-                    foreach (RunSlotContext slot in slotsPendientes)
-                        resultados.Add(await Task.Run(() => FinalizarSlotMultiParte(slot)));
-                    results = resultados.ToArray();
-                }
+                results = resultadosSecuenciales.ToArray();
 
                 // Boxes are only reset when every slot succeeded. Slots that did succeed keep
                 // SendDataOk, so a retry skips them.
