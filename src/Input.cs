@@ -83,8 +83,6 @@ namespace BelreVex
                     btnCancelar.Visible = false;
                 }
 
-                dtWorkOrder = dtworkorder; // <--- Aquí se asigna
-
             }
 
             else
