@@ -84,15 +84,7 @@ namespace BelreVex
 
                     modelito.NomModelo = leer["NombreDefecto"].ToString();
 
-                    // The query selects only NombreDefecto, so NumEtiquetas is read only when the
-                    // reader returns that column.
-                    for (int i = 0; i < leer.FieldCount; i++)
-                    {
-                        if (leer.GetName(i) == "NumEtiquetas")
-                        {
-                            modelito.Etiqueta = leer["NumEtiquetas"].ToString();
-                        }
-                    }
+                    // The query selects only NombreDefecto, so Etiqueta stays null.
 
                     lista.Add(modelito);
                 }
