@@ -32,7 +32,14 @@ namespace BelreVex
                 while (_footerQrMenuPanel.Controls.Count > 0)
                 {
                     Control oldRow = _footerQrMenuPanel.Controls[0];
-                    foreach (Control child in oldRow.Controls) if (child is PictureBox pic && pic.Image != null) { Image img = pic.Image; pic.Image = null; img.Dispose(); }
+                    // Row images (QR and icon) are the row's own bitmaps.
+                    foreach (Control child in oldRow.Controls)
+                    {
+                        if (!(child is PictureBox pic) || pic.Image == null) continue;
+                        Image img = pic.Image;
+                        pic.Image = null;
+                        img.Dispose();
+                    }
                     oldRow.Dispose();
                 }
 
