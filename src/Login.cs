@@ -130,7 +130,7 @@ namespace BelreVex {
                 formPassword.AcceptButton = btnOk;
                 // The password is compared only when the dialog returned OK. Closing the dialog
                 // any other way shows no message.
-                if (formPassword.ShowDialog(this) == DialogResult.OK && txtPwd.Text == "ingConfig$") {
+                if (formPassword.ShowDialog(this) == DialogResult.OK && txtPwd.Text == System.Configuration.ConfigurationManager.AppSettings["EngineeringConfigPassword"]) {
                     using (FrmScannerConfig frm = new FrmScannerConfig())
                         frm.ShowDialog(this);
                 } else if (formPassword.DialogResult == DialogResult.OK) {
@@ -1031,7 +1031,7 @@ namespace BelreVex {
         private void btnAnalizar_Click(object sender, EventArgs e) {
             using (var frmPassword = new FrmPassword()) {
                 if (frmPassword.ShowDialog() == DialogResult.OK) {
-                    if (frmPassword.Password != "1235$") {
+                    if (frmPassword.Password != System.Configuration.ConfigurationManager.AppSettings["OperatorSupervisorPassword"]) {
                         MessageBox.Show(
                             "Contraseña incorrecta. No se agregará el modelo.",
                             "Error de autenticación",

@@ -757,7 +757,7 @@ WHERE CodPieza = @modelo
             {
                 if (passwordForm.ShowDialog() == DialogResult.OK)
                 {
-                    if (passwordForm.Password != "1235$")
+                    if (passwordForm.Password != System.Configuration.ConfigurationManager.AppSettings["OperatorSupervisorPassword"])
                     {
                         MessageBox.Show("Contraseña incorrecta. No se agregará el modelo.",
                                         "Error de autenticación",

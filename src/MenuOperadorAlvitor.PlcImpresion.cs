@@ -1084,7 +1084,7 @@ namespace BelreVex
                 {
                     if (passForm.ShowDialog() == DialogResult.OK)
                     { // Verificar la contraseña
-                        if (passForm.Password != "12345$") { MessageBox.Show("Contraseña incorrecta. No se agregará el modelo.", "Error de autenticación", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+                        if (passForm.Password != System.Configuration.ConfigurationManager.AppSettings["RecordDeletePassword"]) { MessageBox.Show("Contraseña incorrecta. No se agregará el modelo.", "Error de autenticación", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
                     }
                     else { return; }
                 }

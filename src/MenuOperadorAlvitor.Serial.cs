@@ -37,7 +37,7 @@ namespace BelreVex
                     {
                         // Both a wrong password and a cancelled dialog return before any print
                         // window opens.
-                        if (frmPassword.Password != "<SUPERVISOR_PASSWORD>")
+                        if (frmPassword.Password != System.Configuration.ConfigurationManager.AppSettings["SupervisorPassword"])
                         {
                             MessageBox.Show("Contraseña incorrecta.", "Error de autenticación",
                                             MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -83,7 +83,7 @@ namespace BelreVex
                     DialogResult res = frmPassword.ShowDialog();
                     if (res == DialogResult.OK)
                     {
-                        if (frmPassword.Password != "<SUPERVISOR_PASSWORD>")
+                        if (frmPassword.Password != System.Configuration.ConfigurationManager.AppSettings["SupervisorPassword"])
                         {
                             MessageBox.Show("Contraseña incorrecta.", "Error de autenticación",
                                             MessageBoxButtons.OK, MessageBoxIcon.Error);

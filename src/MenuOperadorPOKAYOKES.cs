@@ -385,7 +385,7 @@ namespace BelreVex
                 {
                     if (pdlg.ShowDialog() == DialogResult.OK)
                     {
-                        if (pdlg.Password != "<SUPERVISOR_PASSWORD>")
+                        if (pdlg.Password != System.Configuration.ConfigurationManager.AppSettings["SupervisorPassword"])
                         {
                             MessageBox.Show(
                                 "Contraseña incorrecta. No se agregará el modelo.",
@@ -617,7 +617,7 @@ namespace BelreVex
             {
                 if (pdlg.ShowDialog() == DialogResult.OK)
                 {
-                    if (pdlg.Password != "<SUPERVISOR_PASSWORD>")
+                    if (pdlg.Password != System.Configuration.ConfigurationManager.AppSettings["SupervisorPassword"])
                     {
                         MessageBox.Show(
                             "Contraseña incorrecta. No se agregará el modelo.",

@@ -592,7 +592,7 @@ namespace BelreVex
                     if (passwordForm.ShowDialog() == DialogResult.OK)
                     {
                         // Verificar la contraseña capturada
-                        if (passwordForm.Password != "<SUPERVISOR_PASSWORD>")
+                        if (passwordForm.Password != System.Configuration.ConfigurationManager.AppSettings["SupervisorPassword"])
                         {
                             MessageBox.Show("Contraseña incorrecta. No se agregará el modelo.",
                                             "Error de autenticación",

@@ -2389,7 +2389,7 @@ namespace BelreVex.Ingeniero
             if (resp != DialogResult.Yes) return;
 
             // Solo pedimos contraseña después de confirmar.
-            if (!PedirContrasena("ingConfig$")) return;
+            if (!PedirContrasena(System.Configuration.ConfigurationManager.AppSettings["EngineeringConfigPassword"])) return;
 
             int borradas = 0;
             foreach (var archivo in archivos)

@@ -77,7 +77,7 @@ namespace BelreVex.Ingeniero
                 dialog.Controls.Add(txt);dialog.Controls.Add(ok);dialog.AcceptButton=ok;
                 // Only the Aceptar button or Enter returns OK, so closing the dialog counts as a
                 // failed check.
-                return dialog.ShowDialog(owner)==DialogResult.OK && txt.Text=="ingConfig$";
+                return dialog.ShowDialog(owner)==DialogResult.OK && txt.Text==System.Configuration.ConfigurationManager.AppSettings["EngineeringConfigPassword"];
             }
         }
         private bool Authorized()

@@ -158,7 +158,7 @@ namespace BelreVex.Ingeniero
                     // non-matching entry shows the error.
                     if (pwd.ShowDialog() == DialogResult.OK)
                     {
-                        if (pwd.Password != "1234$")
+                        if (pwd.Password != System.Configuration.ConfigurationManager.AppSettings["AdminPassword"])
                         {
                             MessageBox.Show("Contraseña incorrecta. No se eliminará el modelo.",
                                             "Error de autenticación",
@@ -264,7 +264,7 @@ namespace BelreVex.Ingeniero
                     return;
 
                 // Ordinal comparison, so the entry must match case and characters exactly.
-                if (!string.Equals(password, "1234", StringComparison.Ordinal))
+                if (!string.Equals(password, System.Configuration.ConfigurationManager.AppSettings["ProcesadaManagerPassword"], StringComparison.Ordinal))
                 {
                     ZenlanixDialog.ShowInformation(
                         this,
@@ -299,7 +299,7 @@ namespace BelreVex.Ingeniero
                 if (pwd.ShowDialog(this) != DialogResult.OK)
                     return;
 
-                if (pwd.Password != "ingRe$")
+                if (pwd.Password != System.Configuration.ConfigurationManager.AppSettings["LabelAuditPassword"])
                 {
                     ZenlanixDialog.ShowInformation(
                         this,

@@ -888,7 +888,7 @@ namespace BelreVex.Operador
 
                     if (v.ShowDialog() == DialogResult.OK)
                     {
-                        if (v.Password != "1235$")
+                        if (v.Password != System.Configuration.ConfigurationManager.AppSettings["OperatorSupervisorPassword"])
                         {
                             MessageBox.Show("Contraseña incorrecta. No se agregará el modelo.",
                                             "Error de autenticación",

@@ -10,7 +10,7 @@ namespace BelreVex.ZebraMonitor
     /// </summary>
     public sealed class ZebraRibbonValidationForm : Form
     {
-        private const string AdminPassword = "1234$";
+        private static readonly string AdminPassword = System.Configuration.ConfigurationManager.AppSettings["AdminPassword"];
         private readonly string printerName;
         private readonly ZebraPrinterStatus status;
         private readonly TextBox txtRibbon;
