@@ -82,7 +82,7 @@ namespace BelreVex
             }
         }
 
-        private string GetLastQrCodeFromDatabase()
+        private string GetLastQrCodeFromDatabase(string workOrder, string numberPart)
         {
             using (var conn = Conexion.ObtenerConexion())
             {
@@ -90,10 +90,12 @@ namespace BelreVex
                     @"
         SELECT qr_code
         FROM trazabilidad.report_realease
-        WHERE = 
+        WHERE work_order = @wo AND number_part = @part
         ORDER BY created DESC
         LIMIT 1;", conn))
                 {
+                    cmd.Parameters.AddWithValue("@wo", workOrder);
+                    cmd.Parameters.AddWithValue("@part", numberPart);
                     conn.Open();
 
                     var result = cmd.ExecuteScalar(); // para una sola columna

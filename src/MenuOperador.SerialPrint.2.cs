@@ -114,19 +114,21 @@ namespace BelreVex
             }
         }
 
-        private string GetLastQrCodeFromDatabase()
+        private string GetLastQrCodeFromDatabase(string workOrder, string numberPart)
         {
             using (MySqlConnection conexion = Conexion.ObtenerConexion())
             {
                 string query = @"
         SELECT qr_code
         FROM trazabilidad.report_realease
-        WHERE = 
+        WHERE work_order = @wo AND number_part = @part
         ORDER BY created DESC
         LIMIT 1;";
 
                 using (MySqlCommand comando = new MySqlCommand(query, conexion))
                 {
+                    comando.Parameters.AddWithValue("@wo", workOrder);
+                    comando.Parameters.AddWithValue("@part", numberPart);
                     conexion.Open();
                     object result = comando.ExecuteScalar();
                     return result == null ? string.Empty : result.ToString();
