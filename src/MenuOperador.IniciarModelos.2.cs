@@ -508,8 +508,9 @@ namespace BelreVex
                                 if (inputForm.ShowDialog() == DialogResult.OK)
                                 {
                                     string scannedCode = inputForm.Result;
+                                    string lastQrCode = GetLastQrCodeFromDatabase(wo, np);
 
-                                    if (!String.Equals(scannedCode, scannedCode, StringComparison.OrdinalIgnoreCase))
+                                    if (!String.Equals(scannedCode, lastQrCode, StringComparison.OrdinalIgnoreCase))
                                     {
                                         // QR no coincide → libera UI y restablece estado
                                         ensamble_ins.Enabled = true;
@@ -526,7 +527,7 @@ namespace BelreVex
                                         dtWorkOrder?.Clear();
 
                                         MessageBox.Show(
-                                            $"El código escaneado ({scannedCode}) no coincide con el último registrado ({scannedCode}).",
+                                            $"El código escaneado ({scannedCode}) no coincide con el último registrado ({lastQrCode}).",
                                             "Código Incorrecto",
                                             MessageBoxButtons.OK,
                                             MessageBoxIcon.Warning);

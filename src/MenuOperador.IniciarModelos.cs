@@ -533,8 +533,9 @@ namespace BelreVex
                                 if (inputForm.ShowDialog() == DialogResult.OK)
                                 {
                                     string scannedCode = inputForm.Result;
+                                    string lastQrCode = GetLastQrCodeFromDatabase(wo, np);
 
-                                    if (!string.Equals(scannedCode, scannedCode, StringComparison.OrdinalIgnoreCase))
+                                    if (!string.Equals(scannedCode, lastQrCode, StringComparison.OrdinalIgnoreCase))
                                     {
                                         ensamble_ins.Enabled = true;
                                         comboBox1.Enabled = true;
@@ -548,7 +549,7 @@ namespace BelreVex
                                         CerrarLoading();
                                         dtWorkOrder?.Clear();
                                         MessageBox.Show(
-                                            $"El código escaneado ({scannedCode}) no coincide con el último registrado ({scannedCode}).",
+                                            $"El código escaneado ({scannedCode}) no coincide con el último registrado ({lastQrCode}).",
                                             "Código Incorrecto",
                                             MessageBoxButtons.OK,
                                             MessageBoxIcon.Warning);

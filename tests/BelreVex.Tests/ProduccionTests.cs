@@ -42,7 +42,7 @@ namespace BelreVex.Tests
                   "INSERT INTO Usuarios (Nomina, Nombre, TipoUsuario) VALUES ('" + Ing + "', 'Ing Prueba', 'Ingeniero'), ('" + estacion + "S', 'Sup Prueba', 'Supervisor'), ('" + estacion + "Q', 'Calidad Prueba', 'Operador');");
             Program.dbPath = db;
             Program.modo = "FRONTIER"; Program.estacion = estacion; Program.nombre = "Operador Prueba"; Program.nomina = estacion + "O";
-            Program.workOrderSiNo = "SI"; Program.sap = 1; Program.olsdos = 0; Program.newBackflush = "NO"; Program.sinBackflush = "NO";
+            Program.workOrderSiNo = "SI"; Program.sap = 1; Program.olsdos = 0; Program.olsdosGeneral = 0; Program.newBackflush = "NO"; Program.sinBackflush = "NO";
             Program.inspeccion = "NO"; Program.ensam_inspeccion = "NO"; Program.labelsingle = "NO"; Program.unoporunosinqr = "NO";
             Program.QAIN = "NO"; Program.COM = "NO"; Program.tcp = "NO"; Program.tcpM = "NO"; Program.plc_tcps7net = "NO";
             Program.plc_tcpModbuschida = "NO"; Program.plc_modbusdouble = "NO"; Program.plc_fx3g_serial = "NO"; Program.readqrm28 = "NO";
@@ -60,10 +60,10 @@ namespace BelreVex.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 if (f is WOPForm || f is dgvWO) try { f.Close(); } catch { }
             Pump(200);
-            MySql("DELETE FROM Reporte WHERE numestacion = @e; DELETE FROM CajaLog WHERE Estacion = @e; DELETE FROM LogImpresionEtiquetasSingle WHERE estacion = @e; DELETE FROM Defecto WHERE NombreDefecto = 'PJT GOLPE';");
+            MySql("DELETE FROM Reporte WHERE numestacion = @e; DELETE FROM CajaLog WHERE Estacion = @e; DELETE FROM LogImpresionEtiquetasSingle WHERE estacion = @e; DELETE FROM Defecto WHERE NombreDefecto = 'PJT GOLPE'; DELETE FROM report_realease WHERE operator = @e;");
             Sap("DELETE FROM \"OPTM_SFES_MO\" WHERE \"DocEntry\" > " + sfesAntes);
             Program.dbPath = oldDb; Program.modelo = ""; Program.sap = 0; Program.modo = "FRONTIER"; Program.workOrderSiNo = "NO"; Program.testing = 0; Program.QAIN = "NO";
-            Program.labelsingle = "NO"; Program.area = ""; Program.nominaCalidad = "";
+            Program.labelsingle = "NO"; Program.area = ""; Program.nominaCalidad = ""; Program.olsdos = 0; Program.olsdosGeneral = 0;
             MultiRunProfileStore.RefreshGeneralDefaults();
             SQLiteConnection.ClearAllPools();
             try { File.Delete(db); } catch { }
@@ -142,6 +142,38 @@ namespace BelreVex.Tests
         }
 
         static List<int> Celdas(MenuOperador f) => (List<int>)Get(f, "estadoCeldas");
+
+        /// <summary>A release of WO5001 in box `caja`, written by this test's station (as operator),
+        /// older the lower the box; returns its QR, as long as an OLS release QR.</summary>
+        string Release(int caja)
+        {
+            string qr = ("REL-" + estacion + "-" + caja).PadRight(196, '0');
+            MySql("INSERT INTO report_realease (work_order, number_part, box, qr_code, operator, created, updated) VALUES ('WO5001', '" + Modelo + "', " + caja + ", '" + qr + "', @e, NOW() - INTERVAL " + (10 - caja) + " MINUTE, NOW() - INTERVAL " + (10 - caja) + " MINUTE)");
+            return qr;
+        }
+
+        /// <summary>Answers each message box shown (while a modal loop runs) with OK, keeping its text.</summary>
+        static System.Windows.Forms.Timer Mensajes(List<string> textos)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 150 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form m in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm" && x.Visible).ToList())
+                {
+                    textos.Add((string)Get(m, "msgbox_text"));
+                    m.Controls.OfType<Button>().First().PerformClick();
+                }
+            };
+            t.Start();
+            return t;
+        }
+
+        static void Teclear(Input inp, string qr)
+        {
+            var tb = (TextBox)Get(inp, "txtInput");
+            tb.Text = qr;
+            Call(inp, "txtInput_KeyPress", tb, new KeyPressEventArgs((char)Keys.Return));
+        }
 
         MenuOperador AbrirConModelo(string scan = Modelo)
         {
@@ -291,6 +323,26 @@ namespace BelreVex.Tests
             Assert.True(Until(() => (int)Get(f, "con") == 0 && Celdas(f).All(c => c == 0), 5000), "No se abrió caja nueva.");
             // SAP applies the box to WO5001; the refresh after the box shows it on the WO AVANCE bar.
             Assert.True(Until(() => (int)Get(((Panel)Get(f, "panelProgreso")).Tag, "ok") >= 24, 20000), "La barra WO AVANCE no avanzó con la caja.");
+        }
+
+        // With OLS, a model started on an order whose last pallet is incomplete asks for the QR of
+        // the previous box: the release QR of an earlier box is refused, naming the last box's,
+        // and the model does not start.
+        [Fact]
+        public void OlsModelStartRefusesAnEarlierBoxAsThePreviousBox()
+        {
+            Program.olsdos = Program.olsdosGeneral = 1;
+            MultiRunProfileStore.RefreshGeneralDefaults();
+            string caja1 = Release(1), caja2 = Release(2);
+            var f = Abrir();
+            var mensajes = new List<string>();
+            using (Answer<Input>(inp => Teclear(inp, caja1)))
+            using (Mensajes(mensajes))
+            {
+                Iniciar(f);
+                Assert.True(Until(() => mensajes.Any(m => m.Contains(caja2)), 20000), "Se aceptó una caja anterior a la última.");
+            }
+            Assert.Equal("", Program.WO);
         }
 
         // ---------------------------------------------------------------- Imprimir: the single label
