@@ -1116,13 +1116,14 @@ namespace BelreVex
                                                 string userInput = inputForm.Result;
 
 
-                                                if (string.Equals(userInput, userInput, StringComparison.OrdinalIgnoreCase))
+                                                string ultimoQr = GetLastQrCodeFromDatabase(dtWorkOrder.Rows[0]["Work Order"].ToString(), dtWorkOrder.Rows[0]["Número Parte"].ToString());
+                                                if (string.Equals(userInput, ultimoQr, StringComparison.OrdinalIgnoreCase))
                                                 {
                                                     CompletarValidacionFinalWorkOrder(userInput);
                                                 }
                                                 else
                                                 {
-                                                    MessageBox.Show($"El código escaneado ({userInput}) no coincide con el último registrado ({userInput}).", "Código Incorrecto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                                    MessageBox.Show($"El código escaneado ({userInput}) no coincide con el último registrado ({ultimoQr}).", "Código Incorrecto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                                 }
                                             }
                                             else

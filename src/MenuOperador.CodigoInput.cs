@@ -1176,13 +1176,14 @@ namespace BelreVex
                                                 "QR escaneado: " + (valor ?? string.Empty).Length.ToString() + " caracteres.",
                                                 3);
 
-                                            if (string.Equals(valor, valor, StringComparison.OrdinalIgnoreCase))
+                                            string ultimoQr = GetLastQrCodeFromDatabase(dtWorkOrder.Rows[0]["Work Order"].ToString(), dtWorkOrder.Rows[0]["Número Parte"].ToString());
+                                            if (string.Equals(valor, ultimoQr, StringComparison.OrdinalIgnoreCase))
                                             {
                                                 CompletarValidacionFinalWorkOrder(valor);
                                             }
                                             else
                                             {
-                                                MessageBox.Show($"El código escaneado ({valor}) no coincide con el último registrado ({valor}).",
+                                                MessageBox.Show($"El código escaneado ({valor}) no coincide con el último registrado ({ultimoQr}).",
                                                                 "Código Incorrecto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                             }
                                         }

@@ -325,6 +325,27 @@ namespace BelreVex.Tests
             Assert.True(Until(() => (int)Get(((Panel)Get(f, "panelProgreso")).Tag, "ok") >= 24, 20000), "La barra WO AVANCE no avanzó con la caja.");
         }
 
+        // With OLS the quality scan of the full box must be the release QR of that box: the
+        // release QR of an earlier box of the order is refused and the box stays open.
+        [Fact]
+        public void OlsFullBoxRefusesTheReleaseQrOfAnEarlierBox()
+        {
+            Program.testing = 1; Program.olsdos = Program.olsdosGeneral = 1; Program.nombre = estacion;
+            MultiRunProfileStore.RefreshGeneralDefaults();
+            string anterior = Release(1);
+            var f = AbrirConModelo();
+            string s = estacion.Substring(4);
+            var mensajes = new List<string>();
+            using (Answer<Input>(inp => Teclear(inp, anterior)))
+            using (Mensajes(mensajes))
+            {
+                Escanear(f, "P" + Modelo + "-A" + s);
+                Escanear(f, "P" + Modelo + "-B" + s);
+                Assert.True(Until(() => mensajes.Any(m => m.Contains("no coincide con el último registrado")), 20000), "Se aceptó el QR de release de otra caja.");
+            }
+            Assert.Equal(0, Convert.ToInt32(MySql("SELECT COUNT(*) FROM CajaLog WHERE Estacion = @e AND Evento = 'QR_CAJA_ESCANEADO'")));
+        }
+
         // With OLS, a model started on an order whose last pallet is incomplete asks for the QR of
         // the previous box: the release QR of an earlier box is refused, naming the last box's,
         // and the model does not start.
