@@ -615,6 +615,11 @@ namespace BelreVex.Ingeniero
             // there after calibration.
             string carpeta = Path.Combine(@"C:\PrileLix", SanitizarNombre(_modeloActual));
             Directory.CreateDirectory(carpeta);
+            // The model, ROI and sub-ROIs are taken now: picking another model in the grid while
+            // the worker samples must not change what it reads nor where the profile is saved.
+            string modelo = _modeloActual;
+            Rectangle roiReal = _roiReal;
+            var subRois = new List<Rectangle>(_subRois);
 
             // Sampling runs on a background thread so the progress dialog can repaint during the
             // 250 ms waits. Frames are copied on the UI thread and all UI updates go through
@@ -637,7 +642,7 @@ namespace BelreVex.Ingeniero
                             using (MySql.Data.MySqlClient.MySqlCommand cm =
                                 new MySql.Data.MySqlClient.MySqlCommand("SELECT color FROM Modelo WHERE NombreModelo=@np LIMIT 1", cn))
                             {
-                                cm.Parameters.AddWithValue("@np", _modeloActual);
+                                cm.Parameters.AddWithValue("@np", modelo);
                                 using (MySql.Data.MySqlClient.MySqlDataReader rd = cm.ExecuteReader())
                                     if (rd.Read() && !rd.IsDBNull(0))
                                     {
@@ -682,7 +687,7 @@ namespace BelreVex.Ingeniero
                             // resolution then still yields a crop instead of an exception from
                             // Clone.
                             Rectangle roiValido = Rectangle.Intersect(
-                                _roiReal,
+                                roiReal,
                                 new Rectangle(0, 0, snap.Width, snap.Height));
 
                             if (roiValido.Width <= 0 || roiValido.Height <= 0)
@@ -703,6 +708,8 @@ namespace BelreVex.Ingeniero
                             {
                                 var color = CalibrarPerfilColorDesdeRoi(
                                     lastMatMaster,
+                                    modelo,
+                                    subRois,
                                     esperadoLetras,
                                     esperadoPieza);
 
@@ -743,7 +750,7 @@ namespace BelreVex.Ingeniero
                     if (profile == null)
                         profile = new VisionModelProfile
                         {
-                            Modelo = _modeloActual,
+                            Modelo = modelo,
                             ColorLetrasEsperado = esperadoLetras,
                             ColorPiezaEsperado = esperadoPieza
                         };
@@ -755,7 +762,7 @@ namespace BelreVex.Ingeniero
                     if (fProg.IsHandleCreated)
                         fProg.Invoke(new Action(() =>
                         {
-                            ActualizarEtiquetasColor(profile);
+                            if (modelo == _modeloActual) ActualizarEtiquetasColor(profile);
                             ActualizarGridImagenesPorModelo(_modeloActual);
                             fProg.Close();
                             MessageBox.Show(
@@ -787,11 +794,11 @@ namespace BelreVex.Ingeniero
 
         // Calcula el perfil de color (letras / pieza) a partir del recorte del ROI
         private (VisionModelProfile Profile, Scalar? Letters, Scalar? Piece) CalibrarPerfilColorDesdeRoi(
-            Mat roiMat, string esperadoLetras, string esperadoPieza)
+            Mat roiMat, string modelo, List<Rectangle> subRois, string esperadoLetras, string esperadoPieza)
         {
             // The sub-ROIs are already relative to the main ROI, so they index directly into
             // roiMat, which is the ROI crop.
-            List<Rect> subRects = _subRois
+            List<Rect> subRects = subRois
                 .Select(sr => new Rect(sr.X, sr.Y, sr.Width, sr.Height))
                 .ToList();
 
@@ -815,8 +822,8 @@ namespace BelreVex.Ingeniero
 
             // An existing stored profile is loaded first, so fields this method does not set keep
             // their saved values.
-            VisionModelProfile profile = VisionModelProfileStore.Get(_modeloActual) ?? new VisionModelProfile();
-            profile.Modelo = _modeloActual;
+            VisionModelProfile profile = VisionModelProfileStore.Get(modelo) ?? new VisionModelProfile();
+            profile.Modelo = modelo;
             profile.ColorLetrasEsperado = esperadoLetras ?? string.Empty;
             profile.ColorPiezaEsperado = esperadoPieza ?? string.Empty;
             // An empty or "NO DETECTADO" result keeps the expected colour as the calibrated one,

@@ -435,6 +435,11 @@ namespace BelreVex.Ingeniero
             // the thread can assume it exists.
             string carpeta = Path.Combine(QualaZa.QualaZaProduccion.CarpetaPrileLix, SanitizarNombre(_modeloActual));
             Directory.CreateDirectory(carpeta);
+            // The model, ROI and sub-ROIs are taken now: picking another model in the grid while
+            // the worker samples must not change what it reads nor where the profile is saved.
+            string modelo = _modeloActual;
+            Rectangle roiReal = _roiReal;
+            var subRois = new List<Rectangle>(_subRois);
 
             // Calibration runs on a background thread. Frame copies and every control update go
             // through Invoke, so the UI keeps rendering while samples are collected.
@@ -463,13 +468,13 @@ namespace BelreVex.Ingeniero
                         {
                             // The ROI is clipped to the frame so a ROI saved for a larger
                             // resolution does not make Clone throw.
-                            var clamped = Rectangle.Intersect(_roiReal, new Rectangle(0, 0, snap.Width, snap.Height));
+                            var clamped = Rectangle.Intersect(roiReal, new Rectangle(0, 0, snap.Width, snap.Height));
                             if (clamped.Width > 0 && clamped.Height > 0)
                             {
                                 var recorte = snap.Clone(clamped, snap.PixelFormat);
                                 using (var roiMat = OpenCvSharp.Extensions.BitmapConverter.ToMat(recorte))
                                 {
-                                    var measurement = MedirPerfilColorDesdeRoi(roiMat, esperadoLetras, esperadoPieza);
+                                    var measurement = MedirPerfilColorDesdeRoi(roiMat, subRois, esperadoLetras, esperadoPieza);
                                     if (measurement.EsValida)
                                     {
                                         labLetrasSamples.Add(measurement.LetrasLab.Value);
@@ -516,7 +521,7 @@ namespace BelreVex.Ingeniero
 
                     profile = new VisionColorProfile
                     {
-                        Modelo = _modeloActual,
+                        Modelo = modelo,
                         ColorLetrasEsperado = esperadoLetras,
                         ColorPiezaEsperado = esperadoPieza,
                         Letras = CrearRangoRobusto(labLetrasSamples, margenL: 12.0, margenAB: 8.0),
@@ -529,13 +534,13 @@ namespace BelreVex.Ingeniero
                     };
                     // The merge reads the stored profile for the same model before saving. A first
                     // calibration, or one with other expected colours, is saved as is.
-                    profile = FusionarPerfilAnterior(VisionColorProfileStore.Get(_modeloActual), profile);
+                    profile = FusionarPerfilAnterior(VisionColorProfileStore.Get(modelo), profile);
                     VisionColorProfileStore.Save(profile);
 
                     if (fProg.IsHandleCreated)
                         fProg.Invoke(new Action(() =>
                         {
-                            ActualizarEtiquetasColor(profile);
+                            if (modelo == _modeloActual) ActualizarEtiquetasColor(profile);
                             ActualizarGridImagenesPorModelo(_modeloActual);
                             fProg.Close();
                             MessageBox.Show(
@@ -563,10 +568,10 @@ namespace BelreVex.Ingeniero
         /// Sub-ROIs are already relative to the main ROI, so they index the cropped roiMat directly
         /// with no offset.
         /// </summary>
-        private VisionColorMeasurement MedirPerfilColorDesdeRoi(OpenCvSharp.Mat roiMat,
+        private VisionColorMeasurement MedirPerfilColorDesdeRoi(OpenCvSharp.Mat roiMat, List<Rectangle> subRois,
             string esperadoLetras, string esperadoPieza)
         {
-            var subRoisMat = _subRois.Select(sr => new OpenCvSharp.Rect(sr.X, sr.Y, sr.Width, sr.Height)).ToList();
+            var subRoisMat = subRois.Select(sr => new OpenCvSharp.Rect(sr.X, sr.Y, sr.Width, sr.Height)).ToList();
             return QualaZa.CydaRio.MedirColorSeparado(
                 roiMat, subRoisMat, esperadoLetras, esperadoPieza, null);
         }

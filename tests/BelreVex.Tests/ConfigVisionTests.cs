@@ -200,6 +200,36 @@ CREATE TABLE VisionColorProfile (
             Assert.Null(VisionColorProfileStore.Get(modelo));
         }
 
+        // Picking another model while calibration samples does not move it: the profile is saved
+        // under the model it started on, from the samples of that model's ROI and sub-ROI.
+        [Fact]
+        public void OtroModeloElegidoDuranteLaCalibracionNoSeLlevaElPerfil()
+        {
+            string otro = modelo + "-B";
+            Local($"INSERT INTO ModeloEstacion (modelo, modeloCliente) VALUES ('{otro}', 'CLI');");
+            VisionRoiStore.SaveRoi(modelo, Roi, 640, 480);
+            VisionRoiStore.SaveSubRoi(modelo, "sub_1", SubLetras, 640, 480);
+            using (var frm = Abrir())
+            {
+                Campo<ComboBox>(frm, "cmbColorLetras").SelectedItem = "ORANGE";
+                Campo<ComboBox>(frm, "cmbColorPieza").SelectedItem = "BLACK_MATE";
+                var grid = Campo<DataGridView>(frm, "dgvModelos");
+                int fila = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(r.Cells["modelo"].Value) == otro).Index;
+                bool cambiado = false;
+                var textos = Atender(() => Ejecutar(frm, "BtnCalibrar_Click"), t =>
+                {
+                    var barra = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Calibrando...")
+                        ?.Controls.OfType<ProgressBar>().Single();
+                    if (!cambiado && barra?.Value >= 10) { grid.CurrentCell = grid.Rows[fila].Cells["modelo"]; cambiado = true; }
+                    return t.Count > 0;
+                }, 20);
+                Assert.True(cambiado);
+                Assert.StartsWith("✅ Calibración completa", Assert.Single(textos));
+            }
+            Assert.Null(VisionColorProfileStore.Get(otro));
+            Assert.Equal(15, VisionColorProfileStore.Get(modelo).MuestrasValidas);
+        }
+
         // A recalibration with the same expected colours widens each bound by at most 6 and never
         // narrows it, weighs coverage by samples and caps them at 500; other colours replace it.
         [Theory]
