@@ -1817,13 +1817,16 @@ namespace QualaZa
             public static List<RefOkCache> ObtenerRefs(string carpeta, List<OpenCvSharp.Rect> subRoisOcv)
             {
                 // The fingerprint is read outside the lock. Two threads can both see a change, but
-                // the second one then hits the cache under the lock.
-                string key = HuellaArchivos(carpeta);
+                // the second one then hits the cache under the lock. The sub-ROIs join it, since
+                // the references are processed with them.
+                string key = HuellaArchivos(carpeta) + "#" +
+                    string.Join(";", subRoisOcv ?? new List<OpenCvSharp.Rect>());
                 lock (_lock)
                 {
                     // The cache is reused only while the folder fingerprint (file name, size and
-                    // last write time of every reference) is unchanged. Callers get the shared
-                    // list itself, so they must not dispose its Roi or NormalizadaLocal matrices.
+                    // last write time of every reference) and the sub-ROIs are unchanged. Callers
+                    // get the shared list itself, so they must not dispose its Roi or
+                    // NormalizadaLocal matrices.
                     if (key == _refsKey && _refs != null)
                         return _refs;
 

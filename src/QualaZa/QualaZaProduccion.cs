@@ -36,18 +36,19 @@ namespace QualaZa
 
             /// <summary>
             /// The returned list and its Mats are shared. Callers must not dispose them, and a
-            /// later call with a changed folder disposes them.
+            /// later call with a changed folder or sub-ROIs disposes them.
             /// </summary>
             public static List<RefOkCache> ObtenerRefs(
                 string carpeta, List<OpenCvSharp.Rect> subRoisOcv)
             {
                 // The fingerprint is computed outside the lock; reading the folder does not touch
-                // shared state.
-                string key = HuellaArchivos(carpeta);
+                // shared state. The sub-ROIs join it, since the references are processed with them.
+                string key = HuellaArchivos(carpeta) + "#" +
+                    string.Join(";", subRoisOcv ?? new List<OpenCvSharp.Rect>());
                 lock (_lock)
                 {
-                    // Reuses the cache only when names, sizes and write times of every file are
-                    // unchanged.
+                    // Reuses the cache only when names, sizes and write times of every file and the
+                    // sub-ROIs are unchanged.
                     if (key == _refsKey && _refs != null) return _refs;
 
                     // Old Mats are disposed and the tolerances dropped, since they were learned
@@ -370,9 +371,9 @@ namespace QualaZa
             // The mask is sized from the first photo's ROI and is reused for every photo and
             // reference.
             Mat mascaraAnalisis = CrearMascaraAnalisisDefectos(roiPrimeraAjustada.Size(), subRoisOcv);
-            // The tolerance key is the model plus the file fingerprint. The mask is not part of
-            // the key, so the mask of the first call after a change decides the learned
-            // tolerances.
+            // The tolerance key is the model plus the file and sub-ROI fingerprint. The mask is
+            // not part of the key, so the mask of the first call after a change decides the
+            // learned tolerances.
             var toleranciasAprendidas = MasterCache.ObtenerTolerancia(
                 SanitizarNombre(numeroParte), refsProcessed, CeldaAnalisis, mascaraAnalisis);
             resultado.ReferenciaGanadora = refsProcessed.Count > 0 ? $"{refsProcessed.Count} refs" : string.Empty;

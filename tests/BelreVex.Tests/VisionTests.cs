@@ -118,6 +118,36 @@ namespace BelreVex.Tests
             finally { Directory.Delete(Path.Combine(QualaZaProduccion.CarpetaPrileLix, modelo), true); }
         }
 
+        // The cached masters are measured again when the model's sub-ROIs change, though the files
+        // stay the same: brightness is then taken outside the new sub-ROI, not the old one.
+        [Fact]
+        public void ReferenciasEnCacheSiguenLosSubRoisNuevos()
+        {
+            string modelo = "T-VIS-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Calibrar(modelo, Pieza(Naranja));
+            string carpeta = Path.Combine(QualaZaProduccion.CarpetaPrileLix, modelo);
+            try
+            {
+                var obtener = typeof(QualaZaProduccion).GetNestedType("MasterCache", System.Reflection.BindingFlags.NonPublic)
+                    .GetMethod("ObtenerRefs");
+                double Brillo(OpenCvSharp.Rect sub)
+                {
+                    var refs = (System.Collections.IList)obtener.Invoke(null, new object[] { carpeta, new List<OpenCvSharp.Rect> { sub } });
+                    return (double)refs[0].GetType().GetProperty("BrilloMedio").GetValue(refs[0]);
+                }
+                var nuevo = new OpenCvSharp.Rect(30, 180, 260, 40);
+                using (var master = Cv2.ImRead(Directory.GetFiles(carpeta)[0]))
+                using (var gris = master.CvtColor(ColorConversionCodes.BGR2GRAY))
+                using (var mascara = new Mat(gris.Rows, gris.Cols, MatType.CV_8UC1, Scalar.All(255)))
+                {
+                    Cv2.Rectangle(mascara, nuevo, Scalar.Black, -1);
+                    Brillo(new OpenCvSharp.Rect(SubRois[0].X, SubRois[0].Y, SubRois[0].Width, SubRois[0].Height));
+                    Assert.Equal(Cv2.Mean(gris, mascara).Val0, Brillo(nuevo), 6);
+                }
+            }
+            finally { Directory.Delete(carpeta, true); }
+        }
+
         // No photo, or a ROI that lies outside the frame, is never a verdict on the part.
         [Theory]
         [InlineData(0, 160, "NO SE PUDO ANALIZAR LA PIEZA. Intente nuevamente.")]
