@@ -81,8 +81,9 @@ namespace QualaZa
             string colorPieza = CydaRio.InferirColorPieza(colorLetras, mask1, auxiliar1);
 
             // The references are processed with the same sub-ROIs as the photo. This keeps their
-            // ROI sizes and masks comparable with mask1.
-            var refsProcessed = MasterCache.ObtenerRefs(carpeta, subRoisOcv);
+            // ROI sizes and masks comparable with mask1. They are copies, so another part number
+            // replacing the cache does not dispose them mid-analysis; they are disposed below.
+            var refsProcessed = MasterCache.ObtenerRefsCopia(carpeta, subRoisOcv);
             var mascaraAnalisisBase = CrearMascaraAnalisisDefectos(mask1.Size(), subRoisOcv);
             // The tolerance is keyed by the sanitized part number plus the reference fingerprint.
             // With cell size 40 it holds one learned maximum per 40x40 zone.
@@ -336,6 +337,11 @@ namespace QualaZa
             Console.WriteLine($"[VISION TIEMPO] total:{sw.ElapsedMilliseconds}ms fotos:{fotos.Count} refs:{refsProcessed.Count}");
             // mascaraAnalisisBase is null when there are no sub-ROIs.
             mascaraAnalisisBase?.Dispose();
+            foreach (var r in refsProcessed)
+            {
+                r.Roi?.Dispose();
+                r.NormalizadaLocal?.Dispose();
+            }
             return res;
         }
 
@@ -1868,6 +1874,25 @@ namespace QualaZa
 
                     Console.WriteLine($"[CACHE] Refs OK en RAM: {_refs.Count}/{archivos.Count} de {carpeta}");
                     return _refs;
+                }
+            }
+
+            // Copies the current set under the lock. The caller owns and disposes the copied Mats.
+            public static List<RefOkCache> ObtenerRefsCopia(string carpeta, List<OpenCvSharp.Rect> subRoisOcv)
+            {
+                lock (_lock)
+                {
+                    return ObtenerRefs(carpeta, subRoisOcv)
+                        .Select(r => new RefOkCache
+                        {
+                            NombreArchivo = r.NombreArchivo,
+                            Roi = r.Roi.Clone(),
+                            NormalizadaLocal = r.NormalizadaLocal.Clone(),
+                            BrilloMedio = r.BrilloMedio,
+                            ColorMedio = r.ColorMedio,
+                            Histograma = r.Histograma
+                        })
+                        .ToList();
                 }
             }
 

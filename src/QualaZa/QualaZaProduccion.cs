@@ -825,13 +825,20 @@ namespace QualaZa
                 {
                     var sw = Stopwatch.StartNew();
                     string carpeta = Path.Combine(CarpetaPrileLix, SanitizarNombre(numeroParte));
-                    var refs = MasterCache.ObtenerRefs(carpeta, subRoisOcv);
+                    // A copy, as in Analizar: an analysis of another model may replace and
+                    // dispose the shared set while warm-up still reads it.
+                    var refs = MasterCache.ObtenerRefsCopia(carpeta, subRoisOcv);
                     if (refs.Count > 0)
                     {
                         // The mask is sized from the first reference, whereas Analizar uses the
                         // first photo's ROI.
                         using (var mascaraAnalisis = CrearMascaraAnalisisDefectos(refs[0].Roi.Size(), subRoisOcv))
                             MasterCache.ObtenerTolerancia(SanitizarNombre(numeroParte), refs, CeldaAnalisis, mascaraAnalisis);
+                    }
+                    foreach (var r in refs)
+                    {
+                        r.Roi?.Dispose();
+                        r.NormalizadaLocal?.Dispose();
                     }
                     sw.Stop();
                     Console.WriteLine(
