@@ -315,9 +315,9 @@ private void LeerDatosPLCs7(object sender, EventArgs e)
     if (actual && !m20Anterior)
     {
         Console.WriteLine("ENTRO PLCERR");
-        // With the code box disabled and no multi-part run started, the edge only warns;
-        // m20Anterior is not updated on this path, so the same high level warns again every tick
-        // until it goes low.
+        m20Anterior = true;
+        // With the code box disabled and no multi-part run started, the edge only warns and is
+        // used up, so a level that stays high warns once and prints nothing when the box opens.
         if (!txtCodigo.Enabled && (!IsMultiPartMode || !_multiPartStarted))
         {
             this.BeginInvoke((Action)(() =>
@@ -894,7 +894,7 @@ private async Task LeerDatosPLCAsync()
 
                 this.BeginInvoke((Action)(() =>
                 {
-                    // The mode check runs on the UI thread at the time of the edge; unlike the S7
+                    // The mode check runs on the UI thread at the time of the edge; as on the S7
                     // path the edge memory is still updated, so a held signal warns only once.
                     if (!txtCodigo.Enabled && (!IsMultiPartMode || !_multiPartStarted))
                         MostrarMensajeTemporal("⚠️ Cheque su WORKORDER o Producción", 3);
