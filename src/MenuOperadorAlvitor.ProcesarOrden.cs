@@ -23,9 +23,9 @@ namespace BelreVex
         /// </summary>
         public bool? ProcesarOrdenun(string numeroParte, string numeroParteCliente)
         {
-            // The default assembly code is written back into the field, so every later call keeps
-            // it until something else sets it. This right-side method uses C001, while
-            // ProcesarOrden uses C009.
+            // The default assembly code goes into a local copy of the field, so each side keeps
+            // its own. This right-side method uses C001, while ProcesarOrden uses C009.
+            string codigoEnsamble = this.codigoEnsamble;
             if (string.IsNullOrEmpty(codigoEnsamble))
             {
                 codigoEnsamble = "C001";
@@ -395,6 +395,7 @@ namespace BelreVex
         /// </summary>
         public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
         {
+            string codigoEnsamble = this.codigoEnsamble;
             if (string.IsNullOrEmpty(codigoEnsamble))
             {
                 codigoEnsamble = "C009";

@@ -439,6 +439,28 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             }
         }
 
+        [Fact]
+        public void Alvitor_LeftSideLooksUpItsOwnCustomerAfterTheRightSide()
+        {
+            // With olsdos the order is looked up by customer: C001 on the right side, C009 on the left.
+            var rh = Sap(2, 1, 48, 48);
+            var lh = Sap(2, 1, 48, 48);
+            lh.Sql(@"UPDATE ""ORDR"" SET ""CardCode"" = 'C009' WHERE ""DocEntry"" = {k}");
+            Program.olsdos = 1;
+            limpiar.Add(new Accion(() => Program.olsdos = 0));
+            var dialogos = new Dialogos();
+            limpiar.Add(dialogos);
+            using (var plc = new S7())
+            {
+                var f = Alvitor(plc);
+                Call(f, "ProcesarOrdenun", rh.Item, "");
+                Assert.Equal(rh.WorkOrder, f.dtWorkOrderun.Rows[0]["Work Order"].ToString());
+                Call(f, "ProcesarOrden", lh.Item, "");
+                Assert.Equal(1, f.dtWorkOrder.Rows.Count);
+                Assert.Equal(lh.WorkOrder, f.dtWorkOrder.Rows[0]["Work Order"].ToString());
+            }
+        }
+
         // ---------------------------------------------------------------- POKAYOKE
 
         // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
