@@ -2390,7 +2390,7 @@ namespace BelreVex
                                   $"FGCantPlan: {row["FGCantPlan"]}, " +
                                   $"FGCantOK: {row["FGCantOK"]}, " +
                                   $"FGCantScr: {row["FGCantScr"]}, " +
-                                  $"Etiqueta Indivual: {row["Etiqueta Indivual"]}");
+                                  $"Etiqueta Indivual: {row["EtiquetaIndividual"]}");
             }
             // Materials are requested for the first work order row and its SNP.
             string workOrder = dtWorkOrder.Rows[0]["Work Order"].ToString();

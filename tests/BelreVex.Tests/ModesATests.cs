@@ -461,6 +461,18 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             }
         }
 
+        [Fact]
+        public void Piva_AModelWithItsWorkOrderAndMaterialIsAccepted()
+        {
+            var item = Sap(2, 1, 48, 48);
+            var dialogos = new Dialogos();
+            limpiar.Add(dialogos);
+            var f = Abrir(new MenuOperadorPIVA());
+            ((TextBox)Get(f, "txtModelo")).Text = item.Item;
+            Assert.True((bool)((Task<bool>)Call(f, "EjecutarProceso")).Result);
+            Assert.Equal(item.WorkOrder, f.dtWorkOrder.Rows[0]["Work Order"].ToString());
+        }
+
         // ---------------------------------------------------------------- POKAYOKE
 
         // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
