@@ -2412,6 +2412,9 @@ namespace BelreVex
                 CerrarLoading();
                 MostrarMensajeTemporal("❌ No hay suficiente material para continuar.\nArea Correspondiente : Manufctura(Ensamble/Inyeccion/Pintura/Wrapping/Almacen)", 6);
 
+                // The window is opened on the UI thread, since this code runs on the worker thread.
+                this.Invoke((MethodInvoker)(() =>
+                {
                 // Verificar si la ventana ya está abierta
                 Form formAbierto = Application.OpenForms["dgvWO"];
                 if (formAbierto == null)
@@ -2435,6 +2438,7 @@ namespace BelreVex
                 {
                     formAbierto.BringToFront();  // Traer al frente si ya está abierta
                 }
+                }));
 
                 return false;
             }
@@ -2488,7 +2492,8 @@ namespace BelreVex
             Application.DoEvents();
             this.Refresh();  // Fuerza la actualización de la interfaz
 
-            bool puedeContinuar = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool puedeContinuar = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
 
             if (loadingForm != null && loadingForm.Visible)
             {
@@ -2507,7 +2512,8 @@ namespace BelreVex
         // Evento que se ejecuta cada 2 minutos
         private async void UpdateTimer_Tick(object sender, EventArgs e)
         {
-            bool resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
 
             if (!resultado)
             {

@@ -473,6 +473,20 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             Assert.Equal(item.WorkOrder, f.dtWorkOrder.Rows[0]["Work Order"].ToString());
         }
 
+        [Fact]
+        public void Piva_MaterialShortageOpensTheMaterialWindowOnTheFormsThread()
+        {
+            var item = Sap(2, 1, 48, 48);
+            item.Sql(@"UPDATE ""OIBQ"" SET ""OnHandQty"" = 0 WHERE ""ItemCode"" = 'MATA{k}'");
+            bool? enHiloDeLaForma = null;
+            var dialogos = new Dialogos((g, t) => { if (g is dgvWO) enHiloDeLaForma = !g.InvokeRequired; g.Close(); });
+            limpiar.Add(dialogos);
+            var f = Abrir(new MenuOperadorPIVA());
+            ((TextBox)Get(f, "txtModelo")).Text = item.Item;
+            Assert.False((bool)((Task<bool>)Call(f, "EjecutarProceso")).Result);
+            Assert.True(enHiloDeLaForma, string.Join(" / ", dialogos.Vistos));
+        }
+
         // ---------------------------------------------------------------- POKAYOKE
 
         // The machine's own database (setting MelmeVexDb) is the POKAYOKE stand-in's
