@@ -592,8 +592,9 @@ public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
             SincronizarTipoCajaDesdeComboSnp();
 
             // Procesar la orden en segundo plano
+            string textoModelo = txtModelo.Text;
             bool? puedeContinuar = await Task.Run(() =>
-                ProcesarOrden(txtModelo.Text, Program.clientem)
+                ProcesarOrden(textoModelo, Program.clientem)
             );
 
             // Cerrar el GIF al terminar
@@ -647,7 +648,8 @@ public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
 
             // The box lookup below runs whatever the result is, as long as rows and olsdos allow
             // it.
-            bool? resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
 
             if (dtWorkOrder != null && dtWorkOrder.Rows.Count > 0 && Program.olsdos == 1)
             {
@@ -805,7 +807,8 @@ public bool? ProcesarOrden(string numeroParte, string numeroParteCliente)
             {
                 SincronizarTipoCajaDesdeComboSnp();
 
-                bool? resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+                string textoModelo = txtModelo.Text;
+                bool? resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
                 // The 60-second wait is measured from when processing finished, not from the
                 // click.
                 _ultimoProceso = DateTime.Now;

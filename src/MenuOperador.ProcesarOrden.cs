@@ -565,7 +565,8 @@ namespace BelreVex
             // from a worker thread.
             SincronizarTipoCajaDesdeComboSnp();
 
-            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
 
             // Cerrar formulario de carga si sigue visible
             if (loadingForm != null && loadingForm.Visible)
@@ -617,7 +618,8 @@ namespace BelreVex
 
             SincronizarTipoCajaDesdeComboSnp();
 
-            bool? resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
             int lastBox = 0;
 
             if (dtWorkOrder != null && dtWorkOrder.Rows.Count > 0)
@@ -780,7 +782,8 @@ namespace BelreVex
             {
                 SincronizarTipoCajaDesdeComboSnp();
 
-                bool? resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+                string textoModelo = txtModelo.Text;
+                bool? resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
                 _ultimoProceso = DateTime.Now;
 
                 // JPH is reloaded only on success and only when its panel exists and is visible.
