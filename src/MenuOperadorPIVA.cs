@@ -2415,29 +2415,29 @@ namespace BelreVex
                 // The window is opened on the UI thread, since this code runs on the worker thread.
                 this.Invoke((MethodInvoker)(() =>
                 {
-                // Verificar si la ventana ya está abierta
-                Form formAbierto = Application.OpenForms["dgvWO"];
-                if (formAbierto == null)
-                {
-                    // Crear y mostrar la ventana de WO
-                    dgvWO formWO = new dgvWO(dtMaterials, dtWorkOrder);
-
-                    // Timer para cerrar la ventana automáticamente
-                    System.Windows.Forms.Timer timerDGVWO = new System.Windows.Forms.Timer();
-                    // 30000 ms: the materials window closes itself after 30 seconds.
-                    timerDGVWO.Interval = 30000; // 30 segundos
-                    timerDGVWO.Tick += (tSender, tEventArgs) =>
+                    // Verificar si la ventana ya está abierta
+                    Form formAbierto = Application.OpenForms["dgvWO"];
+                    if (formAbierto == null)
                     {
-                        formWO.Close();
-                        timerDGVWO.Stop();
-                    };
-                    formWO.SetTimer(timerDGVWO);
-                    formWO.ShowDialog();  // Mostrar como diálogo
-                }
-                else
-                {
-                    formAbierto.BringToFront();  // Traer al frente si ya está abierta
-                }
+                        // Crear y mostrar la ventana de WO
+                        dgvWO formWO = new dgvWO(dtMaterials, dtWorkOrder);
+    
+                        // Timer para cerrar la ventana automáticamente
+                        System.Windows.Forms.Timer timerDGVWO = new System.Windows.Forms.Timer();
+                        // 30000 ms: the materials window closes itself after 30 seconds.
+                        timerDGVWO.Interval = 30000; // 30 segundos
+                        timerDGVWO.Tick += (tSender, tEventArgs) =>
+                        {
+                            formWO.Close();
+                            timerDGVWO.Stop();
+                        };
+                        formWO.SetTimer(timerDGVWO);
+                        formWO.ShowDialog();  // Mostrar como diálogo
+                    }
+                    else
+                    {
+                        formAbierto.BringToFront();  // Traer al frente si ya está abierta
+                    }
                 }));
 
                 return false;
