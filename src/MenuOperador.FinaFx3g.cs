@@ -373,7 +373,8 @@ namespace BelreVex
             _finaRunState = FinaRunState.WaitingRevalidation;
             UpdateOperatorModelInfoPanel();
 
-            bool? valid = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? valid = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
             // Null and false are both treated as failure. State stays WaitingRevalidation, and the
             // flag is cleared so a later attempt can retry.
             if (valid == true)

@@ -66,12 +66,14 @@ namespace BelreVex
             this.Refresh();
 
             // 2. Ejecutar proceso pesado en segundo plano
-            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(label1.Text, Program.clientem));
+            string parteIzquierda = label1.Text;
+            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(parteIzquierda, Program.clientem));
             this.Refresh();
             await Task.Delay(2000);
 
             // 3. Ejecutar proceso pesado en segundo plano
-            bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(label8.Text, Program.clientem));
+            string parteDerecha = label8.Text;
+            bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(parteDerecha, Program.clientem));
 
 
             // 4. Detener GIF al terminar
@@ -111,13 +113,15 @@ namespace BelreVex
         {
 
             Console.WriteLine("ENTRANDO A CHECAR MACHIN MATERIAL");
-            bool? resultado = await Task.Run(() => ProcesarOrden(label1.Text, Program.clientem));
+            string parteIzquierda = label1.Text;
+            bool? resultado = await Task.Run(() => ProcesarOrden(parteIzquierda, Program.clientem));
             // Waits between the two line checks, as actu_click does. EjecutarProceso uses 2
             // seconds instead.
             await Task.Delay(4000);
 
             // 3. Ejecutar proceso pesado en segundo plano
-            bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(label8.Text, Program.clientem));
+            string parteDerecha = label8.Text;
+            bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(parteDerecha, Program.clientem));
             Console.WriteLine("SALIENDO DE CHACAR ");
             if (resultado == false)
             {
@@ -453,12 +457,14 @@ namespace BelreVex
                 _ultimoProceso = DateTime.Now; // Actualiza al iniciar
 
 
-                bool? resultado = await Task.Run(() => ProcesarOrden(label1.Text, Program.clientem));
+                string parteIzquierda = label1.Text;
+                bool? resultado = await Task.Run(() => ProcesarOrden(parteIzquierda, Program.clientem));
 
                 await Task.Delay(4000);
 
                 // 3. Ejecutar proceso pesado en segundo plano
-                bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(label8.Text, Program.clientem));
+                string parteDerecha = label8.Text;
+                bool? puedeContinuarun = await Task.Run(() => ProcesarOrdenun(parteDerecha, Program.clientem));
                 Console.WriteLine("SALIENDO DE CHACAR ");
                 // For each line, false stops reading the controller and shows the materials and
                 // work-order grid for 25 seconds. True restarts reading. Null means the check

@@ -3002,7 +3002,8 @@ namespace BelreVex
             // ProcesarOrden runs on a worker thread so the loading form can paint. A null result
             // means the work order query itself failed, which is told apart from a normal
             // rejection.
-            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? puedeContinuar = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
 
             // Cerrar "loading" de forma segura
             if (loadingForm != null && loadingForm.Visible)
@@ -3038,7 +3039,8 @@ namespace BelreVex
         {
             Console.WriteLine("ENTRANDO A CHECAR MACHIN MATERIAL");
             // Verificar Wo
-            bool? resultado = await Task.Run(() => ProcesarOrden(txtModelo.Text, Program.clientem));
+            string textoModelo = txtModelo.Text;
+            bool? resultado = await Task.Run(() => ProcesarOrden(textoModelo, Program.clientem));
             Console.WriteLine("SALIENDO DE CHACAR ");
             if (resultado == false)
             {
