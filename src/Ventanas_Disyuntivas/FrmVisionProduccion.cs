@@ -1282,7 +1282,7 @@ namespace BelreVex.Ventanas_Disyuntivas
         {
             // Analyses several captured frames on a background thread, using the same capture
             // counts and spacing as the PLC cycle.
-            if (_frameActual == null)
+            if (_frameActual == null && _imagenPrueba == null)
             {
                 MessageBox.Show("No hay imagen de cámara o prueba. Usa la cámara o el botón Imagen.",
                     "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -1302,6 +1302,17 @@ namespace BelreVex.Ventanas_Disyuntivas
             lblResultado.Text      = _usarImagenPrueba ? "⏳ Comparando imagen..." : $"⏳ Capturando ({capturas} imágenes)...";
             lblResultado.ForeColor = ZenlanixColors.CYAN;
 
+            // A loaded test image is what gets compared; it is encoded here, on the UI thread,
+            // because only this thread replaces or disposes it.
+            byte[] fotoPrueba = null;
+            if (_usarImagenPrueba && _imagenPrueba != null)
+            {
+                using var copia = new Bitmap(_imagenPrueba);
+                using var ms = new MemoryStream();
+                copia.Save(ms, ImageFormat.Png);
+                fotoPrueba = ms.ToArray();
+            }
+
             new Thread(() =>
             {
                 var fotos = new System.Collections.Generic.List<byte[]>();
@@ -1309,7 +1320,7 @@ namespace BelreVex.Ventanas_Disyuntivas
                 for (int i = 0; i < capturas; i++)
                 {
                     if (i > 0) Thread.Sleep(esRtspBtn ? 250 : 200);
-                    byte[] foto = CapturarFrameProductivo(
+                    byte[] foto = fotoPrueba ?? CapturarFrameProductivo(
                         ref ultimaSecuencia,
                         !_usarImagenPrueba && esRtspBtn && i > 0,
                         1000,

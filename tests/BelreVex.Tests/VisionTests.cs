@@ -224,6 +224,101 @@ namespace BelreVex.Tests
             }
         }
 
+        // FrmVisionProduccion: with a test image loaded ("🖼 Imagen"), Comparar judges that image and
+        // not the camera's last live frame (here a part with the wrong lettering colour).
+        [Fact]
+        public void CompararConImagenDePruebaJuzgaLaImagenCargada()
+        {
+            string modelo = "T-VIS-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string carpeta = Path.Combine(Path.GetTempPath(), "visprod-" + modelo);
+            Directory.CreateDirectory(carpeta);
+            string dbPathAnterior = Program.dbPath;
+            Program.dbPath = Path.Combine(carpeta, "respaldo.db");
+            string camara = Path.Combine(carpeta, "camara.png"), prueba = Path.Combine(carpeta, "prueba.png");
+            File.WriteAllBytes(camara, Pieza(Plata));
+            File.WriteAllBytes(prueba, Pieza(Naranja));
+            Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", "Pieza=" + camara);
+            Program.visionSourceType = "USB";
+            Program.visionUsbMoniker = camara;
+            var form = (BelreVex.Ventanas_Disyuntivas.FrmVisionProduccion)null;
+            try
+            {
+                using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Program.dbPath + ";Version=3;"))
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(@"
+CREATE TABLE ModeloEstacion (id INTEGER PRIMARY KEY AUTOINCREMENT, modelo TEXT NOT NULL, modeloCliente TEXT NULL);
+CREATE TABLE VisionColorProfile (
+  modelo TEXT PRIMARY KEY, color_letras_esperado TEXT NOT NULL, color_pieza_esperado TEXT NOT NULL,
+  letras_l_min REAL NOT NULL, letras_l_max REAL NOT NULL, letras_a_min REAL NOT NULL,
+  letras_a_max REAL NOT NULL, letras_b_min REAL NOT NULL, letras_b_max REAL NOT NULL,
+  pieza_l_min REAL NOT NULL, pieza_l_max REAL NOT NULL, pieza_a_min REAL NOT NULL,
+  pieza_a_max REAL NOT NULL, pieza_b_min REAL NOT NULL, pieza_b_max REAL NOT NULL,
+  porcentaje_letras_utiles REAL NOT NULL DEFAULT 0, porcentaje_pieza_util REAL NOT NULL DEFAULT 0,
+  muestras_validas INTEGER NOT NULL DEFAULT 0, fecha_calibracion TEXT NOT NULL, activo INTEGER NOT NULL DEFAULT 1);
+INSERT INTO ModeloEstacion (modelo) VALUES ('" + modelo + "');", cn))
+                { cn.Open(); cmd.ExecuteNonQuery(); }
+                VisionColorProfileStore.Save(Calibrar(modelo, Pieza(Naranja)));
+                VisionRoiStore.SaveRoi(modelo, Roi, 640, 480);
+                VisionRoiStore.SaveSubRoi(modelo, "sub_1", SubRois[0], 640, 480);
+
+                form = new BelreVex.Ventanas_Disyuntivas.FrmVisionProduccion();
+                form.Show();
+                Esperar(() => Campo<Bitmap>(form, "_frameActual") != null);
+                Campo<System.Windows.Forms.ComboBox>(form, "cmbModelos").SelectedIndex = 0;
+
+                // "🖼 Imagen" opens the file dialog; it is answered with the test picture.
+                using (var reloj = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    reloj.Tick += (s, e) =>
+                    {
+                        foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
+                        {
+                            if (f.Text != "Selecciona imagen para comparar" || !f.Visible) continue;
+                            reloj.Stop();
+                            foreach (System.Windows.Forms.Control c in f.Controls)
+                                if (c is System.Windows.Forms.ComboBox cb && cb.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown) cb.Text = prueba;
+                            foreach (System.Windows.Forms.Control c in f.Controls)
+                                if (c is System.Windows.Forms.Button b && b.Text.Replace("&", "") == "Open") { b.PerformClick(); return; }
+                        }
+                    };
+                    reloj.Start();
+                    Campo<System.Windows.Forms.Button>(form, "btnSeleccionarImagen").PerformClick();
+                }
+                var resultado = Campo<System.Windows.Forms.Label>(form, "lblResultado");
+                Assert.Equal("Imagen cargada para prueba", resultado.Text);
+
+                Campo<System.Windows.Forms.Button>(form, "btnComparar").PerformClick();
+                Esperar(() => !resultado.Text.StartsWith("⏳", StringComparison.Ordinal), 30);
+                Assert.Equal("✅  OK", resultado.Text);
+            }
+            finally
+            {
+                form?.Close();
+                form?.Dispose();
+                using (var cn = Conexion.ObtenerConexion())
+                using (var cmd = new MySql.Data.MySqlClient.MySqlCommand("DELETE FROM roi_numero_parte WHERE numero_parte=@m; DELETE FROM roi_sub_numero_parte WHERE numero_parte=@m", cn))
+                { cmd.Parameters.AddWithValue("@m", modelo); cn.Open(); cmd.ExecuteNonQuery(); }
+                string masters = Path.Combine(QualaZaProduccion.CarpetaPrileLix, modelo);
+                if (Directory.Exists(masters)) Directory.Delete(masters, true);
+                Environment.SetEnvironmentVariable("BELREVEX_CAMERAS", null);
+                Program.visionUsbMoniker = "";
+                Program.dbPath = dbPathAnterior;
+                System.Data.SQLite.SQLiteConnection.ClearAllPools();
+                try { Directory.Delete(carpeta, true); } catch (IOException) { }
+            }
+        }
+
+        private static void Esperar(Func<bool> condicion, int segundos = 10)
+        {
+            var limite = DateTime.Now.AddSeconds(segundos);
+            while (!condicion() && DateTime.Now < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+            Assert.True(condicion(), "tiempo agotado");
+        }
+
+        private static T Campo<T>(object obj, string nombre)
+        {
+            return (T)obj.GetType().GetField(nombre, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(obj);
+        }
+
         private static void Mouse(System.Windows.Forms.Control c, string evento, int x, int y)
         {
             typeof(System.Windows.Forms.Control).GetMethod(evento, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
