@@ -292,17 +292,20 @@ namespace BelreVex.Ventanas_Disyuntivas
 
         private void CargarSubRois(string modelo)
         {
-            // A failed load leaves the list empty, and analysis then runs without sub-ROIs.
-            _subRois.Clear();
+            // A failed load leaves the list empty, and analysis then runs without sub-ROIs. A new
+            // list is filled and then assigned, so an analysis still running on the PLC or
+            // Comparar thread keeps iterating the list it was given.
+            var subRois = new List<Rectangle>();
             try
             {
                 int frameWidth;
                 int frameHeight;
                 ObtenerResolucionFrameActual(out frameWidth, out frameHeight);
                 var subRoisLoaded = VisionRoiStore.Load(modelo, frameWidth, frameHeight);
-                _subRois.AddRange(subRoisLoaded.SubRois);
+                subRois.AddRange(subRoisLoaded.SubRois);
             }
             catch { }
+            _subRois = subRois;
         }
 
         private void ObtenerResolucionFrameActual(out int width, out int height)
@@ -975,8 +978,7 @@ namespace BelreVex.Ventanas_Disyuntivas
             // loaded into the form's ROI fields.
             CargarRoiPorResolucion(_modeloActual, _imagenPrueba.Width, _imagenPrueba.Height);
             VisionRoiLoadResult subRoisLoaded = VisionRoiStore.Load(_modeloActual, _imagenPrueba.Width, _imagenPrueba.Height);
-            _subRois.Clear();
-            _subRois.AddRange(subRoisLoaded.SubRois);
+            _subRois = subRoisLoaded.SubRois;
 
             // The ROI is copied to locals so the worker thread uses these values even if the
             // fields change later.

@@ -412,15 +412,18 @@ namespace BelreVex.Ventanas_Disyuntivas
         /// </summary>
         private void CargarSubRois(string modelo)
         {
-            _subRois.Clear();
+            // A new list is filled and then assigned, so an analysis still running on the PLC or
+            // Comparar thread keeps iterating the list it was given.
+            var subRois = new List<System.Drawing.Rectangle>();
             try
             {
                 int frameWidth, frameHeight;
                 ObtenerResolucionFrameActual(out frameWidth, out frameHeight);
                 var res = VisionRoiStore.Load(modelo, frameWidth, frameHeight);
-                _subRois.AddRange(res.SubRois);
+                subRois.AddRange(res.SubRois);
             }
             catch { }
+            _subRois = subRois;
         }
 
         /// <summary>
@@ -1219,8 +1222,7 @@ namespace BelreVex.Ventanas_Disyuntivas
             // the camera's.
             CargarRoiPorResolucion(_modeloActual, _imagenPrueba.Width, _imagenPrueba.Height);
             var roiResult = VisionRoiStore.Load(_modeloActual, _imagenPrueba.Width, _imagenPrueba.Height);
-            _subRois.Clear();
-            _subRois.AddRange(roiResult.SubRois);
+            _subRois = roiResult.SubRois;
 
             // Values are copied before the thread starts. The fallback below changes only these
             // copies, not the fields.
