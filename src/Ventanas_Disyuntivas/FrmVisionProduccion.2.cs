@@ -1290,6 +1290,11 @@ namespace BelreVex.Ventanas_Disyuntivas
             // Stops PlcLoop at its next check before the connection is closed.
             _plcRunning = false;
             try { _plcClient.Disconnect(); } catch { }
+            // A source still starting sees a newer generation when it finishes and disposes itself.
+            lock (_camaraLock)
+            {
+                _camaraGeneracion++;
+            }
             // Cleanup runs after the source has been unsubscribed and disposed, so no new frame
             // can refill the slots cleared here.
             DetenerCamara(() =>

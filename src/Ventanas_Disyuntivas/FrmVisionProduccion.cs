@@ -1577,6 +1577,11 @@ namespace BelreVex.Ventanas_Disyuntivas
         {
             _plcRunning = false;
             try { _plcClient.Disconnect(); } catch { }
+            // A source still starting sees a newer generation when it finishes and disposes itself.
+            lock (_camaraLock)
+            {
+                _camaraGeneracion++;
+            }
             DetenerCamara(() =>
             {
                 lock (_frameLock)
