@@ -679,6 +679,9 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
             MySql("INSERT INTO ModelosAlmacenPass (numpart, descripcion, CLIENTE) VALUES (@p, 'ALMACEN PRUEBA', '" + cliente + "');", item.Item);
             Program.modo = "PASSTRUEALMACEN";
             var f = Abrir(new MenuOperadorPassTrueAlmacen());
+            // The form keeps its session connection open until it starts again; it is released
+            // here, or the few connections of the pool run out in the later tests.
+            limpiar.Add(new Accion(() => Call(f, "FinalizarSesion")));
             var combo = (ComboBox)Get(f, "comboBoxModelos");
             combo.SelectedIndex = Enumerable.Range(0, combo.Items.Count).First(i => ((DataRowView)combo.Items[i])["numpart"].ToString() == item.Item);
             Call(f, "btnIniciar_Click", f, EventArgs.Empty);
