@@ -2421,7 +2421,7 @@ namespace BelreVex
                     {
                         // Crear y mostrar la ventana de WO
                         dgvWO formWO = new dgvWO(dtMaterials, dtWorkOrder);
-    
+
                         // Timer para cerrar la ventana automáticamente
                         System.Windows.Forms.Timer timerDGVWO = new System.Windows.Forms.Timer();
                         // 30000 ms: the materials window closes itself after 30 seconds.

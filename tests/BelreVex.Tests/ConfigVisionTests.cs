@@ -20,7 +20,7 @@ namespace BelreVex.Tests
     // on the test display; its dialogs are answered as an engineer would (Yes / Guardar / password).
     public sealed class ConfigVisionTests : IDisposable
     {
-        private const string EsquemaLocal = @"
+        internal const string EsquemaLocal = @"
 CREATE TABLE ModeloEstacion (id INTEGER PRIMARY KEY AUTOINCREMENT, modelo TEXT NOT NULL, modeloCliente TEXT NULL);
 CREATE TABLE modo (valor TEXT, vision_source_type TEXT, vision_usb_moniker TEXT, vision_usb_name TEXT, vision_stream_url TEXT);
 CREATE TABLE VisionColorProfile (

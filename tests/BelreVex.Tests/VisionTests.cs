@@ -244,16 +244,7 @@ namespace BelreVex.Tests
             try
             {
                 using (var cn = new System.Data.SQLite.SQLiteConnection("Data Source=" + Program.dbPath + ";Version=3;"))
-                using (var cmd = new System.Data.SQLite.SQLiteCommand(@"
-CREATE TABLE ModeloEstacion (id INTEGER PRIMARY KEY AUTOINCREMENT, modelo TEXT NOT NULL, modeloCliente TEXT NULL);
-CREATE TABLE VisionColorProfile (
-  modelo TEXT PRIMARY KEY, color_letras_esperado TEXT NOT NULL, color_pieza_esperado TEXT NOT NULL,
-  letras_l_min REAL NOT NULL, letras_l_max REAL NOT NULL, letras_a_min REAL NOT NULL,
-  letras_a_max REAL NOT NULL, letras_b_min REAL NOT NULL, letras_b_max REAL NOT NULL,
-  pieza_l_min REAL NOT NULL, pieza_l_max REAL NOT NULL, pieza_a_min REAL NOT NULL,
-  pieza_a_max REAL NOT NULL, pieza_b_min REAL NOT NULL, pieza_b_max REAL NOT NULL,
-  porcentaje_letras_utiles REAL NOT NULL DEFAULT 0, porcentaje_pieza_util REAL NOT NULL DEFAULT 0,
-  muestras_validas INTEGER NOT NULL DEFAULT 0, fecha_calibracion TEXT NOT NULL, activo INTEGER NOT NULL DEFAULT 1);
+                using (var cmd = new System.Data.SQLite.SQLiteCommand(ConfigVisionTests.EsquemaLocal + @"
 INSERT INTO ModeloEstacion (modelo) VALUES ('" + modelo + "');", cn))
                 { cn.Open(); cmd.ExecuteNonQuery(); }
                 VisionColorProfileStore.Save(Calibrar(modelo, Pieza(Naranja)));
