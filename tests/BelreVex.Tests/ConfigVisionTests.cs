@@ -337,7 +337,7 @@ CREATE TABLE VisionColorProfile (
             return textos;
         }
 
-        private static void Esperar(Func<bool> condicion, int segundos)
+        internal static void Esperar(Func<bool> condicion, int segundos)
         {
             var limite = DateTime.Now.AddSeconds(segundos);
             while (!condicion() && DateTime.Now < limite) { Application.DoEvents(); Thread.Sleep(20); }
@@ -353,7 +353,7 @@ CREATE TABLE VisionColorProfile (
                 .Invoke(obj, args);
         }
 
-        private static T Campo<T>(object obj, string nombre)
+        internal static T Campo<T>(object obj, string nombre)
         {
             return (T)obj.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
         }

@@ -253,8 +253,8 @@ INSERT INTO ModeloEstacion (modelo) VALUES ('" + modelo + "');", cn))
 
                 form = new BelreVex.Ventanas_Disyuntivas.FrmVisionProduccion();
                 form.Show();
-                Esperar(() => Campo<Bitmap>(form, "_frameActual") != null);
-                Campo<System.Windows.Forms.ComboBox>(form, "cmbModelos").SelectedIndex = 0;
+                ConfigVisionTests.Esperar(() => ConfigVisionTests.Campo<Bitmap>(form, "_frameActual") != null, 10);
+                ConfigVisionTests.Campo<System.Windows.Forms.ComboBox>(form, "cmbModelos").SelectedIndex = 0;
 
                 // "🖼 Imagen" opens the file dialog; it is answered with the test picture.
                 using (var reloj = new System.Windows.Forms.Timer { Interval = 50 })
@@ -272,13 +272,13 @@ INSERT INTO ModeloEstacion (modelo) VALUES ('" + modelo + "');", cn))
                         }
                     };
                     reloj.Start();
-                    Campo<System.Windows.Forms.Button>(form, "btnSeleccionarImagen").PerformClick();
+                    ConfigVisionTests.Campo<System.Windows.Forms.Button>(form, "btnSeleccionarImagen").PerformClick();
                 }
-                var resultado = Campo<System.Windows.Forms.Label>(form, "lblResultado");
+                var resultado = ConfigVisionTests.Campo<System.Windows.Forms.Label>(form, "lblResultado");
                 Assert.Equal("Imagen cargada para prueba", resultado.Text);
 
-                Campo<System.Windows.Forms.Button>(form, "btnComparar").PerformClick();
-                Esperar(() => !resultado.Text.StartsWith("⏳", StringComparison.Ordinal), 30);
+                ConfigVisionTests.Campo<System.Windows.Forms.Button>(form, "btnComparar").PerformClick();
+                ConfigVisionTests.Esperar(() => !resultado.Text.StartsWith("⏳", StringComparison.Ordinal), 30);
                 Assert.Equal("✅  OK", resultado.Text);
             }
             finally
@@ -296,18 +296,6 @@ INSERT INTO ModeloEstacion (modelo) VALUES ('" + modelo + "');", cn))
                 System.Data.SQLite.SQLiteConnection.ClearAllPools();
                 try { Directory.Delete(carpeta, true); } catch (IOException) { }
             }
-        }
-
-        private static void Esperar(Func<bool> condicion, int segundos = 10)
-        {
-            var limite = DateTime.Now.AddSeconds(segundos);
-            while (!condicion() && DateTime.Now < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
-            Assert.True(condicion(), "tiempo agotado");
-        }
-
-        private static T Campo<T>(object obj, string nombre)
-        {
-            return (T)obj.GetType().GetField(nombre, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(obj);
         }
 
         private static void Mouse(System.Windows.Forms.Control c, string evento, int x, int y)
