@@ -18,6 +18,10 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 export PATH=/usr/bin:$PATH
+# Mono's file dialogs open in the folder that ~/.mono/mwf_config remembers from the last run; when
+# that folder is gone (an earlier clone), Open refuses a typed path with a "does not exist" message
+# box that no test answers, so each run starts without it.
+rm -f "$HOME/.mono/mwf_config"
 # Mono's WinForms reads the desktop colours through GTK 2 on its first window unless the session is
 # KDE; OpenCV's native library brings GTK 3, and the two in one process abort it.
 export DESKTOP_SESSION=KDE
