@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Threading;
 using BelreVex.Vision;
 using OpenCvSharp;
 using QualaZa;
@@ -192,9 +191,7 @@ namespace BelreVex.Tests
             {
                 form.Show();
                 var pb = (System.Windows.Forms.PictureBox)form.Controls["pictureBox1"];
-                var limite = DateTime.Now.AddSeconds(10);
-                while (pb.Image == null && DateTime.Now < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
-                Assert.NotNull(pb.Image);
+                ConfigVisionTests.Esperar(() => pb.Image != null, 10);
                 Assert.Equal(new System.Drawing.Size(640, 480), pb.Image.Size);
 
                 // Drag over the part's ROI in picture box coordinates, then "Guardar ROI".
