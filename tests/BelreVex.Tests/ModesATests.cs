@@ -371,13 +371,19 @@ DELETE FROM ""OITM"" WHERE ""ItemCode"" IN ('{item}', 'MATA{k}');");
                 Call(f, "plcr");
                 Assert.True(Until(() => (bool)Get(f, "plcConnected"), 8000));
                 Pump(700);
-                plc.Send("pulse M2.0 400"); Pump(1200);
-                plc.Send("pulse M2.0 400"); Pump(1200);
-                Assert.Equal("2", ((Label)Get(f, "txtContadorM20")).Text);
+                // The station reads every 500 ms: each level is held until a read has taken it.
+                Action<string, string, string> flanco = (bit, contador, esperado) =>
+                {
+                    plc.Send(bit + "=1");
+                    Assert.True(Until(() => ((Label)Get(f, contador)).Text == esperado, 5000), plc.Output);
+                    plc.Send(bit + "=0"); Pump(1500);
+                };
+                flanco("M2.0", "txtContadorM20", "1");
+                flanco("M2.0", "txtContadorM20", "2");
                 Assert.Equal("0", ((Label)Get(f, "txtContadorAmbos")).Text);
-                plc.Send("pulse M2.1 400"); Pump(1200);
+                flanco("M2.1", "txtContadorM21", "1");
                 Assert.Equal("1", ((Label)Get(f, "txtContadorAmbos")).Text);
-                plc.Send("pulse M2.1 400"); Pump(1200);
+                flanco("M2.1", "txtContadorM21", "2");
                 Assert.Equal("2", ((Label)Get(f, "txtContadorAmbos")).Text);
                 plc.Send("M2.7=1");
                 Assert.True(Until(() => plc.Output.Contains("escribe 1 bytes en 2 area 83 db 0: 00"), 5000), plc.Output);
